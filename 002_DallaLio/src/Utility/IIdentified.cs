@@ -1,0 +1,10 @@
+namespace DallaLio.Utility
+{
+	/// <summary>
+	/// An object carrying an assignable integer identifier.
+	/// </summary>
+	public interface IIdentified
+	{
+		int Identifier { get; set; }
+	}
+}

@@ -1,0 +1,401 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace RenmeFen.Audio
+{
+    public class OggSound : IDisposable
+    {
+        unsafe internal XAUDIO2_BUFFER* buffer;
+        [return: MarshalAs(UnmanagedType.U1)]
+        unsafe public bool IsLooped()
+        {
+            if (buffer->LoopCount!=0) return true;
+            else return false;
+        }
+        unsafe private void FreeSoundData()
+        {
+            // The audio data is freed first because its pointer is read from the buffer.
+            Module1.delete(buffer->pAudioData);
+            Module1.delete(buffer);
+        }
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+                this.FreeSoundData();
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+	public partial class Song : IDisposable
+	{
+		static int BufferCount;
+		static int SecondsPerBuffer;
+		static int BufferLength;
+		unsafe XAUDIO2_BUFFER* buffers;
+		float fadeT;
+		unsafe OggReader* reader;
+		unsafe IXAudio2SourceVoice* voice;
+		uint loopStartBytes;
+		uint loopEndBytes;
+		bool looped;
+		float baseVolume;
+		float volumeScale;
+		float fadeVolume;
+		bool paused;
+		bool fadingOut;
+		bool foundEnd;
+		float fadeOut;
+		int currentBuffer;
+		internal bool preloaded;
+		internal bool playing;
+		internal string filename;
+
+		static Song()
+		{
+			Song.SecondsPerBuffer = 2;
+			Song.BufferCount = 3;
+			// 44100 * 4 bytes per second over 2 seconds gives 352,800 bytes per streaming buffer.
+			Song.BufferLength = ((44100 * 4) * Song.SecondsPerBuffer);
+		}
+
+		unsafe private void FreeStreamResources()
+		{
+			Module1.delete(this.buffers);
+			OggReader* oggReader = this.reader;
+			if (oggReader != null)
+			{
+				// A nonzero first field marks the Vorbis file as open. Zeroing it after ov_clear
+				// keeps it from being cleared twice.
+				if (*(int*)oggReader != 0)
+				{
+					Module1.ov_clear((OggVorbis_File*)((byte*)oggReader + 8));
+					*((int*)oggReader) = 0;
+				}
+				Module1.delete(oggReader);
+			}
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		internal bool IsPlaying()
+		{
+			return this.playing;
+		}
+
+		internal void Stop()
+		{
+			if (this.playing)
+			{
+				this.preloaded = false;
+				// A zero fade-out stops at once. Otherwise playing stays true until the fade ends
+				// in Update.
+				if (this.fadeOut == 0f)
+				{
+					this.StopImmediate();
+				}
+				else
+				{
+					this.fadingOut = true;
+				}
+			}
+		}
+
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			if (disposing)
+				this.FreeStreamResources();
+		}
+
+		public void Dispose()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+
+	public partial class AudioSubsystem : IDisposable
+	{
+		unsafe IXAudio2* xaudio2;
+		unsafe IXAudio2MasteringVoice* mastering;
+		static int MaxBuffers;
+		List<BasicVoice> unusedVoices;
+		List<BasicVoice> playingUnloopedVoices;
+		List<BasicVoice> playingLoopedVoices;
+		unsafe IXAudio2SubmixVoice* soundMix;
+		unsafe XAUDIO2_SEND_DESCRIPTOR* soundMixSend;
+		unsafe XAUDIO2_VOICE_SENDS* soundMixSendList;
+		unsafe IXAudio2SubmixVoice* musicMix;
+		unsafe XAUDIO2_SEND_DESCRIPTOR* musicMixSend;
+		unsafe XAUDIO2_VOICE_SENDS* musicMixSendList;
+		uint prevTickCount;
+		static int MaxSongs;
+		Song currentSong;
+		List<Song> unusedSongs;
+		List<Song> stoppedSongs;
+		Dictionary<string,Song> preloadedSongs;
+
+        public unsafe BasicVoice PlaySound(OggSound sound, float volumeDecibels, float pitchSemitones, float fadeInTime, float fadeOutTime)
+        {
+            if (this.unusedVoices.Count == 0)
+            {
+                // With no free voice, the oldest unlooped voice is taken over. Looped voices are
+                // never taken, so if every voice is looped this list is empty and indexing throws.
+                BasicVoice key = this.playingUnloopedVoices[0];
+                this.playingUnloopedVoices.RemoveAt(0);
+                this.unusedVoices.Add(key);
+            }
+            BasicVoice item = this.unusedVoices[this.unusedVoices.Count - 1];
+            this.unusedVoices.RemoveAt(this.unusedVoices.Count - 1);
+            // The list is chosen from LoopCount at start, and Update recycles each list
+            // separately.
+            if (sound.buffer->LoopCount != 0)
+            {
+                this.playingLoopedVoices.Add(item);
+            }
+            else
+            {
+                this.playingUnloopedVoices.Add(item);
+            }
+            item.Play(sound, volumeDecibels, pitchSemitones, fadeInTime, fadeOutTime);
+            return item;
+        }
+
+        public void StopAllSounds()
+        {
+            foreach (BasicVoice voice in this.playingLoopedVoices)
+            {
+                voice.StopImmediate();
+                this.unusedVoices.Add(voice);
+            }
+            this.playingLoopedVoices.Clear();
+            foreach (BasicVoice voice2 in this.playingUnloopedVoices)
+            {
+                voice2.StopImmediate();
+                this.unusedVoices.Add(voice2);
+            }
+            this.playingUnloopedVoices.Clear();
+        }
+
+		static AudioSubsystem()
+		{
+			AudioSubsystem.MaxSongs = 5;
+			AudioSubsystem.MaxBuffers = 128;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool IsSongPlaying()
+		{
+			if (this.currentSong == null)
+			{
+				return false;
+			}
+			return this.currentSong.IsPlaying();
+		}
+
+		public void PreloadSong(string filename, int loopStart, int loopEnd, float volumeDecibels, [MarshalAs(UnmanagedType.U1)] bool looped)
+		{
+			// A file that is already preloaded, or an empty pool, makes this do nothing.
+			if (!this.preloadedSongs.ContainsKey(filename) && (this.unusedSongs.Count != 0))
+			{
+				Song item = this.unusedSongs[this.unusedSongs.Count - 1];
+				this.unusedSongs.RemoveAt(this.unusedSongs.Count - 1);
+				// Negative loop points wrap on the uint cast, e.g. -1 becomes 4294967295.
+				item.Preload(filename, (uint) loopStart, (uint) loopEnd, volumeDecibels, looped);
+				this.preloadedSongs.Add(filename, item);
+			}
+		}
+
+		public void PlaySong(string filename, int loopStart, int loopEnd, float volumeDecibels, [MarshalAs(UnmanagedType.U1)] bool looped, float fadeOut)
+		{
+			Song item = null;
+			Song previous = this.currentSong;
+			if (previous != null)
+			{
+				previous.Stop();
+				// The old song stays in stoppedSongs so Update can keep running its fade-out and
+				// return it to the pool once it stops.
+				this.stoppedSongs.Add(this.currentSong);
+				this.currentSong = null;
+			}
+			// A preloaded song is taken out of the dictionary. Otherwise one comes from the pool,
+			// and if the pool is empty nothing plays, even though the previous song has already
+			// been stopped.
+			if (this.preloadedSongs.TryGetValue(filename, out item))
+			{
+				this.currentSong = item;
+				this.preloadedSongs.Remove(filename);
+			}
+			else if (this.unusedSongs.Count == 0)
+			{
+				return;
+			}
+			else
+			{
+				this.currentSong = this.unusedSongs[this.unusedSongs.Count - 1];
+				this.unusedSongs.RemoveAt(this.unusedSongs.Count - 1);
+			}
+			this.currentSong.Play(filename, (uint) loopStart, (uint) loopEnd, volumeDecibels, looped, fadeOut);
+		}
+
+		public void StopSong([MarshalAs(UnmanagedType.U1)] bool immediate)
+		{
+			// An immediate stop also ends songs that are still fading out and returns them all to
+			// the pool.
+			if (immediate)
+			{
+				Song item = this.currentSong;
+				if (item != null)
+				{
+					item.StopImmediate();
+					this.unusedSongs.Add(this.currentSong);
+					this.currentSong = null;
+				}
+				foreach (Song song2 in this.stoppedSongs)
+				{
+					song2.StopImmediate();
+					this.unusedSongs.Add(song2);
+				}
+				this.stoppedSongs.Clear();
+			}
+			else if (this.currentSong != null)
+			{
+				this.currentSong.Stop();
+				this.stoppedSongs.Add(this.currentSong);
+				this.currentSong = null;
+			}
+		}
+
+		public void PauseSounds()
+		{
+			foreach (BasicVoice voice in this.playingLoopedVoices)
+			{
+				voice.Pause();
+			}
+			foreach (BasicVoice voice2 in this.playingUnloopedVoices)
+			{
+				voice2.Pause();
+			}
+		}
+
+		public void UnpauseSounds()
+		{
+			foreach (BasicVoice voice in this.playingLoopedVoices)
+			{
+				voice.Unpause();
+			}
+			foreach (BasicVoice voice2 in this.playingUnloopedVoices)
+			{
+				voice2.Unpause();
+			}
+		}
+
+		public void PauseMusic()
+		{
+			if (this.currentSong != null)
+			{
+				this.currentSong.Pause();
+			}
+			// Songs that are fading out are paused too, so their fades hold.
+			foreach (Song song in this.stoppedSongs)
+			{
+				song.Pause();
+			}
+		}
+
+		public void UnpauseMusic()
+		{
+			if (this.currentSong != null)
+			{
+				this.currentSong.Unpause();
+			}
+			foreach (Song song2 in this.stoppedSongs)
+			{
+				song2.Unpause();
+			}
+		}
+
+		public void Update()
+		{
+			int index = 0;
+			uint tickCount = Module1.GetTickCount();
+			// Unsigned subtraction keeps the elapsed time right when the tick count wraps, e.g.
+			// previous 4294967290 and now 10 give 16 ticks.
+			uint elapsedTicks = tickCount - this.prevTickCount;
+			this.prevTickCount = tickCount;
+			float deltaSeconds = (float) (((float) elapsedTicks) / 1000.0);
+			int unloopedIndex = 0;
+			if (0 < this.playingUnloopedVoices.Count)
+			{
+				do
+				{
+					BasicVoice item = this.playingUnloopedVoices[unloopedIndex];
+					if (!item.Update(deltaSeconds))
+					{
+						this.unusedVoices.Add(item);
+						this.playingUnloopedVoices.RemoveAt(unloopedIndex);
+						// Step back so the element shifted into this slot by RemoveAt is not
+						// skipped.
+						unloopedIndex--;
+					}
+					unloopedIndex++;
+				}
+				while (unloopedIndex < this.playingUnloopedVoices.Count);
+			}
+			int loopedIndex = 0;
+			if (0 < this.playingLoopedVoices.Count)
+			{
+				do
+				{
+					BasicVoice item = this.playingLoopedVoices[loopedIndex];
+					if (!item.Update(deltaSeconds))
+					{
+						this.unusedVoices.Add(item);
+						this.playingLoopedVoices.RemoveAt(loopedIndex);
+						loopedIndex--;
+					}
+					loopedIndex++;
+				}
+				while (loopedIndex < this.playingLoopedVoices.Count);
+			}
+			Song currentSong = this.currentSong;
+			if (currentSong != null)
+			{
+				currentSong.Update(deltaSeconds);
+			}
+			if (0 < this.stoppedSongs.Count)
+			{
+				do
+				{
+					Song song2 = this.stoppedSongs[index];
+					song2.Update(deltaSeconds);
+					// Only songs that have finished their fade are recycled.
+					if (!song2.playing)
+					{
+						this.stoppedSongs.RemoveAt(index);
+						this.unusedSongs.Add(song2);
+						index--;
+					}
+					index++;
+				}
+				while (index < this.stoppedSongs.Count);
+			}
+		}
+
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			if (disposing)
+				this.ia();
+		}
+
+		public void Dispose()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}
