@@ -103,6 +103,7 @@ namespace Procyon
             GraphicsSettings.Save();
 
             UpdateGraphicsSettingsInternal(true);
+            RaiseGraphicsDeviceChanged();
         }
 
         protected override void UpdateGraphicsSettingsInternal()

@@ -50,7 +50,7 @@ namespace DallaLio
 				{
 					DefaultWidth = FullscreenWidth = WindowWidth = res.Width;
 					DefaultHeight = FullscreenHeight = WindowHeight = res.Height;
-					bestValue = Math.Min(distSameOrientation, distFlippedOrientation);
+					bestValue = System.Math.Min(distSameOrientation, distFlippedOrientation);
 				}
 			}
 			

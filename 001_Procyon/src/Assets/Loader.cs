@@ -291,9 +291,11 @@ namespace Procyon.Assets
 			public ReaderWrapper(Type type, DallaLio.Assets.ContentReaderFlags crf)
 			{
 				this.readerType = type;
-				if ((crf & DallaLio.Assets.ContentReaderFlags.AlwaysReload) != DallaLio.Assets.ContentReaderFlags.None)
+				// GraphicsRead readers build on assets already loaded and open no file; GraphicsReady
+				// results are made anew on every call, so each caller gets its own instance.
+				if ((crf & (DallaLio.Assets.ContentReaderFlags.AlwaysReload | DallaLio.Assets.ContentReaderFlags.GraphicsReady)) != DallaLio.Assets.ContentReaderFlags.None)
 					this.AlwaysReload = true;
-				if ((crf & DallaLio.Assets.ContentReaderFlags.NoFile) != DallaLio.Assets.ContentReaderFlags.None)
+				if ((crf & (DallaLio.Assets.ContentReaderFlags.NoFile | DallaLio.Assets.ContentReaderFlags.GraphicsRead)) != DallaLio.Assets.ContentReaderFlags.None)
 					this.NoFile = true;
 				this.readerMethod = type.GetMethod("Read");
 			}
@@ -306,7 +308,7 @@ namespace Procyon.Assets
 				// NoFile readers get a null BinaryReader and open no file.
 				if (NoFile)
 					return this.readerMethod.Invoke(obj, new object[3] { filename, null, zone });
-				using (FileStream fileStream = new FileStream(Path.Combine("Content", filename) + ".procyon", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+				using (FileStream fileStream = new FileStream(System.IO.Path.Combine("Content", filename) + ".procyon", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
 				{
 					using (BinaryReader inputReader = new BinaryReader((Stream)fileStream))
 					{

@@ -1,4 +1,3 @@
-using ProcyonDX;
 using DallaLio.Game;
 
 namespace Procyon.Audio

@@ -4,10 +4,9 @@ using ProcyonPlatform;
 using ProcyonPlatform.Math;
 using RenmeFen.Graphics;
 using Link=DallaLio.Link;
-using VertexDeclaration = RenmeFen.Graphics.VertexDeclaration;
 namespace Procyon.Graphics {
 
-    public class BeamSystem : Unfinalizeable, Link.IBeamSystem {
+    public class BeamSystem : ProcyonPlatform.Unfinalizeable, Link.IBeamSystem {
         const int BeamSubdivisions = 32;
         const int MaxBeamsPerBank = 40;
         const int VectorsPerBeam = 5;

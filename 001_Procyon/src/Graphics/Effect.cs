@@ -5,8 +5,6 @@ using DallaLio.Utility;
 using ProcyonPlatform.Math;
 using Link = DallaLio.Link;
 using SysTexture = RenmeFen.Graphics.Texture;
-using VertexDeclaration = RenmeFen.Graphics.VertexDeclaration;
-using SysEffect = RenmeFen.Graphics.Effect;
 using RenmeFen.Graphics;
 
 namespace Procyon.Graphics {

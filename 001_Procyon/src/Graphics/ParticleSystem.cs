@@ -8,7 +8,7 @@ namespace Procyon.Graphics
 	using ProcyonPlatform.Math;
 	using RenmeFen.Graphics;
 
-	public class ParticleSystem : Unfinalizeable, IParticleSystem
+	public class ParticleSystem : ProcyonPlatform.Unfinalizeable, IParticleSystem
 	{
 		/// <summary>
 		/// Each bank is one draw call: 100 quads, with two Vector4 values per particle held in one

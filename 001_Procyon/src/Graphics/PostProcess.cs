@@ -201,7 +201,7 @@ namespace Procyon.Graphics {
                 foreach (var texName in passes[which][p].samplers) {
                     // Samplers are unbound after each draw so a buffer read here can be written by
                     // a later pass.
-                    effect.SetValue(texName, (Texture)null);
+                    effect.SetValue(texName, (RenmeFen.Graphics.Texture)null);
                 }
                 effect.End();
             }

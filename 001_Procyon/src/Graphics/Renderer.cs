@@ -1,31 +1,13 @@
 using System;
 using System.Collections.Generic;
 using RenmeFen.Graphics;
-using ProcyonPlatform.Graphics;
-using ProcyonPlatform.Input;
-using ProcyonPlatform.Input.Gamepad;
-using ProcyonPlatform.Input.Mouse;
-using ProcyonPlatform.Input.Keyboard;
-using ProcyonGame.UI;
-using ProcyonGame.Audio;
-using ProcyonGame.Campaign;
-using ProcyonGame.Render;
-using ProcyonGame.Render.DrawList;
-using ProcyonGame.Render.Lighting;
-using ProcyonGame.Render.Particles;
-using ProcyonGame.Render.PostProcessing;
-using ProcyonGame.Render.DrawList.GeometryCollectors;
 using ProcyonPlatform;
 using ProcyonPlatform.Math;
 using DallaLio;
 using DallaLio.UI;
-using DallaLio.Unit.Physics;
-using DallaLio.Unit.Abilities;
-using DallaLio.Save;
 using DallaLio.Link;
 using DallaLio.Game;
 using DallaLio.Utility;
-using DallaLio.Save.Tables;
 
 namespace Procyon.Graphics {
     internal class LayerQuad : DallaLio.Link.ILayerQuad {
@@ -89,7 +71,7 @@ namespace Procyon.Graphics {
             effect.SetValue(name, vec);
         }
         public void SetParameter(string name, DallaLio.Link.ITexture texture) {
-            ProcyonGame.Render.Texture tex = texture as ProcyonGame.Render.Texture;
+            Texture tex = texture as Texture;
             if (texture == null) {
                 effect.SetValue(name, (RenmeFen.Graphics.Texture)null);
             }
@@ -579,7 +561,7 @@ namespace Procyon.Graphics {
         #endregion
     }
 
-    internal class LightningSystem : Unfinalizeable, DallaLio.Link.ILightningSystem {
+    internal class LightningSystem : ProcyonPlatform.Unfinalizeable, DallaLio.Link.ILightningSystem {
         private LightningBolt[] bolts = new LightningBolt[24];
 
         private OrderlessList<LightningBolt> unassignedBolts = new OrderlessList<LightningBolt>(24);
@@ -737,7 +719,7 @@ namespace Procyon.Graphics {
         }
         public class TextureAssignment {
             public int Index;
-            public ProcyonGame.Render.Texture Texture;
+            public Texture Texture;
         }
         /// <summary>
         /// Texture indices select texture0 to texture2, so an index outside 0 to 2 throws.
@@ -747,14 +729,14 @@ namespace Procyon.Graphics {
                 Effect.SetValue(p.Name, p.Value);
             }
             foreach (var p in Textures) {
-                Effect.SetValue(TextureParams[p.Index], (p.Texture as ProcyonGame.Render.Texture).InternalTexture);
+                Effect.SetValue(TextureParams[p.Index], (p.Texture as Texture).InternalTexture);
             }
         }
 
         public Effect Effect;
         public ConstAssignment[] Constants;
         public TextureAssignment[] Textures;
-        public ProcyonGame.Render.ModelSubset SubsetList = null;
+        public ModelSubset SubsetList = null;
     }
 
     
@@ -784,7 +766,7 @@ namespace Procyon.Graphics {
             }
         }
 
-		private ProcyonGame.Render.Texture Texture;
+		private Texture Texture;
         private Effect effect;
         VertexBuffer vb = null;
         IndexBuffer ib = null;
@@ -797,7 +779,7 @@ namespace Procyon.Graphics {
         float minX = float.MaxValue;
 
 		public MenuItemBackDisplay() {
-            Texture = ProcyonGame.Loader.Load<ProcyonGame.Render.Texture>("Textures/MenuBack");
+            Texture = ProcyonGame.Loader.Load<Texture>("Textures/MenuBack");
             this.effect = ProcyonGame.Loader.Load<Effect>("LerpTexture");
 		}
 

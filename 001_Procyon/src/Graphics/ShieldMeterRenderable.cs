@@ -10,7 +10,7 @@ using ProcyonPlatform;
 using M = ProcyonPlatform.Math;
 
 using RenmeFen;
-using RenmeFen.Math;
+using ProcyonPlatform.Math;
 using RenmeFen.Graphics;
 
 namespace Procyon.Graphics {

@@ -11,14 +11,14 @@ using ProcyonPlatform;
 using M = ProcyonPlatform.Math;
 
 using RenmeFen;
-using RenmeFen.Math;
+using ProcyonPlatform.Math;
 using RenmeFen.Graphics;
 
 namespace Procyon.Graphics {
     /// <summary>
     /// Fixed pool of 256 rings. Requests made while the pool is empty are dropped, not queued.
     /// </summary>
-    class ShockwaveSystem : Unfinalizeable, IShockwaveSystem {
+    class ShockwaveSystem : ProcyonPlatform.Unfinalizeable, IShockwaveSystem {
         const int MaxShockwaves = 256;
         const int QuadCount = 127;
         /// <summary>

@@ -3,20 +3,13 @@ using DallaLio.Link;
 using DallaLio.Utility;
 using ProcyonPlatform;
 
-using B = ProcyonPlatform.Math.BoundingBox;
-using BS = ProcyonPlatform.Math.BoundingSphere;
 using M = ProcyonPlatform.Math.Matrix;
-using P = ProcyonPlatform.Math.Plane;
-using Q = ProcyonPlatform.Math.Quaternion;
-using R = ProcyonPlatform.Math.Ray;
 using V2 = ProcyonPlatform.Math.Vector2;
 using V3 = ProcyonPlatform.Math.Vector3;
 using V4 = ProcyonPlatform.Math.Vector4;
 
 using RenmeFen;
-using RenmeFen.Math;
 using RenmeFen.Graphics;
-using RenmeFen.Graphics.Utility;
 using IntPtr = System.IntPtr; // HACK this is because the RenmeFen.IntPtr isn't correct, apparently, and I don't have time
 // to figure out why it isn't
 

@@ -1,7 +1,7 @@
 using System;
 using DallaLio.Assets;
 using DallaLio.Link;
-using ProcyonGame;
+using static Procyon.ProcyonGame;
 using ProcyonPlatform.Math;
 using RenmeFen.Graphics;
 
@@ -49,7 +49,7 @@ namespace Procyon.Graphics {
 
 			Material material = new Material ();
 			material.Constants = new Material.ConstAssignment[0];
-			material.Effect = Loader.LoadEffect ("ZoomFrame", ContentZone.Z0_LEVEL);
+			material.Effect = Loader.LoadEffect ("ZoomFrame", ContentZone.Level);
 			material.Textures = new Material.TextureAssignment[0];
 
 			MeshSubset subset = new MeshSubset ();
@@ -86,16 +86,16 @@ namespace Procyon.Graphics {
 
 			// GPU buffers are only created later, in DoRenderAction, once the renderer runs its
 			// queued actions with a device available.
-			Renderer.AddAction (this);
+			ProcyonGame.Renderer.AddAction (this);
 		}
 
 		public void DoRenderAction () {
 			// The buffer size in bytes is 16 * 8 = 128. This has to agree with PosVertex.Stride
 			// and with the length of the vertex array.
-			Model.Mesh.Vertices = new VertexBuffer (Renderer.device, typeof (PosVertex), false, PosVertex.Stride * verts.Length);
+			Model.Mesh.Vertices = new VertexBuffer (ProcyonGame.Renderer.device, typeof (PosVertex), false, PosVertex.Stride * verts.Length);
 			Model.Mesh.Vertices.SuppressWarning ();
 			Model.Mesh.Vertices.SetData (verts);
-			Model.Mesh.Indices = new IndexBuffer (Renderer.device, false, inds.Length, false);
+			Model.Mesh.Indices = new IndexBuffer (ProcyonGame.Renderer.device, false, inds.Length, false);
 			Model.Mesh.Indices.SuppressWarning ();
 			Model.Mesh.Indices.SetData (inds);
 		}

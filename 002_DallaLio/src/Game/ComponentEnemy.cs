@@ -5,7 +5,7 @@ using DallaLio.Game.Entities;
 using DallaLio.Game.Level;
 using ProcyonPlatform.Math;
 
-namespace DallaLio.Game
+namespace DallaLio.Game.Components
 {
     /// <summary>
     /// Base enemy assembled from components, which add behaviour by appending handlers to the

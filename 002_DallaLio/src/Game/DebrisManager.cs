@@ -1,4 +1,4 @@
-using IxvaraPlatform.Math;
+using ProcyonPlatform.Math;
 using DallaLio.Link;
 using DallaLio.Utility;
 namespace DallaLio.Game

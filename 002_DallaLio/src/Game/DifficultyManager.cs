@@ -1,4 +1,4 @@
-using IxvaraPlatform.Math;
+using ProcyonPlatform.Math;
 
 namespace DallaLio.Game
 {

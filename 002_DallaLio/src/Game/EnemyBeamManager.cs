@@ -1,7 +1,7 @@
 namespace DallaLio.Game
 {
     using System;
-    using IxvaraPlatform.Math;
+    using ProcyonPlatform.Math;
     using DallaLio.Link;
     using DallaLio.Math;
     using DallaLio.Utility;

@@ -1,5 +1,5 @@
 using System;
-using IxvaraPlatform.Math;
+using ProcyonPlatform.Math;
 using DallaLio.Link;
 using DallaLio.Utility;
 using DallaLio.Game.Entities;

@@ -6,7 +6,6 @@ using DallaLio;
 using DallaLio.Layers;
 using DallaLio.Link;
 using DallaLio.Game.Level;
-using DallaLio.Maths;
 using DallaLio.UI.Briefings;
 using DallaLio.Game.Components;
 

@@ -1,6 +1,5 @@
 using DallaLio.Link;
 using DallaLio.Assets;
-using DallaLio.Net;
 
 namespace DallaLio.Game
 {

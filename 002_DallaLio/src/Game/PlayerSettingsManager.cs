@@ -63,7 +63,7 @@ namespace DallaLio.Game
         private static string BuildFilename(string gamertag)
         {
             // Make sure the file name doesn't kill it
-            var invalids = Path.GetInvalidPathChars().Concat(Path.GetInvalidFileNameChars());
+            var invalids = System.IO.Path.GetInvalidPathChars().Concat(System.IO.Path.GetInvalidFileNameChars());
 			foreach (char ch in invalids)
 			{
 				gamertag = gamertag.Replace(ch.ToString(), string.Format("_{0}", (int)ch));
@@ -169,6 +169,9 @@ namespace DallaLio.Game
             PlayerSettings ps = new PlayerSettings();
             if (stream != null)
             {
+                // The signature is checked on the first read; a changed file throws there, before
+                // any field is set, so it too leaves the defaults.
+                try {
                 using (BinaryReader reader = new BinaryReader(new HMACStream(stream, MakeKey(), FileAccess.Read)))
                 {
                     int version = reader.ReadInt32();
@@ -209,6 +212,7 @@ namespace DallaLio.Game
                         ps.LastMPPlayedLevel = 1;
                     }
                 }
+                } catch (InvalidDataException) {}
             }
 
             if (settings.ContainsKey(name))

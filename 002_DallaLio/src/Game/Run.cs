@@ -6,7 +6,6 @@ using DallaLio.Game.Entities;
 using DallaLio.Layers;
 using DallaLio.UI;
 using DallaLio.Utility;
-using ProcyonPlatform.Content;
 using ProcyonPlatform.Math;
 
 namespace DallaLio.Game
@@ -59,7 +58,7 @@ namespace DallaLio.Game
             // 3 ticks of about 0.83 each.
             if (dt > (1.0f + 0.1))
             {
-                timesToTick = (int)Math.Ceiling(dt);
+                timesToTick = (int)System.Math.Ceiling(dt);
                 dt /= (float)timesToTick;
             }
 

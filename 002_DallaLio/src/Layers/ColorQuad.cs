@@ -1,5 +1,4 @@
 using DallaLio.Link;
-using ProcyonPlatform.Data;
 using ProcyonPlatform.Math;
 using DallaLio.Assets;
 using RenmeFen.Graphics;

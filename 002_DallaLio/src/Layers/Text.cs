@@ -1,5 +1,4 @@
 using DallaLio.Link;
-using ProcyonPlatform.Data;
 using ProcyonPlatform.Math;
 using DallaLio.Assets;
 using DallaLio.UI;
@@ -75,7 +74,7 @@ namespace DallaLio.Layers
 		/// <summary>
 		/// ScaleModifier comes from the font's SubScale and the buffer is sized to numChars.
 		/// </summary>
-		public Text(IRenderer renderer, IFont f, int numChars, float size)
+		public Text(IRenderer renderer, IFont f, int numChars, float size = 1.0f)
 		{
 			this.renderer = renderer;
 			this.textLink = f.GetText(numChars, f.SubScale);

@@ -1,7 +1,6 @@
 using System;
 using ProcyonPlatform.Math;
 using DallaLio.Utility;
-using ProcyonPlatform.Math.Interpolation;
 using RenmeFen.Graphics;
 
 

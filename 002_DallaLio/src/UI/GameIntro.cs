@@ -3,13 +3,11 @@ using System.Linq;
 using System.Collections.Generic;
 using DallaLio.Link;
 using DallaLio.Layers;
-using DallaLio.Input;
 using DallaLio.Math;
 using DallaLio.Utility;
 using DallaLio.UI.Menus;
 using ProcyonPlatform.Math;
 
-using ProcyonContext = DallaLio.PlatformSpecific.Context;
 
 namespace DallaLio.UI
 {

@@ -9,7 +9,6 @@ using DallaLio.UI.Menus;
 using ProcyonPlatform;
 using DallaLio.Link;
 using DallaLio.Game.Level;
-using DallaLio.Game.Progress;
 
 namespace DallaLio.UI
 {

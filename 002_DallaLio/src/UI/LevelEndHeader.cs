@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
-using DallaLio.Colliders;
-using DallaLio.Input;
 using DallaLio.Layers;
 using DallaLio.Link;
 using DallaLio.Math;

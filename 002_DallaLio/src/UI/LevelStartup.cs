@@ -1,16 +1,11 @@
 using System;
-using DallaLio.Game.Levels;
 using DallaLio.Layers;
 using DallaLio.Link;
 using DallaLio.Math;
-using DallaLio.Input;
-using DallaLio.Input.Triggers;
-using DallaLio.Max.Input.Triggers;
 using DallaLio.UI.Menus;
 using DallaLio.Utility;
 using ProcyonPlatform;
 using ProcyonPlatform.Math;
-using int2 = ProcyonPlatform.Math.Point2;
 using DallaLio.UI.Briefings;
 
 namespace DallaLio.UI

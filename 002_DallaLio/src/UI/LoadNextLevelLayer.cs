@@ -1,11 +1,10 @@
 using System;
-using DallaLio.Game.Levels;
 using DallaLio.Layers;
 using DallaLio.Link;
 using DallaLio.Game;
 using DallaLio.UI.Briefings;
 using DallaLio.Utility;
-using Level = DallaLio.Game.Levels.Level;
+using Level = DallaLio.Game.Level.Level;
 using ProcyonPlatform;
 using ProcyonPlatform.Math;
 using DallaLio.Math;
@@ -75,7 +74,7 @@ namespace DallaLio.UI
                 {
                     // The tutorial ignores the stored run values and uses level 0, a fixed seed,
                     // medium difficulty, no lives and zeroed scores.
-                    GameLayer.AddGameLayer( new SmallRandom(), renderer, content, font, GamePlayerType.SinglePlayer, 0, 929292, DifficultyLevel.Medium, LivesMode.NoLives, 0, null, new long[] { 0, 0 }, false, true, 1.0f );
+                    GameLayer.AddGameLayer( new SmallRandom(), renderer, content, font, GamePlayerType.Single, 0, 929292, DifficultyLevel.Medium, LivesMode.Practice, 0, null, new long[] { 0, 0 }, false, true, 1.0f );
                 }
                 else
                 {

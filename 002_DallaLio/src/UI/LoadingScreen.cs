@@ -4,12 +4,8 @@ using DallaLio.Layers;
 using DallaLio.Link;
 using DallaLio.Math;
 using DallaLio.Utility;
-using DallaLio.Input;
-using DallaLio.Input.Triggers;
 using DallaLio.UI.Menus;
-using DallaLio.Max.Input.Triggers;
 using DallaLio.UI.Briefings;
-using DallaLio.UI.Displays;
 using ProcyonPlatform;
 using ProcyonPlatform.Math;
 

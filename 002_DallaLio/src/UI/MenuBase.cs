@@ -194,7 +194,7 @@ namespace DallaLio.UI
       camera.Dir = new Vector3(0, 0, 1);
       camera.ZNear = 1f;
       camera.ZFar = 600;
-      var fov = (float)Math.PI / 3f;
+      var fov = (float)System.Math.PI / 3f;
       camera.HorizontalFov = fov;
 
       this.renderer = renderer;
@@ -416,7 +416,7 @@ namespace DallaLio.UI
         menuItems[i].X = x;
         menuItems[i].Y = y;
         y += menuItems[i].Height;
-        width = Math.Max(width, menuItems[i].Width * menuItems[i].Width);
+        width = System.Math.Max(width, menuItems[i].Width * menuItems[i].Width);
         menuItems[i].AddItem(this);
       }
 
@@ -597,7 +597,7 @@ namespace DallaLio.UI
         if (SmoothTransition)
         {
           // Ease-out: sin(t·π/2) maps 0.5 to about 0.707.
-          t = (float)Math.Sin(t * 0.5f * Math.PI);
+          t = (float)System.Math.Sin(t * 0.5f * System.Math.PI);
         }
         // Hints fade in on the menu coming back to the front (from depth 2 or below 0) and fade
         // out on the menu leaving depth 0.
@@ -664,7 +664,7 @@ namespace DallaLio.UI
       foreach (var it in smallButtons)
       {
         // Menus pushed back (depth above 0) are drawn darker: depth 2 gives one third brightness.
-        it.Brightness = 1f / (1f + Math.Max(0, depth));
+        it.Brightness = 1f / (1f + System.Math.Max(0, depth));
         it.PrepareDraw(transform);
       }
 
@@ -688,7 +688,7 @@ namespace DallaLio.UI
 
       for (var i = 0; i < menuItems.Count; i++)
       {
-        menuItems[i].Brightness = 1f / (1f + Math.Max(0, depth));
+        menuItems[i].Brightness = 1f / (1f + System.Math.Max(0, depth));
         menuItems[i].PrepareDraw(transform);
       }
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DallaLio.Input;
 using DallaLio.Layers;
 using DallaLio.Link;
 using DallaLio.UI.Elements;

@@ -37,7 +37,7 @@ namespace DallaLio.UI
             text.OriginX = origin;
             text.OriginY = OriginY.Top;
             text.UseLayerLayout = false;
-            text.Scale = MenuBase.menuTextScale * scale;
+            text.Scale = MenuBase.MenuTextScale * scale;
             text.ShadowOffset = new Vector2(-0.01f, 0.01f);
             text.Color = Colors.Header;
             Brightness = 1.0f;

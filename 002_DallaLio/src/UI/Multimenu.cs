@@ -7,7 +7,6 @@ using DallaLio.Layers;
 using DallaLio.Game;
 using ProcyonPlatform;
 using DallaLio.Game.Level;
-using DallaLio.Game.Progress;
 
 namespace DallaLio.UI
 {

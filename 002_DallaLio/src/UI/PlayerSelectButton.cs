@@ -68,7 +68,7 @@ namespace DallaLio.UI
             this.defaultPic = content.Load<ITexture>(defaultPic);
             this.back = new MenuItemBack(renderer);
             playerNumber = new Text(renderer, font, 1, 1.0f);
-            playerNumber.Scale = MenuBase.menuTextScale * 0.6f;
+            playerNumber.Scale = MenuBase.MenuTextScale * 0.6f;
             playerNumber.DisplayNumber = pNumber;
             playerNumber.OriginX = OriginX.Left;
             playerNumber.OriginY = OriginY.Top;
@@ -79,17 +79,17 @@ namespace DallaLio.UI
             text = new Text(renderer, font, 16, 1.0f);
             text.OriginX = OriginX.Left;
             text.OriginY = OriginY.Top;
-            text.Scale = MenuBase.menuTextScale * 1.6f;
+            text.Scale = MenuBase.MenuTextScale * 1.6f;
             text.ShadowOffset = new Vector2(0.01f, 0.01f);
             text.UseLayerLayout = false;
-            picture = new TexturedQuad(renderer, content, MenuBase.menuTextScale * 2.0f, MenuBase.menuTextScale * 2.0f, 0.04f);
+            picture = new TexturedQuad(renderer, content, MenuBase.MenuTextScale * 2.0f, MenuBase.MenuTextScale * 2.0f, 0.04f);
             picture.OriginX = OriginX.Left;
             picture.OriginY = OriginY.Top;
             picture.UseLayerLayout = false;
             // Runs before the back strip is built, but only touches text and picture, which
             // already exist here.
             SetGamer(player);
-            pictureBorder = new TexturedQuad(renderer, content, MenuBase.menuTextScale * 2.0f, MenuBase.menuTextScale * 2.0f, 0.02f, "EmptyGamerPicture");
+            pictureBorder = new TexturedQuad(renderer, content, MenuBase.MenuTextScale * 2.0f, MenuBase.MenuTextScale * 2.0f, 0.02f, "EmptyGamerPicture");
             pictureBorder.OriginX = OriginX.Left;
             pictureBorder.OriginY = OriginY.Top;
             pictureBorder.UseLayerLayout = false;
@@ -127,7 +127,7 @@ namespace DallaLio.UI
             this.player = player;
             if (player != null)
             {
-                text.Scale = MenuBase.menuTextScale;
+                text.Scale = MenuBase.MenuTextScale;
                 // %MB%, %MS%, %XA% and %KA% are placeholders replaced by button icon quads in
                 // BuildQuadsAndSetText.
                 SetText(string.Format("{0}\n{1} - %MB% to exit, %MS% to start",
@@ -137,7 +137,7 @@ namespace DallaLio.UI
             }
             else
             {
-                text.Scale = MenuBase.menuTextScale;
+                text.Scale = MenuBase.MenuTextScale;
                 // An empty slot invites a join only when Available; otherwise it waits for player
                 // 1.
                 if (available)

@@ -21,7 +21,7 @@ namespace DallaLio.UI
                 OriginX = OriginX.Left,
                 OriginY = OriginY.Top,
                 UseLayerLayout = false,
-                Scale = MenuBase.menuTextScale * TextScale,
+                Scale = MenuBase.MenuTextScale * TextScale,
                 ShadowOffset = new Vector2(-0.01f, 0.01f)
             };
         }
@@ -47,8 +47,8 @@ namespace DallaLio.UI
             this.renderer = renderer;
             this.justOne = justOne;
             // Column spacing wide enough for 14 digits and 3 commas.
-            offset = (font.GetWidth('0') * 14 + font.GetWidth(',') * 3) * (float)MenuBase.menuTextScale * TextScale;
-            maxTextWidth = font.MaxWidth(15) * (float)MenuBase.menuTextScale * TextScale;
+            offset = (font.GetWidth('0') * 14 + font.GetWidth(',') * 3) * (float)MenuBase.MenuTextScale * TextScale;
+            maxTextWidth = font.MaxWidth(15) * (float)MenuBase.MenuTextScale * TextScale;
             text = GetText(font, stext);
             text.Color = Colors.Header;
             stats[0] = GetText(font, sstat1);

@@ -30,7 +30,7 @@ namespace DallaLio.UI
         /// Same tilt as the title banner (X by -2 degrees, then Y by -20), so stars, ship and title
         /// share one slanted frame.
         /// </summary>
-        private Matrix fontTransform = Matrix.Multiply(Matrix.CreateRotationX(XAngle * TMath.DegToRad), Matrix.CreateRotationY(YAngle * TMath.DegToRad));
+        private Matrix fontTransform = Matrix.Multiply(Matrix.CreateRotationX(MathHelper.ToRadians(XAngle)), Matrix.CreateRotationY(MathHelper.ToRadians(YAngle)));
         
         private Camera camera = new Camera();
 

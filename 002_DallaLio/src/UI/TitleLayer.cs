@@ -43,7 +43,7 @@ namespace DallaLio.UI
         private TitlePosition currentPosition;
         private TitlePosition targetPosition;
 
-        private Matrix fontTransform = Matrix.Multiply(Matrix.CreateRotationX(XAngle * TMath.DegToRad), Matrix.CreateRotationY(YAngle * TMath.DegToRad));
+        private Matrix fontTransform = Matrix.Multiply(Matrix.CreateRotationX(MathHelper.ToRadians(XAngle)), Matrix.CreateRotationY(MathHelper.ToRadians(YAngle)));
         private float timer;
 
         private Vector3 position = new Vector3();

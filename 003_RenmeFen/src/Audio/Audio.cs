@@ -7,6 +7,50 @@ namespace RenmeFen.Audio
     public class OggSound : IDisposable
     {
         unsafe internal XAUDIO2_BUFFER* buffer;
+        /// <summary>
+        /// Decodes the whole Ogg Vorbis file into one buffer of 16-bit samples; a looped sound's
+        /// buffer repeats for ever.
+        /// </summary>
+        unsafe public OggSound(string path, [MarshalAs(UnmanagedType.U1)] bool looped)
+        {
+            OggVorbis_File* file = (OggVorbis_File*)Module1.@new(sizeof(OggVorbis_File));
+            try
+            {
+                if (Module1.ov_fopen(path, file) != 0)
+                    throw new InvalidOperationException("Could not open sound " + path);
+                try
+                {
+                    int byteCount = (int)Module1.ov_pcm_total(file, -1) * 2 * Module1.ov_info(file, -1)->channels;
+                    byte* data = (byte*)Module1.@new(byteCount);
+                    int read = 0;
+                    int bitstream;
+                    while (read < byteCount)
+                    {
+                        long bytes = Module1.ov_read(file, data + read, byteCount - read, 0, 2, 1, &bitstream);
+                        if (bytes == Module1.OV_HOLE)
+                            continue;
+                        if (bytes <= 0)
+                            break;
+                        read += (int)bytes;
+                    }
+                    this.buffer = (XAUDIO2_BUFFER*)Module1.@new(sizeof(XAUDIO2_BUFFER));
+                    *this.buffer = default(XAUDIO2_BUFFER);
+                    this.buffer->Flags = Module1.XAUDIO2_END_OF_STREAM;
+                    this.buffer->AudioBytes = (uint)read;
+                    this.buffer->pAudioData = data;
+                    this.buffer->LoopCount = looped ? Module1.XAUDIO2_LOOP_INFINITE : 0;
+                }
+                finally
+                {
+                    Module1.ov_clear(file);
+                }
+            }
+            finally
+            {
+                Module1.delete(file);
+            }
+        }
+
         [return: MarshalAs(UnmanagedType.U1)]
         unsafe public bool IsLooped()
         {

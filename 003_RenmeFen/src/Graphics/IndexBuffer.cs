@@ -1,5 +1,5 @@
 using System;
-using IxvaraPlatform;
+using ProcyonPlatform;
 
 namespace RenmeFen.Graphics
 {

@@ -1,5 +1,5 @@
 using System.Drawing;
-using IxvaraPlatform;
+using ProcyonPlatform;
 
 namespace RenmeFen.Graphics
 {

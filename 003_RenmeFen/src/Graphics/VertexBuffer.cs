@@ -1,6 +1,6 @@
 using System;
 using System.Reflection;
-using IxvaraPlatform;
+using ProcyonPlatform;
 
 namespace RenmeFen.Graphics
 {

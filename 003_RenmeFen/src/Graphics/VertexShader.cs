@@ -1,4 +1,4 @@
-using IxvaraPlatform;
+using ProcyonPlatform;
 
 namespace RenmeFen.Graphics
 {

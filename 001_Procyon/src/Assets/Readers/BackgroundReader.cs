@@ -37,7 +37,7 @@ namespace Procyon.Assets.Readers
 					Material.TextureAssignment textureAssignment = new Material.TextureAssignment();
 					// Textures go to the shared zone when the background itself is shared, so they
 					// are not unloaded with a level.
-					textureAssignment.Texture = ProcyonGame.Loader.Load<Texture>(input.ReadString(), zone == ContentZone.Common);
+					textureAssignment.Texture = ProcyonGame.Loader.Load<Procyon.Graphics.Texture>(input.ReadString(), zone == ContentZone.Common);
 					// Texture slot equals its order in the file, unlike MaterialReader which reads
 					// the slot explicitly.
 					textureAssignment.Index = textureIndex;

@@ -4,11 +4,7 @@ using System.IO;
 using System.Windows.Forms;
 
 using DallaLio.Assets;
-using DallaLio.Graphics;
 
-using ProcyonDX;
-using ProcyonDX.Mathematics;
-using ProcyonDX.Assets;
 using Procyon.Graphics;
 
 namespace Procyon.Assets.Readers

@@ -1,7 +1,5 @@
 using System.IO;
 using DallaLio.Assets;
-using ProcyonDX;
-using ProcyonDX.Assets;
 using Procyon.Audio;
 
 namespace Procyon.Assets.Readers

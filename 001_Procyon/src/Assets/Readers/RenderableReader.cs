@@ -1,9 +1,6 @@
 using System.IO;
 using DallaLio.Assets;
 using DallaLio.Link;
-using ProcyonDX;
-using ProcyonDX.Mathematics;
-using ProcyonDX.Assets;
 using Procyon.Graphics;
 
 namespace Procyon.Assets.Readers

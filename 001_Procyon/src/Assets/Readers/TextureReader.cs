@@ -4,10 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
 using DallaLio.Assets;
-using DallaLio.Graphics;
 using DallaLio.Link;
-using ProcyonDX;
-using ProcyonDX.Assets;
 using Procyon.Graphics;
 
 namespace Procyon.Assets.Readers

@@ -2,7 +2,6 @@ using DallaLio.Link;
 using DallaLio.Math;
 using DallaLio.Utility;
 using ProcyonPlatform.Math;
-using ProcyonContext = ProcyonPlatform.Context;
 
 namespace DallaLio.Game.Components
 {

@@ -1,5 +1,4 @@
 using System;
-using DallaLio.Resource.Types;
 using ProcyonPlatform.Math;
 
 namespace DallaLio.Game.Components

@@ -3,13 +3,8 @@ using System.Linq;
 using ProcyonPlatform;
 using ProcyonPlatform.Math;
 using DallaLio.Game.Entities;
-using DallaLio.Game.Graphics;
-using ProcyonDX.Audio;
 using DallaLio.Utility;
 using DallaLio.Math;
-using DallaLio.Game.VertexFormats;
-using DallaLio.Game.Particles;
-using DallaLio.Game.Entities.Enemies;
 
 namespace DallaLio.Game.Components {
     public class ConstantLineMovement : Component {
@@ -597,7 +592,7 @@ namespace DallaLio.Game.Components {
                     // gives ceil(12.57) = 13. Lower particle quality keeps two thirds of that, so
                     // 13 becomes 8.
                     int explosionCount = (int)System.Math.Ceiling(MathHelper.TwoPi * rangeMax / 3);
-                    bool useNormalParticles = ProcyonContext.GraphicsSettings.ParticleQuality >= GraphicsSettings.Quality.Good;
+                    bool useNormalParticles = ProcyonContext.GraphicsSettings.ParticleQuality >= ParticleQuality.HighQuality;
                     if (!useNormalParticles) {
                         explosionCount *= 2;
                         explosionCount /= 3;

@@ -1,10 +1,8 @@
 using System;
 
 using ProcyonPlatform;
-using DallaLio.Game.ECS;
 using Matrix = ProcyonPlatform.Math.Matrix;
 using Vector3 = ProcyonPlatform.Math.Vector3;
-using Quaternion = ProcyonPlatform.Math.Quaternion;
 
 namespace DallaLio.Game.Components
 {

@@ -1,9 +1,7 @@
 using System;
 using ProcyonPlatform;
-using DallaLio.Game.ECS;
 using Matrix = ProcyonPlatform.Math.Matrix;
 using Vector3 = ProcyonPlatform.Math.Vector3;
-using Quaternion = ProcyonPlatform.Math.Quaternion;
 using MathHelper = ProcyonPlatform.Math.MathHelper;
 
 namespace DallaLio.Game.Components
@@ -18,7 +16,7 @@ namespace DallaLio.Game.Components
 		{
 			e.OnTick += (float dt) =>
 			{
-				Positionable pos = GetOwnerComponent<Positionable>();
+				Positionable pos = GetFirstOwnerComponent<Positionable>();
 				// Up is -Z, so the world matrix's up axis points along negative Z.
 				Vector3 up = new Vector3(0, 0, -1);
 				// Forward rotated a quarter turn in the XY plane; its length follows Forward's

@@ -1,4 +1,3 @@
-using DallaLio.Enemy;
 
 namespace DallaLio.Game.Components
 {

@@ -1,4 +1,3 @@
-using DallaLio.Enemy;
 using ProcyonPlatform.Math;
 using DallaLio.Link;
 

@@ -1,5 +1,4 @@
 using System;
-using DallaLio.Enemy;
 using ProcyonPlatform.Math;
 
 namespace DallaLio.Game.Components

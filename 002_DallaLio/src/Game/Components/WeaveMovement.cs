@@ -1,5 +1,4 @@
 using System;
-using DallaLio.Enemy;
 using DallaLio.Utility;
 using ProcyonPlatform.Math;
 

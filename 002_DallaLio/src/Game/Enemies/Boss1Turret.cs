@@ -85,8 +85,8 @@ namespace DallaLio.Game.Enemies
             RegisterComponent(new StandardTransform(this));
             RegisterComponent(new MatchParentMovement(this, parent, relativePosition));
             RegisterComponent(new RenderableController(this, content.Load<IRenderable>("Models/GeneralTurret")));
-            RegisterComponent(new AimedBulletShot(this));
-            RegisterComponent(new WaveBulletShot(this, new Vector2(-1.64136f, 0), 0, waveCount, waveSpread, waveSpeed, 1));
+            RegisterComponent(new AimedBulletShot(this, 0));
+            RegisterComponent(new WaveBulletShot(this, new Vector2(-1.64136f, 0), 0, waveCount, waveSpread, waveSpeed, 1, 0f));
             // Firing waits until OnFinishCreation calls SetTimer; the timer is never meant to run
             // this initial value.
             RegisterComponent(new Timer(this, 1000));

@@ -56,7 +56,7 @@ namespace DallaLio.Game.Enemies
             RegisterComponent(new Positionable(this));
             RegisterComponent(new StandardTransform(this));
 
-            RegisterComponent(new MatchParentMovement(this, parent));
+            RegisterComponent(new MatchParentMovement(this, parent, Matrix.Identity));
 
             if (left)
             {

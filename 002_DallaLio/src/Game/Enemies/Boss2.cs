@@ -1,5 +1,5 @@
 using System;
-using ProcyonContext;
+using static DallaLio.ProcyonContext;
 using DallaLio.Link;
 using DallaLio.Game.Components;
 using ProcyonPlatform.Math;
@@ -647,12 +647,12 @@ namespace DallaLio.Game.Enemies
                     return;
                 }
                 float scaledTick = (float)tick / duration;
-                Vector3 position = Vector3.Lerp(originalPosition, targetPosition, Interpolation.SmoothStart(scaledTick));
+                Vector3 currentPosition = Vector3.Lerp(originalPosition, targetPosition, Interpolation.SmoothStart(scaledTick));
                 float yaw = Interpolation.SmoothStart(0, targetYaw, scaledTick);
                 float pitch = Interpolation.SmoothStart(0, targetPitch, scaledTick);
                 float roll = Interpolation.SmoothStart(0, targetRoll, scaledTick);
 
-                trans = Matrix.CreateFromYawPitchRoll(pitch, roll, yaw) * Matrix.CreateTranslation(position);
+                trans = Matrix.CreateFromYawPitchRoll(pitch, roll, yaw) * Matrix.CreateTranslation(currentPosition);
 
                 GetFirstComponent<Positionable>().Transform = trans;
 

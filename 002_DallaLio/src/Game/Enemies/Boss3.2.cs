@@ -411,7 +411,7 @@ namespace DallaLio.Game.Enemies
                     // not restart the timer; each beam starts only when its shield dies.
                     sustainTime = 10000000;
                     break;
-                case DifficultyLevel.Normal:
+                case DifficultyLevel.Medium:
                     break;
                 case DifficultyLevel.Easy:
                     beamEnable = false;

@@ -5,12 +5,10 @@ using ProcyonPlatform.Math;
 using DallaLio.Link;
 using DallaLio.Game.Components;
 using DallaLio.Game.Entities;
-using DallaLio.Game.Entities.Backgrounds;
 using DallaLio.Utility;
 using DallaLio.UI;
 using DallaLio.Layers;
 using DallaLio.Math;
-using DallaLio.Game.Entities.Enemies;
 
 namespace DallaLio.Game.Enemies
 {

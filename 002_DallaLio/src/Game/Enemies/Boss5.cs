@@ -1906,7 +1906,7 @@ namespace DallaLio.Game.Enemies
 				{
 					// With lives off, the level is marked ended here. The machine still moves on
 					// into the escape sequence.
-					if (Level.LivesMode == LivesMode.Off)
+					if (Level.LivesMode == LivesMode.Practice)
 					{
 						EndLevel = true;
 						Killed = true;

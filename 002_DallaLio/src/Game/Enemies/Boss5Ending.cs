@@ -6,7 +6,6 @@ using DallaLio.Link;
 using DallaLio.Math;
 using DallaLio.Utility;
 using ProcyonPlatform.Math;
-using ProcyonPlatform.Input;
 using Matrix = ProcyonPlatform.Math.Matrix;
 using Vector2 = ProcyonPlatform.Math.Vector2;
 using Vector3 = ProcyonPlatform.Math.Vector3;

@@ -3,10 +3,6 @@ using DallaLio.Link;
 using DallaLio.UI;
 using ProcyonPlatform.Math;
 using DallaLio.Layers;
-using DallaLio.Game.Projectiles;
-using DallaLio.Game.Attributes;
-using DallaLio.Game.Collision;
-using DallaLio.Particles;
 using DallaLio.Game;
 
 namespace DallaLio.Game.Enemies {

@@ -33,7 +33,7 @@ namespace DallaLio.Game.Enemies
             RegisterComponent(new Positionable(this));
             RegisterComponent(new PathFollowComponent(this, speed));
             // Turns toward the path direction at rate 0.7, limited to a quarter turn (Pi / 4).
-            RegisterComponent(new PathAngleComponent(this, 0.7f, FastMath.Pi / 4));
+            RegisterComponent(new PathAngleComponent(this, 0.7f, MathHelper.Pi / 4));
             RegisterComponent(new StandardTransform(this));
             RegisterComponent(new EndPathDeactivate(this)); // prevents early-bird bullets from hitting you offscreen
 

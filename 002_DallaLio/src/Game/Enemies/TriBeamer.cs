@@ -5,7 +5,6 @@ namespace DallaLio.Game.Enemies
     using DallaLio.Utility;
     using ProcyonPlatform.Math;
 
-    using ProcyonPlatform.Graphics;
 
     [Entity(EntityType.Enemy, 8)]
     class TriBeamer : ComponentEnemy
@@ -120,7 +119,7 @@ namespace DallaLio.Game.Enemies
 
                         // Angles start straight up and step by one third of a full turn: i=0
                         // points at Pi/2, i=1 at about 3.665 and i=2 at about 5.760.
-                        float theta = FastMath.PiOver2 + (((float)i) / 3) * 6.28319f;
+                        float theta = MathHelper.PiOver2 + (((float)i) / 3) * 6.28319f;
                         float x = (float)System.Math.Cos(theta);
                         float y = (float)System.Math.Sin(theta);
 
@@ -138,7 +137,7 @@ namespace DallaLio.Game.Enemies
                     beamIndex = (beamIndex + 1) % 3;
                     var lazer = GetComponent<StraightBeamShot>(beamIndex);
 
-                    float theta = FastMath.PiOver2 + (((float)beamIndex) / 3) * 6.28319f;
+                    float theta = MathHelper.PiOver2 + (((float)beamIndex) / 3) * 6.28319f;
                     float x = (float)System.Math.Cos(theta);
                     float y = (float)System.Math.Sin(theta);
 

@@ -54,7 +54,7 @@ namespace DallaLio.Game.Enemies
             // pause first.
             RegisterComponent(new PathPause(this, 30, 30));
             RegisterComponent(new PathFollowComponent(this, speed));
-            RegisterComponent(new PathAngleComponent(this, rotateSpeed, FastMath.Pi / 4));
+            RegisterComponent(new PathAngleComponent(this, rotateSpeed, MathHelper.Pi / 4));
             RegisterComponent(new StandardTransform(this));
             RegisterComponent(new EndPathDeactivate(this)); // prevents early-bird bullets from hitting you offscreen
 

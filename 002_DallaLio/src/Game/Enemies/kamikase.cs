@@ -5,7 +5,7 @@ using DallaLio.Link;
 
 namespace DallaLio.Game.Enemies
 {
-    [DallaLio.Utility.Entity(DallaLio.Utility.EntityType.Enemy, 50)]
+    [DallaLio.Game.Entity(DallaLio.Game.EntityType.Enemy, 50)]
     public class Kamikase : DallaLio.Game.Components.ComponentEnemy
     {
         private SmallRandom rand = new SmallRandom();

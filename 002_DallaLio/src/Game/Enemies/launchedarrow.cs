@@ -10,7 +10,7 @@ namespace DallaLio.Game.Enemies
     /// <summary>
     /// An arrow that is fired from a mirror. Flies straight for a while, then homes towards the players.
     /// </summary>
-    [DallaLio.Utility.Entity(DallaLio.Utility.EntityType.Enemy, 40)]
+    [DallaLio.Game.Entity(DallaLio.Game.EntityType.Enemy, 40)]
     public class LaunchedArrow : ComponentEnemy
     {
         private const float speed = 0.35f;

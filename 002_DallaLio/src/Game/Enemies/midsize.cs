@@ -3,11 +3,10 @@ using ProcyonPlatform.Math;
 using DallaLio.Utility;
 using DallaLio.Link;
 using System.Collections.Generic;
-using DallaLio.Video.HighLevel;
 
 namespace DallaLio.Game.Enemies
 {
-    [DallaLio.Utility.Entity(DallaLio.Utility.EntityType.Enemy, 6)]
+    [DallaLio.Game.Entity(DallaLio.Game.EntityType.Enemy, 6)]
     public class Midsize : DallaLio.Game.Components.ComponentEnemy
     {
         private SmallRandom rand = new SmallRandom();

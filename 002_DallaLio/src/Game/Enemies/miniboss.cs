@@ -7,7 +7,7 @@ namespace DallaLio.Game.Enemies
     /// <summary>
     /// A single boss with 2 turrets and a double cannon on a scion. The cannon charges and locks on before firing.
     /// </summary>
-    [DallaLio.Utility.Entity(DallaLio.Utility.EntityType.Enemy)]
+    [DallaLio.Game.Entity(DallaLio.Game.EntityType.Enemy)]
     class Miniboss : DallaLio.Game.Components.CompoundComponentEnemy
     {
         /// <summary>

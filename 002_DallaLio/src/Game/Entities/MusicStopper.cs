@@ -1,5 +1,4 @@
 using DallaLio.Game.Level;
-using DallaLio.Graphics;
 
 namespace DallaLio.Game.Entities
 {

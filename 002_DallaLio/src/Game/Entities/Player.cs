@@ -6,9 +6,8 @@ using DallaLio.Math;
 using DallaLio.Game.Level;
 using DallaLio.Game.Weapons;
 using DallaLio.Utility;
-using ProcyonContext;
+using static DallaLio.ProcyonContext;
 
-using MathHelper = DallaLio.Math.Utility;
 
 namespace DallaLio.Game.Entities
 {
@@ -386,7 +385,7 @@ namespace DallaLio.Game.Entities
     {
       Vector2 mov = new Vector2(input.MovementX, input.MovementY) * dt;
       // Bank angle follows vertical speed, and the 30 degrees are converted to radians.
-      float targetAngle = mov.Y * 30.0f / 180.0f * MathHelper.PI; // 30 degree bank.
+      float targetAngle = mov.Y * 30.0f / 180.0f * MathHelper.Pi; // 30 degree bank.
 
       float zMotion = targetAngle - displayAngle;
       float zMotionSign = System.Math.Sign(zMotion);
@@ -443,8 +442,8 @@ namespace DallaLio.Game.Entities
       // Rotates the model about Y, then banks it about X, then translates it. The order matters
       // because matrix products are not commutative.
       Transform =
-        Matrix.CreateFromAxisAngle(new Vector3(0, 1, 0), -MathHelper.PI / 2) *
-        Matrix.CreateFromAxisAngle(new Vector3(1, 0, 0), displayAngle - MathHelper.PI / 2) *
+        Matrix.CreateFromAxisAngle(new Vector3(0, 1, 0), -MathHelper.Pi / 2) *
+        Matrix.CreateFromAxisAngle(new Vector3(1, 0, 0), displayAngle - MathHelper.Pi / 2) *
         Matrix.CreateTranslation(position);
     }
 
@@ -697,7 +696,7 @@ namespace DallaLio.Game.Entities
       // the low 8 bits of the counter are kept, so ids wrap after 256 bullets. For example, player
       // 1's bullet 3 gets 0x103.
       uint myId = (uint)(((playerIndex << 8) | (bulletId & 0xff)));
-      this.Level.SpawnPlayerBullet(playerIndex, (int)myId, damage, radius, position, new Vector3(0.55f, y, 0), degrees / 180f * MathHelper.PI);
+      this.Level.SpawnPlayerBullet(playerIndex, (int)myId, damage, radius, position, new Vector3(0.55f, y, 0), degrees / 180f * MathHelper.Pi);
     }
 
     [State(Dict.StateMachineWeapons)]

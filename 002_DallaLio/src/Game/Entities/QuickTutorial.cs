@@ -1,5 +1,4 @@
 using DallaLio;
-using DallaLio.Maths;
 using DallaLio.Game;
 using DallaLio.Layers;
 using DallaLio.Link;
@@ -65,7 +64,7 @@ namespace DallaLio.Game.Entities
 			machine = new StateMachine(this, "PreStart");
 		}
 
-		public Entities.Path Path { get; set; }
+		public Path Path { get; set; }
 
 		public void Reset()
 		{

@@ -1,6 +1,5 @@
 using System;
 using DallaLio;
-using DallaLio.Maths;
 using DallaLio.Link;
 
 namespace DallaLio.Game.Entities
@@ -53,8 +52,8 @@ namespace DallaLio.Game.Entities
 			// which lerps to 0.6. The second component runs at 1.2 times the rate so the two drift
 			// apart.
 			renderable.Vector0 = new ProcyonPlatform.Math.Vector4(x, x * 1.5f,
-				ProcyonPlatform.Math.MathHelper.Lerp(0.5f, 0.6f, ((float)Math.Cos(t) * 0.5f + 0.5f)),
-				ProcyonPlatform.Math.MathHelper.Lerp(0.5f, 0.6f, ((float)Math.Cos(t * 1.2f) * 0.5f + 0.5f)));
+				ProcyonPlatform.Math.MathHelper.Lerp(0.5f, 0.6f, ((float)System.Math.Cos(t) * 0.5f + 0.5f)),
+				ProcyonPlatform.Math.MathHelper.Lerp(0.5f, 0.6f, ((float)System.Math.Cos(t * 1.2f) * 0.5f + 0.5f)));
 		}
 
 		public void Initialize(Level.Level level)

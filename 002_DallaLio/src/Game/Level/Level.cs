@@ -154,20 +154,20 @@ namespace DallaLio.Game.Level
                 LayerManager.Push(pauseMenu);
             }
             else
-                LayerManager.Push(new LoadNextLevelLayer(renderer, content, font, Players.Length == 2 ? GamePlayerType.Cooperation : GamePlayerType.Single, LevelIndex + 1, Difficulty, this.LivesMode, Lives1, stats, scores, speedMultiplier, tutorial));
+                LayerManager.Push(new LoadNextLevelLayer(renderer, content, font, Players.Length == 2 ? GamePlayerType.Multi : GamePlayerType.Single, LevelIndex + 1, Difficulty, this.LivesMode, Lives1, stats, scores, speedMultiplier, tutorial));
         }
         void OnLevelEndRetry(IFont font)
         {
             // Attrition and Survival restart from level 1 with zero scores and no stats; other
             // modes retry the same level with its carried-over values.
             if (this.LivesMode == LivesMode.Attrition || this.LivesMode == LivesMode.Survival)
-                LayerManager.Push(new LoadNextLevelLayer(renderer, content, font, Players.Length == 2 ? GamePlayerType.Cooperation : GamePlayerType.Single, 1, Difficulty, this.LivesMode, 0, null, new long[] { 0, 0 }, speedMultiplier, tutorial));
+                LayerManager.Push(new LoadNextLevelLayer(renderer, content, font, Players.Length == 2 ? GamePlayerType.Multi : GamePlayerType.Single, 1, Difficulty, this.LivesMode, 0, null, new long[] { 0, 0 }, speedMultiplier, tutorial));
             else
-                LayerManager.Push(new LoadNextLevelLayer(renderer, content, font, Players.Length == 2 ? GamePlayerType.Cooperation : GamePlayerType.Single, this.LevelIndex, Difficulty, this.LivesMode, 0, CarryoverStats, CarryoverScores, speedMultiplier, tutorial));
+                LayerManager.Push(new LoadNextLevelLayer(renderer, content, font, Players.Length == 2 ? GamePlayerType.Multi : GamePlayerType.Single, this.LevelIndex, Difficulty, this.LivesMode, 0, CarryoverStats, CarryoverScores, speedMultiplier, tutorial));
         }
         void OnLevelEndPractice(IFont font)
         {
-            LayerManager.Push(new LoadNextLevelLayer(renderer, content, font, Players.Length == 2 ? GamePlayerType.Cooperation : GamePlayerType.Single, this.LevelIndex, Difficulty, LivesMode.Practice, 0, CarryoverStats, CarryoverScores, 1.0f, tutorial));
+            LayerManager.Push(new LoadNextLevelLayer(renderer, content, font, Players.Length == 2 ? GamePlayerType.Multi : GamePlayerType.Single, this.LevelIndex, Difficulty, LivesMode.Practice, 0, CarryoverStats, CarryoverScores, 1.0f, tutorial));
         }
         protected void OnLevelEndCancel(IFont font)
         {

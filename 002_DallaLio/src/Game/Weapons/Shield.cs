@@ -70,7 +70,7 @@ namespace DallaLio.Game.Weapons
 			if (shield.Visible)
 			{
 				// Radius wobbles by up to 0.04 with the wave phase.
-				shield.Transform = Matrix.CreateScale(Radius + ((float)Math.Sin(wave) * 0.04f)) * Matrix.CreateTranslation(Center);
+				shield.Transform = Matrix.CreateScale(Radius + ((float)System.Math.Sin(wave) * 0.04f)) * Matrix.CreateTranslation(Center);
 				shield.Vector0 = new Vector4(Strength, (wave / 1.1f) * 0.05f, 0, 0);
 				if (LightningActive)
 					shield.Vector1 = EndingWarn ? new Vector4(2, 1, 0.6f, 0) : new Vector4(5, 3.5f, 2, 0);

@@ -38,7 +38,7 @@ namespace DallaLio.UI.Briefings
             camera.Up = new ProcyonPlatform.Math.Vector3(0, -1, 0);
             camera.ZNear = 0.005f;
             camera.ZFar = 6000f;
-            float fov = (float)Math.Calc.ToRadian(60);
+            float fov = MathHelper.ToRadians(60);
             camera.HorizontalFov = fov;
 
             // playerCount must be at least 1, because slot 0 is always written; with zero the

@@ -2,7 +2,6 @@ using System;
 using ProcyonPlatform.Math;
 using DallaLio.Link;
 using DallaLio.Utility;
-using DallaLio.Audio;
 using DallaLio.Math;
 
 namespace DallaLio.UI.Briefings

@@ -77,8 +77,8 @@ namespace DallaLio.UI.Menus
                 while (LayerManager.Top() != null)
                     LayerManager.Pop();
 
-                GameLayer.AddGameLayer(new SmallRandom(), renderer, content, font, GamePlayerType.OnePlayer, 0, 929292,
-                                   DifficultyLevel.Hard, LivesMode.OneLife, 0, null, new long[] { 0, 0 }, false, true, 1f);
+                GameLayer.AddGameLayer(new SmallRandom(), renderer, content, font, GamePlayerType.Single, 0, 929292,
+                                   DifficultyLevel.Hard, LivesMode.Survival, 0, null, new long[] { 0, 0 }, false, true, 1f);
             });
         }
 

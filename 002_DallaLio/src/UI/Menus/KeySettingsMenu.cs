@@ -61,7 +61,7 @@ namespace DallaLio.UI.Menus
             // Rows use a smaller scale when all nine are shown; in mouse mode only the four action
             // keys appear at full size.
             float cur = 0.8f;
-            if (settings.MouseType != MouseType.NoMouseUse)
+            if (settings.MouseType != MouseType.None)
             {
                 cur = 1.0f;
             }
@@ -78,7 +78,7 @@ namespace DallaLio.UI.Menus
 
             // Movement keys are listed only when there is no mouse, since the cursor steers
             // otherwise.
-            if (settings.MouseType == MouseType.NoMouseUse)
+            if (settings.MouseType == MouseType.None)
             {
                 AddMenuItem(up);
                 AddMenuItem(down);
@@ -133,7 +133,7 @@ namespace DallaLio.UI.Menus
             {
                 // Each mouse mode keeps its own set of action keys (the KeyOnly and KeyMouse
                 // fields), so a clash is checked only against the set in use.
-                if (settings.MouseType == MouseType.NoMouseUse)
+                if (settings.MouseType == MouseType.None)
                 {
                     // Also runs against the action being rebound: its old key equals existing, so
                     // it gets rewritten only when the new key equals the old one, with no change.

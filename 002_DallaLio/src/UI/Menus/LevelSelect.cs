@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using ProcyonPlatform;
-using ProcyonPlatform.Interfaces;
 using ProcyonPlatform.Math;
 
 using DallaLio.Link;
@@ -67,7 +66,7 @@ namespace DallaLio.UI.Menus
 
             this.difficulty = (int)defaultDiff;
             this.livesMode = (int)livesMode;
-            if (livesMode == LivesMode.NoLives)
+            if (livesMode == LivesMode.Practice)
             {
                 this.AddTitle(title + " (Practice Mode)", 6.0f);
             }
@@ -93,7 +92,7 @@ namespace DallaLio.UI.Menus
                 defaultLevel - 1, 1.9f, LevelChanged);
             AddPivot("Difficulty", new string[] { "Casual", "Normal", "Hard" },
                 (int)difficulty, 1.9f, DifficultyChanged);
-            if (livesMode == LivesMode.NoLives)
+            if (livesMode == LivesMode.Practice)
             {
                 AddPivot("Game Speed", new string[] { "50%", "60%", "70%", "80%", "90%", "100%"},
                     PreviousSpeed, 1.9f, SpeedChanged);
@@ -162,7 +161,7 @@ namespace DallaLio.UI.Menus
                 settings.LastSPDifficulty = (DifficultyLevel)difficulty;
             }
             GameLayer.AddGameLayer(new SmallRandom(), renderer, content, font, isMultiplayer ? 
-                GamePlayerType.Two : GamePlayerType.One,
+                GamePlayerType.Multi : GamePlayerType.Single,
                 shotDisplay.LevelSelection + 1, (int)DateTime.Now.Ticks, (DifficultyLevel)difficulty, 
                 (LivesMode)livesMode, 0, null, new long[2], true, false, speedMultiplier);
         }

@@ -18,8 +18,8 @@ namespace DallaLio.UI.Menus
 
         static MessageBoxSelection selectionHandler;
         /// <summary>
-        /// The public constructor always allows pausing, so a non-root menu gets the ShowGame
-        /// backdrop and never ShowGameNoPause.
+        /// The public constructor always allows pausing, so a non-root menu gets the Pause
+        /// backdrop and never Darken.
         /// </summary>
         public Main(MenuBase parent, IRenderer renderer, ILoader content, IFont font, IController controller, bool root)
             : this(parent, renderer, content, font, controller, root, true)
@@ -41,8 +41,8 @@ namespace DallaLio.UI.Menus
             if (!LayerManager.Contains(typeof(MenuBackdrop)) || LayerManager.Contains(typeof(GameLayer)))
             {
                 removeBackdrop = true;
-                MenuBackdrop.Add(renderer, content, font, root ? MenuBackdropType.Main : allowPause ? MenuBackdropType.ShowGame : 
-                    MenuBackdropType.ShowGameNoPause);
+                MenuBackdrop.Add(renderer, content, font, root ? MenuBackdropType.Main : allowPause ? MenuBackdropType.Pause : 
+                    MenuBackdropType.Darken);
             }
 
             this.renderer = renderer;

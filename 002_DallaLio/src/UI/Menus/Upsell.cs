@@ -4,7 +4,6 @@ using DallaLio.Game;
 using DallaLio.Layers;
 using DallaLio.Link;
 using DallaLio.Math;
-using DallaLio.State;
 using DallaLio.Utility;
 using ProcyonPlatform;
 using ProcyonPlatform.Math;
@@ -52,7 +51,7 @@ namespace DallaLio.UI.Menus
         public Upsell (MenuBase parent, IRenderer renderer, ILoader content,
             IFont font, IController controller)
             : base (renderer, parent,font, controller, true){
-            backQuad = new Layers.TexturedQuad(renderer, content, 1, 1);
+            backQuad = new Layers.TexturedQuad(renderer, content, 1, 1, 0);
             backQuad.UseLayerLayout = false;
             // Starts fully transparent so nothing shows before the texture arrives.
             backQuad.Color = Vector4.Zero;
