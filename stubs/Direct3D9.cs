@@ -33,7 +33,6 @@ public enum _D3DDEVTYPE
 
 public enum _D3DRESOURCETYPE
 {
-	D3DRTYPE_SURFACE = 1,
 	D3DRTYPE_TEXTURE = 3,
 }
 
@@ -154,7 +153,6 @@ public static unsafe partial class Module1
 	public const int D3D_OK = 0;
 	public const int D3DERR_INVALIDCALL = unchecked((int)0x8876086C);
 	public const int D3DERR_NOTAVAILABLE = unchecked((int)0x8876086A);
-	public const int D3DERR_DEVICELOST = unchecked((int)0x88760868);
 	public const int D3DERR_DEVICENOTRESET = unchecked((int)0x88760869);
 	public const uint D3D_SDK_VERSION = 32;
 	public const uint D3DUSAGE_RENDERTARGET = 0x1;

@@ -97,11 +97,6 @@ public struct IUnknown
 {
 	IntPtr handle;
 
-	public uint AddRef()
-	{
-		return NativeObject.From(handle).AddRef();
-	}
-
 	public uint Release()
 	{
 		return NativeObject.From(handle).Release();

@@ -257,11 +257,6 @@ public unsafe struct IXAudio2SubmixVoice
 		return ((XAudio2Voice)NativeObject.From(handle)).SetVolume(volume);
 	}
 
-	public void GetVolume(float* volume)
-	{
-		*volume = ((XAudio2Voice)NativeObject.From(handle)).Volume;
-	}
-
 	public void DestroyVoice()
 	{
 		NativeObject.From(handle).Destroy();
@@ -310,11 +305,6 @@ public unsafe struct IXAudio2SourceVoice
 	public int SetVolume(float volume, uint operationSet)
 	{
 		return Self.SetVolume(volume);
-	}
-
-	public void GetVolume(float* volume)
-	{
-		*volume = Self.Volume;
 	}
 
 	public void DestroyVoice()

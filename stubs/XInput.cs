@@ -52,15 +52,6 @@ public static class XInputPads
 		}
 	}
 
-	public static void Disconnect(int userIndex)
-	{
-		lock (States)
-		{
-			Connected[userIndex] = false;
-			States[userIndex] = default(XINPUT_STATE);
-		}
-	}
-
 	/// <summary>
 	/// The motor speeds last sent to the pad.
 	/// </summary>
