@@ -99,11 +99,6 @@ namespace ProcyonPlatform.Math
             return new Vector4(v.X * s, v.Y * s, v.Z * s, v.W * s);
         }
 
-        public static Vector4 operator *(float s, Vector4 v)
-        {
-            return new Vector4(v.X * s, v.Y * s, v.Z * s, v.W * s);
-        }
-
         public static Vector4 operator /(Vector4 v, float s)
         {
             return new Vector4(v.X / s, v.Y / s, v.Z / s, v.W / s);

@@ -497,11 +497,11 @@ namespace Procyon.Graphics
             backgroundParticleSize = size;
             switch (size)
             {
-                case BackgroundParticleSize.Fullscreen:
+                case BackgroundParticleSize.Level3Stars:
                     backPartWidth = LetterboxedWidth;
                     backPartHeight = LetterboxedHeight;
                     break;
-                case BackgroundParticleSize.Starfield:
+                case BackgroundParticleSize.TitleStars:
                     if (ProcyonContext.GraphicsSettings.ParticleQuality >= ParticleQuality.High)
                     {
                         backPartWidth = 400;

@@ -77,7 +77,7 @@ namespace Procyon.Input
         static XboxButton[] allowedTryGetPressedButtons = new XboxButton[]
 		{
 			XboxButton.A, XboxButton.B, XboxButton.X, XboxButton.Y,
-			XboxButton.LeftBumper, XboxButton.RightBumper,
+			XboxButton.LeftShoulder, XboxButton.RightShoulder,
 			XboxButton.LeftTrigger, XboxButton.RightTrigger
 		};
 
@@ -114,8 +114,8 @@ namespace Procyon.Input
                 case XboxButton.DPadLeft: return RenmeFen.Input.Buttons.DPadLeft;
                 case XboxButton.DPadRight: return RenmeFen.Input.Buttons.DPadRight;
 
-                case XboxButton.LeftBumper: return RenmeFen.Input.Buttons.LeftShoulder;
-                case XboxButton.RightBumper: return RenmeFen.Input.Buttons.RightShoulder;
+                case XboxButton.LeftShoulder: return RenmeFen.Input.Buttons.LeftShoulder;
+                case XboxButton.RightShoulder: return RenmeFen.Input.Buttons.RightShoulder;
 
                 case XboxButton.LeftTrigger: return RenmeFen.Input.Buttons.LeftTrigger;
                 case XboxButton.RightTrigger: return RenmeFen.Input.Buttons.RightTrigger;
@@ -123,8 +123,8 @@ namespace Procyon.Input
                 case XboxButton.Back: return RenmeFen.Input.Buttons.Back;
                 case XboxButton.Start: return RenmeFen.Input.Buttons.Start;
 
-                case XboxButton.LeftStick: return RenmeFen.Input.Buttons.LeftThumb;
-                case XboxButton.RightStick: return RenmeFen.Input.Buttons.RightThumb;
+                case XboxButton.LeftThumbstick: return RenmeFen.Input.Buttons.LeftThumb;
+                case XboxButton.RightThumbstick: return RenmeFen.Input.Buttons.RightThumb;
 
                 default: return RenmeFen.Input.Buttons.A;
             }
@@ -434,7 +434,7 @@ namespace Procyon.Input
 
         public override bool UseCursor
         {
-            get { return Settings.MouseType == MouseType.MouseMovement; }
+            get { return Settings.MouseType == MouseType.Cursor; }
         }
 
         public override bool AllowCursor
@@ -468,7 +468,7 @@ namespace Procyon.Input
         public override int? TryGetPressed()
         {
             PlayerSettings set = Settings;
-            if(set.MouseType != MouseType.KeyboardOnly)
+            if(set.MouseType != MouseType.None)
             {
                 if (keyMouse.PressedKeyButtons[(int)1])
                 {
@@ -661,7 +661,7 @@ namespace Procyon.Input
         }
         bool ShouldUseMouse()
         {
-            return !UseMenuCursor() && (Settings != null && Settings.MouseType != MouseType.KeyboardOnly);
+            return !UseMenuCursor() && (Settings != null && Settings.MouseType != MouseType.None);
         }
 
         /// <summary>

@@ -201,9 +201,9 @@ namespace ContentBuilder
 		#endregion
 
 		/// <summary>
-		/// PCM frames in silence.ogg (0.5 s at 22050 Hz), the loop end of every song.
+		/// PCM frames in silence.ogg (0.1 s at 44100 Hz, stereo), the loop end of every song.
 		/// </summary>
-		const int SilenceFrames = 11025;
+		const int SilenceFrames = 4410;
 
 		public static void WriteAll(Output output, byte[] silence)
 		{
@@ -604,8 +604,8 @@ namespace ContentBuilder
 
 		/// <summary>
 		/// SoundEffectDataReader: cues, then state cues. Every cue plays one sound named after it,
-		/// which the reader opens as content/Audio/&lt;sound&gt;.aud (lower-case "content", beside
-		/// Content on a case-sensitive file system); each is a copy of the silent Ogg file.
+		/// which the reader opens as Content/Audio/&lt;sound&gt;.aud; each is a copy of the silent Ogg
+		/// file.
 		/// </summary>
 		static void WriteSounds(Output output, byte[] silence)
 		{
@@ -627,7 +627,7 @@ namespace ContentBuilder
 				WriteCue(w, "Lightning", new[] { WeaponCue + "-Lightning" }, false, sounds);
 			});
 			foreach (string sound in sounds)
-				output.Copy("../content/Audio/" + sound + ".aud", silence);
+				output.Copy("Audio/" + sound + ".aud", silence);
 		}
 
 		/// <summary>

@@ -8,7 +8,7 @@ namespace Procyon.Assets.Readers
 	class SoundEffectDataReader : IContentReader<SoundEffectData>
 	{
 		/// <summary>
-		/// Reads one cue record; sound names gain ".aud" and are rooted under "content" plus the
+		/// Reads one cue record; sound names gain ".aud" and are rooted under "Content" plus the
 		/// data file's directory.
 		/// </summary>
 		public SoundEffectData.CueData ReadCue(BinaryReader input, string dirName)
@@ -19,7 +19,7 @@ namespace Procyon.Assets.Readers
 			for (int k = 0; k < cue.sounds.Length; k++)
 			{
 				cue.sounds[k] = input.ReadString() + ".aud";
-				cue.sounds[k] = Path.Combine("content", dirName, cue.sounds[k]);
+				cue.sounds[k] = Path.Combine("Content", dirName, cue.sounds[k]);
 			}
 			cue.looping = input.ReadBoolean();
 			cue.maxInstances = input.ReadInt32();
