@@ -6,6 +6,11 @@ using System.Threading;
 using System.Windows.Forms;
 using DallaLio.Layers;
 using RenmeFen;
+using Xunit;
+
+// The program keeps its state in statics (ProcyonContext, LayerManager, PlayerManager), so tests
+// run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Procyon.Tests.Procyon
 {
