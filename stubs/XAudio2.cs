@@ -137,10 +137,45 @@ public sealed unsafe class XAudio2SourceVoice : XAudio2Voice
 	double samplesPlayed;
 	Queue<Queued> queue = new Queue<Queued>();
 
+	int buffersSubmitted;
+	static readonly List<XAudio2SourceVoice> live = new List<XAudio2SourceVoice>();
+
 	internal XAudio2SourceVoice(WAVEFORMATEX format, float maxFrequencyRatio)
 	{
 		this.format = format;
 		this.maxFrequencyRatio = maxFrequencyRatio;
+		lock (live)
+			live.Add(this);
+	}
+
+	protected override void OnDestroy()
+	{
+		lock (live)
+			live.Remove(this);
+	}
+
+	/// <summary>
+	/// Read-only view for tests: the source voices not yet destroyed, oldest first.
+	/// </summary>
+	public static XAudio2SourceVoice[] Live
+	{
+		get { lock (live) return live.ToArray(); }
+	}
+
+	/// <summary>
+	/// Read-only view for tests: the buffers submitted to this voice so far.
+	/// </summary>
+	public int BuffersSubmitted
+	{
+		get { lock (this) return buffersSubmitted; }
+	}
+
+	/// <summary>
+	/// Read-only view for tests: Start was called and Stop not since.
+	/// </summary>
+	public bool IsStarted
+	{
+		get { lock (this) return started; }
 	}
 
 	/// <summary>
@@ -196,6 +231,7 @@ public sealed unsafe class XAudio2SourceVoice : XAudio2Voice
 			Advance();
 			double times = buffer->LoopCount == Module1.XAUDIO2_LOOP_INFINITE ? double.PositiveInfinity : buffer->LoopCount + 1.0;
 			queue.Enqueue(new Queued { BytesLeft = buffer->AudioBytes * times, Context = buffer->pContext });
+			buffersSubmitted++;
 		}
 		return 0;
 	}

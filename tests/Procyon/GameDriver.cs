@@ -23,13 +23,27 @@ namespace Procyon.Tests.Procyon
     {
         public readonly Window Window;
         public readonly ProcyonGame Game;
+        static int runs;
 
         public GameDriver()
         {
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            // The audio system is a static made once per process; the previous run disposed it.
+            if (runs++ > 0)
+                global::Procyon.Audio.SoundEffects.system = new global::Procyon.Audio.System();
+            // ThreadPool's threads claim their queue index from statics that a process counts
+            // up once; a second run's pool would index past its queues and never load anything.
+            foreach (var name in new[] { "curThreadIndex", "curWorkThreadIndex" })
+                typeof(global::DallaLio.Game.ThreadPool).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
             Window = new Window("ProcyonWindow", "Procyon", 30, 30, 1280, 720);
             Game = new ProcyonGame(Window);
             global::DallaLio.ProcyonContext.UpdateGraphicsSettings();
+            // As Program.RunGame wires it; a minimized window's zero size is not passed on.
+            Window.OnResize += () =>
+            {
+                if (Window.IsMinimized) return;
+                Game.OnWindowResize(Window.ClientWidth, Window.ClientHeight);
+            };
         }
 
         public void Frame()
@@ -87,11 +101,30 @@ namespace Procyon.Tests.Procyon
             Frames(3);
         }
 
+        /// <summary>
+        /// Mouse buttons through the form (the default bullet and beam bindings are mouse buttons).
+        /// </summary>
+        public void MouseDown(MouseButtons button) { Raise("OnMouseDown", new MouseEventArgs(button, 1, 0, 0, 0)); }
+        public void MouseUp(MouseButtons button) { Raise("OnMouseUp", new MouseEventArgs(button, 1, 0, 0, 0)); }
+        public void MouseMove(int x, int y) { Raise("OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, x, y, 0)); }
+
         public void Type(string text)
         {
             foreach (char c in text)
                 Raise("OnKeyPress", new KeyPressEventArgs(c));
             Frames(2);
+        }
+
+        /// <summary>
+        /// A press of pad buttons (XInput bits) through the XInput stand-in, held for a few
+        /// frames, then released for a few; the pad stays connected.
+        /// </summary>
+        public void PadPress(int pad, ushort buttons, int hold = 3)
+        {
+            XInputPads.SetState(pad, new XINPUT_GAMEPAD { wButtons = buttons });
+            Frames(hold);
+            XInputPads.SetState(pad, new XINPUT_GAMEPAD());
+            Frames(3);
         }
 
         /// <summary>

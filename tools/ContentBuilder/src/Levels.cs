@@ -67,25 +67,27 @@ namespace ContentBuilder
 
 		public static void WriteAll(Output output)
 		{
+			// QuickTutorial comes after the LevelStartup card (about 162 ticks): the card only
+			// moves on while it is on top, and the tutorial's objective layers would cover it.
 			Write(output, "Levels/Tutorial", "Quick Tutorial", new Level()
 				.Put("TutorialBackground", 0)
-				.Still("QuickTutorial", 0, "ShouldEndLevel", 1f)
-				.Put("Gate", 1));
+				.Still("QuickTutorial", 180, "ShouldEndLevel", 1f)
+				.Put("Gate", 181));
 
 			// QuickTutorial runs for a player whose settings still ask for the tutorial and lets
 			// the level go on afterwards; the first gate waits for it.
 			Write(output, "Levels/Level1", "Procyon's First Flight", new Level()
 				.Put("Level1BackgroundNew", 0)
-				.Still("QuickTutorial", 0)
-				.Put("Gate", 1)
-				.Across("PathShot", 60, 6f).Across("PathShot", 90, 0f).Across("PathShot", 120, -6f)
-				.Across("Raider", 180, 8f).Across("Raider", 195, 8f).Across("Raider", 210, 8f)
-				.Across("WaveShooter", 280, -4f)
-				.Visit("Beamer", 340, 6f)
-				.Visit("ForwardBeamer", 400, -6f)
-				.Put("Gate", 480)
-				.Still("Boss1", 500)
-				.Put("Gate", 510));
+				.Still("QuickTutorial", 180)
+				.Put("Gate", 181)
+				.Across("PathShot", 240, 6f).Across("PathShot", 270, 0f).Across("PathShot", 300, -6f)
+				.Across("Raider", 360, 8f).Across("Raider", 375, 8f).Across("Raider", 390, 8f)
+				.Across("WaveShooter", 460, -4f)
+				.Visit("Beamer", 520, 6f)
+				.Visit("ForwardBeamer", 580, -6f)
+				.Put("Gate", 660)
+				.Still("Boss1", 680)
+				.Put("Gate", 690));
 
 			Write(output, "Levels/Level2", "The Skies of Empire City", new Level()
 				.Put("Level2Background", 0)

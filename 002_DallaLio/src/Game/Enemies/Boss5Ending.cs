@@ -273,7 +273,8 @@ namespace DallaLio.Game.Enemies
                                      {
                                          if (machine.State != "Blackscreen" && machine.State != "Skipped")
                                          {
-                                             boss.Level.StopCue(cue);
+                                             // The voice cue starts only with the narration.
+                                             if (cue != null) boss.Level.StopCue(cue);
                                              machine.State = "Skipped";
                                          }
                                      });
