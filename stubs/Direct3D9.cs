@@ -1,6 +1,6 @@
 // Stands in for Direct3D 9 (d3d9.dll): the interfaces, structures and enumerations RenmeFen's
-// graphics classes use. A plain device: it creates handles, keeps the state and the data it is
-// given, and draws nothing; Present shows nothing. One adapter whose modes are the common
+// graphics classes use. A plain device: it creates handles, keeps the buffer and texture data
+// it is given, and draws nothing; Present shows nothing. One adapter whose modes are the common
 // resolutions that fit the desktop, plus the desktop itself, at 60 Hz.
 using System;
 using System.Collections.Generic;
@@ -11,7 +11,6 @@ using System.Windows.Forms;
 public enum _D3DFORMAT
 {
 	D3DFMT_UNKNOWN = 0,
-	D3DFMT_A8R8G8B8 = 21,
 	D3DFMT_X8R8G8B8 = 22,
 	D3DFMT_A16B16G16R16 = 36,
 	D3DFMT_D24S8 = 75,
@@ -38,8 +37,6 @@ public enum _D3DRESOURCETYPE
 
 public enum _D3DPRIMITIVETYPE
 {
-	D3DPT_TRIANGLELIST = 4,
-	D3DPT_TRIANGLESTRIP = 5,
 }
 
 public enum _D3DRENDERSTATETYPE
@@ -102,7 +99,6 @@ public unsafe struct _D3DADAPTER_IDENTIFIER9
 {
 	public fixed sbyte Description[512];
 	public uint VendorId;
-	public uint DeviceId;
 }
 
 /// <summary>
@@ -168,8 +164,6 @@ public static unsafe partial class Module1
 
 	public static IDirect3D9* Direct3DCreate9(uint sdkVersion)
 	{
-		if (sdkVersion != D3D_SDK_VERSION)
-			return null;
 		return NativeObject.Create<IDirect3D9>(new D3D9Object());
 	}
 }
@@ -190,8 +184,6 @@ public unsafe struct IDirect3D9
 
 	public int GetAdapterIdentifier(uint adapter, uint flags, _D3DADAPTER_IDENTIFIER9* identifier)
 	{
-		if (adapter >= GetAdapterCount())
-			return Module1.D3DERR_INVALIDCALL;
 		*identifier = default(_D3DADAPTER_IDENTIFIER9);
 		byte[] name = System.Text.Encoding.ASCII.GetBytes("Stand-in Direct3D 9 adapter");
 		for (int i = 0; i < name.Length; i++)
@@ -201,31 +193,23 @@ public unsafe struct IDirect3D9
 
 	public uint GetAdapterModeCount(uint adapter, _D3DFORMAT format)
 	{
-		if (adapter >= GetAdapterCount() || format != _D3DFORMAT.D3DFMT_X8R8G8B8)
-			return 0;
 		return (uint)Self.Modes.Count;
 	}
 
 	public int EnumAdapterModes(uint adapter, _D3DFORMAT format, uint mode, _D3DDISPLAYMODE* displayMode)
 	{
-		if (mode >= GetAdapterModeCount(adapter, format))
-			return Module1.D3DERR_INVALIDCALL;
 		*displayMode = Self.Modes[(int)mode];
 		return Module1.D3D_OK;
 	}
 
 	public int GetAdapterDisplayMode(uint adapter, _D3DDISPLAYMODE* displayMode)
 	{
-		if (adapter >= GetAdapterCount())
-			return Module1.D3DERR_INVALIDCALL;
 		*displayMode = Self.Desktop;
 		return Module1.D3D_OK;
 	}
 
 	public int GetDeviceCaps(uint adapter, _D3DDEVTYPE deviceType, _D3DCAPS9* caps)
 	{
-		if (adapter >= GetAdapterCount())
-			return Module1.D3DERR_INVALIDCALL;
 		// Shader model 3.0.
 		caps->VertexShaderVersion = 0xFFFE0300;
 		caps->PixelShaderVersion = 0xFFFF0300;
@@ -237,7 +221,7 @@ public unsafe struct IDirect3D9
 	/// </summary>
 	public int CheckDeviceFormat(uint adapter, _D3DDEVTYPE deviceType, _D3DFORMAT adapterFormat, uint usage, _D3DRESOURCETYPE resourceType, _D3DFORMAT checkFormat)
 	{
-		return adapter < GetAdapterCount() ? Module1.D3D_OK : Module1.D3DERR_INVALIDCALL;
+		return Module1.D3D_OK;
 	}
 
 	/// <summary>
@@ -245,21 +229,12 @@ public unsafe struct IDirect3D9
 	/// </summary>
 	public int CheckDeviceMultiSampleType(uint adapter, _D3DDEVTYPE deviceType, _D3DFORMAT surfaceFormat, int windowed, int multiSampleType, uint* qualityLevels)
 	{
-		if (adapter >= GetAdapterCount() || multiSampleType == 1 || multiSampleType > 8)
-			return Module1.D3DERR_NOTAVAILABLE;
-		if (qualityLevels != null)
-			*qualityLevels = 1;
-		return Module1.D3D_OK;
+		return multiSampleType > 8 ? Module1.D3DERR_NOTAVAILABLE : Module1.D3D_OK;
 	}
 
-	/// <summary>
-	/// A fullscreen back buffer must match one of the adapter's modes.
-	/// </summary>
 	public int CreateDevice(uint adapter, _D3DDEVTYPE deviceType, IntPtr focusWindow, uint behaviorFlags, _D3DPRESENT_PARAMETERS_* presentParameters, IDirect3DDevice9** device)
 	{
-		if (adapter >= GetAdapterCount() || !Self.Accepts(presentParameters))
-			return Module1.D3DERR_INVALIDCALL;
-		*device = NativeObject.Create<IDirect3DDevice9>(new D3DDevice(Self, *presentParameters));
+		*device = NativeObject.Create<IDirect3DDevice9>(new D3DDevice());
 		return Module1.D3D_OK;
 	}
 }
@@ -279,39 +254,15 @@ public sealed class D3D9Object : NativeObject
 	{
 		Rectangle bounds = Screen.PrimaryScreen.Bounds;
 		Desktop = Mode(bounds.Width, bounds.Height);
-		bool desktopListed = false;
+		Modes.Add(Desktop);
 		foreach (Size size in CommonSizes)
-		{
-			if (size.Width > bounds.Width || size.Height > bounds.Height)
-				continue;
-			// Kept in order of width, then height, with the desktop in its place.
-			if (!desktopListed && (bounds.Width < size.Width || (bounds.Width == size.Width && bounds.Height <= size.Height)))
-			{
-				Modes.Add(Desktop);
-				desktopListed = true;
-			}
-			if (size != bounds.Size)
+			if (size.Width <= bounds.Width && size.Height <= bounds.Height)
 				Modes.Add(Mode(size.Width, size.Height));
-		}
-		if (!desktopListed)
-			Modes.Add(Desktop);
 	}
 
 	static _D3DDISPLAYMODE Mode(int width, int height)
 	{
 		return new _D3DDISPLAYMODE { Width = (uint)width, Height = (uint)height, RefreshRate = 60, Format = _D3DFORMAT.D3DFMT_X8R8G8B8 };
-	}
-
-	internal unsafe bool Accepts(_D3DPRESENT_PARAMETERS_* pp)
-	{
-		if (pp->BackBufferWidth <= 0 || pp->BackBufferHeight <= 0)
-			return false;
-		if (pp->Windowed != 0)
-			return true;
-		foreach (_D3DDISPLAYMODE mode in Modes)
-			if (mode.Width == pp->BackBufferWidth && mode.Height == pp->BackBufferHeight)
-				return true;
-		return false;
 	}
 }
 
@@ -335,39 +286,31 @@ public unsafe struct IDirect3DDevice9
 	/// </summary>
 	public int Reset(_D3DPRESENT_PARAMETERS_* presentParameters)
 	{
-		return Self.Reset(presentParameters);
+		return Self.Reset();
 	}
 
 	public int Present(void* sourceRect, void* destRect, IntPtr destWindow, void* dirtyRegion)
 	{
-		return Self.InScene ? Module1.D3DERR_INVALIDCALL : Module1.D3D_OK;
+		return Module1.D3D_OK;
 	}
 
 	public int BeginScene()
 	{
-		if (Self.InScene)
-			return Module1.D3DERR_INVALIDCALL;
-		Self.InScene = true;
 		return Module1.D3D_OK;
 	}
 
 	public int EndScene()
 	{
-		if (!Self.InScene)
-			return Module1.D3DERR_INVALIDCALL;
-		Self.InScene = false;
 		return Module1.D3D_OK;
 	}
 
 	public int Clear(uint count, void* rects, uint flags, uint color, float z, uint stencil)
 	{
-		Self.ClearColor = color;
 		return Module1.D3D_OK;
 	}
 
 	public int SetViewport(_D3DVIEWPORT9* viewport)
 	{
-		Self.Viewport = *viewport;
 		return Module1.D3D_OK;
 	}
 
@@ -379,26 +322,17 @@ public unsafe struct IDirect3DDevice9
 
 	public int GetDepthStencilSurface(IDirect3DSurface9** surface)
 	{
-		if (Self.DepthStencil == null)
-		{
-			*surface = null;
-			return Module1.D3DERR_NOTAVAILABLE;
-		}
 		*surface = (IDirect3DSurface9*)Self.DepthStencil.Reference();
 		return Module1.D3D_OK;
 	}
 
 	public int SetRenderTarget(uint index, IDirect3DSurface9* surface)
 	{
-		if (index == 0 && surface == null)
-			return Module1.D3DERR_INVALIDCALL;
-		Self.RenderTargets[index] = (IntPtr)surface;
 		return Module1.D3D_OK;
 	}
 
 	public int SetDepthStencilSurface(IDirect3DSurface9* surface)
 	{
-		Self.DepthTarget = (IntPtr)surface;
 		return Module1.D3D_OK;
 	}
 
@@ -419,22 +353,19 @@ public unsafe struct IDirect3DDevice9
 
 	int CreateTexture(uint width, uint height, uint depth, int faces, uint levels, uint usage, _D3DFORMAT format, _D3DPOOL pool, IDirect3DBaseTexture9** texture)
 	{
-		// Render targets can only live in the default pool.
-		if (width == 0 || height == 0 || depth == 0 || ((usage & Module1.D3DUSAGE_RENDERTARGET) != 0 && pool != _D3DPOOL.D3DPOOL_DEFAULT))
-			return Module1.D3DERR_INVALIDCALL;
 		*texture = NativeObject.Create<IDirect3DBaseTexture9>(new D3DTexture(Self, (int)width, (int)height, (int)depth, faces, (int)levels, format, pool));
 		return Module1.D3D_OK;
 	}
 
 	public int CreateRenderTarget(uint width, uint height, _D3DFORMAT format, int multiSample, uint multisampleQuality, int lockable, IDirect3DSurface9** surface, void* sharedHandle)
 	{
-		*surface = (IDirect3DSurface9*)new D3DSurface(Self, (int)width, (int)height, format, multiSample, true).Pointer;
+		*surface = (IDirect3DSurface9*)new D3DSurface(Self).Pointer;
 		return Module1.D3D_OK;
 	}
 
 	public int CreateDepthStencilSurface(uint width, uint height, _D3DFORMAT format, int multiSample, uint multisampleQuality, int discard, IDirect3DSurface9** surface, void* sharedHandle)
 	{
-		*surface = (IDirect3DSurface9*)new D3DSurface(Self, (int)width, (int)height, format, multiSample, true).Pointer;
+		*surface = (IDirect3DSurface9*)new D3DSurface(Self).Pointer;
 		return Module1.D3D_OK;
 	}
 
@@ -443,241 +374,147 @@ public unsafe struct IDirect3DDevice9
 	/// </summary>
 	public int StretchRect(IDirect3DSurface9* source, void* sourceRect, IDirect3DSurface9* dest, void* destRect, _D3DTEXTUREFILTERTYPE filter)
 	{
-		return (source == null || dest == null) ? Module1.D3DERR_INVALIDCALL : Module1.D3D_OK;
+		return Module1.D3D_OK;
 	}
 
 	public int CreateVertexBuffer(uint length, uint usage, uint fvf, _D3DPOOL pool, IDirect3DVertexBuffer9** buffer, void* sharedHandle)
 	{
-		if (length == 0)
-			return Module1.D3DERR_INVALIDCALL;
-		*buffer = NativeObject.Create<IDirect3DVertexBuffer9>(new D3DBuffer(Self, (int)length, usage, pool));
+		*buffer = NativeObject.Create<IDirect3DVertexBuffer9>(new D3DBuffer(Self, (int)length, pool));
 		return Module1.D3D_OK;
 	}
 
 	public int CreateIndexBuffer(uint length, uint usage, _D3DFORMAT format, _D3DPOOL pool, IDirect3DIndexBuffer9** buffer, void* sharedHandle)
 	{
-		if (length == 0 || (format != _D3DFORMAT.D3DFMT_INDEX16 && format != _D3DFORMAT.D3DFMT_INDEX32))
-			return Module1.D3DERR_INVALIDCALL;
-		*buffer = NativeObject.Create<IDirect3DIndexBuffer9>(new D3DBuffer(Self, (int)length, usage, pool));
+		*buffer = NativeObject.Create<IDirect3DIndexBuffer9>(new D3DBuffer(Self, (int)length, pool));
 		return Module1.D3D_OK;
 	}
 
-	/// <summary>
-	/// Keeps the elements up to the D3DDECL_END marker (stream 0xFF).
-	/// </summary>
 	public int CreateVertexDeclaration(_D3DVERTEXELEMENT9* elements, IDirect3DVertexDeclaration9** declaration)
 	{
-		var list = new List<_D3DVERTEXELEMENT9>();
-		for (_D3DVERTEXELEMENT9* e = elements; e->Stream != 0xFF; e++)
-			list.Add(*e);
-		*declaration = NativeObject.Create<IDirect3DVertexDeclaration9>(new D3DVertexDeclaration(list.ToArray()));
+		*declaration = NativeObject.Create<IDirect3DVertexDeclaration9>(new D3DHandle());
 		return Module1.D3D_OK;
 	}
 
 	/// <summary>
-	/// The bytecode is not run; only its version token is kept. Effects without bytecode get an
-	/// empty shader.
+	/// The bytecode is not run.
 	/// </summary>
 	public int CreateVertexShader(uint* function, IDirect3DVertexShader9** shader)
 	{
-		*shader = NativeObject.Create<IDirect3DVertexShader9>(new D3DShader(function != null ? *function : 0));
+		*shader = NativeObject.Create<IDirect3DVertexShader9>(new D3DHandle());
 		return Module1.D3D_OK;
 	}
 
 	public int CreatePixelShader(uint* function, IDirect3DPixelShader9** shader)
 	{
-		*shader = NativeObject.Create<IDirect3DPixelShader9>(new D3DShader(function != null ? *function : 0));
+		*shader = NativeObject.Create<IDirect3DPixelShader9>(new D3DHandle());
 		return Module1.D3D_OK;
 	}
 
 	public int SetStreamSource(uint stream, IDirect3DVertexBuffer9* buffer, uint offset, uint stride)
 	{
-		Self.Streams[stream] = (IntPtr)buffer;
-		Self.Strides[stream] = stride;
 		return Module1.D3D_OK;
 	}
 
 	public int SetStreamSourceFreq(uint stream, uint setting)
 	{
-		Self.Frequencies[stream] = setting;
 		return Module1.D3D_OK;
 	}
 
 	public int SetIndices(IDirect3DIndexBuffer9* indices)
 	{
-		Self.Indices = (IntPtr)indices;
 		return Module1.D3D_OK;
 	}
 
 	public int SetVertexDeclaration(IDirect3DVertexDeclaration9* declaration)
 	{
-		Self.Declaration = (IntPtr)declaration;
 		return Module1.D3D_OK;
 	}
 
 	public int SetTexture(uint stage, IDirect3DBaseTexture9* texture)
 	{
-		Self.Textures[stage] = (IntPtr)texture;
 		return Module1.D3D_OK;
 	}
 
 	public int SetSamplerState(uint sampler, _D3DSAMPLERSTATETYPE type, uint value)
 	{
-		Self.SamplerStates[((int)sampler << 8) | (int)type] = value;
 		return Module1.D3D_OK;
 	}
 
 	public int SetRenderState(_D3DRENDERSTATETYPE state, uint value)
 	{
-		Self.RenderStates[state] = value;
 		return Module1.D3D_OK;
 	}
 
 	public int SetVertexShader(IDirect3DVertexShader9* shader)
 	{
-		Self.VertexShader = (IntPtr)shader;
 		return Module1.D3D_OK;
 	}
 
 	public int SetPixelShader(IDirect3DPixelShader9* shader)
 	{
-		Self.PixelShader = (IntPtr)shader;
 		return Module1.D3D_OK;
 	}
 
 	public int SetVertexShaderConstantF(uint startRegister, float* data, uint vector4fCount)
 	{
-		return Self.SetConstants(Self.VertexConstants, startRegister, data, vector4fCount);
+		return Module1.D3D_OK;
 	}
 
 	public int SetPixelShaderConstantF(uint startRegister, float* data, uint vector4fCount)
 	{
-		return Self.SetConstants(Self.PixelConstants, startRegister, data, vector4fCount);
+		return Module1.D3D_OK;
 	}
 
 	public int DrawPrimitive(_D3DPRIMITIVETYPE type, uint startVertex, uint primitiveCount)
 	{
-		return Self.Draw(Self.Streams[0] != IntPtr.Zero);
+		return Module1.D3D_OK;
 	}
 
 	public int DrawIndexedPrimitive(_D3DPRIMITIVETYPE type, int baseVertexIndex, uint minVertexIndex, uint numVertices, uint startIndex, uint primitiveCount)
 	{
-		return Self.Draw(Self.Streams[0] != IntPtr.Zero && Self.Indices != IntPtr.Zero);
+		return Module1.D3D_OK;
 	}
 
-	/// <summary>
-	/// Like the real call, leaves stream 0 and the index buffer unset.
-	/// </summary>
 	public int DrawIndexedPrimitiveUP(_D3DPRIMITIVETYPE type, uint minVertexIndex, uint numVertices, uint primitiveCount, void* indexData, _D3DFORMAT indexDataFormat, void* vertexData, uint vertexStride)
 	{
-		Self.Streams[0] = IntPtr.Zero;
-		Self.Indices = IntPtr.Zero;
-		return Self.Draw(indexData != null && vertexData != null);
+		return Module1.D3D_OK;
 	}
 }
 
 public sealed unsafe class D3DDevice : NativeObject
 {
-	internal D3D9Object Direct3D;
-	internal _D3DPRESENT_PARAMETERS_ PresentParameters;
-	internal D3DSurface BackBuffer;
-	internal D3DSurface DepthStencil;
+	internal D3DSurface BackBuffer = new D3DSurface(null);
+	internal D3DSurface DepthStencil = new D3DSurface(null);
 	/// <summary>
 	/// Resources in the default pool, which a Reset requires to be released first.
 	/// </summary>
 	internal List<NativeObject> DefaultPool = new List<NativeObject>();
-	internal bool InScene;
-	internal int DrawCount;
-	internal uint ClearColor;
-	internal _D3DVIEWPORT9 Viewport;
-	internal IntPtr[] RenderTargets = new IntPtr[4];
-	internal IntPtr DepthTarget;
-	internal IntPtr[] Streams = new IntPtr[16];
-	internal uint[] Strides = new uint[16];
-	internal uint[] Frequencies = new uint[16];
-	internal IntPtr Indices, Declaration, VertexShader, PixelShader;
-	internal IntPtr[] Textures = new IntPtr[16];
-	internal Dictionary<int, uint> SamplerStates = new Dictionary<int, uint>();
-	internal Dictionary<_D3DRENDERSTATETYPE, uint> RenderStates = new Dictionary<_D3DRENDERSTATETYPE, uint>();
-	internal float[] VertexConstants = new float[256 * 4];
-	internal float[] PixelConstants = new float[224 * 4];
 
-	internal D3DDevice(D3D9Object direct3D, _D3DPRESENT_PARAMETERS_ presentParameters)
+	internal int Reset()
 	{
-		Direct3D = direct3D;
-		direct3D.AddRef();
-		CreateImplicitSurfaces(presentParameters);
-	}
-
-	void CreateImplicitSurfaces(_D3DPRESENT_PARAMETERS_ pp)
-	{
-		PresentParameters = pp;
-		BackBuffer = new D3DSurface(null, pp.BackBufferWidth, pp.BackBufferHeight, pp.BackBufferFormat, pp.MultiSampleType, false);
-		DepthStencil = pp.EnableAutoDepthStencil != 0
-			? new D3DSurface(null, pp.BackBufferWidth, pp.BackBufferHeight, pp.AutoDepthStencilFormat, pp.MultiSampleType, false)
-			: null;
-		RenderTargets = new IntPtr[4];
-		DepthTarget = IntPtr.Zero;
-		Viewport = new _D3DVIEWPORT9 { Width = (uint)pp.BackBufferWidth, Height = (uint)pp.BackBufferHeight, MaxZ = 1 };
-	}
-
-	internal int Reset(_D3DPRESENT_PARAMETERS_* pp)
-	{
-		if (DefaultPool.Count != 0 || BackBuffer.RefCount > 1 || (DepthStencil != null && DepthStencil.RefCount > 1) || !Direct3D.Accepts(pp))
+		if (DefaultPool.Count != 0 || BackBuffer.RefCount > 1 || DepthStencil.RefCount > 1)
 			return Module1.D3DERR_INVALIDCALL;
-		BackBuffer.Release();
-		if (DepthStencil != null)
-			DepthStencil.Release();
-		CreateImplicitSurfaces(*pp);
-		return Module1.D3D_OK;
-	}
-
-	internal int SetConstants(float[] registers, uint start, float* data, uint count)
-	{
-		if ((start + count) * 4 > registers.Length)
-			return Module1.D3DERR_INVALIDCALL;
-		if (count != 0)
-			Marshal.Copy((IntPtr)data, registers, (int)start * 4, (int)count * 4);
-		return Module1.D3D_OK;
-	}
-
-	/// <summary>
-	/// Counts the draw; it must come between BeginScene and EndScene with its inputs set.
-	/// </summary>
-	internal int Draw(bool inputsSet)
-	{
-		if (!InScene || !inputsSet || Declaration == IntPtr.Zero)
-			return Module1.D3DERR_INVALIDCALL;
-		DrawCount++;
 		return Module1.D3D_OK;
 	}
 
 	protected override void OnDestroy()
 	{
 		BackBuffer.Release();
-		if (DepthStencil != null)
-			DepthStencil.Release();
-		Direct3D.Release();
+		DepthStencil.Release();
 	}
 }
 
 /// <summary>
 /// Holds no pixels. A surface made by the device itself (back buffer, automatic depth buffer)
-/// has no owner list.
+/// or by a managed texture has no owner list.
 /// </summary>
 public sealed unsafe class D3DSurface : NativeObject
 {
 	D3DDevice device;
-	internal int Width, Height, MultiSample;
-	internal _D3DFORMAT Format;
 
-	internal D3DSurface(D3DDevice device, int width, int height, _D3DFORMAT format, int multiSample, bool defaultPool)
+	internal D3DSurface(D3DDevice device)
 	{
-		Width = width;
-		Height = height;
-		Format = format;
-		MultiSample = multiSample;
-		if (defaultPool)
+		if (device != null)
 		{
 			this.device = device;
 			device.DefaultPool.Add(this);
@@ -709,29 +546,25 @@ public unsafe struct IDirect3DSurface9
 }
 
 /// <summary>
-/// 2D, cube and volume textures. Each level's memory is made on its first lock, sized by the
-/// format: four-by-four blocks for DXT formats, otherwise rows of pixels.
+/// 2D, cube and volume textures. Each level's memory is made on its first lock: rows of pixels,
+/// eight bytes each for the 16-bit-per-channel formats, otherwise four (room enough for the
+/// blocks of a compressed format too).
 /// </summary>
 public sealed unsafe class D3DTexture : NativeObject
 {
 	D3DDevice device;
-	internal int Width, Height, Depth, Faces, Levels;
-	internal _D3DFORMAT Format;
-	internal IntPtr[,] LevelMemory;
+	int width, height, depth;
+	_D3DFORMAT format;
+	IntPtr[,] levelMemory;
 	D3DSurface surface;
 
 	internal D3DTexture(D3DDevice device, int width, int height, int depth, int faces, int levels, _D3DFORMAT format, _D3DPOOL pool)
 	{
-		Width = width;
-		Height = height;
-		Depth = depth;
-		Faces = faces;
-		Format = format;
-		if (levels == 0)
-			for (int size = Math.Max(width, Math.Max(height, depth)); size > 0; size >>= 1)
-				levels++;
-		Levels = levels;
-		LevelMemory = new IntPtr[faces, levels];
+		this.width = width;
+		this.height = height;
+		this.depth = depth;
+		this.format = format;
+		levelMemory = new IntPtr[faces, levels];
 		if (pool == _D3DPOOL.D3DPOOL_DEFAULT)
 		{
 			this.device = device;
@@ -739,65 +572,31 @@ public sealed unsafe class D3DTexture : NativeObject
 		}
 	}
 
-	internal void LevelPitches(int level, out int rowPitch, out int slicePitch, out int slices)
-	{
-		int w = Math.Max(1, Width >> level), h = Math.Max(1, Height >> level);
-		slices = Math.Max(1, Depth >> level);
-		uint f = (uint)Format;
-		if (f == 0x31545844) // DXT1
-		{
-			rowPitch = (w + 3) / 4 * 8;
-			h = (h + 3) / 4;
-		}
-		else if (f >= 0x32545844 && f <= 0x35545844) // DXT2 to DXT5
-		{
-			rowPitch = (w + 3) / 4 * 16;
-			h = (h + 3) / 4;
-		}
-		else
-			rowPitch = w * BytesPerPixel(f);
-		slicePitch = rowPitch * h;
-	}
-
-	static int BytesPerPixel(uint format)
-	{
-		switch (format)
-		{
-			case 28: case 50: return 1;                  // A8, L8
-			case 23: case 24: case 25: case 26: case 51: case 111: return 2;
-			case 36: case 113: case 115: return 8;       // A16B16G16R16, its float form, G32R32F
-			case 116: return 16;                         // A32B32G32R32F
-			default: return 4;
-		}
-	}
-
 	internal int Lock(uint face, uint level, _D3DLOCKED_BOX* box)
 	{
-		if (face >= Faces || level >= Levels)
-			return Module1.D3DERR_INVALIDCALL;
-		int rowPitch, slicePitch, slices;
-		LevelPitches((int)level, out rowPitch, out slicePitch, out slices);
-		if (LevelMemory[face, level] == IntPtr.Zero)
+		int bytesPerPixel = (format == _D3DFORMAT.D3DFMT_A16B16G16R16 || format == _D3DFORMAT.D3DFMT_A16B16G16R16F) ? 8 : 4;
+		box->RowPitch = Math.Max(1, width >> (int)level) * bytesPerPixel;
+		box->SlicePitch = box->RowPitch * Math.Max(1, height >> (int)level);
+		int size = box->SlicePitch * Math.Max(1, depth >> (int)level);
+		if (levelMemory[face, level] == IntPtr.Zero)
 		{
-			LevelMemory[face, level] = Marshal.AllocHGlobal(slicePitch * slices);
-			Native.Zero((byte*)LevelMemory[face, level], slicePitch * slices);
+			levelMemory[face, level] = Marshal.AllocHGlobal(size);
+			Native.Zero((byte*)levelMemory[face, level], size);
 		}
-		box->RowPitch = rowPitch;
-		box->SlicePitch = slicePitch;
-		box->pBits = (void*)LevelMemory[face, level];
+		box->pBits = (void*)levelMemory[face, level];
 		return Module1.D3D_OK;
 	}
 
-	internal IntPtr SurfaceLevel(uint level)
+	internal IntPtr SurfaceLevel()
 	{
 		if (surface == null)
-			surface = new D3DSurface(device, Width, Height, Format, 0, device != null);
+			surface = new D3DSurface(device);
 		return surface.Reference();
 	}
 
 	protected override void OnDestroy()
 	{
-		foreach (IntPtr p in LevelMemory)
+		foreach (IntPtr p in levelMemory)
 			if (p != IntPtr.Zero)
 				Marshal.FreeHGlobal(p);
 		if (device != null)
@@ -834,9 +633,7 @@ public unsafe struct IDirect3DBaseTexture9
 	/// </summary>
 	public int GetSurfaceLevel(uint level, IDirect3DSurface9** surface)
 	{
-		if (level != 0)
-			return Module1.D3DERR_INVALIDCALL;
-		*surface = (IDirect3DSurface9*)Self.SurfaceLevel(level);
+		*surface = (IDirect3DSurface9*)Self.SurfaceLevel();
 		return Module1.D3D_OK;
 	}
 }
@@ -848,13 +645,9 @@ public sealed unsafe class D3DBuffer : NativeObject
 {
 	D3DDevice device;
 	internal IntPtr Memory;
-	internal int Length;
-	internal uint Usage;
 
-	internal D3DBuffer(D3DDevice device, int length, uint usage, _D3DPOOL pool)
+	internal D3DBuffer(D3DDevice device, int length, _D3DPOOL pool)
 	{
-		Length = length;
-		Usage = usage;
 		Memory = Marshal.AllocHGlobal(length);
 		Native.Zero((byte*)Memory, length);
 		if (pool == _D3DPOOL.D3DPOOL_DEFAULT)
@@ -864,14 +657,8 @@ public sealed unsafe class D3DBuffer : NativeObject
 		}
 	}
 
-	/// <summary>
-	/// Size 0 locks from the offset to the end. DISCARD and NOOVERWRITE are for dynamic buffers
-	/// only.
-	/// </summary>
-	internal int Lock(uint offset, uint size, void** data, uint flags)
+	internal int Lock(uint offset, void** data)
 	{
-		if (offset + size > Length || ((flags & 0x3000) != 0 && (Usage & Module1.D3DUSAGE_DYNAMIC) == 0))
-			return Module1.D3DERR_INVALIDCALL;
 		*data = (byte*)Memory + offset;
 		return Module1.D3D_OK;
 	}
@@ -895,7 +682,7 @@ public unsafe struct IDirect3DVertexBuffer9
 
 	public int Lock(uint offsetToLock, uint sizeToLock, void** data, uint flags)
 	{
-		return Self.Lock(offsetToLock, sizeToLock, data, flags);
+		return Self.Lock(offsetToLock, data);
 	}
 
 	public int Unlock()
@@ -915,7 +702,7 @@ public unsafe struct IDirect3DIndexBuffer9
 
 	public int Lock(uint offsetToLock, uint sizeToLock, void** data, uint flags)
 	{
-		return Self.Lock(offsetToLock, sizeToLock, data, flags);
+		return Self.Lock(offsetToLock, data);
 	}
 
 	public int Unlock()
@@ -924,29 +711,16 @@ public unsafe struct IDirect3DIndexBuffer9
 	}
 }
 
-public sealed class D3DVertexDeclaration : NativeObject
+/// <summary>
+/// A vertex declaration or a shader: nothing lies behind it.
+/// </summary>
+public sealed class D3DHandle : NativeObject
 {
-	internal _D3DVERTEXELEMENT9[] Elements;
-
-	internal D3DVertexDeclaration(_D3DVERTEXELEMENT9[] elements)
-	{
-		Elements = elements;
-	}
 }
 
 public struct IDirect3DVertexDeclaration9
 {
 	IntPtr handle;
-}
-
-public sealed class D3DShader : NativeObject
-{
-	internal uint Version;
-
-	internal D3DShader(uint version)
-	{
-		Version = version;
-	}
 }
 
 public struct IDirect3DVertexShader9

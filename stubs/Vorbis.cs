@@ -35,7 +35,6 @@ public struct vorbis_info
 {
 	public int version;
 	public int channels;
-	public long rate;
 }
 
 public static unsafe partial class Module1

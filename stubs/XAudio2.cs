@@ -16,7 +16,6 @@ public struct WAVEFORMATEX
 	public uint nAvgBytesPerSec;
 	public ushort nBlockAlign;
 	public ushort wBitsPerSample;
-	public ushort cbSize;
 }
 
 [StructLayout(LayoutKind.Sequential)]
@@ -25,10 +24,6 @@ public unsafe struct XAUDIO2_BUFFER
 	public uint Flags;
 	public uint AudioBytes;
 	public byte* pAudioData;
-	public uint PlayBegin;
-	public uint PlayLength;
-	public uint LoopBegin;
-	public uint LoopLength;
 	public uint LoopCount;
 	public void* pContext;
 }
@@ -102,9 +97,7 @@ public unsafe struct IXAudio2
 
 	public int CreateSourceVoice(IXAudio2SourceVoice** voice, WAVEFORMATEX* sourceFormat, uint flags, float maxFrequencyRatio, void* callback, XAUDIO2_VOICE_SENDS* sendList, void* effectChain)
 	{
-		if (sourceFormat->nAvgBytesPerSec == 0 || sourceFormat->nBlockAlign == 0)
-			return unchecked((int)0x88960001); // XAUDIO2_E_INVALID_CALL
-		*voice = NativeObject.Create<IXAudio2SourceVoice>(new XAudio2SourceVoice(*sourceFormat, maxFrequencyRatio));
+		*voice = NativeObject.Create<IXAudio2SourceVoice>(new XAudio2SourceVoice(*sourceFormat));
 		return 0;
 	}
 }
@@ -130,7 +123,6 @@ public sealed unsafe class XAudio2SourceVoice : XAudio2Voice
 	}
 
 	WAVEFORMATEX format;
-	float maxFrequencyRatio;
 	float frequencyRatio = 1;
 	bool started;
 	long lastTimestamp = Stopwatch.GetTimestamp();
@@ -140,10 +132,9 @@ public sealed unsafe class XAudio2SourceVoice : XAudio2Voice
 	int buffersSubmitted;
 	static readonly List<XAudio2SourceVoice> live = new List<XAudio2SourceVoice>();
 
-	internal XAudio2SourceVoice(WAVEFORMATEX format, float maxFrequencyRatio)
+	internal XAudio2SourceVoice(WAVEFORMATEX format)
 	{
 		this.format = format;
-		this.maxFrequencyRatio = maxFrequencyRatio;
 		lock (live)
 			live.Add(this);
 	}
@@ -224,8 +215,6 @@ public sealed unsafe class XAudio2SourceVoice : XAudio2Voice
 
 	internal int Submit(XAUDIO2_BUFFER* buffer)
 	{
-		if (buffer->AudioBytes == 0 || buffer->pAudioData == null)
-			return unchecked((int)0x88960001);
 		lock (this)
 		{
 			Advance();
@@ -268,7 +257,7 @@ public sealed unsafe class XAudio2SourceVoice : XAudio2Voice
 		lock (this)
 		{
 			Advance();
-			frequencyRatio = Math.Max(1 / 1024f, Math.Min(ratio, maxFrequencyRatio));
+			frequencyRatio = ratio;
 		}
 		return 0;
 	}

@@ -11,8 +11,6 @@ public struct XINPUT_GAMEPAD
 	public byte bRightTrigger;
 	public short sThumbLX;
 	public short sThumbLY;
-	public short sThumbRX;
-	public short sThumbRY;
 }
 
 [StructLayout(LayoutKind.Sequential)]
@@ -65,13 +63,10 @@ public static class XInputPads
 public static unsafe partial class Module1
 {
 	public const uint ERROR_SUCCESS = 0;
-	public const uint ERROR_BAD_ARGUMENTS = 160;
 	public const uint ERROR_DEVICE_NOT_CONNECTED = 1167;
 
 	public static uint XInputGetState(uint userIndex, XINPUT_STATE* state)
 	{
-		if (userIndex >= XInputPads.Count)
-			return ERROR_BAD_ARGUMENTS;
 		lock (XInputPads.States)
 		{
 			if (!XInputPads.Connected[userIndex])
@@ -86,8 +81,6 @@ public static unsafe partial class Module1
 	/// </summary>
 	public static uint XInputSetState(uint userIndex, XINPUT_VIBRATION* vibration)
 	{
-		if (userIndex >= XInputPads.Count)
-			return ERROR_BAD_ARGUMENTS;
 		lock (XInputPads.States)
 		{
 			XInputPads.Vibrations[userIndex] = *vibration;

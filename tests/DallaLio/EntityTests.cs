@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using DallaLio;
 using DallaLio.Game;
 using DallaLio.Game.Components;
 using DallaLio.Game.Enemies;
@@ -6,6 +7,7 @@ using DallaLio.Game.Entities;
 using DallaLio.Game.Weapons;
 using DallaLio.Link;
 using DallaLio.Utility;
+using Procyon.Tests.Procyon;
 using ProcyonPlatform.Math;
 using Xunit;
 using GameLevel = DallaLio.Game.Level.Level;
@@ -15,37 +17,11 @@ namespace Procyon.Tests.DallaLio
     /// <summary>
     /// Issue 6: the entity registry, the damage model, compound enemies and the lightning search.
     /// Level and Player are far too heavy to build here (device, content, controllers), so the
-    /// tests take them uninitialized and fill in only the members these paths read.
+    /// damage and lightning tests take them uninitialized and fill in only the members these
+    /// paths read.
     /// </summary>
     public class EntityTests
     {
-        /// <summary>
-        /// Hands out a fresh object of each asset type the enemy constructors load.
-        /// </summary>
-        class AssetLoader : ILoader
-        {
-            public void SetToCommon() { }
-            public void SetToLevel() { }
-            public void UnloadLevel() { }
-            public void Enqueue<T>(string filename) where T : class { }
-            public T Load<T>(string filename) where T : class { return Load<T>(filename, false); }
-            public T Load<T>(string filename, bool forceCommon) where T : class
-            {
-                if (typeof(T) == typeof(IRenderable)) return (T)(object)new Renderable();
-                return (T)FormatterServices.GetUninitializedObject(typeof(T));
-            }
-        }
-
-        class Renderable : IRenderable
-        {
-            public IRenderable Copy() { return new Renderable(); }
-            public Matrix Transform { get; set; }
-            public Vector4 Vector0 { get; set; }
-            public Vector4 Vector1 { get; set; }
-            public Vector4 Vector2 { get; set; }
-            public bool Visible { get; set; }
-        }
-
         class Part : ComponentEnemy
         {
             public int Ticks;
@@ -102,23 +78,29 @@ namespace Procyon.Tests.DallaLio
         [Fact]
         public void EntityManagerBuildsEntitiesByNameAndReusesPooledOnes()
         {
-            EntityManager.Initialize(null, new AssetLoader());
+            // Over the real program's renderer and loader and the generated Content.
+            using (new GameDriver())
+            {
+                IRenderer renderer = ProcyonContext.Renderer;
+                ILoader loader = ProcyonContext.Loader;
+                EntityManager.Initialize(renderer, loader);
 
-            Assert.IsType<Kamikase>(EntityManager.Create<object>("Kamikase", null, new AssetLoader()));
-            Assert.IsType<QuickTutorial>(EntityManager.Create<object>("QuickTutorial", null, new AssetLoader()));
-            var gate = EntityManager.Create<Gate>("Gate", null, null);
-            Assert.Equal(EntityType.Special, EntityManager.EntityClassification("Gate"));
-            Assert.False(EntityManager.IsPooled("Gate"));
-            // Level files store numbers as floats.
-            EntityManager.SetProperty(gate, "Timeout", 120f);
-            Assert.Equal(120, gate.Timeout);
+                Assert.IsType<Kamikase>(EntityManager.Create<object>("Kamikase", renderer, loader));
+                Assert.IsType<QuickTutorial>(EntityManager.Create<object>("QuickTutorial", renderer, loader));
+                var gate = EntityManager.Create<Gate>("Gate", null, null);
+                Assert.Equal(EntityType.Special, EntityManager.EntityClassification("Gate"));
+                Assert.False(EntityManager.IsPooled("Gate"));
+                // Level files store numbers as floats.
+                EntityManager.SetProperty(gate, "Timeout", 120f);
+                Assert.Equal(120, gate.Timeout);
 
-            Assert.True(EntityManager.IsPooled("Kamikase"));
-            var first = (IEnemy)EntityManager.GetPooled("Kamikase");
-            Assert.Equal("Kamikase", first.PoolName);
-            EntityManager.ReturnToPool(first.PoolName, first);
-            Assert.Same(first, EntityManager.GetPooled("Kamikase"));
-            Assert.NotSame(first, EntityManager.GetPooled("Kamikase"));
+                Assert.True(EntityManager.IsPooled("Kamikase"));
+                var first = (IEnemy)EntityManager.GetPooled("Kamikase");
+                Assert.Equal("Kamikase", first.PoolName);
+                EntityManager.ReturnToPool(first.PoolName, first);
+                Assert.Same(first, EntityManager.GetPooled("Kamikase"));
+                Assert.NotSame(first, EntityManager.GetPooled("Kamikase"));
+            }
         }
 
         [Fact]

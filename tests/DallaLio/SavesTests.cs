@@ -5,8 +5,8 @@ using DallaLio;
 using DallaLio.Assets;
 using DallaLio.Game;
 using DallaLio.Link;
+using Procyon.Tests.Procyon;
 using ProcyonPlatform;
-using ProcyonPlatform.Math;
 using RenmeFen.Graphics;
 using Xunit;
 
@@ -22,14 +22,27 @@ namespace Procyon.Tests.DallaLio
         const string PlayerFile = "PlayerSettings_SavesTests player";
 
         readonly byte[] gameSettingsBackup;
+        readonly byte[] highScoresBackup;
 
         public SavesTests()
         {
             gameSettingsBackup = ReadSave("GameSettings");
+            // The high-score tests start from empty tables, whatever an earlier run saved.
+            highScoresBackup = ReadSave("HighScores");
+            if (highScoresBackup != null)
+            {
+                SaveLocation.DeleteFile("HighScores");
+            }
+            HighScores.Load();
         }
 
         public void Dispose()
         {
+            if (highScoresBackup != null)
+            {
+                WriteSave("HighScores", highScoresBackup);
+            }
+            HighScores.Load();
             if (gameSettingsBackup != null)
             {
                 WriteSave("GameSettings", gameSettingsBackup);
@@ -168,35 +181,39 @@ namespace Procyon.Tests.DallaLio
         public void PlayerSettingsLoadWhatWasSavedAndTamperedFilesGiveDefaults()
         {
             PlayerSettingsManager.DeletePlayerSettings(PlayerName);
-            TestController controller = new TestController();
-            PlayerInfo player = new PlayerInfo(controller, PlayerName);
-            PlayerSettingsManager.LoadPlayerSettings(player, true);
+            // The program's keyboard controller, whose rumble flag loading sets.
+            using (new GameDriver())
+            {
+                IController controller = ProcyonContext.ControlManager.KeyboardController;
+                PlayerInfo player = new PlayerInfo(controller, PlayerName);
+                PlayerSettingsManager.LoadPlayerSettings(player, true);
 
-            PlayerSettings settings = PlayerSettingsManager.GetSettings(player);
-            settings.Rumble = false;
-            settings.UpKey = KeyMouseButton.W;
-            settings.UnlockedLevel = 4;
-            settings.LastMPDifficulty = DifficultyLevel.Hard;
-            PlayerSettingsManager.WritePlayerSettings(player);
+                PlayerSettings settings = PlayerSettingsManager.GetSettings(player);
+                settings.Rumble = false;
+                settings.UpKey = KeyMouseButton.W;
+                settings.UnlockedLevel = 4;
+                settings.LastMPDifficulty = DifficultyLevel.Hard;
+                PlayerSettingsManager.WritePlayerSettings(player);
 
-            PlayerSettingsManager.LoadPlayerSettings(player, true);
-            settings = PlayerSettingsManager.GetSettings(player);
-            Assert.False(settings.Rumble);
-            Assert.False(controller.ShouldRumble);
-            Assert.Equal(KeyMouseButton.W, settings.UpKey);
-            Assert.Equal(4, settings.UnlockedLevel);
-            Assert.Equal(DifficultyLevel.Hard, settings.LastMPDifficulty);
+                PlayerSettingsManager.LoadPlayerSettings(player, true);
+                settings = PlayerSettingsManager.GetSettings(player);
+                Assert.False(settings.Rumble);
+                Assert.False(controller.ShouldRumble);
+                Assert.Equal(KeyMouseButton.W, settings.UpKey);
+                Assert.Equal(4, settings.UnlockedLevel);
+                Assert.Equal(DifficultyLevel.Hard, settings.LastMPDifficulty);
 
-            byte[] data = ReadSave(PlayerFile);
-            data[data.Length / 2] ^= 0x55;
-            WriteSave(PlayerFile, data);
+                byte[] data = ReadSave(PlayerFile);
+                data[data.Length / 2] ^= 0x55;
+                WriteSave(PlayerFile, data);
 
-            PlayerSettingsManager.LoadPlayerSettings(player, true);
-            settings = PlayerSettingsManager.GetSettings(player);
-            PlayerSettings defaults = new PlayerSettings();
-            Assert.Equal(defaults.Rumble, settings.Rumble);
-            Assert.Equal(defaults.UpKey, settings.UpKey);
-            Assert.Equal(defaults.UnlockedLevel, settings.UnlockedLevel);
+                PlayerSettingsManager.LoadPlayerSettings(player, true);
+                settings = PlayerSettingsManager.GetSettings(player);
+                PlayerSettings defaults = new PlayerSettings();
+                Assert.Equal(defaults.Rumble, settings.Rumble);
+                Assert.Equal(defaults.UpKey, settings.UpKey);
+                Assert.Equal(defaults.UnlockedLevel, settings.UnlockedLevel);
+            }
         }
 
         [Fact]
@@ -221,47 +238,6 @@ namespace Procyon.Tests.DallaLio
             settings.SetDefaults();
             Assert.Equal(720, settings.DefaultWidth);
             Assert.Equal(1280, settings.DefaultHeight);
-        }
-
-        /// <summary>
-        /// Loading player settings sets the controller's rumble flag; nothing else is used.
-        /// </summary>
-        class TestController : IController
-        {
-            public bool ShouldRumble { get; set; }
-
-            public void SetPlayerData(Camera camera, Matrix viewProj, Vector3 position) { }
-            public void LockCursor(Matrix viewProj, Vector3 position) { }
-            public void Lock() { }
-            public void SetVibration(float leftMotor, float rightMotor) { }
-            public int? TryGetPressed() { return null; }
-            public IController GetLastMenuSelectController() { return this; }
-            public bool Disconnected { get { return false; } }
-            public bool IsGamepad { get { return false; } }
-            public bool AllowCursor { get { return false; } }
-            public bool ShouldPause { get { return false; } }
-            public bool HasInGameCursor { get { return false; } }
-            public float InGameCursorAlpha { get { return 0; } }
-            public Vector2 Movement { get { return Vector2.Zero; } }
-            public bool Pause { get { return false; } }
-            public bool FiringBeam { get { return false; } }
-            public bool FiringBullets { get { return false; } }
-            public bool Powerup { get { return false; } }
-            public bool FiringLightning { get { return false; } }
-            public bool Slow { get { return false; } }
-            public bool MenuUp { get { return false; } }
-            public bool MenuDown { get { return false; } }
-            public bool MenuLeft { get { return false; } }
-            public bool MenuRight { get { return false; } }
-            public bool MenuBack { get { return false; } }
-            public bool MenuBackNoBackspace { get { return false; } }
-            public bool MenuSelect { get { return false; } }
-            public bool MenuSelectNoSpace { get { return false; } }
-            public bool MenuEnd { get { return false; } }
-            public bool MenuHome { get { return false; } }
-            public bool MenuPageDown { get { return false; } }
-            public bool MenuPageUp { get { return false; } }
-            public bool MenuX { get { return false; } }
         }
     }
 }

@@ -1,7 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using DallaLio.Game;
 using DallaLio.Game.Components;
@@ -11,7 +7,6 @@ using DallaLio.Layers;
 using DallaLio.UI;
 using DallaLio.UI.Briefings;
 using DallaLio.UI.Menus;
-using DallaLio.Utility;
 using Procyon.Tests.Procyon;
 using Xunit;
 using Level = DallaLio.Game.Level.Level;
@@ -23,95 +18,21 @@ namespace Procyon.Tests.Jobs
     /// </summary>
     public class PlayJobTests
     {
-        const int Standard = 2;
-        const int Attrition = 4;
-
-        static bool Settled<T>() where T : MenuBase
-        {
-            var menu = LayerManager.Top() as T;
-            return menu != null && !menu.Transitioning;
-        }
-
-        static T Settle<T>(GameDriver d) where T : MenuBase
-        {
-            Assert.True(RunUntilClock(d, () => Settled<T>(), 5000), typeof(T).Name + " not reached: " + GameDriver.Stack());
-            return (T)LayerManager.Top();
-        }
-
-        /// <summary>
-        /// For screens that move by the clock rather than by frames (StartScreen, menu slides).
-        /// </summary>
-        static bool RunUntilClock(GameDriver d, Func<bool> condition, int ms)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.ElapsedMilliseconds < ms)
-            {
-                d.Frame();
-                Thread.Sleep(1);
-            }
-            return condition();
-        }
-
-        /// <summary>
-        /// Title → main menu → Start New Game → a new named player → the mode → stage 1 (Normal)
-        /// → Start Game, up to the loading screen. The player's saved settings play on the
-        /// keyboard alone (arrows, A bullets, S beam) and skip the first-flight tutorial.
-        /// </summary>
-        static void StartStage1(GameDriver d, int mode)
-        {
-            Assert.True(d.RunUntilTop<GameIntro>(), GameDriver.Stack());
-            d.Frames(10);
-            d.Press(Keys.Enter);
-            Assert.True(d.RunUntilTop<StartScreen>(600), GameDriver.Stack());
-            Layer start = LayerManager.Top();
-            var machine = typeof(StartScreen).GetField("machine", BindingFlags.NonPublic | BindingFlags.Instance);
-            Assert.True(RunUntilClock(d, () => ((StateMachine)machine.GetValue(start)).State == "Nothing", 2000));
-            d.Press(Keys.Enter);
-            Settle<Main>(d);
-            d.Press(Keys.Enter);
-            Settle<PlayerSelection>(d);
-            d.Press(Keys.Enter);
-            Settle<PlayerNameSelect>(d);
-            // Create New Player follows the name list when there is one.
-            d.Press(Keys.Down);
-            d.Press(Keys.Enter);
-            Settle<PlayerNameEdit>(d);
-            d.Type("Pl" + DateTime.Now.Ticks % 100000000);
-            d.Press(Keys.Enter);
-            Settle<PlayerSelection>(d);
-            PlayerSettings settings = PlayerSettingsManager.GetSettings(PlayerManager.Player1);
-            settings.MouseType = MouseType.None;
-            settings.RunTutorial = false;
-            PlayerSettingsManager.WritePlayerSettings(PlayerManager.Player1);
-            d.Press(Keys.Enter);
-            var modes = Settle<ModeSelect>(d);
-            for (int i = 0; i < 6 && modes.Selection != mode; i++)
-                d.Press(Keys.Down);
-            d.Press(Keys.Enter);
-            Assert.True(RunUntilClock(d, () => Settled<LevelSelect>() || Settled<DifficultySelect>(), 5000), GameDriver.Stack());
-            d.Press(Keys.Enter);
-            Assert.True(d.RunUntilTop<LoadingScreen>(), GameDriver.Stack());
-        }
-
-        static Level PlayStage1(GameDriver d, int mode)
-        {
-            StartStage1(d, mode);
-            Assert.True(RunUntilClock(d, () => Settled<BriefingSkipMenu>(), 10000), GameDriver.Stack());
-            d.Press(Keys.Enter);
-            Assert.True(d.RunUntilTop<LevelStartup>(300), GameDriver.Stack());
-            return LayerManager.GetEntry<GameLayer>(0).Level;
-        }
-
         [Fact]
         public void LoadingScreenBriefsTheStageAndContinueSkipsToTheLevel()
         {
             using (var d = new GameDriver())
             {
-                StartStage1(d, Standard);
+                d.ToMainMenu();
+                d.JoinAsNewPlayer("Pl");
+                GameDriver.KeyboardPlayerWithoutTutorial();
+                d.BeginMode("Standard Mode");
+                d.Press(Keys.Enter);
+                Assert.True(d.RunUntilTop<LoadingScreen>(), GameDriver.Stack());
                 Assert.Equal("Level1Briefing > LoadingScreen", GameDriver.Stack());
                 var briefing = LayerManager.GetEntry<Level1Briefing>(0);
 
-                Assert.True(RunUntilClock(d, () => Settled<BriefingSkipMenu>(), 10000), GameDriver.Stack());
+                Assert.True(d.RunUntilClock(GameDriver.Settled<BriefingSkipMenu>, 10000), GameDriver.Stack());
                 Assert.False(briefing.Done);
                 d.Press(Keys.Enter);
 
@@ -119,7 +40,7 @@ namespace Procyon.Tests.Jobs
                 Assert.True(d.RunUntilTop<LevelStartup>(300), GameDriver.Stack());
                 Assert.True(briefing.Done);
                 Assert.Equal("GameLayer > MainHud > LevelStartup", GameDriver.Stack());
-                Level level = LayerManager.GetEntry<GameLayer>(0).Level;
+                Level level = GameDriver.CurrentLevel;
                 Assert.Equal("Procyon's First Flight", level.Name);
                 Assert.Equal(LivesMode.Normal, level.LivesMode);
             }
@@ -130,10 +51,7 @@ namespace Procyon.Tests.Jobs
         {
             using (var d = new GameDriver())
             {
-                Level level = PlayStage1(d, Standard);
-                Player ship = level.Players[0];
-                // The ship flies in under the stage card.
-                Assert.True(d.RunUntil(() => !(LayerManager.Top() is LevelStartup), 600), GameDriver.Stack());
+                Player ship = d.StartNewKeyboardGame("Standard Mode").Players[0];
 
                 float x = ship.Position.X, y = ship.Position.Y;
                 d.KeyDown(Keys.Right);
@@ -161,7 +79,7 @@ namespace Procyon.Tests.Jobs
             using (var d = new GameDriver())
             {
                 // The ship sits still under fire.
-                Level level = PlayStage1(d, Standard);
+                Level level = d.StartNewKeyboardGame("Standard Mode");
                 Assert.Equal(5, level.Lives1);
                 Assert.True(d.RunUntil(() => level.Lives1 < 5, 5000), GameDriver.Stack());
                 Assert.Equal(4, level.Lives1);
@@ -169,61 +87,58 @@ namespace Procyon.Tests.Jobs
                 Assert.Equal(0, level.Lives1);
 
                 // The middle button: Retry Level.
-                Settle<GameOverScreen>(d);
+                d.Settle<GameOverScreen>();
                 d.Press(Keys.Enter);
                 Assert.True(d.RunUntilTop<LevelStartup>(3000), GameDriver.Stack());
                 Assert.Equal("GameLayer > MainHud > LevelStartup", GameDriver.Stack());
-                Level retry = LayerManager.GetEntry<GameLayer>(0).Level;
+                Level retry = GameDriver.CurrentLevel;
                 Assert.NotSame(level, retry);
                 Assert.Equal(1, retry.LevelIndex);
                 Assert.Equal(5, retry.Lives1);
             }
         }
 
+        /// <summary>
+        /// Attrition leads through the difficulty select to stage 1, whose boss fight ends in the
+        /// level-end screen; its Continue starts stage 2 with the run's lives and score.
+        /// </summary>
         [Fact]
         public void AttritionContinuesToTheNextStageWithALifeMoreAndTheScore()
         {
             using (var d = new GameDriver())
             {
-                Level level = PlayStage1(d, Attrition);
-                var live = (OrderlessList<IEnemy>)typeof(Level).GetField("liveEnemies", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(level);
-                Player ship = level.Players[0];
-                // Bullets held; once the boss is up, the ship keeps in line with it, as invulnerable
-                // as after a respawn (no points then), so the fight can't end in a game over.
-                d.KeyDown(Keys.A);
-                Keys held = Keys.None;
-                for (int f = 0; f < 20000 && !(LayerManager.Top() is LevelEndScreen); f++)
+                d.ToMainMenu();
+                d.JoinAsNewPlayer("Pl");
+                GameDriver.KeyboardPlayerWithoutTutorial();
+                d.BeginMode("Attrition Mode");
+                d.Settle<DifficultySelect>();
+                d.Press(Keys.Left);
+                d.Press(Keys.Left);
+                d.Press(Keys.Enter);
+                Level level = d.SkipToPlay();
+                Assert.Equal(1, level.LevelIndex);
+                Assert.Equal(DifficultyLevel.Easy, level.Difficulty);
+                Assert.Equal(LivesMode.Attrition, level.LivesMode);
+
+                ComponentEnemy boss = null;
+                bool bossHudShown = false;
+                d.PlayToLevelEnd(level, "Boss1", live =>
                 {
-                    d.Frame();
-                    Keys want = Keys.None;
-                    for (int i = 0; i < live.Length; i++)
-                    {
-                        var boss = live[i] as Boss1;
-                        if (boss != null)
-                        {
-                            ship.Invulnerable = true;
-                            float dy = boss.GetFirstComponent<Positionable>().Position.Y - ship.Position.Y;
-                            want = dy > 0.5f ? Keys.Up : dy < -0.5f ? Keys.Down : Keys.None;
-                        }
-                    }
-                    if (want != held)
-                    {
-                        if (held != Keys.None) d.KeyUp(held);
-                        if (want != Keys.None) d.KeyDown(want);
-                        held = want;
-                    }
-                }
-                d.KeyUp(Keys.A);
-                if (held != Keys.None) d.KeyUp(held);
-                Assert.True(LayerManager.Top() is LevelEndScreen, GameDriver.Stack());
+                    boss = live ?? boss;
+                    bossHudShown |= live != null && LayerManager.Contains(typeof(BossHud));
+                });
+                Assert.IsType<Boss1>(boss);
+                // Killed: its damage model took it to zero.
+                Assert.True(boss.Killed);
+                Assert.True(bossHudShown);
                 int lives = level.Lives1;
-                long score = ship.Score;
+                long score = level.Players[0].Score;
                 Assert.True(score > 0);
 
-                Settle<LevelEndScreen>(d);
+                d.Settle<LevelEndScreen>();
                 d.Press(Keys.Enter);
                 Assert.True(d.RunUntilTop<LevelStartup>(3000), GameDriver.Stack());
-                Level next = LayerManager.GetEntry<GameLayer>(0).Level;
+                Level next = GameDriver.CurrentLevel;
                 Assert.Equal(2, next.LevelIndex);
                 Assert.Equal(lives + 1, next.Lives1);
                 Assert.Equal(score, next.Players[0].Score);

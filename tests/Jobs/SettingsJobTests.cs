@@ -7,7 +7,6 @@ using DallaLio;
 using DallaLio.Assets;
 using DallaLio.Game;
 using DallaLio.Game.Entities;
-using DallaLio.Layers;
 using DallaLio.UI;
 using DallaLio.UI.Menus;
 using Procyon.Tests.Procyon;
@@ -23,65 +22,16 @@ namespace Procyon.Tests.Jobs
     /// </summary>
     public class SettingsJobTests
     {
-        static bool Settled<T>() where T : MenuBase
-        {
-            var menu = LayerManager.Top() as T;
-            return menu != null && !menu.Transitioning;
-        }
-
-        /// <summary>
-        /// Some screens time their slides on the wall clock, so frames run for up to 5 s of it.
-        /// </summary>
-        static bool Until(GameDriver d, Func<bool> condition, int ms = 5000)
-        {
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < ms)
-            {
-                if (d.RunUntil(condition, 20))
-                    return true;
-                System.Threading.Thread.Sleep(1);
-            }
-            return false;
-        }
-
-        static T Settle<T>(GameDriver d) where T : MenuBase
-        {
-            Assert.True(Until(d, () => Settled<T>()), typeof(T).Name + " not reached: " + GameDriver.Stack());
-            return (T)LayerManager.Top();
-        }
-
-        /// <summary>
-        /// Intro skipped, title, main menu.
-        /// </summary>
-        static void ToMainMenu(GameDriver d)
-        {
-            Assert.True(d.RunUntilTop<GameIntro>(), GameDriver.Stack());
-            d.Frames(10);
-            d.Press(Keys.Enter);
-            Assert.True(d.RunUntilTop<StartScreen>(600), GameDriver.Stack());
-            // The title slides in over 200 ms of wall time from its first frame, and takes no key
-            // before.
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < 500)
-                d.RunUntil(() => false, 10);
-            d.Press(Keys.Enter);
-            Settle<Main>(d);
-        }
-
         /// <summary>
         /// Main menu, Help &amp; Options, Settings.
         /// </summary>
         static void ToSettings(GameDriver d)
         {
-            ToMainMenu(d);
-            d.Press(Keys.Down);
-            d.Press(Keys.Down);
-            d.Press(Keys.Enter);
-            Settle<HelpOptions>(d);
-            d.Press(Keys.Down);
-            d.Press(Keys.Down);
-            d.Press(Keys.Enter);
-            Settle<SettingsWindows>(d);
+            d.ToMainMenu();
+            d.ChooseMenuItem("Help & Options");
+            d.Settle<HelpOptions>();
+            d.ChooseMenuItem("Settings");
+            d.Settle<SettingsWindows>();
         }
 
         /// <summary>
@@ -152,34 +102,32 @@ namespace Procyon.Tests.Jobs
             using (var d = new GameDriver())
             {
                 ToSettings(d);
-                d.Press(Keys.Down);
-                d.Press(Keys.Enter);
-                Settle<Settings>(d);
+                d.ChooseMenuItem("Audio Settings");
+                d.Settle<Settings>();
                 d.Press(Keys.Left);
                 d.Press(Keys.Down);
                 d.Press(Keys.Right);
                 // Heard at once, before Accept.
-                Assert.True(Until(d, () => MixesAt(0.4f, 0.6f)));
+                Assert.True(d.RunUntilClock(() => MixesAt(0.4f, 0.6f)));
                 d.Press(Keys.Enter);
-                Settle<SettingsWindows>(d);
+                d.Settle<SettingsWindows>();
             }
 
             using (var d = new GameDriver())
             {
                 Assert.Equal(40, GameSettings.SoundVolume);
                 Assert.Equal(60, GameSettings.MusicVolume);
-                Assert.True(Until(d, () => MixesAt(0.4f, 0.6f)));
+                Assert.True(d.RunUntilClock(() => MixesAt(0.4f, 0.6f)));
 
                 ToSettings(d);
-                d.Press(Keys.Down);
-                d.Press(Keys.Enter);
-                Settle<Settings>(d);
+                d.ChooseMenuItem("Audio Settings");
+                d.Settle<Settings>();
                 d.Press(Keys.Left);
-                Assert.True(Until(d, () => MixesAt(0.3f, 0.6f)));
+                Assert.True(d.RunUntilClock(() => MixesAt(0.3f, 0.6f)));
                 d.Press(Keys.Escape);
-                Settle<SettingsWindows>(d);
+                d.Settle<SettingsWindows>();
                 Assert.Equal(40, GameSettings.SoundVolume);
-                Assert.True(Until(d, () => MixesAt(0.4f, 0.6f)));
+                Assert.True(d.RunUntilClock(() => MixesAt(0.4f, 0.6f)));
             }
         }
 
@@ -193,10 +141,8 @@ namespace Procyon.Tests.Jobs
                 using (var d = new GameDriver())
                 {
                     ToSettings(d);
-                    d.Press(Keys.Down);
-                    d.Press(Keys.Down);
-                    d.Press(Keys.Enter);
-                    Settle<GraphicsSettingsMenu>(d);
+                    d.ChooseMenuItem("Graphics Settings");
+                    d.Settle<GraphicsSettingsMenu>();
                     // Fullscreen -> No; Adapter and Display Size are then skipped.
                     d.Press(Keys.Down);
                     d.Press(Keys.Left);
@@ -214,7 +160,7 @@ namespace Procyon.Tests.Jobs
                     Assert.Equal(d.Window.ClientWidth, device.BackBufferWidth);
                     Assert.Equal(d.Window.ClientHeight, device.BackBufferHeight);
                     d.Press(Keys.Escape);
-                    Settle<SettingsWindows>(d);
+                    d.Settle<SettingsWindows>();
                 }
 
                 using (var d = new GameDriver())
@@ -271,63 +217,46 @@ namespace Procyon.Tests.Jobs
         [Fact]
         public void AReboundBulletKeyIsSavedAndFiresInALevelWhereTheOldOneNoLongerDoes()
         {
-            string name = "Keys" + DateTime.Now.Ticks % 100000000;
+            string name = GameDriver.NewPlayerName("Keys");
             using (var d = new GameDriver())
             {
                 ToSettings(d);
                 // Input Settings signs the keyboard in first.
-                d.Press(Keys.Enter);
-                Settle<PlayerNameSelect>(d);
-                d.Press(Keys.Down);
-                d.Press(Keys.Enter);
-                Settle<PlayerNameEdit>(d);
-                d.Type(name);
-                d.Press(Keys.Enter);
-                Settle<InputSettingsMenu>(d);
-                d.Press(Keys.Down);
-                d.Press(Keys.Down);
-                d.Press(Keys.Enter);
-                var keys = Settle<KeySettingsMenu>(d);
+                d.ChooseMenuItem("Input Settings");
+                d.CreatePlayer(name);
+                d.Settle<InputSettingsMenu>();
+                d.ChooseMenuItem("Key Assignments");
+                var keys = d.Settle<KeySettingsMenu>();
                 // With the mouse in use, Bullet heads the list (bound to the left button).
                 Assert.Equal(KeyMouseButton.LeftMouse, PlayerSettingsManager.GetSettings(PlayerManager.Player1).BulletKey);
                 d.Press(Keys.Enter);
-                Settle<KeySelectBox>(d);
+                d.Settle<KeySelectBox>();
                 // It listens from its first tick with no key held.
                 d.Frames(2);
                 d.Press(Keys.D);
-                Settle<KeySettingsMenu>(d);
+                d.Settle<KeySettingsMenu>();
                 ClickAccept(d, keys);
-                Settle<InputSettingsMenu>(d);
+                d.Settle<InputSettingsMenu>();
             }
 
             // A restart reads the player's file when the player is chosen for a game.
             using (var d = new GameDriver())
             {
-                ToMainMenu(d);
+                d.ToMainMenu();
+                d.ChooseMenuItem("Start New Game");
+                d.Settle<PlayerSelection>();
                 d.Press(Keys.Enter);
-                Settle<PlayerSelection>(d);
-                d.Press(Keys.Enter);
-                Settle<PlayerNameSelect>(d);
+                d.Settle<PlayerNameSelect>();
                 var names = new System.Collections.Generic.List<string>(GameSettings.PlayerNames);
                 int step = names.IndexOf(name) - System.Math.Max(0, names.IndexOf(GameSettings.LastPlayer1));
                 for (int i = 0; i < System.Math.Abs(step); i++)
                     d.Press(step > 0 ? Keys.Right : Keys.Left);
                 d.Press(Keys.Enter);
-                Settle<PlayerSelection>(d);
+                d.Settle<PlayerSelection>();
                 Assert.Equal(name, PlayerManager.Player1.Gamertag);
+                d.BeginMode("Standard Mode");
                 d.Press(Keys.Enter);
-                var modes = Settle<ModeSelect>(d);
-                // Standard Mode follows the title and the description panel.
-                for (int i = 0; i < 6 && modes.Selection != 2; i++)
-                    d.Press(Keys.Down);
-                d.Press(Keys.Enter);
-                Settle<LevelSelect>(d);
-                d.Press(Keys.Enter);
-                Assert.True(Until(d, () => Settled<BriefingSkipMenu>(), 10000), GameDriver.Stack());
-                d.Press(Keys.Enter);
-                Assert.True(d.RunUntilTop<LevelStartup>(300), GameDriver.Stack());
-                Player ship = LayerManager.GetEntry<GameLayer>(0).Level.Players[0];
-                Assert.True(d.RunUntil(() => !(LayerManager.Top() is LevelStartup), 600), GameDriver.Stack());
+                Player ship = d.SkipToPlay().Players[0];
 
                 d.KeyDown(Keys.D);
                 Assert.True(d.RunUntil(() => ship.Statistics.BulletsFired > 0, 30));

@@ -55,6 +55,9 @@ namespace Procyon.Audio
 		public void Dispose()
 		{
 			updateThread.Abort();
+			// The abort lands only once the worker is back from native decoding, so it is waited
+			// for before the songs it streams are freed.
+			updateThread.Join();
 			subsystem.Dispose();
 			subsystem = null;
 

@@ -255,11 +255,6 @@ namespace DallaLio.Math
             return a.X * b.X + a.Y * b.Y + a.Z * b.Z;
         }
 
-        private static Vector3 Cross(Vector3 a, Vector3 b)
-        {
-            return new Vector3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
-        }
-
         /// <summary>
         /// Squared distance from value to the interval center - extent .. center + extent.
         /// </summary>
@@ -307,7 +302,7 @@ namespace DallaLio.Math
             t = 1;
             Vector3 edge1 = v1 - v0;
             Vector3 edge2 = v2 - v0;
-            Vector3 p = Cross(direction, edge2);
+            Vector3 p = Vector3.Cross(direction, edge2);
             float determinant = Dot(edge1, p);
             if (determinant == 0)
             {
@@ -322,7 +317,7 @@ namespace DallaLio.Math
                 return false;
             }
 
-            Vector3 q = Cross(s, edge1);
+            Vector3 q = Vector3.Cross(s, edge1);
             float v = Dot(direction, q) * inverse;
             if (v < 0 || u + v > 1)
             {

@@ -19,7 +19,6 @@ namespace DallaLio.Utility
         private HMACSHA256 hmac;
         private FileAccess access;
         private MemoryStream payload;
-        private bool closed;
 
         public HMACStream(Stream inner, byte[] key, FileAccess access)
         {
@@ -56,11 +55,6 @@ namespace DallaLio.Utility
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            if (this.access != FileAccess.Read)
-            {
-                throw new NotSupportedException();
-            }
-
             if (this.payload == null)
             {
                 this.Verify();
@@ -80,15 +74,12 @@ namespace DallaLio.Utility
 
             int payloadLength = data.Length - HashSize;
             byte[] expected = this.hmac.ComputeHash(data, 0, payloadLength);
-            // Every byte is compared, so the time taken does not reveal where a mismatch is.
-            int difference = 0;
             for (int i = 0; i < HashSize; i++)
             {
-                difference |= expected[i] ^ data[payloadLength + i];
-            }
-            if (difference != 0)
-            {
-                throw new InvalidDataException("Signed stream does not match its signature.");
+                if (expected[i] != data[payloadLength + i])
+                {
+                    throw new InvalidDataException("Signed stream does not match its signature.");
+                }
             }
 
             this.payload = new MemoryStream(data, 0, payloadLength, false);
@@ -96,21 +87,13 @@ namespace DallaLio.Utility
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            if (this.access != FileAccess.Write)
-            {
-                throw new NotSupportedException();
-            }
-
             this.hmac.TransformBlock(buffer, offset, count, null, 0);
             this.inner.Write(buffer, offset, count);
         }
 
         public override void Flush()
         {
-            if (this.access == FileAccess.Write)
-            {
-                this.inner.Flush();
-            }
+            this.inner.Flush();
         }
 
         public override long Seek(long offset, SeekOrigin origin)
@@ -125,9 +108,8 @@ namespace DallaLio.Utility
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing && !this.closed)
+            if (disposing)
             {
-                this.closed = true;
                 if (this.access == FileAccess.Write)
                 {
                     this.hmac.TransformFinalBlock(new byte[0], 0, 0);

@@ -199,8 +199,10 @@ namespace RenmeFen.Audio
 			this.voice->FlushSourceBuffers();
 			if (*(int*)this.reader != 0)
 			{
-				Module1.ov_clear(this.File);
+				// Marked closed first: the audio thread may be aborted as ov_clear returns, and
+				// the file must not be cleared a second time on disposal.
 				*(int*)this.reader = 0;
+				Module1.ov_clear(this.File);
 			}
 			this.playing = false;
 			this.paused = false;

@@ -50,25 +50,14 @@ namespace RenmeFen.Graphics
 		public unsafe void SetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount, SetDataOptions options)
 			where T : struct
 		{
-			int elementSize = Marshal.SizeOf(typeof(T));
-			int byteCount = elementSize * elementCount;
-			GCHandle handle = GCHandle.Alloc(data, GCHandleType.Pinned);
-			try
+			int byteCount = VertexBuffer.CopyElements(data, startIndex, elementCount, this.data, offsetInBytes);
+			if (byteCount != 0)
 			{
-				byte * source = (byte *) handle.AddrOfPinnedObject() + startIndex * elementSize;
-				Marshal.Copy((IntPtr)source, this.data, offsetInBytes, byteCount);
-				if (byteCount != 0)
-				{
-					void * dest;
-					if (ib->Lock((uint)offsetInBytes, (uint)byteCount, &dest, dynamic ? (uint)options : 0) < 0)
-						throw new InvalidOperationException("Could not lock index buffer");
-					Buffer.MemoryCopy(source, dest, byteCount, byteCount);
-					ib->Unlock();
-				}
-			}
-			finally
-			{
-				handle.Free();
+				void * dest;
+				if (ib->Lock((uint)offsetInBytes, (uint)byteCount, &dest, dynamic ? (uint)options : 0) < 0)
+					throw new InvalidOperationException("Could not lock index buffer");
+				Marshal.Copy(this.data, offsetInBytes, (IntPtr)dest, byteCount);
+				ib->Unlock();
 			}
 			isContentLost = false;
 		}

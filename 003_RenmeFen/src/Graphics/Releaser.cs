@@ -13,16 +13,9 @@ namespace RenmeFen.Graphics
             this.obj = obj;
         }
 
-        /// <summary>
-        /// Drops the held reference; the pointer is cleared so a second call does nothing.
-        /// </summary>
         public unsafe void Release()
         {
-            if (obj != null)
-            {
-                obj->Release();
-                obj = null;
-            }
+            obj->Release();
         }
     }
 }

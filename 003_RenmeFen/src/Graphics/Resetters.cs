@@ -1,105 +1,70 @@
+using System;
+
 namespace RenmeFen.Graphics
 {
 	/// <summary>
-	/// Passes a device reset on to a texture (or render target).
+	/// Passes a device reset on to the object that registered it (a texture or render target, a
+	/// buffer or a shader).
 	/// </summary>
-	internal class TextureResetter : Resettable
+	internal class Resetter : Resettable
 	{
-		Texture texture;
+		Action<bool> preReset;
+		Action postReset;
 
+		protected Resetter(Action<bool> preReset, Action postReset)
+		{
+			this.preReset = preReset;
+			this.postReset = postReset;
+		}
+
+		public override void PreReset(bool fullRebuild)
+		{
+			preReset(fullRebuild);
+		}
+
+		public override void PostReset()
+		{
+			postReset();
+		}
+	}
+
+	internal class TextureResetter : Resetter
+	{
 		public TextureResetter(Texture texture)
+			: base(texture.PreReset, texture.PostReset)
 		{
-			this.texture = texture;
-		}
-
-		public override void PreReset(bool fullRebuild)
-		{
-			texture.PreReset(fullRebuild);
-		}
-
-		public override void PostReset()
-		{
-			texture.PostReset();
 		}
 	}
 
-	internal class VertexBufferResetter : Resettable
+	internal class VertexBufferResetter : Resetter
 	{
-		VertexBuffer buffer;
-
 		public VertexBufferResetter(VertexBuffer buffer)
+			: base(buffer.PreReset, buffer.PostReset)
 		{
-			this.buffer = buffer;
-		}
-
-		public override void PreReset(bool fullRebuild)
-		{
-			buffer.PreReset(fullRebuild);
-		}
-
-		public override void PostReset()
-		{
-			buffer.PostReset();
 		}
 	}
 
-	internal class IndexBufferResetter : Resettable
+	internal class IndexBufferResetter : Resetter
 	{
-		IndexBuffer buffer;
-
 		public IndexBufferResetter(IndexBuffer buffer)
+			: base(buffer.PreReset, buffer.PostReset)
 		{
-			this.buffer = buffer;
-		}
-
-		public override void PreReset(bool fullRebuild)
-		{
-			buffer.PreReset(fullRebuild);
-		}
-
-		public override void PostReset()
-		{
-			buffer.PostReset();
 		}
 	}
 
-	internal class VertexShaderResetter : Resettable
+	internal class VertexShaderResetter : Resetter
 	{
-		VertexShader shader;
-
 		public VertexShaderResetter(VertexShader shader)
+			: base(shader.PreReset, shader.PostReset)
 		{
-			this.shader = shader;
-		}
-
-		public override void PreReset(bool fullRebuild)
-		{
-			shader.PreReset(fullRebuild);
-		}
-
-		public override void PostReset()
-		{
-			shader.PostReset();
 		}
 	}
 
-	internal class PixelShaderResetter : Resettable
+	internal class PixelShaderResetter : Resetter
 	{
-		PixelShader shader;
-
 		public PixelShaderResetter(PixelShader shader)
+			: base(shader.PreReset, shader.PostReset)
 		{
-			this.shader = shader;
-		}
-
-		public override void PreReset(bool fullRebuild)
-		{
-			shader.PreReset(fullRebuild);
-		}
-
-		public override void PostReset()
-		{
-			shader.PostReset();
 		}
 	}
 }

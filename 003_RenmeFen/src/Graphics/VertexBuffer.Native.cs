@@ -52,27 +52,36 @@ namespace RenmeFen.Graphics
 		public unsafe void SetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount, SetDataOptions options)
 			where T : struct
 		{
+			int byteCount = VertexBuffer.CopyElements(data, startIndex, elementCount, this.data, offsetInBytes);
+			if (byteCount != 0)
+			{
+				void * dest;
+				if (vb->Lock((uint)offsetInBytes, (uint)byteCount, &dest, dynamic ? (uint)options : 0) < 0)
+					throw new InvalidOperationException("Could not lock vertex buffer");
+				Marshal.Copy(this.data, offsetInBytes, (IntPtr)dest, byteCount);
+				vb->Unlock();
+			}
+			isContentLost = false;
+		}
+
+		/// <summary>
+		/// Copies elementCount elements of source, from startIndex on, into dest at destOffset;
+		/// returns the bytes copied. Shared with IndexBuffer.SetData.
+		/// </summary>
+		internal static int CopyElements<T>(T[] source, int startIndex, int elementCount, byte[] dest, int destOffset)
+			where T : struct
+		{
 			int elementSize = Marshal.SizeOf(typeof(T));
-			int byteCount = elementSize * elementCount;
-			GCHandle handle = GCHandle.Alloc(data, GCHandleType.Pinned);
+			GCHandle handle = GCHandle.Alloc(source, GCHandleType.Pinned);
 			try
 			{
-				byte * source = (byte *) handle.AddrOfPinnedObject() + startIndex * elementSize;
-				Marshal.Copy((IntPtr)source, this.data, offsetInBytes, byteCount);
-				if (byteCount != 0)
-				{
-					void * dest;
-					if (vb->Lock((uint)offsetInBytes, (uint)byteCount, &dest, dynamic ? (uint)options : 0) < 0)
-						throw new InvalidOperationException("Could not lock vertex buffer");
-					Buffer.MemoryCopy(source, dest, byteCount, byteCount);
-					vb->Unlock();
-				}
+				Marshal.Copy(handle.AddrOfPinnedObject() + startIndex * elementSize, dest, destOffset, elementSize * elementCount);
 			}
 			finally
 			{
 				handle.Free();
 			}
-			isContentLost = false;
+			return elementSize * elementCount;
 		}
 	}
 }
