@@ -81,11 +81,12 @@ namespace RenmeFen
 
 		/// <summary>
 		/// True while keyboard focus is in the window. Under X without a window manager the form is
-		/// never reported as the active form, but it does hold the focus.
+		/// never reported as the active form, and Mono's ContainsFocus stays true once the focus has
+		/// moved to another X window; the form's own focus follows it both ways.
 		/// </summary>
 		public bool HasFocus
 		{
-			get { return !closed && form.ContainsFocus; }
+			get { return !closed && form.Focused; }
 		}
 
 		internal IntPtr Handle

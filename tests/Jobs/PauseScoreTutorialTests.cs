@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using DallaLio.Assets;
 using DallaLio.Game;
@@ -106,6 +108,58 @@ namespace Procyon.Tests.Jobs
                 Assert.False(LayerManager.Contains(typeof(GameLayer)), GameDriver.Stack());
             }
         }
+
+        [Fact]
+        public void LosingTheWindowFocusOpensThePauseMenu()
+        {
+            using (var d = new GameDriver())
+            {
+                var level = d.StartNewKeyboardGame("Standard Mode");
+                IntPtr display = XOpenDisplay(IntPtr.Zero);
+                try
+                {
+                    // The X focus on the game window, as a click or a window manager gives it.
+                    Focus(display, d.Window.form.Handle);
+                    d.Frames(30);
+                    Assert.True(level.CanPause && LayerManager.Top() is MainHud, GameDriver.Stack());
+
+                    // The focus moves to another X client's window.
+                    IntPtr other = XCreateSimpleWindow(display, XDefaultRootWindow(display), 0, 0, 100, 100, 0, UIntPtr.Zero, UIntPtr.Zero);
+                    XMapWindow(display, other);
+                    XSync(display, false);
+                    Focus(display, other);
+                    Assert.True(d.RunUntil(PauseMenuUp), GameDriver.Stack());
+
+                    // Back on the game window, Return to Game resumes the level.
+                    Focus(display, d.Window.form.Handle);
+                    d.Press(Keys.Escape);
+                    Assert.True(d.RunUntil(() => LayerManager.Top() is MainHud), GameDriver.Stack());
+                    var pos = level.Players[0].Position;
+                    d.KeyDown(Keys.Up);
+                    d.Frames(30);
+                    d.KeyUp(Keys.Up);
+                    Assert.NotEqual(pos, level.Players[0].Position);
+                }
+                finally
+                {
+                    XCloseDisplay(display);
+                }
+            }
+        }
+
+        static void Focus(IntPtr display, IntPtr window)
+        {
+            XSetInputFocus(display, window, 1, IntPtr.Zero);
+            XSync(display, false);
+        }
+
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+        [DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr display);
+        [DllImport("libX11.so.6")] static extern IntPtr XCreateSimpleWindow(IntPtr display, IntPtr parent, int x, int y, uint width, uint height, uint borderWidth, UIntPtr border, UIntPtr background);
+        [DllImport("libX11.so.6")] static extern int XMapWindow(IntPtr display, IntPtr window);
+        [DllImport("libX11.so.6")] static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
+        [DllImport("libX11.so.6")] static extern int XSync(IntPtr display, bool discard);
 
         [Fact]
         public void HighScoreRegisteredAndListed()
