@@ -201,6 +201,9 @@ namespace Procyon.Tests.Jobs
             using (var d = new GameDriver())
             {
                 Assert.True(d.RunUntilTop<GameIntro>(), GameDriver.Stack());
+                // Every effect named a second time, as when two cues share a sound file, still loads.
+                var again = new global::Procyon.Audio.SoundEffects();
+                Assert.True(RunUntilAudio(d, again.AllLoaded), "effects named twice never load");
                 Assert.True(d.PressUntil(Keys.Enter, () => LayerManager.Top() is StartScreen), GameDriver.Stack());
                 var theme = Streaming();
                 Assert.NotNull(theme);

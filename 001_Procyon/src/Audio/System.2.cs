@@ -154,6 +154,10 @@ namespace Procyon.Audio
 
 			foreach (var item in soundsBeingLoaded)
 			{
+				if (soundEffects.ContainsKey(item.name))
+				{
+					continue;
+				}
 				OggSound os = new OggSound(item.name, item.looped);
 				soundEffects.Add(item.name, os);
 			}
