@@ -138,11 +138,11 @@ namespace Procyon.Audio
 				nextSong.LoopEnd = loopEnd;
 			}
 			BasicVoice v = null;
-			// The outgoing song is handed to the subsystem with the fade-out time before the new
+			// The outgoing song's voice is kept so it fades out below before the new
 			// song replaces it.
 			if (currentSong != null)
 			{
-				v = musicSubsystem.PlaySound(currentSong, fadeOut);
+				v = voice;
 			}
 			currentSong = nextSong;
 
