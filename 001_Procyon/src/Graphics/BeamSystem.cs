@@ -39,9 +39,9 @@ namespace Procyon.Graphics {
             Reset();
 
             // Each beam is a strip of (BeamSubdivisions + 1) vertex pairs plus a duplicated pair
-            // at each end for rounded caps: (32 + 2) * 2 + 4 = 72 vertices.
-            verticesPerBeam = ((BeamSubdivisions + 2) * 2) + 4;
-            // A strip of n vertices forms n - 2 triangles of 3 indices each: (72 - 2) * 3 = 210
+            // at each end for rounded caps: (32 + 1) * 2 + 4 = 70 vertices.
+            verticesPerBeam = ((BeamSubdivisions + 1) * 2) + 4;
+            // A strip of n vertices forms n - 2 triangles of 3 indices each: (70 - 2) * 3 = 204
             // indices per beam.
             indicesPerBeam = ((verticesPerBeam - 2) * 3);
 
@@ -51,8 +51,8 @@ namespace Procyon.Graphics {
                 for (int j = 0; j <= BeamSubdivisions; j++) {
                     float t = j / (float)BeamSubdivisions;
 
-                    // Pairs fill slots 2 through 67; slots 0-1 and 70-71 are the cap pairs copied
-                    // below, and slots 68-69 stay default-valued.
+                    // Pairs fill slots 2 through 67; slots 0-1 and 68-69 are the cap pairs copied
+                    // below.
                     verts[i * verticesPerBeam + (j + 1) * 2] = new BeamShadedVertex(t, -1, 0, i);
                     verts[i * verticesPerBeam + (j + 1) * 2 + 1] = new BeamShadedVertex(t, 1, 0, i);
                 }
@@ -76,7 +76,7 @@ namespace Procyon.Graphics {
                 int vertIndex = i * verticesPerBeam;
                 int indexIndex = i * indicesPerBeam;
 
-                // 210 / 6 = 35 quads per beam, each taking two triangles from four consecutive
+                // 204 / 6 = 34 quads per beam, each taking two triangles from four consecutive
                 // vertices.
                 for (int j = 0; j < indicesPerBeam / 6; j++) {
                     ushort[] indices = new ushort[] { (ushort)(vertIndex + j * 2), (ushort)(vertIndex + j * 2 + 1), (ushort)(vertIndex + j * 2 + 2), (ushort)(vertIndex + j * 2 + 3) };
@@ -92,7 +92,7 @@ namespace Procyon.Graphics {
                 }
             }
 
-            // 40 beams * 72 vertices * 16 bytes = 46080 bytes, and 40 * 210 = 8400 indices, which
+            // 40 beams * 70 vertices * 16 bytes = 44800 bytes, and 40 * 204 = 8160 indices, which
             // fits 16-bit indices.
             vb = new VertexBuffer(ProcyonGame.Renderer.device, typeof(BeamShadedVertex), false, verts.Length * BeamShadedVertex.Stride);
             vb.SetData(verts);
