@@ -75,9 +75,9 @@ namespace Procyon.Graphics
 			if (!inRandomColorMode)
 				maximum = 1;
 			currentQueue += 1;
-			// Equality is enough because a full queue is always drawn and cleared before another
-			// Apply can run past slot 127.
-			if (currentQueue == maximum)
+			// A full queue, or a limit lowered below the count, draws and clears everything queued
+			// before another Apply can run past slot 127.
+			if (currentQueue >= maximum)
 				DrawInstances();
 		}
 		
