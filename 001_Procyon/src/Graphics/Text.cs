@@ -155,7 +155,7 @@ namespace Procyon.Graphics {
                 int len = 0;
 
                 for (int i = 0; i < text.Length && i < digits; i++) {
-                    text[copyChar] = (char)('0' + temp % 10);
+                    if (copyChar < text.Length) text[copyChar] = (char)('0' + temp % 10);
                     temp /= 10;
                     numChars++;
                     len++;
@@ -165,11 +165,13 @@ namespace Procyon.Graphics {
                     // digit.
                     if (len == 3 && i < digits - 1) {
                         len = 0;
-                        text[copyChar] = NumberSeparator;
+                        if (copyChar < text.Length) text[copyChar] = NumberSeparator;
                         copyChar--;
                         numChars++;
                     }
                 }
+
+                numChars = Math.Min(numChars, text.Length);
 
                 this.font.GetDimensions(this.text, numChars, out width, out height);
                 UpdateTextData();
