@@ -51,7 +51,7 @@ namespace Procyon.Graphics {
         public String Name;
 
         public void Dispose() {
-            if (InternalTexture != null) {
+            if (InternalTexture != null && InternalTexture != DefaultTexture) {
                 InternalTexture.Dispose();
             }
         }
