@@ -22,6 +22,7 @@ namespace DallaLio.Game.Components
         public override void Reset()
         {
             flashing = false;
+            machine.State = "Nothing";
         }
 
         public ArmadaDeath(ComponentEnemy enemy, IRenderer renderer, float maxRotationDegrees) : base(enemy)
@@ -77,6 +78,9 @@ namespace DallaLio.Game.Components
                 // The ship sinks toward whichever screen edge, top or bottom, its line movement
                 // was heading for.
                 initialY = GetFirstOwnerComponent<ConstantLineMovement>().TargetY;
+                tick = 0f;
+                prevIntRound = 0;
+                targetY = 25f;
                 if (initialY < 0)
                 {
                     targetY = -targetY;
