@@ -312,6 +312,15 @@ namespace DallaLio.Game.Components
 				{
 					GenerateChargeParticles(chargeCount);
 				}
+				if (FireDuration == 0 && chargeCount > ChargeDelay)
+				{
+					Active = false;
+					machine.State = "Nothing";
+					if (OnFinished != null)
+					{
+						OnFinished();
+					}
+				}
 			};
 		}
 
