@@ -384,7 +384,7 @@ namespace DallaLio.Game.Enemies
 
         public override bool Scored { get { return false; } }
 
-        float[] beamAngles = new float[3] { MathHelper.ToRadians(60f), MathHelper.ToRadians(180f), MathHelper.ToRadians(-60f) };
+        float[] beamAngles = new float[3] { MathHelper.ToRadians(180f), MathHelper.ToRadians(-60f), MathHelper.ToRadians(60f) };
 
         protected override void ResetInternal() {}
 
