@@ -703,9 +703,8 @@ namespace DallaLio.Game.Enemies
 
         void StopAllRingBeams()
         {
-            // Only components 0 to 2 are stopped. The fourth beam slot, used only when MaxBeams is
-            // 4, is not stopped here.
-            for ( int i = 0; i < 3; i++ )
+            // Every beam slot in use, components 0 to MaxBeams - 1, is stopped.
+            for ( int i = 0; i < MaxBeams; i++ )
             {
                 StraightBeamShot beam = GetComponent<StraightBeamShot>( i );
                 beam.StopShot();
