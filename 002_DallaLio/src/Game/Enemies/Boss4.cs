@@ -658,9 +658,9 @@ namespace DallaLio.Game.Enemies
                 if (cycle == 0 || (cycle == 1 && difficulty != DifficultyLevel.Hard))
                     attackMachine.State = "AttackNothing";
                 // target keeps its value between visits to this state. The loop redraws only while
-                // it equals the current position, and because the first value is zero it also
-                // forces a draw on the first visit.
-                while (target == position)
+                // it equals the current position or still holds its zero starting value, so the
+                // first visit always draws.
+                while (target == position || target == new Vector2())
                 {
                     switch (rand.NextInt(4))
                     {
