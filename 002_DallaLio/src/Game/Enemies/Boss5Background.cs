@@ -310,7 +310,7 @@ namespace DallaLio.Game.Enemies
 
                 // Adds the eased value to the derived scroll speed. After ReachedDestination the
                 // base speed is 0, so escaping scrolls at speedAdder alone.
-                speedAdder = Interpolation.SmoothBoth(1.0f, 1.0f, t);
+                speedAdder = Interpolation.SmoothBoth(0.0f, 1.0f, t);
 
                 brightness = 0.0f;
                 orangeToRed = 1.0f;
