@@ -616,7 +616,7 @@ namespace DallaLio.Game.Enemies
                                   t += dt;
                                   int c2 = (int) t;
 
-                                  if (!multiplayer && c1 != c2 && c2 == 50)
+                                  if (!multiplayer && c1 < 50 && c2 >= 50)
                                   {
                                       StartSubs();
                                   }
