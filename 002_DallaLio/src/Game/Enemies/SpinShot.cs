@@ -118,8 +118,9 @@ namespace DallaLio.Game.Enemies
             {
                 // The rings get opposite rotations, and the spin direction's sign sets which way
                 // each ring turns.
-                var mat = Matrix.CreateRotationX(rotation * System.Math.Sign(spinner.SpinSpeed) * dt);
-                var rmat = Matrix.CreateRotationX(-rotation * System.Math.Sign(spinner.SpinSpeed) * dt);
+                rotation += speed * dt;
+                var mat = Matrix.CreateRotationX(rotation * System.Math.Sign(spinner.SpinSpeed));
+                var rmat = Matrix.CreateRotationX(-rotation * System.Math.Sign(spinner.SpinSpeed));
 
                 GetComponent<CollisionController>(1).Transform = mat;
                 GetComponent<CollisionController>(2).Transform = rmat;
