@@ -244,7 +244,7 @@ namespace DallaLio.Game.Entities
 
                 // When appending moves past the current loop's last tile, that loop is done. It is
                 // removed so GetNext follows the next loop.
-                var loopz = activeLoops[0];
+                var loopz = activeLoops.Count > 0 ? activeLoops[0] : null;
                 if (loopz != null && nextTile.index > loopz.loopLast)
                 {
                     activeLoops.RemoveAt(0);
