@@ -200,9 +200,9 @@ namespace DallaLio.Game
                     // this is the segment that contains the desired distance
                     // solve for the value of R in:
                     // totalDistAlongSegment * R = distance
-                    // then adding i to that to get the actual path parameter t
+                    // then subtracting that from i + 1 to get the actual path parameter t
                     float R = (float)System.Math.Sqrt(distance * distance / Vector2.Dot(segmentVec, segmentVec));
-                    return R + i;
+                    return i + 1 - R;
                 }
                 else
                 {
