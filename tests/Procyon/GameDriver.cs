@@ -42,10 +42,6 @@ namespace Procyon.Tests.Procyon
             // The audio system is a static made once per process; the previous run disposed it.
             if (runs++ > 0)
                 global::Procyon.Audio.SoundEffects.system = new global::Procyon.Audio.System();
-            // ThreadPool's threads claim their queue index from statics that a process counts
-            // up once; a second run's pool would index past its queues and never load anything.
-            foreach (var name in new[] { "curThreadIndex", "curWorkThreadIndex" })
-                typeof(global::DallaLio.Game.ThreadPool).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
             // Menus unsubscribe from these static events only when they exit, and a previous run's
             // menus were dropped without exiting.
             foreach (var name in new[] { "OnGraphicsSettingsChanged", "OnGraphicsDeviceChanged" })

@@ -13,8 +13,8 @@ namespace DallaLio.Game
         private const int NumQueues = 3;
         private const int NumWorkQueues = 4;
 
-        private static int curThreadIndex = 0;
-        private static int curWorkThreadIndex = 0;
+        private int curThreadIndex = 0;
+        private int curWorkThreadIndex = 0;
 
         private LocklessQueue<IAssetThreadItem>[] queues = new LocklessQueue<IAssetThreadItem>[NumQueues];
         private Thread[] threads = new Thread[NumQueues];
@@ -140,7 +140,7 @@ namespace DallaLio.Game
 
         private void AssetThread()
         {
-            // Each thread claims the next queue index once at startup, so the static counter must
+            // Each thread claims the next queue index once at startup, so the per-pool counter must
             // match the order threads were created and is never reset.
             int whichQueue = Interlocked.Increment(ref curThreadIndex) - 1;
 
