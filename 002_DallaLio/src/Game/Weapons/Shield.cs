@@ -190,9 +190,9 @@ namespace DallaLio.Game.Weapons
 			info.AddTransition("Off", delegate { return counter <= 0 || InstantCooldown; });
 			info.OnBegin = delegate
 			{
-				// counter is set to 0 on entry, so the counter test passes straight away rather
-				// than waiting out the 20 it was declared with.
-				counter = 0;
+				// counter is reset to 20 on entry, so each cooldown waits out the full 20
+				// it was declared with.
+				counter = 20;
 			};
 			info.OnTick = delegate(float dt)
 			{
