@@ -127,6 +127,8 @@ namespace DallaLio
 			{
 				using (BinaryReader Reader = new BinaryReader(file))
 				{
+					try
+					{
 					int loadVersion = Reader.ReadInt32();
 					// Unknown versions are ignored and the defaults kept.
 					switch (loadVersion)
@@ -155,6 +157,11 @@ namespace DallaLio
 							Orientation = (Orientation)Reader.ReadInt32();
 							Adapter = Reader.ReadInt32();
 							break;
+					}
+					}
+					catch (EndOfStreamException)
+					{
+						SetDefaults();
 					}
 				}
 			}

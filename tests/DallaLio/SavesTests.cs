@@ -105,6 +105,36 @@ namespace Procyon.Tests.DallaLio
         }
 
         [Fact]
+        public void EmptyFilesLeftByAnInterruptedSaveLoadAsDefaults()
+        {
+            byte[] graphicsBackup = ReadSave("GraphicsSettings");
+            foreach (string name in new[] { "GameSettings", "HighScores", "GraphicsSettings" })
+            {
+                WriteSave(name, new byte[0]);
+            }
+            try
+            {
+                GameSettings.Read();
+                Assert.Equal(100, GameSettings.MusicVolume);
+                HighScores.Load();
+                Assert.Empty(HighScores.GetScores(DifficultyLevel.Easy, LivesMode.Normal, 1, false));
+                GraphicsSettings settings = new GraphicsSettings(new[] { new MonitorResolution { Width = 1280, Height = 720 } });
+                Assert.Equal(settings.DefaultWidth, settings.WindowWidth);
+            }
+            finally
+            {
+                if (graphicsBackup != null)
+                {
+                    WriteSave("GraphicsSettings", graphicsBackup);
+                }
+                else
+                {
+                    SaveLocation.DeleteFile("GraphicsSettings");
+                }
+            }
+        }
+
+        [Fact]
         public void RemovePlayerDeletesTheirSettingsFile()
         {
             GameSettings.AddPlayer(PlayerName);

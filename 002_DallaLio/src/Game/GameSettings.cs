@@ -58,7 +58,7 @@ namespace DallaLio.Game
 
         /// <summary>
         /// Defaults go first, so a missing, unopenable or unknown-version file leaves them in
-        /// place.
+        /// place; a file cut short keeps the values read before its end.
         /// </summary>
         public static void Read()
         {
@@ -83,6 +83,7 @@ namespace DallaLio.Game
             {
                 using (BinaryReader reader = new BinaryReader(file))
                 {
+                    try {
                     int version = reader.ReadInt32();
                     if (version == Version)
                     {
@@ -95,6 +96,7 @@ namespace DallaLio.Game
                             players.Add(reader.ReadString());
                         }
                     }
+                    } catch (EndOfStreamException) {}
                 }
             }
         }

@@ -156,7 +156,7 @@ namespace DallaLio.Game
 
         /// <summary>
         /// Replaces the tables in memory; a missing, unopenable or unknown-version file leaves
-        /// them empty.
+        /// them empty, and a file cut short keeps only the tables read whole.
         /// </summary>
         public static void Load()
         {
@@ -179,6 +179,7 @@ namespace DallaLio.Game
             {
                 using (BinaryReader reader = new BinaryReader(file))
                 {
+                    try {
                     int version = reader.ReadInt32();
                     if (version == Version)
                     {
@@ -204,6 +205,7 @@ namespace DallaLio.Game
                             tables.Add(table);
                         }
                     }
+                    } catch (EndOfStreamException) {}
                 }
             }
         }
