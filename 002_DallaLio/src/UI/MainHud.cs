@@ -492,9 +492,12 @@ namespace DallaLio.UI
                         multiplier.Position = new Vector2(image.Width * PortraitScaleMultiplier + score.Width * (score.MaxDigits + 2) / score.MaxDigits, -verticalOffset);
 
                         // Centred between the two player HUDs.
-                        highScore.OriginX = OriginX.Center;
-                        highScore.OriginY = OriginY.Bottom;
-                        highScore.Position = new Vector2(0.0f, -verticalOffset);
+                        if (highScore != null)
+                        {
+                            highScore.OriginX = OriginX.Center;
+                            highScore.OriginY = OriginY.Bottom;
+                            highScore.Position = new Vector2(0.0f, -verticalOffset);
+                        }
 
                         if (respawnMeter != null)
                         {
@@ -594,9 +597,12 @@ namespace DallaLio.UI
                         multiplier.OriginY = OriginY.Top;
                         multiplier.Position = new Vector2(image.Width * PortraitScaleMultiplier + score.Width * (score.MaxDigits + 2) / score.MaxDigits, verticalOffset);
 
-                        highScore.OriginX = OriginX.Center;
-                        highScore.OriginY = OriginY.Top;
-                        highScore.Position = new Vector2(0.0f, verticalOffset);
+                        if (highScore != null)
+                        {
+                            highScore.OriginX = OriginX.Center;
+                            highScore.OriginY = OriginY.Top;
+                            highScore.Position = new Vector2(0.0f, verticalOffset);
+                        }
 
                         if (respawnMeter != null)
                         {
