@@ -325,6 +325,7 @@ namespace DallaLio.UI
       }
       else if (menuItems.Count > 0)
       {
+        if (Selection >= menuItems.Count) { Selection = menuItems.Count - 1; }
         menuItems[menuItems.Count - 1].Hilight = true;
       }
     }
