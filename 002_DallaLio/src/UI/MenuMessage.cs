@@ -119,9 +119,9 @@ namespace DallaLio.UI
             {
                 if (replacement.Value.textReplacement != null)
                 {
-                    // A placeholder with both forms becomes text only for a controller that is not
-                    // a gamepad; a text-only placeholder always becomes text.
-                    if (replacement.Value.imageReplacement == null || (controller != null && controller.IsGamepad == false))
+                    // A placeholder with both forms becomes text unless the controller is a
+                    // gamepad; a text-only placeholder always becomes text.
+                    if (replacement.Value.imageReplacement == null || controller == null || controller.IsGamepad == false)
                     {
                         int i = 0;
 
@@ -230,9 +230,9 @@ namespace DallaLio.UI
         /// </summary>
         private void SetupText(string newText)
         {
-            // Icons are added back to the menu only if some were there before; on the first build
+            // Icons are added to the menu here only once this message is in one; before that
             // the icons are added later by AddItem.
-            bool resetList = quads.Count > 0;
+            bool resetList = inMenu;
 
             foreach (KeyValuePair<TexturedQuad, Vector2> quad in quads)
             {
@@ -267,6 +267,7 @@ namespace DallaLio.UI
 
         IController controller;
         MenuBase parentMenu;
+        bool inMenu;
 
         /// <summary>
         /// offset shifts the reported X away from the text's real position.
@@ -391,11 +392,13 @@ namespace DallaLio.UI
             parentMenu = menu; // I don't like this, but it needs to be set for here.
             menu.AddElement(text);
             AddMenuQuads();
+            inMenu = true;
         }
 
         public override void RemoveItem(MenuBase menu)
         {
             menu.RemoveElement(text);
+            inMenu = false;
             
             foreach (KeyValuePair<TexturedQuad, Vector2> quad in quads)
             {
