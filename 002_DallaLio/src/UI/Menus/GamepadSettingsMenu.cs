@@ -74,26 +74,26 @@ namespace DallaLio.UI.Menus
             controller.ShouldRumble = settings.Rumble;
             rumble.SelectionIndex = 1;
 
-            settings.XboxBulletButton = bulletk = XboxButton.A;
-            bullet.ChangeText(BuildButtonString("Bullet", bulletk));
+            settings.XboxBulletButton = XboxButton.A;
+            bullet.ChangeText(BuildButtonString("Bullet", settings.XboxBulletButton));
             // The label quads must be rebuilt after the text changes, or the old label is still
             // drawn.
             bullet.PrepareQuads();
 
-            settings.XboxBeamButton = beamk = XboxButton.X;
-            beam.ChangeText(BuildButtonString("Beam", beamk));
+            settings.XboxBeamButton = XboxButton.X;
+            beam.ChangeText(BuildButtonString("Beam", settings.XboxBeamButton));
             beam.PrepareQuads();
 
-            settings.XboxShieldButton = shieldk = XboxButton.RightShoulder;
-            shield.ChangeText(BuildButtonString("Powerup", shieldk));
+            settings.XboxShieldButton = XboxButton.RightShoulder;
+            shield.ChangeText(BuildButtonString("Powerup", settings.XboxShieldButton));
             shield.PrepareQuads();
 
-            settings.XboxLightningButton = lightningk = XboxButton.Y;
-            lightning.ChangeText(BuildButtonString("Lightning", lightningk));
+            settings.XboxLightningButton = XboxButton.Y;
+            lightning.ChangeText(BuildButtonString("Lightning", settings.XboxLightningButton));
             lightning.PrepareQuads();
 
-            settings.XboxSlowButton = slowk = XboxButton.LeftShoulder;
-            slow.ChangeText(BuildButtonString("Slow Move", slowk));
+            settings.XboxSlowButton = XboxButton.LeftShoulder;
+            slow.ChangeText(BuildButtonString("Slow Move", settings.XboxSlowButton));
             slow.PrepareQuads();
         }
 
