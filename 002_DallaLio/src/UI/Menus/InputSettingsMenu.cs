@@ -30,7 +30,7 @@ namespace DallaLio.UI.Menus
             // the one passed in.
             this.controller = controller.GetLastMenuSelectController();
             this.content = content;
-            this.settings = PlayerSettingsManager.GetSettings(controller);
+            this.settings = PlayerSettingsManager.GetSettings(this.controller);
             this.mouseTypeVal = settings.MouseType;
             this.sensitivity = settings.MouseSensitivity;
             SetButtonText("", null, "Accept Settings", AcceptSettingsCallback, "Cancel", MenuBackCallback);

@@ -44,7 +44,7 @@ namespace DallaLio.UI.Menus
         {
             this.controller = controller.GetLastMenuSelectController();
             this.content = content;
-            this.settings = PlayerSettingsManager.GetSettings(controller);
+            this.settings = PlayerSettingsManager.GetSettings(this.controller);
             upk = settings.UpKey;
             downk = settings.DownKey;
             leftk = settings.LeftKey;
