@@ -124,7 +124,7 @@ namespace DallaLio.UI.Menus
         {
             if (callback != null)
             {
-                callback(shotDisplay.LevelSelection, difficulty, livesMode);
+                callback(backTransitioningOut ? targetDisplaySelection : shotDisplay.LevelSelection, difficulty, livesMode);
                 ExitMenu();
             }
             else
