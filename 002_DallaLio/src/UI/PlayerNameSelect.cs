@@ -31,7 +31,7 @@ namespace DallaLio.UI
 
             nameList = new List<string>(GameSettings.PlayerNames);
             
-            PlayerInfo info = PlayerManager.GetPlayer(controller);
+            PlayerInfo info = PlayerManager.GetPlayer(this.controller);
             int index = 0;
 
             // remove player 1 from the list
@@ -63,15 +63,15 @@ namespace DallaLio.UI
             AddButton("Create New Player", delegate()
                 {
                     // name of player
-                    PlayerNameEdit edit = new PlayerNameEdit(renderer, content, this, font, controller,
+                    PlayerNameEdit edit = new PlayerNameEdit(renderer, content, this, font, this.controller,
                         delegate(string name)
                         {
                             GameSettings.AddPlayer(name);
-                            PlayerManager.AssignPlayer(controller, name);
+                            PlayerManager.AssignPlayer(this.controller, name);
                             // A new player is registered, assigned and saved before the menu
                             // closes.
                             PlayerSettingsManager.WritePlayerSettings(
-                                PlayerManager.GetPlayer(controller));
+                                PlayerManager.GetPlayer(this.controller));
                             chosen = true;
                             ExitMenu();
                         });
