@@ -32,6 +32,7 @@ namespace DallaLio.UI
         private Text text;
         private float offset;
         private Vector4 normColor;
+        private Text hilightText;
         public void StartTransition()
         {
             watch.Start();
@@ -58,6 +59,7 @@ namespace DallaLio.UI
             // An out-of-range hilight, such as -1, leaves all values in the normal colour.
             if (hilight >= 0 && hilight < stats.Length)
                 stats[hilight].Color = Colors.Selected;
+            hilightText = (hilight >= 0 && hilight < stats.Length) ? stats[hilight] : null;
             
             // Backing spans one or three value columns, plus the label width and margin.
             back = new SoftQuad(renderer, content, (justOne ? offset : offset * 3) + maxTextWidth + text.Height * 2.0f, text.Height, 0.9f);
@@ -119,7 +121,7 @@ namespace DallaLio.UI
             foreach (var s in stats)
             {
                 s.Transform = transform;
-                s.Color = normColor * t2;
+                s.Color = (s == hilightText ? Colors.Selected : normColor) * t2;
                 s.ShadowColor = new Vector4(0, 0, 0, t2 * 0.5f);
             }
         }
