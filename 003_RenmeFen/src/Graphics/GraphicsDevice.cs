@@ -76,7 +76,7 @@ namespace RenmeFen.Graphics
                 doubleDeclList = new Dictionary<TypePair, IntPtr>();
 	            
                 /* Called after init vars */
-                if (!Set(fullscreen, 0, width, height, numSamples, vSync))
+                if (!Set(fullscreen, adapter, width, height, numSamples, vSync))
                     throw new InvalidOperationException("Could not create D3D device");
 
                 success = true;
