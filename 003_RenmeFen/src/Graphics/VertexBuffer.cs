@@ -26,6 +26,7 @@ namespace RenmeFen.Graphics
 		{		    
             bool success = false;
             try {		        
+	            this.d3d = d3d;
 	            reset = new VertexBufferResetter(this);
 	            d3d.AddResettable(reset);
 	            // A managed copy of the contents, lengthInBytes long, so data can be restored
