@@ -7,7 +7,7 @@ namespace ContentBuilder
 {
 	/// <summary>
 	/// Every asset name the code loads, and one writer per reader format. The layouts follow the
-	/// readers in 001_Procyon/src/Assets/Readers and 002_DallaLio/src/Assets/Readers.
+	/// readers in Procyon/src/Assets/Readers and DallaLio/src/Assets/Readers.
 	/// </summary>
 	internal static class Assets
 	{
