@@ -6,7 +6,7 @@ using Xunit;
 namespace Procyon.Tests.DallaLio
 {
     /// <summary>
-    /// Issue 4: hits and misses for each shape pair the game tests.
+    /// Hits and misses for each shape pair the game tests.
     /// </summary>
     public class CollisionTests
     {

@@ -15,7 +15,7 @@ using GameLevel = DallaLio.Game.Level.Level;
 namespace Procyon.Tests.DallaLio
 {
     /// <summary>
-    /// Issue 6: the entity registry, the damage model, compound enemies and the lightning search.
+    /// The entity registry, the damage model, compound enemies and the lightning search.
     /// Level and Player are far too heavy to build here (device, content, controllers), so the
     /// damage and lightning tests take them uninitialized and fill in only the members these
     /// paths read.

@@ -6,7 +6,7 @@ using Xunit;
 namespace Procyon.Tests.DallaLio
 {
     /// <summary>
-    /// Issue 4: the state machine built from [State] methods.
+    /// The state machine built from [State] methods.
     /// </summary>
     public class StateMachineTests
     {

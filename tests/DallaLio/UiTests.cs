@@ -15,7 +15,7 @@ using Xunit;
 namespace Procyon.Tests.UI
 {
     /// <summary>
-    /// Issue 7: briefings, BossHud and the two binding boxes. The briefings tick against the
+    /// Briefings, BossHud and the two binding boxes. The briefings tick against the
     /// small test doubles at the end of this file, which record the text, song and voice cues the
     /// briefing hands them; the HUD and the boxes run in the real program (GameDriver), shown on
     /// their own.

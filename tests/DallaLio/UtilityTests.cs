@@ -6,7 +6,7 @@ using Xunit;
 namespace Procyon.Tests.DallaLio
 {
     /// <summary>
-    /// Issue 4: OrderlessList, SmallRandom and HMACStream.
+    /// OrderlessList, SmallRandom and HMACStream.
     /// </summary>
     public class UtilityTests
     {

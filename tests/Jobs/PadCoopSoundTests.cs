@@ -46,7 +46,7 @@ namespace Procyon.Tests.Jobs
         }
 
         /// <summary>
-        /// J38 + J43: pad 0 alone drives the menus to its gamepad settings (sign-in on the way),
+        /// Pad 0 alone drives the menus to its gamepad settings (sign-in on the way),
         /// rebinds Bullet to RB and accepts; in game RB fires, and holding Powerup (RT) until the
         /// energy crosses one sixth rumbles pad 0. Rumble turned off from the pause menu's settings
         /// keeps the pad still through the same crossing; both choices are on disk.
@@ -112,7 +112,7 @@ namespace Procyon.Tests.Jobs
         }
 
         /// <summary>
-        /// J8 + J23/J24 co-op: the keyboard is player 1, pad 1 joins as player 2 (its own sign-in),
+        /// Co-op: the keyboard is player 1, pad 1 joins as player 2 (its own sign-in),
         /// Begin 2P leads to a level with two ships and two HUDs, and each ship moves only from
         /// its own device.
         /// </summary>
