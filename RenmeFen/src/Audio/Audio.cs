@@ -189,24 +189,24 @@ namespace RenmeFen.Audio
             {
                 // With no free voice, the oldest unlooped voice is taken over. Looped voices are
                 // never taken, so if every voice is looped this list is empty and indexing throws.
-                BasicVoice key = this.playingUnloopedVoices[0];
+                BasicVoice oldest = this.playingUnloopedVoices[0];
                 this.playingUnloopedVoices.RemoveAt(0);
-                this.unusedVoices.Add(key);
+                this.unusedVoices.Add(oldest);
             }
-            BasicVoice item = this.unusedVoices[this.unusedVoices.Count - 1];
+            BasicVoice voice = this.unusedVoices[this.unusedVoices.Count - 1];
             this.unusedVoices.RemoveAt(this.unusedVoices.Count - 1);
             // The list is chosen from LoopCount at start, and Update recycles each list
             // separately.
             if (sound.buffer->LoopCount != 0)
             {
-                this.playingLoopedVoices.Add(item);
+                this.playingLoopedVoices.Add(voice);
             }
             else
             {
-                this.playingUnloopedVoices.Add(item);
+                this.playingUnloopedVoices.Add(voice);
             }
-            item.Play(sound, volumeDecibels, pitchSemitones, fadeInTime, fadeOutTime);
-            return item;
+            voice.Play(sound, volumeDecibels, pitchSemitones, fadeInTime, fadeOutTime);
+            return voice;
         }
 
         public void StopAllSounds()
@@ -217,10 +217,10 @@ namespace RenmeFen.Audio
                 this.unusedVoices.Add(voice);
             }
             this.playingLoopedVoices.Clear();
-            foreach (BasicVoice voice2 in this.playingUnloopedVoices)
+            foreach (BasicVoice voice in this.playingUnloopedVoices)
             {
-                voice2.StopImmediate();
-                this.unusedVoices.Add(voice2);
+                voice.StopImmediate();
+                this.unusedVoices.Add(voice);
             }
             this.playingUnloopedVoices.Clear();
         }
@@ -246,17 +246,17 @@ namespace RenmeFen.Audio
 			// A file that is already preloaded, or an empty pool, makes this do nothing.
 			if (!this.preloadedSongs.ContainsKey(filename) && (this.unusedSongs.Count != 0))
 			{
-				Song item = this.unusedSongs[this.unusedSongs.Count - 1];
+				Song song = this.unusedSongs[this.unusedSongs.Count - 1];
 				this.unusedSongs.RemoveAt(this.unusedSongs.Count - 1);
 				// Negative loop points wrap on the uint cast, e.g. -1 becomes 4294967295.
-				item.Preload(filename, (uint) loopStart, (uint) loopEnd, volumeDecibels, looped);
-				this.preloadedSongs.Add(filename, item);
+				song.Preload(filename, (uint) loopStart, (uint) loopEnd, volumeDecibels, looped);
+				this.preloadedSongs.Add(filename, song);
 			}
 		}
 
 		public void PlaySong(string filename, int loopStart, int loopEnd, float volumeDecibels, [MarshalAs(UnmanagedType.U1)] bool looped, float fadeOut)
 		{
-			Song item = null;
+			Song preloaded = null;
 			Song previous = this.currentSong;
 			if (previous != null)
 			{
@@ -269,9 +269,9 @@ namespace RenmeFen.Audio
 			// A preloaded song is taken out of the dictionary. Otherwise one comes from the pool,
 			// and if the pool is empty nothing plays, even though the previous song has already
 			// been stopped.
-			if (this.preloadedSongs.TryGetValue(filename, out item))
+			if (this.preloadedSongs.TryGetValue(filename, out preloaded))
 			{
-				this.currentSong = item;
+				this.currentSong = preloaded;
 				this.preloadedSongs.Remove(filename);
 			}
 			else if (this.unusedSongs.Count == 0)
@@ -292,17 +292,17 @@ namespace RenmeFen.Audio
 			// the pool.
 			if (immediate)
 			{
-				Song item = this.currentSong;
-				if (item != null)
+				Song current = this.currentSong;
+				if (current != null)
 				{
-					item.StopImmediate();
+					current.StopImmediate();
 					this.unusedSongs.Add(this.currentSong);
 					this.currentSong = null;
 				}
-				foreach (Song song2 in this.stoppedSongs)
+				foreach (Song song in this.stoppedSongs)
 				{
-					song2.StopImmediate();
-					this.unusedSongs.Add(song2);
+					song.StopImmediate();
+					this.unusedSongs.Add(song);
 				}
 				this.stoppedSongs.Clear();
 			}
@@ -320,9 +320,9 @@ namespace RenmeFen.Audio
 			{
 				voice.Pause();
 			}
-			foreach (BasicVoice voice2 in this.playingUnloopedVoices)
+			foreach (BasicVoice voice in this.playingUnloopedVoices)
 			{
-				voice2.Pause();
+				voice.Pause();
 			}
 		}
 
@@ -332,9 +332,9 @@ namespace RenmeFen.Audio
 			{
 				voice.Unpause();
 			}
-			foreach (BasicVoice voice2 in this.playingUnloopedVoices)
+			foreach (BasicVoice voice in this.playingUnloopedVoices)
 			{
-				voice2.Unpause();
+				voice.Unpause();
 			}
 		}
 
@@ -357,15 +357,15 @@ namespace RenmeFen.Audio
 			{
 				this.currentSong.Unpause();
 			}
-			foreach (Song song2 in this.stoppedSongs)
+			foreach (Song song in this.stoppedSongs)
 			{
-				song2.Unpause();
+				song.Unpause();
 			}
 		}
 
 		public void Update()
 		{
-			int index = 0;
+			int stoppedIndex = 0;
 			uint tickCount = Module1.GetTickCount();
 			// Unsigned subtraction keeps the elapsed time right when the tick count wraps, e.g.
 			// previous 4294967290 and now 10 give 16 ticks.
@@ -377,10 +377,10 @@ namespace RenmeFen.Audio
 			{
 				do
 				{
-					BasicVoice item = this.playingUnloopedVoices[unloopedIndex];
-					if (!item.Update(deltaSeconds))
+					BasicVoice voice = this.playingUnloopedVoices[unloopedIndex];
+					if (!voice.Update(deltaSeconds))
 					{
-						this.unusedVoices.Add(item);
+						this.unusedVoices.Add(voice);
 						this.playingUnloopedVoices.RemoveAt(unloopedIndex);
 						// Step back so the element shifted into this slot by RemoveAt is not
 						// skipped.
@@ -395,10 +395,10 @@ namespace RenmeFen.Audio
 			{
 				do
 				{
-					BasicVoice item = this.playingLoopedVoices[loopedIndex];
-					if (!item.Update(deltaSeconds))
+					BasicVoice voice = this.playingLoopedVoices[loopedIndex];
+					if (!voice.Update(deltaSeconds))
 					{
-						this.unusedVoices.Add(item);
+						this.unusedVoices.Add(voice);
 						this.playingLoopedVoices.RemoveAt(loopedIndex);
 						loopedIndex--;
 					}
@@ -406,34 +406,34 @@ namespace RenmeFen.Audio
 				}
 				while (loopedIndex < this.playingLoopedVoices.Count);
 			}
-			Song currentSong = this.currentSong;
-			if (currentSong != null)
+			Song current = this.currentSong;
+			if (current != null)
 			{
-				currentSong.Update(deltaSeconds);
+				current.Update(deltaSeconds);
 			}
 			if (0 < this.stoppedSongs.Count)
 			{
 				do
 				{
-					Song song2 = this.stoppedSongs[index];
-					song2.Update(deltaSeconds);
+					Song song = this.stoppedSongs[stoppedIndex];
+					song.Update(deltaSeconds);
 					// Only songs that have finished their fade are recycled.
-					if (!song2.playing)
+					if (!song.playing)
 					{
-						this.stoppedSongs.RemoveAt(index);
-						this.unusedSongs.Add(song2);
-						index--;
+						this.stoppedSongs.RemoveAt(stoppedIndex);
+						this.unusedSongs.Add(song);
+						stoppedIndex--;
 					}
-					index++;
+					stoppedIndex++;
 				}
-				while (index < this.stoppedSongs.Count);
+				while (stoppedIndex < this.stoppedSongs.Count);
 			}
 		}
 
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
 			if (disposing)
-				this.ia();
+				this.FreeAudioResources();
 		}
 
 		public void Dispose()

@@ -92,7 +92,7 @@ namespace RenmeFen.Audio
 		/// The dispose body: stops everything, destroys the source voices before the submixes
 		/// they feed, then the mastering voice and the engine.
 		/// </summary>
-		unsafe void ia()
+		unsafe void FreeAudioResources()
 		{
 			this.StopAllSounds();
 			this.StopSong(true);

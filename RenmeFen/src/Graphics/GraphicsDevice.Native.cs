@@ -366,7 +366,7 @@ namespace RenmeFen.Graphics
 		/// </summary>
 		internal unsafe IntPtr GetDeclaration(Type vertexType, Type instanceType)
 		{
-			TypePair key = new TypePair { a = vertexType, b = instanceType };
+			TypePair key = new TypePair { vertexType = vertexType, instanceType = instanceType };
 			IntPtr decl;
 			if (!doubleDeclList.TryGetValue(key, out decl))
 			{

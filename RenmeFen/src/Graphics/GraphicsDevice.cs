@@ -27,22 +27,23 @@ namespace RenmeFen.Graphics
 	    internal Dictionary<Type, int> strideList;
 	    Dictionary<TypePair, IntPtr> doubleDeclList;
 	    /// <summary>
-	    /// Key for declarations built from two vertex types. The hash is symmetric in a and b, but
-	    /// Equals is order-sensitive, so (A,B) and (B,A) are distinct keys that share a bucket.
+	    /// Key for declarations built from two vertex types. The hash is symmetric in vertexType
+	    /// and instanceType, but Equals is order-sensitive, so (A,B) and (B,A) are distinct keys
+	    /// that share a bucket.
 	    /// </summary>
 	    struct TypePair : IEquatable<TypePair>
 	    {
-	        public Type a;
-	        public Type b;
+	        public Type vertexType;
+	        public Type instanceType;
 	        
 	        public bool Equals(TypePair other)
 	        {
-	            return (this.a == other.a && this.b == other.b);
+	            return (this.vertexType == other.vertexType && this.instanceType == other.instanceType);
 	        }
 	        
 	        public override int GetHashCode()
 	        {
-	            return (b.GetHashCode() + a.GetHashCode());
+	            return (instanceType.GetHashCode() + vertexType.GetHashCode());
 	        }
 	    }
 	    
@@ -143,15 +144,15 @@ namespace RenmeFen.Graphics
         	get { return device; }
         }
 
-        internal void AddResettable(Resettable rt)
+        internal void AddResettable(Resettable resettable)
         {
             // The resettables list is not locked, so these calls belong on the main thread only.
-            resettables.Add((Resettable) rt);
+            resettables.Add(resettable);
         }
 
-        internal void RemoveResettable(Resettable rt)
+        internal void RemoveResettable(Resettable resettable)
         {
-            resettables.Remove(rt);
+            resettables.Remove(resettable);
         }        
         
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using ProcyonPlatform;
 
 namespace RenmeFen.Input
 {
@@ -107,25 +108,25 @@ namespace RenmeFen.Input
 			// Windows Forms mostly reports only the generic Shift, Control or Alt key (16 to 18),
 			// without its side, so both sides (160 to 165) go with it; a sided code sets the
 			// generic one.
-			if (code >= 16 && code <= 18)
+			if (code >= (int)KeyMouseButton.Shift && code <= (int)KeyMouseButton.Alt)
 			{
-				int left = 160 + (code - 16) * 2;
+				int left = (int)KeyMouseButton.LeftShift + (code - (int)KeyMouseButton.Shift) * 2;
 				pending[left] = down;
 				pending[left + 1] = down;
 			}
-			else if (code >= 160 && code <= 165)
-				pending[16 + (code - 160) / 2] = down;
+			else if (code >= (int)KeyMouseButton.LeftShift && code <= (int)KeyMouseButton.RightAlt)
+				pending[(int)KeyMouseButton.Shift + (code - (int)KeyMouseButton.LeftShift) / 2] = down;
 		}
 
 		static int ButtonCode(MouseButtons button)
 		{
 			switch (button)
 			{
-				case MouseButtons.Left: return 1;
-				case MouseButtons.Right: return 2;
-				case MouseButtons.Middle: return 4;
-				case MouseButtons.XButton1: return 5;
-				case MouseButtons.XButton2: return 6;
+				case MouseButtons.Left: return (int)KeyMouseButton.LeftMouse;
+				case MouseButtons.Right: return (int)KeyMouseButton.RightMouse;
+				case MouseButtons.Middle: return (int)KeyMouseButton.MiddleMouse;
+				case MouseButtons.XButton1: return (int)KeyMouseButton.XButton1;
+				case MouseButtons.XButton2: return (int)KeyMouseButton.XButton2;
 				// Slot 0 is no key; nothing reads it.
 				default: return 0;
 			}
