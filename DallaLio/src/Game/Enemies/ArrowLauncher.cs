@@ -42,7 +42,7 @@ namespace DallaLio.Game.Enemies
         public ArrowLauncher(IRenderer renderer, ILoader content)
         {
             var pathSpeed = DifficultyManager.GetSpeed(0.25f, 0.25f, 0.25f);
-            var enemyScore = 400;
+            var hitPoints = 400;
             this.renderer = renderer;
             this.content = content;
 
@@ -54,7 +54,7 @@ namespace DallaLio.Game.Enemies
             this.RegisterComponent(new Spin2DSpeedChange(this, 0.5f, 50));
             this.RegisterComponent(new CollisionController(this, new EnemyCollisionLines(content, "Collision/ArrowLauncher", 1f, this)));
             this.RegisterComponent(new RenderableController(this, content.Load<IRenderable>("Models/ArrowLauncher")));
-            this.RegisterComponent(new StandardDamageModel(this, 150, 1f, enemyScore));
+            this.RegisterComponent(new StandardDamageModel(this, 150, 1f, hitPoints));
             this.RegisterComponent(new HexExplosion(this, 0.7f, 0.35f));
             this.RegisterComponent(new RenderableFlasher(this));
 
@@ -94,14 +94,14 @@ namespace DallaLio.Game.Enemies
             }
 
             // disable our own collision
-            var ticker = 0;
+            var index = 0;
             CollisionController cont;
             // This visits every CollisionController by index and stops at the first index that
             // returns null.
-            while ((cont = this.GetComponent<CollisionController>(ticker)) != null)
+            while ((cont = this.GetComponent<CollisionController>(index)) != null)
             {
                 cont.Collision.Active = false;
-                ticker++;
+                index++;
             }
         }
     }

@@ -27,7 +27,7 @@ namespace DallaLio.Game.Enemies
 
         public Beamer(IRenderer renderer, ILoader content)
         {
-            var enemyScore = 3200;
+            var hitPoints = 3200;
             switch (DifficultyManager.Difficulty)
             {
                 case DifficultyLevel.Hard:
@@ -55,7 +55,7 @@ namespace DallaLio.Game.Enemies
             this.RegisterComponent(new CollisionController(this, new EnemyCollisionMesh(content, "Collision/Beamer-Spinning", 1f, this)));
             this.RegisterComponent(new RenderableController(this, content.Load<IRenderable>("Models/Beamer")));
             this.RegisterComponent(new TransformedRenderableController(this, content.Load<IRenderable>("Models/Beamer-Spinning")));
-            this.RegisterComponent(new StandardDamageModel(this, 150, 0.5f, enemyScore));
+            this.RegisterComponent(new StandardDamageModel(this, 150, 0.5f, hitPoints));
             this.RegisterComponent(new LargeExplosionDeath(this, new Vector2(), 5f, 4, 10, 14f, 11.5f, 20));
             this.RegisterComponent(new RenderableFlasher(this, true));
 
@@ -173,7 +173,7 @@ namespace DallaLio.Game.Enemies
                                   // The angle is computed before tick advances, so the first frame
                                   // uses angle 0 and the sweep eases in and out through
                                   // SmoothBoth.
-                                  float percent = (float)tick / duration;
+                                  float percent = tick / duration;
                                   float angle = Interpolation.SmoothBoth(percent) * targetAngle;
                                   pos.Forward = Vector2.Rotate(initialForward, angle);
                                   tick += dt;
@@ -232,7 +232,7 @@ namespace DallaLio.Game.Enemies
                                   // Unlike Firing, tick advances first here, so the first frame
                                   // has already moved.
                                   tick += dt;
-                                  float percent = (float)tick / duration;
+                                  float percent = tick / duration;
                                   float angle = Interpolation.SmoothBoth(currentAngle, targetAngle, percent);
                                   pos.Forward = Vector2.Rotate(new Vector2(1, 0), angle);
                                   if (tick >= duration)

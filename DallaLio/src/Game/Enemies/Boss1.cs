@@ -114,10 +114,6 @@ namespace DallaLio.Game.Enemies
 
             FinishRegistration();
 
-            // These lookups only work after FinishRegistration.
-            SweepBeamShot shot = GetFirstComponent<SweepBeamShot>();
-            Positionable pos = GetFirstComponent<Positionable>();
-
             leftWing = new Boss1Wing(renderer, content, this, true);
             rightWing = new Boss1Wing(renderer, content, this, false);
             AddEnemy(leftWing);
@@ -274,7 +270,7 @@ namespace DallaLio.Game.Enemies
         void ShieldExploding(StateInfo info)
         {
             float deathTick = 0;
-            int prevInt = 0;
+            int oldTick = 0;
 
             IRumbleItem[] rumbles = new IRumbleItem[2];
 
@@ -287,7 +283,7 @@ namespace DallaLio.Game.Enemies
                 }
                 // Reset so the first tick, where (int)deathTick is 0, still differs and spawns an
                 // explosion.
-                prevInt = -1;
+                oldTick = -1;
             };
 
             info.OnTick = delegate(float dt)
@@ -301,10 +297,10 @@ namespace DallaLio.Game.Enemies
 
                 // One explosion each time the accumulated tick count crosses a whole number,
                 // independent of frame dt.
-                int x = (int)deathTick;
-                if (x != prevInt)
+                int newTick = (int)deathTick;
+                if (newTick != oldTick)
                     Level.MakeExplosion(randPos, 0.9f, 1.4f, false, rand.NextInt(6) == 0 ? 10 : 0);
-                prevInt = x;
+                oldTick = newTick;
             };
 
             info.OnEnd += delegate
@@ -355,8 +351,8 @@ namespace DallaLio.Game.Enemies
                 {
                     Positionable positionable = GetFirstComponent<Positionable>();
                     Vector3 enemyPos = positionable.GetFullPosition();
-                    int x = Level.GetNearestTargetPlayer(enemyPos);
-                    Player player = Level.Players[x];
+                    int targetIndex = Level.GetNearestTargetPlayer(enemyPos);
+                    Player player = Level.Players[targetIndex];
 
                     Vector3 target = player.Position;
 
@@ -373,7 +369,7 @@ namespace DallaLio.Game.Enemies
                     }
                     else
                     {
-                        angle += (float)System.Math.Sign(angleDifference) * turnRate * dt;
+                        angle += System.Math.Sign(angleDifference) * turnRate * dt;
                     }
 
                     positionable.Forward = Vector2.Rotate(new Vector2(1, 0), angle);
@@ -480,9 +476,9 @@ namespace DallaLio.Game.Enemies
                         Level.SpawnDebris(position, velocity, rand.NextFloat(2.7f, 4.2f), chargeDuration, 80, rand.NextInt(0, 5));
                     }
 
-                    Vector3 pos = Vector3.Transform(new Vector3(2.78f, 0, 0), trans);
-                    Vector3 dir2 = Vector3.TransformNormal(new Vector3(0, 0, -1), trans);
-                    Level.GenerateShockwave(pos, dir2, 10f, 8f, 51.5f * 1.5f, 51.5f * 0.833f * 1.5f, 35);
+                    Vector3 epicentre = Vector3.Transform(new Vector3(2.78f, 0, 0), trans);
+                    Vector3 normal = Vector3.TransformNormal(new Vector3(0, 0, -1), trans);
+                    Level.GenerateShockwave(epicentre, normal, 10f, 8f, 51.5f * 1.5f, 51.5f * 0.833f * 1.5f, 35);
                     Level.Play("BossExplosion");
 
                     for (int i = 0; i < 2; i++)
@@ -529,15 +525,15 @@ namespace DallaLio.Game.Enemies
                 }
 
                 // Runs from 0 to 1 over the fall, driving position, rotation and flare.
-                float lerper = (float)tick / duration;
+                float lerper = tick / duration;
 
-                Vector3 pos2 = Vector3.Lerp(originalPosition, targetPosition, Interpolation.SmoothStart(lerper));
+                Vector3 currentPosition = Vector3.Lerp(originalPosition, targetPosition, Interpolation.SmoothStart(lerper));
                 float yaw = Interpolation.SmoothStart(0, targetYaw, lerper);
                 float pitch = Interpolation.SmoothStart(0, targetPitch, lerper);
                 float roll = Interpolation.SmoothStart(0, targetRoll, lerper);
 
                 trans = Matrix.CreateFromYawPitchRoll(pitch, roll, yaw) *
-                    Matrix.CreateTranslation(pos2);
+                    Matrix.CreateTranslation(currentPosition);
                 GetFirstComponent<Positionable>().Transform = trans;
 
                 // Projects the core point to screen space for the flare. Dividing by W gives
@@ -561,9 +557,9 @@ namespace DallaLio.Game.Enemies
                         || (lerper >= 0.50f && intTick % (4) == 0)
                         || (lerper >= 0.75f && intTick % (2) == 0))
                     {
-                        Vector3 pos3 = new Vector3(rand.NextPointInCircle(Vector2.Zero, 1) * new Vector2(6.3f, 4.3f) + new Vector2(2.78f, 0.0F), 0.0F);
-                        pos3 = Vector3.Transform(pos3, trans);
-                        Level.MakeExplosion(pos3, 1f, 1.4f, false, rand.NextInt(5) == 0 ? 10 : 0);
+                        Vector3 sparkPos = new Vector3(rand.NextPointInCircle(Vector2.Zero, 1) * new Vector2(6.3f, 4.3f) + new Vector2(2.78f, 0.0F), 0.0F);
+                        sparkPos = Vector3.Transform(sparkPos, trans);
+                        Level.MakeExplosion(sparkPos, 1f, 1.4f, false, rand.NextInt(5) == 0 ? 10 : 0);
                     }
                 }
             };

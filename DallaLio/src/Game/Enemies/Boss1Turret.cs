@@ -168,8 +168,7 @@ namespace DallaLio.Game.Enemies
 
         public void FireWave()
         {
-            var wBS = GetFirstComponent<WaveBulletShot>();
-            wBS.Activate();
+            GetFirstComponent<WaveBulletShot>().Activate();
         }
 
         void SetTimer()

@@ -292,13 +292,11 @@ namespace DallaLio.Game.Enemies
             Level.GenerateShockwave(center, new Vector3(0, 0, -1), 1.0f, 0.5f, 5.0f, 4f, 20);
             Level.Play("LargeExplosion");
 
-            int dir = 4;
             for (int i = 0; i < explosionCount; i++)
             {
                 float x = center.X + rand.NextFloat(-rangeX, rangeX);
                 float y = center.Y + rand.NextFloat(-rangeY, rangeY);
                 Level.MakeExplosion(new Vector3(x, y, center.Z), minSize, maxSize, false);
-                dir--;
             }
 
             int debrisCount = rand.NextInt(minDebrisCount, maxDebrisCount);

@@ -114,7 +114,7 @@ namespace DallaLio.Game.Enemies
                 machine.Tick(dt);
                 int health = GetFirstComponent<StandardDamageModel>().HitPoints;
                 // Health ratio for the bar. For example, 6500 hit points out of 13000 shows 0.5.
-                myHud.Health = (float)health / (float)maxHealth;
+                myHud.Health = (float)health / maxHealth;
             };
 
             RegisterComponent(new RenderableController(this, content.Load<IRenderable>("Models/Boss2New-Front")));
@@ -557,15 +557,15 @@ namespace DallaLio.Game.Enemies
                         position = Vector3.Transform(position, trans);
                         Level.MakeExplosion(position, 4, 5, false, 0);
                     }
-                    int os = rand.NextInt(4);
+                    int quadrant = rand.NextInt(4);
 
                     for (int i = 0; i < 30; i++)
                     {
-                        // Abs folds each direction into the +X/+Y quadrant, and os then flips it
+                        // Abs folds each direction into the +X/+Y quadrant, and quadrant then flips it
                         // into one of four quadrants in turn. The 30 pieces are thus spread evenly
                         // round the wreck, starting from a random quadrant.
                         Vector3 position = Vector3.Abs(new Vector3(rand.NextDirection(), 0) * rand.NextFloat(0.8f, 1f));
-                        switch (os)
+                        switch (quadrant)
                         {
                             case 1:
                                 position.X *= -1;
@@ -580,7 +580,7 @@ namespace DallaLio.Game.Enemies
                             default:
                                 break;
                         }
-                        os = (os + 1) % 4;
+                        quadrant = (quadrant + 1) % 4;
                         position.X *= 8;
                         position.Y *= 8;
                         Vector3 velocity = rand.NextFloat(1.15f, 1.45f) * Vector3.Normalize(position);
@@ -611,10 +611,10 @@ namespace DallaLio.Game.Enemies
                 {
                     // After the blast, the camera shake eases from 0.65 to 0 over 120 ticks. The
                     // flare fades over 30 ticks and the outer glow over 10.
-                    Level.CameraJitterScale = (1 - MathHelper.Clamp(((float)(tick - duration) / 120), 0, 1)) * 0.65f;
+                    Level.CameraJitterScale = (1 - MathHelper.Clamp(((tick - duration) / 120), 0, 1)) * 0.65f;
 
-                    renderer.FlareColor = Vector3.Lerp(Vector3.Zero, new Vector3(5, 4, 3), 1 - MathHelper.Clamp(((float)(tick - duration) / 30), 0, 1));
-                    renderer.OuterColor = Vector3.Lerp(Vector3.Zero, new Vector3(2, 1, 0), 1 - MathHelper.Clamp(((float)(tick - duration) / 10), 0, 1));
+                    renderer.FlareColor = Vector3.Lerp(Vector3.Zero, new Vector3(5, 4, 3), 1 - MathHelper.Clamp(((tick - duration) / 30), 0, 1));
+                    renderer.OuterColor = Vector3.Lerp(Vector3.Zero, new Vector3(2, 1, 0), 1 - MathHelper.Clamp(((tick - duration) / 10), 0, 1));
 
                     GetFirstComponent<Positionable>().Transform = trans;
 
@@ -646,7 +646,7 @@ namespace DallaLio.Game.Enemies
 
                     return;
                 }
-                float scaledTick = (float)tick / duration;
+                float scaledTick = tick / duration;
                 Vector3 currentPosition = Vector3.Lerp(originalPosition, targetPosition, Interpolation.SmoothStart(scaledTick));
                 float yaw = Interpolation.SmoothStart(0, targetYaw, scaledTick);
                 float pitch = Interpolation.SmoothStart(0, targetPitch, scaledTick);
@@ -675,11 +675,11 @@ namespace DallaLio.Game.Enemies
                     // tick from 75%. For example, with duration 600, every tick from tick 450 on.
                     if ((newTick % 4 == 0) || (scaledTick >= 0.5f && newTick % 2 == 0) || scaledTick >= 0.75f)
                     {
-                        Vector3 pos = new Vector3(rand.NextPointInCircle(new Vector2(), 1) * new Vector2(12, 7), 0);
+                        Vector3 clusterCenter = new Vector3(rand.NextPointInCircle(new Vector2(), 1) * new Vector2(12, 7), 0);
                         for (int i = 0; i < 2; i++)
                         {
-                            Vector3 pose = Vector3.Transform(pos + new Vector3(rand.NextPointInCircle(new Vector2(), 1), 0), trans);
-                            Level.MakeExplosion(pose, 1.4f, 2.8f, false, rand.NextInt(5) == 0 ? 6 : 2);
+                            Vector3 explosionPos = Vector3.Transform(clusterCenter + new Vector3(rand.NextPointInCircle(new Vector2(), 1), 0), trans);
+                            Level.MakeExplosion(explosionPos, 1.4f, 2.8f, false, rand.NextInt(5) == 0 ? 6 : 2);
                         }
                     }
                 }

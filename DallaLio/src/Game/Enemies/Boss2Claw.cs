@@ -67,12 +67,12 @@ namespace DallaLio.Game.Enemies
         public void Hide()
         {
             // Hides every RenderableController, stopping at the first null index.
-            int num = 0;
+            int index = 0;
             RenderableController component;
-            while ((component = base.GetComponent<RenderableController>(num)) != null)
+            while ((component = base.GetComponent<RenderableController>(index)) != null)
             {
                 component.Renderable.Visible = false;
-                num++;
+                index++;
             }
         }
         public void Open()

@@ -371,7 +371,7 @@ namespace DallaLio.Game.Enemies
         private void Phase3(StateInfo info)
         {
             float t = 0;
-            float t2 = 0;
+            float streamTimer = 0;
             int count = 0;
             bool refire = false;
 
@@ -380,7 +380,7 @@ namespace DallaLio.Game.Enemies
                 ChangeRingSpeed( Phase3RotationSpeed );
 
                 t = 0;
-                t2 = 0;
+                streamTimer = 0;
                 refire = false;
                 StopAllRingBeams();
             };
@@ -389,28 +389,28 @@ namespace DallaLio.Game.Enemies
             {
                 center.Angle -= rotationSpeed * 0.41f * dt;
 
-                int actTick = (int)t;
+                int oldTick = (int)t;
                 t += dt;
-                int curTick = (int)t;
+                int newTick = (int)t;
 
                 // The charge window lasts MaxBeams * Phase3ChargeDelay ticks. For example, Normal
                 // gives 3 * 10 = 30, which fires one beam each 10 whole ticks, three in all. Only
-                // after this window does t2 start counting toward the stream.
+                // after this window does streamTimer start counting toward the stream.
                 if ( t <= MaxBeams * Phase3ChargeDelay )
                 {
                     // The integer tick is compared before and after adding dt, so each tick
                     // boundary fires at most once, even when dt is fractional.
-                    if ( actTick != curTick && curTick % Phase3ChargeDelay == 0 )
+                    if ( oldTick != newTick && newTick % Phase3ChargeDelay == 0 )
                     {
                         FireRingBeam( Phase3ChargeTime, 0 );
                     }
                 }
                 else
                 {
-                    t2 += dt;
+                    streamTimer += dt;
                 }
 
-                if ( !refire && t2 >= Phase3LongDelay )
+                if ( !refire && streamTimer >= Phase3LongDelay )
                 {
                     refire = true;
                     RefireBeams( 1, Phase3FullTime );
@@ -419,7 +419,7 @@ namespace DallaLio.Game.Enemies
                 // Once the stream time and one extra charge delay have passed, the cycle is done.
                 // Setting the state to Phase3 again re-runs OnBegin, which resets the timers and
                 // stops the beams. After three cycles the code moves on to the next phase instead.
-                if ( t2 >= Phase3LongDelay + Phase3FullTime + Phase3ChargeDelay )
+                if ( streamTimer >= Phase3LongDelay + Phase3FullTime + Phase3ChargeDelay )
                 {
                     count++;
                     if ( count >= 3 )
@@ -462,11 +462,11 @@ namespace DallaLio.Game.Enemies
 
             info.OnTick = ( float dt ) =>
             {
-                int actTick = (int)tick;
+                int oldTick = (int)tick;
                 tick += dt;
-                int curTick = (int)tick;
+                int newTick = (int)tick;
 
-                float f = (float)tick / 360;
+                float f = tick / 360;
                 // f stays 0 for the first 180 ticks, then rises to 1 at tick 360. This is the
                 // point where the flare and camera jitter ramp up.
                 f = MathHelper.Clamp( MathHelper.Lerp( -1, 1, f ), 0,1 );
@@ -478,13 +478,13 @@ namespace DallaLio.Game.Enemies
                 Level.CameraJitterScale = MathHelper.Lerp( 0.5f, 1, f ) * 0.125f;
    
                 // At tick 180, explosions double in frequency, from every 4 ticks to every 2.
-                if ( actTick != curTick && curTick == 180)
+                if ( oldTick != newTick && newTick == 180)
                 {
                     explosionFrequency = 2;
                     background.PowerDown();
                 }
 
-                if ( actTick != curTick && curTick == 360 )
+                if ( oldTick != newTick && newTick == 360 )
                 {
                     // The return skips the explosion step on this final tick. The delayed change
                     // moves to Dying2 after 120 ticks.
@@ -492,7 +492,7 @@ namespace DallaLio.Game.Enemies
                     return;
                 }                
                 
-                if ( actTick != curTick && curTick % explosionFrequency == 0 )
+                if ( oldTick != newTick && newTick % explosionFrequency == 0 )
                 {
                     for ( int i = 0; i < 3; i++ )
                     {
@@ -510,13 +510,13 @@ namespace DallaLio.Game.Enemies
 
             info.OnTick = ( float dt ) =>
             {
-                int actTick = (int)tick;
+                int oldTick = (int)tick;
                 tick += dt;
-                int curTick = (int)tick;
+                int newTick = (int)tick;
 
-                if ( actTick != curTick )
+                if ( oldTick != newTick )
                 {
-                    if ( curTick <= 20 )
+                    if ( newTick <= 20 )
                     {
                         for ( int i = 0; i < 6; i++ )
                         {
@@ -533,11 +533,11 @@ namespace DallaLio.Game.Enemies
                     {
                         // After tick 20, the camera jitter fades from 0.55 to 0 over the next 20
                         // ticks.
-                        float t = ( curTick - 20 ) / 20.0f;
+                        float t = ( newTick - 20 ) / 20.0f;
                         Level.CameraJitterScale = MathHelper.Lerp( 0.55f, 0, t );
                     }
 
-                    if ( curTick == 15 )
+                    if ( newTick == 15 )
                     {
                         Level.Play( "LargeExplosion" );
                         Level.StopCue( explosionLoop );
@@ -552,7 +552,7 @@ namespace DallaLio.Game.Enemies
                     }
                     // The pieces and the core are hidden 8 ticks after the large explosion, which
                     // happens at tick 15.
-                    if ( curTick == 23 )
+                    if ( newTick == 23 )
                     {
                         for ( int i = 0; i < pieces.Length; i++ )
                         {
@@ -561,7 +561,7 @@ namespace DallaLio.Game.Enemies
                         center.Active = false;
                     }
 
-                    if ( curTick == 40 )
+                    if ( newTick == 40 )
                     {
                         overallMachine.DelayedChange( "Dying3", 60 );
                     }
@@ -589,11 +589,11 @@ namespace DallaLio.Game.Enemies
 
             info.OnTick = ( float dt ) =>
             {
-                int actTick = (int)tick;
+                int oldTick = (int)tick;
                 tick += dt;
-                int curTick = (int)tick;
+                int newTick = (int)tick;
 
-                if ( actTick != curTick )
+                if ( oldTick != newTick )
                 {
                     for ( int i = 0; i < 2; i++ )
                     {
@@ -602,13 +602,13 @@ namespace DallaLio.Game.Enemies
                 }
 
                 //find our iteration from 0 to 30 ticks in
-                float f = MathHelper.Clamp( (float)tick / ( 1 * 30 ), 0, 1 );
+                float f = MathHelper.Clamp( tick / ( 1 * 30 ), 0, 1 );
                 renderer.FlareSize = Vector2.Lerp( new Vector2( 1.7f, 1.2f ), new Vector2( 0.6f, 0.6f ), f );
                 renderer.FlareColor = Vector3.Lerp( new Vector3( 5, 4, 3 ), new Vector3(), f );
                 renderer.OuterColor = Vector3.Lerp( new Vector3( 2, 1, 0 ), new Vector3(), f );
                 renderer.FlareCenter = new Vector2();
 
-                Level.CameraJitterScale = 0.75f * MathHelper.Lerp( 1, 0, MathHelper.Clamp( (float)tick / 60, 0, 1 ) );
+                Level.CameraJitterScale = 0.75f * MathHelper.Lerp( 1, 0, MathHelper.Clamp( tick / 60, 0, 1 ) );
 
                 //if the tick is done, finish the level
                 if ( tick >= 120 )
@@ -688,7 +688,7 @@ namespace DallaLio.Game.Enemies
             info.OnTick = ( float dt ) =>
             {
                 t += dt;
-                float f = (float)t / 60;
+                float f = t / 60;
 
                 rotationSpeed = Interpolation.SmoothBoth( initialRotSpeed, targetRotationSpeed, f );
 
@@ -706,8 +706,7 @@ namespace DallaLio.Game.Enemies
             // Every beam slot in use, components 0 to MaxBeams - 1, is stopped.
             for ( int i = 0; i < MaxBeams; i++ )
             {
-                StraightBeamShot beam = GetComponent<StraightBeamShot>( i );
-                beam.StopShot();
+                GetComponent<StraightBeamShot>( i ).StopShot();
             }
             // Returns every chained endpoint to the pool. Afterwards beamEndpoints is empty and
             // unusedEndpoints holds all six again, so the next FireRingBeam starts a fresh chain.

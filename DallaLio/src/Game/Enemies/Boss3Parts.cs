@@ -89,22 +89,22 @@ namespace DallaLio.Game.Enemies
             // Column count for the grid spanning plus or minus halfAngle radians at radius
             // distance, with a column every hexScale * 3 units of arc; the extra column covers the
             // half-column shift on even rows.
-            int width = 1 + (int)System.Math.Ceiling(2f * halfAngle * distance / (hexScale * 3f));
+            int columns = 1 + (int)System.Math.Ceiling(2f * halfAngle * distance / (hexScale * 3f));
             // Row count at a pitch of hexScale * cos(30°), the vertical spacing of rows in a hex
             // tiling.
-            int height = (int)System.Math.Ceiling(2f * halfY * distance / (hexScale * (float)System.Math.Cos(MathHelper.ToRadians(30f))));
+            int rows = (int)System.Math.Ceiling(2f * halfY * distance / (hexScale * (float)System.Math.Cos(MathHelper.ToRadians(30f))));
 
-            hexes = new IRenderable[width * height];
-            hexRotations = new Matrix[width * height];
-            hexOffsets = new float[width * height];
-            hexAxes = new Vector3[width * height];
-            hexAngles = new float[width * height];
-            hexDelays = new int[width * height];
-            hexDistances = new float[width * height];
+            hexes = new IRenderable[columns * rows];
+            hexRotations = new Matrix[columns * rows];
+            hexOffsets = new float[columns * rows];
+            hexAxes = new Vector3[columns * rows];
+            hexAngles = new float[columns * rows];
+            hexDelays = new int[columns * rows];
+            hexDistances = new float[columns * rows];
 
-            for (int y = 0; y < height; y++)
+            for (int y = 0; y < rows; y++)
             {
-                for (int x = 0; x < width; x++)
+                for (int x = 0; x < columns; x++)
                 {
                     IRenderable hex = content.Load<IRenderable>("Models/ArmadaBoss-Hex");
 
@@ -118,14 +118,14 @@ namespace DallaLio.Game.Enemies
 
                     // Order matters: scale and push out to radius, tilt by row, turn by column,
                     // then move back 12 units and scale the whole grid by 1.22.
-                    hexRotations[y * width + x] = positionTransform * YToRotation * xToRotation * backwards * Matrix.CreateScale(1.22f);
+                    hexRotations[y * columns + x] = positionTransform * YToRotation * xToRotation * backwards * Matrix.CreateScale(1.22f);
 
-                    hexes[y * width + x] = hex;
+                    hexes[y * columns + x] = hex;
 
                     int precision = 16;
                     // Phase offset picked from 16 evenly spaced steps around a full turn (about
                     // 2π), so neighbouring hexes glow out of step.
-                    hexOffsets[y * width + x] = (float)r.NextInt(precision) / precision * 6.28319f;
+                    hexOffsets[y * columns + x] = (float)r.NextInt(precision) / precision * 6.28319f;
                 }
             }
 
@@ -219,14 +219,14 @@ namespace DallaLio.Game.Enemies
                 {
                     // Constant-speed phase: d rises linearly from 0 to startDistance over the
                     // first TickCount - slowdownTicks ticks.
-                    float b = (float)tick / (fTickCount - fSlowdownTicks);
-                    d = startDistance * (float)b;
+                    float b = tick / (fTickCount - fSlowdownTicks);
+                    d = startDistance * b;
                 }
                 else if (tick < fTickCount)
                 {
                     float b;
 
-                    b = (float)(tick - (fTickCount - fSlowdownTicks)) / (fSlowdownTicks);
+                    b = (tick - (fTickCount - fSlowdownTicks)) / (fSlowdownTicks);
 
                     // Eased slowdown whose speed falls from the linear-phase speed to zero. At b =
                     // 0 it adds nothing; at b = 1 it adds half of startDistance * slowdown /
@@ -588,9 +588,7 @@ namespace DallaLio.Game.Enemies
         {
             GetComponent<Timer>(i).Stop();
 
-            StraightBeamShot beam = GetComponent<StraightBeamShot>(i);
-
-            beam.StopShot();
+            GetComponent<StraightBeamShot>(i).StopShot();
         }
 
         public void StopAllBeams()

@@ -95,7 +95,7 @@ namespace DallaLio.Game.Enemies
             OnTick += dt =>
             {
                 int hp = GetFirstComponent<StandardDamageModel>().HitPoints;
-                myHud.Health = (float)hp / (float)maxHealth;
+                myHud.Health = (float)hp / maxHealth;
             };
 
             RegisterComponent(new RenderableController(this,
@@ -152,7 +152,7 @@ namespace DallaLio.Game.Enemies
                     mainMachine.Tick(dt);
                     attackMachine.Tick(dt);
 
-                    myHud.Health = (float)sdm.HitPoints / (float)maxHealth;
+                    myHud.Health = (float)sdm.HitPoints / maxHealth;
                 };
 
             OnActivate += () =>
@@ -170,8 +170,7 @@ namespace DallaLio.Game.Enemies
         private void FireTurretsWave() { foreach (Boss1Turret t in turrets) t.FireWave(); }
         private void FireFrontHoming()
         {
-            HomingBulletShot hbs = GetFirstComponent<HomingBulletShot>();
-            hbs.Fire(1, 500 * 2, MathHelper.ToRadians(rand.NextFloat(-3, 3)));
+            GetFirstComponent<HomingBulletShot>().Fire(1, 500 * 2, MathHelper.ToRadians(rand.NextFloat(-3, 3)));
         }
 
         private void ActivateOuterBeams()
@@ -405,15 +404,13 @@ namespace DallaLio.Game.Enemies
                     // Ends all attack patterns, including the solid beams, before the wings come
                     // off.
                     attackMachine.State = "AttackNothing";
-                    WeavePause wp = GetFirstComponent<WeavePause>();
                     // The weave slows down first. The wings break off only once it reports Paused,
                     // and then the weave is stopped.
-                    wp.StartSlowdown();
+                    GetFirstComponent<WeavePause>().StartSlowdown();
                 };
             info.OnEnd = () =>
             {
-                WeaveMovement wm = GetFirstComponent<WeaveMovement>();
-                wm.Stop();
+                GetFirstComponent<WeaveMovement>().Stop();
             };
         }
         [State("Main")]
@@ -480,60 +477,60 @@ namespace DallaLio.Game.Enemies
             };
             info.OnTick = (dt) =>
             {
-                int initTick = (int)tick;
+                int oldTick = (int)tick;
                 tick += dt;
-                int iTick = (int)tick;
+                int newTick = (int)tick;
 
                 float backT = tick / 60f;
-                Vector3 bacp = Vector3.Lerp(initialPos, targetPos, backT);
-                float barr = MathHelper.Lerp(initialRot, targetRoll, backT);
-                float baya = MathHelper.Lerp(0f, targetYaw, backT);
-                back.BaseTransform = Matrix.CreateRotationX(barr) * Matrix.CreateRotationZ(baya) *
-                    Matrix.CreateTranslation(bacp);
+                Vector3 backPos = Vector3.Lerp(initialPos, targetPos, backT);
+                float backRoll = MathHelper.Lerp(initialRot, targetRoll, backT);
+                float backYaw = MathHelper.Lerp(0f, targetYaw, backT);
+                back.BaseTransform = Matrix.CreateRotationX(backRoll) * Matrix.CreateRotationZ(backYaw) *
+                    Matrix.CreateTranslation(backPos);
 
                 const float WingTimeMult = 60f / 70f;
                 // Wing progress uses the whole-tick count, so the wings move in per-tick steps.
                 // The 60/70 factor makes wingT reach 1 at tick 70 instead of 60.
-                float wingT = iTick * WingTimeMult / 60f;
-                float lorr = MathHelper.Lerp(initialRot, lTargetRoll, wingT);
-                float rorr = MathHelper.Lerp(initialRot, rTargetRoll, wingT);
-                float loya = MathHelper.Lerp(0f, lTargetYaw, wingT);
-                float roya = MathHelper.Lerp(0f, rTargetYaw, wingT);
-                Vector3 lowp = Vector3.Lerp(initialPos, lTargetPos, wingT);
-                Vector3 drop = Vector3.Lerp(initialPos, rTargetPos, wingT);
-                lWing.BaseTransform = Matrix.CreateRotationX(lorr) * Matrix.CreateRotationZ(loya) *
-                    Matrix.CreateTranslation(lowp);
-                rWing.BaseTransform = Matrix.CreateRotationX(rorr) * Matrix.CreateRotationZ(roya) *
-                    Matrix.CreateTranslation(drop);
+                float wingT = newTick * WingTimeMult / 60f;
+                float leftRoll = MathHelper.Lerp(initialRot, lTargetRoll, wingT);
+                float rightRoll = MathHelper.Lerp(initialRot, rTargetRoll, wingT);
+                float leftYaw = MathHelper.Lerp(0f, lTargetYaw, wingT);
+                float rightYaw = MathHelper.Lerp(0f, rTargetYaw, wingT);
+                Vector3 leftPos = Vector3.Lerp(initialPos, lTargetPos, wingT);
+                Vector3 rightPos = Vector3.Lerp(initialPos, rTargetPos, wingT);
+                lWing.BaseTransform = Matrix.CreateRotationX(leftRoll) * Matrix.CreateRotationZ(leftYaw) *
+                    Matrix.CreateTranslation(leftPos);
+                rWing.BaseTransform = Matrix.CreateRotationX(rightRoll) * Matrix.CreateRotationZ(rightYaw) *
+                    Matrix.CreateTranslation(rightPos);
 
                 // Particles are spawned only when the integer tick changes, so a small dt does not
                 // multiply the effects.
-                if (initTick != iTick)
+                if (oldTick != newTick)
                 {
                     const float TriangleStep = 60f / 24;
                     // TriangleStep is 2.5, so bursts fire on ticks 1 through 24. The angle grows
                     // by range/24 each tick and reaches the full ±60 degrees on tick 24.
-                    if (iTick >= 1 && iTick <= 60f / TriangleStep)
+                    if (newTick >= 1 && newTick <= 60f / TriangleStep)
                     {
                         for (int j = 0; j < 4; j++)
                         {
-                            float @ref = iTick * TriangleStep / 60f * range;
+                            float burstAngle = newTick * TriangleStep / 60f * range;
                             // Jitter of up to half a step either way keeps the bursts from lining
                             // up on exact spokes.
-                            @ref += rand.NextFloat(-0.5f, 0.5f) / 60f * TriangleStep * range;
+                            burstAngle += rand.NextFloat(-0.5f, 0.5f) / 60f * TriangleStep * range;
                             Level.MakeExplosion(new Vector3(
-                                    pos.Position + Vector2.Rotate(new Vector2(2.66f, 0f), @ref),
+                                    pos.Position + Vector2.Rotate(new Vector2(2.66f, 0f), burstAngle),
                                     0f), 0.2f, 0.4f, false);
 
-                            @ref = -iTick * TriangleStep / 60f * range;
-                            @ref += rand.NextFloat(-0.5f, 0.5f) / 60f * TriangleStep * range;
+                            burstAngle = -newTick * TriangleStep / 60f * range;
+                            burstAngle += rand.NextFloat(-0.5f, 0.5f) / 60f * TriangleStep * range;
                             Level.MakeExplosion(new Vector3(
-                                    pos.Position + Vector2.Rotate(new Vector2(2.66f, 0f), @ref),
+                                    pos.Position + Vector2.Rotate(new Vector2(2.66f, 0f), burstAngle),
                                     0f), 0.2f, 0.4f, false);
                         }
                     }
 
-                    if (iTick <= 70)
+                    if (newTick <= 70)
                     { 
                         Vector3 fire1Source = Vector3.Transform(new Vector3(3.25921f, -2.08162f, 0f), lWing.BaseTransform);
                         Vector3 fire2Source = Vector3.Transform(new Vector3(4.04574f, -3.33363f, 0f), lWing.BaseTransform);
@@ -557,7 +554,7 @@ namespace DallaLio.Game.Enemies
                         Level.MakeFire(fire3Source2, new Vector2(-8, -0.7f) * fireSpeed3,
                             new Vector2(-10, 0.7f) * fireSpeed3, fireSpeed3 * 2.5f, fireSpeed3 * 2.6f, lifeTime);
                     }
-                    if (iTick <= 60)
+                    if (newTick <= 60)
                     {
                         Vector3 fire1Source = Vector3.Transform(new Vector3(3.25921f, -2.08162f, 0f), back.BaseTransform);
                         Vector3 fire2Source = Vector3.Transform(new Vector3(4.04574f, -3.33363f, 0f), back.BaseTransform);
@@ -798,10 +795,9 @@ namespace DallaLio.Game.Enemies
             };
             info.OnTick += dt =>
             {
-                MovePointMovement mpm = GetFirstComponent<MovePointMovement>();
                 // Waits for any charge or return move to finish so the death path starts from a
                 // settled position.
-                if (!mpm.Moving)
+                if (!GetFirstComponent<MovePointMovement>().Moving)
                     mainMachine.State = "Dying";
             };
         }
@@ -829,21 +825,21 @@ namespace DallaLio.Game.Enemies
             float tick = 0f;
             info.OnTick = (dt) =>
             {
-                int initTick = (int)tick;
+                int oldTick = (int)tick;
                 tick += dt;
-                int iTick = (int)tick;
+                int newTick = (int)tick;
 
                 // SmoothStart eases the whole death drift, which starts slow and speeds up toward
                 // the final blast at deathTicks.
-                float n = Interpolation.SmoothStart(tick / deathTicks);
+                float progress = Interpolation.SmoothStart(tick / deathTicks);
                 // The flare grows over the first 120 ticks and then stays the same size.
                 float flareTimeMult = MathHelper.Clamp(tick / 120f, 0f, 1f);
 
-                spinSpeed = MathHelper.Lerp(initialSpinSpeed, targetSpinSpeed, n);
-                float dieRoll = MathHelper.Lerp(0f, targetDieRoll, n);
-                float height = MathHelper.Lerp(0f, targetZ, n);
-                float dist = MathHelper.Lerp(0f, targetDistance, n);
-                float displaceAngle = MathHelper.Lerp(0, targetAngle, n);
+                spinSpeed = MathHelper.Lerp(initialSpinSpeed, targetSpinSpeed, progress);
+                float dieRoll = MathHelper.Lerp(0f, targetDieRoll, progress);
+                float height = MathHelper.Lerp(0f, targetZ, progress);
+                float dist = MathHelper.Lerp(0f, targetDistance, progress);
+                float displaceAngle = MathHelper.Lerp(0, targetAngle, progress);
 
                 // Added once per tick without dt, unlike Spin, so the death spin is measured per
                 // tick.
@@ -867,11 +863,11 @@ namespace DallaLio.Game.Enemies
                 Vector3 fire1Source = Vector3.Transform(fireSource1, positionable.Transform);
                 Vector3 fire2Source = Vector3.Transform(fireSource2, positionable.Transform);
                 Vector3 fire3Source = Vector3.Transform(fireSource3, positionable.Transform);
-                if (initTick != iTick)
+                if (oldTick != newTick)
                 {
                     // An explosion every fourth tick, and then every tick for the last quarter
                     // (after tick 270 of 360).
-                    if ((iTick & 3) == 1 || iTick > deathTicks * 3 / 4)
+                    if ((newTick & 3) == 1 || newTick > deathTicks * 3 / 4)
                     {
                         float distN = rand.NextFloat(0f, 2.66f);
                         Vector3 outward = new Vector3(rand.NextDirection() * distN, 0f);
@@ -880,32 +876,32 @@ namespace DallaLio.Game.Enemies
 : 12);
                     }
 
-                    float fireS = 0.05f;
-                    Level.MakeFire(fire1Source, new Vector2(-8, -0.7f) * fireS,
-                            new Vector2(-10, 0.7f) * fireS, fireS * 2.5f, fireS * 2.6f, 30);
-                    Level.MakeFire(fire2Source, new Vector2(-8, -0.7f) * fireS,
-                        new Vector2(-10, 0.7f) * fireS, fireS * 2.5f, fireS * 2.6f, 30);
-                    Level.MakeFire(fire3Source, new Vector2(-8, -0.7f) * fireS,
-                        new Vector2(-10, 0.7f) * fireS, fireS * 2.5f, fireS * 2.6f, 30);
+                    float fireSpeed = 0.05f;
+                    Level.MakeFire(fire1Source, new Vector2(-8, -0.7f) * fireSpeed,
+                            new Vector2(-10, 0.7f) * fireSpeed, fireSpeed * 2.5f, fireSpeed * 2.6f, 30);
+                    Level.MakeFire(fire2Source, new Vector2(-8, -0.7f) * fireSpeed,
+                        new Vector2(-10, 0.7f) * fireSpeed, fireSpeed * 2.5f, fireSpeed * 2.6f, 30);
+                    Level.MakeFire(fire3Source, new Vector2(-8, -0.7f) * fireSpeed,
+                        new Vector2(-10, 0.7f) * fireSpeed, fireSpeed * 2.5f, fireSpeed * 2.6f, 30);
                 }
                 if (tick >= deathTicks)
                 {
                     Matrix mat = positionable.Transform;
                     for (int i = 0; i < 30; i++)
                     {
-                        Vector3 oldp = new Vector3((rand.NextPointInCircle(new Vector2(), 1f) * new Vector2(14.3f, 9f)), 0.0f);
-                        oldp = Vector3.Transform(oldp, mat);
-                        Level.MakeExplosion(oldp, 4, 5.0f, false, 0);
+                        Vector3 explosionPos = new Vector3((rand.NextPointInCircle(new Vector2(), 1f) * new Vector2(14.3f, 9f)), 0.0f);
+                        explosionPos = Vector3.Transform(explosionPos, mat);
+                        Level.MakeExplosion(explosionPos, 4, 5.0f, false, 0);
                     }
-                    // check rotates through the four sign quadrants, so the 10 debris pieces
+                    // quadrant rotates through the four sign quadrants, so the 10 debris pieces
                     // spread evenly around the body from a random starting quadrant.
-                    int check = rand.NextInt(4);
+                    int quadrant = rand.NextInt(4);
                     for (int i = 0; i < 10; i++)
                     {
                         // Abs puts every piece in the positive quadrant before the sign flips
                         // below choose the real one.
                         Vector3 randPart = Vector3.Abs(new Vector3(rand.NextDirection(), 0f) * rand.NextFloat(0.8f, 1.0f));
-                        switch (check)
+                        switch (quadrant)
                         {
                             case 1:
                                 randPart.X = -randPart.X;
@@ -918,14 +914,14 @@ namespace DallaLio.Game.Enemies
                                 randPart.Y = -randPart.Y;
                                 break;
                         }
-                        check = (check + 1) % 4;
+                        quadrant = (quadrant + 1) % 4;
                         randPart.X *= 4f;
                         randPart.Y *= 4f;
                         // The velocity direction comes from randPart. The uniform scale by 4 above
                         // does not change it.
-                        Vector3 temp = rand.NextFloat(1.15f, 1.45f) * Vector3.Normalize(randPart);
+                        Vector3 localVelocity = rand.NextFloat(1.15f, 1.45f) * Vector3.Normalize(randPart);
                         Vector3 loc = Vector3.Transform(randPart, mat);
-                        Vector3 vel = Vector3.TransformNormal(temp, mat);
+                        Vector3 vel = Vector3.TransformNormal(localVelocity, mat);
 
                         Level.SpawnDebris(loc, vel,
                             rand.NextFloat(1.3f, 2.8f), 30, 80, rand.NextInt(0, 5));
@@ -943,8 +939,7 @@ namespace DallaLio.Game.Enemies
                         ProcyonContext.Rumble.RemoveIndefinite(rumbles[i]);
                         ProcyonContext.Rumble.AddRumbleExp(i, 0.8f, 1.0f, 90);
                     }
-                    var renderable = GetFirstComponent<RenderableController>().Renderable;
-                    renderable.Visible = false;
+                    GetFirstComponent<RenderableController>().Renderable.Visible = false;
                     mainMachine.State = "FlareDown";
                 }
             };

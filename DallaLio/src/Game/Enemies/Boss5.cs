@@ -311,13 +311,13 @@ namespace DallaLio.Game.Enemies
 			// Register tick update
 			OnTick += (dt) =>
 			{
-				int health = GetFirstComponent<StandardDamageModel>().HitPoints;
+				int hitPoints = GetFirstComponent<StandardDamageModel>().HitPoints;
 
 				// Update HUD
-				myHudPhase1.Health = (float)(health - phase1Health) / (float)(maxHealth - phase1Health);
+				myHudPhase1.Health = (float)(hitPoints - phase1Health) / (maxHealth - phase1Health);
 				// The phase 2 bar measures what is left below phase1Health, so it stays above 1
 				// until phase 1 ends.
-				myHudPhase2.Health = (float)health / (float)phase1Health;
+				myHudPhase2.Health = (float)hitPoints / phase1Health;
 			};
 
 			// Create the power beams
@@ -530,7 +530,7 @@ namespace DallaLio.Game.Enemies
 				rowAngleTicks[idx] += dt;
 
 				// Process change
-				float lerp = (float)rowAngleTicks[idx] / (float)rowTargetAngleTicks[idx];
+				float lerp = rowAngleTicks[idx] / (float)rowTargetAngleTicks[idx];
 				rowAngles[idx] = Interpolation.SmoothBoth(
 					rowStartAngles[idx],
 					rowTargetAngles[idx],
@@ -558,7 +558,7 @@ namespace DallaLio.Game.Enemies
 				rowSpeedTicks[idx] += dt;
 
 				// Process change
-				float lerp = (float)rowSpeedTicks[idx] / (float)rowTargetSpeedTicks[idx];
+				float lerp = rowSpeedTicks[idx] / (float)rowTargetSpeedTicks[idx];
 				rowSpeeds[idx] = Interpolation.SmoothBoth(
 					rowStartSpeeds[idx],
 					rowTargetSpeeds[idx],
@@ -790,7 +790,7 @@ namespace DallaLio.Game.Enemies
 				tick += dt;
 				const int delay = 120;
 
-				float offset = Interpolation.SmoothBoth(0.0f, 1.8849541f, (float)tick / (float)delay);
+				float offset = Interpolation.SmoothBoth(0.0f, 1.8849541f, tick / (float)delay);
 				// Rotation comes before translation, so each door swings about its own origin and
 				// then moves to its hinge point. The collision mesh gets the same matrix so hits
 				// match the drawn door.
@@ -862,7 +862,7 @@ namespace DallaLio.Game.Enemies
 				// time.
 				const int delay = ShooterSpacingTicks * 2;
 
-				float speed = Interpolation.SmoothBoth(-0.5f, 0.0f, (float)tick / (float)delay);
+				float speed = Interpolation.SmoothBoth(-0.5f, 0.0f, tick / (float)delay);
 
 				// Change shooter speed
 				foreach (Boss5Shooter shooter in topRow)
@@ -1194,14 +1194,14 @@ namespace DallaLio.Game.Enemies
 			// Tick - Create sporadic explosions
 			info.OnTick += (dt) =>
 			{
-				int tickInt = (int)tick;
+				int oldTick = (int)tick;
 				tick += dt;
-				int newInt = (int)tick;
+				int newTick = (int)tick;
 
 				// An explosion fires only when the integer part of the tick count crosses a
 				// multiple of 5. This keeps a steady rate whatever the size of dt; with dt = 1
 				// that is one every 5 ticks.
-				if (tickInt != newInt && newInt % 5 == 0)
+				if (oldTick != newTick && newTick % 5 == 0)
 				{
 					Level.MakeExplosion(
 						new Vector3(
@@ -1258,7 +1258,7 @@ namespace DallaLio.Game.Enemies
 			info.OnTick += (dt) =>
 			{
 				tick += dt;
-				Level.CameraJitterScale = Interpolation.SmoothBoth(0.0f, CameraJitterMid, (float)tick / 45.0f);
+				Level.CameraJitterScale = Interpolation.SmoothBoth(0.0f, CameraJitterMid, tick / 45.0f);
 
 				// Wrap up
 				if (tick >= 45.0f)
@@ -1291,7 +1291,7 @@ namespace DallaLio.Game.Enemies
 
 				// The first channel of the renderable's vector drives brightness, dimmed to 0.3
 				// here and brought back to 1 in Restart.
-				float bright = Interpolation.SmoothBoth(1.0f, 0.30f, (float)tick / (float)delay);
+				float bright = Interpolation.SmoothBoth(1.0f, 0.30f, tick / (float)delay);
 				GetFirstComponent<RenderableController>().Renderable.Vector2 = new Vector4(bright, 1, 1, 1);
 
 				// Wrap up
@@ -1318,7 +1318,7 @@ namespace DallaLio.Game.Enemies
 			info.OnTick += (dt) =>
 			{
 				tick += dt;
-				Level.CameraJitterScale = Interpolation.SmoothBoth(0.5f, 0.0f, (float)tick / 45.0f);
+				Level.CameraJitterScale = Interpolation.SmoothBoth(0.5f, 0.0f, tick / 45.0f);
 
 				// Wrap up
 				if (tick >= 45.0f)
@@ -1333,7 +1333,7 @@ namespace DallaLio.Game.Enemies
 		{
 			// Brightness returns in 10 ticks. The music starts at ChangeTicks / 6, which is 16
 			// ticks by integer division, and phase 2 begins at 100.
-			int Ticks = 10;
+			int brightenTicks = 10;
 			int ChangeTicks = ShooterExtraTicks;
 			float tick = 0;
 			bool musicPlayed = false;
@@ -1353,7 +1353,7 @@ namespace DallaLio.Game.Enemies
 			{
 				tick += dt;
 
-				float bright = Interpolation.SmoothBoth(0.30f, 1.0f, (float)tick / (float)Ticks);
+				float bright = Interpolation.SmoothBoth(0.30f, 1.0f, tick / (float)brightenTicks);
 				GetFirstComponent<RenderableController>().Renderable.Vector2 = new Vector4(bright, 1, 1, 1);
 
 				if (!musicPlayed && tick >= ChangeTicks / 6)
@@ -1389,13 +1389,13 @@ namespace DallaLio.Game.Enemies
 				// Every other shooter fires, starting with index 1. Without P2Alternate the toggle
 				// carries on into the low row. Eight top shooters is an even count, so the low row
 				// gets the same odd-index pattern.
-				bool myBool = false;
+				bool fire = false;
 				foreach (Boss5Shooter shooter in topRow)
 				{
 					shooter.ChargeTime = P2ChargeTime;
-					if (myBool)
+					if (fire)
 						shooter.ShouldFire = true;
-					myBool = !myBool;
+					fire = !fire;
 				}
 
 				if (!P2Alternate)
@@ -1403,9 +1403,9 @@ namespace DallaLio.Game.Enemies
 					foreach (Boss5Shooter shooter in lowRow)
 					{
 						shooter.ChargeTime = P2ChargeTime;
-						if (myBool)
+						if (fire)
 							shooter.ShouldFire = true;
-						myBool = !myBool;
+						fire = !fire;
 					}
 				}
 
@@ -1535,13 +1535,13 @@ namespace DallaLio.Game.Enemies
 			{
 				// Change up the shooter row
 				Boss5Shooter[] shooters = altLow ? lowRow : topRow;
-				bool newBool = false;
+				bool fire = false;
 				foreach (Boss5Shooter shooter in shooters)
 				{
 					shooter.ChargeTime = P2ChargeTime;
-					if (newBool)
+					if (fire)
 						shooter.ShouldFire = true;
-					newBool = !newBool;
+					fire = !fire;
 				}
 
 				// Wait for first furnace
@@ -1737,13 +1737,13 @@ namespace DallaLio.Game.Enemies
 			float tick = 0;
 			info.OnTick += (dt) =>
 			{
-				int tickInt = (int)tick;
+				int oldTick = (int)tick;
 				tick += dt;
-				int newInt = (int)tick;
+				int newTick = (int)tick;
 
 				// This uses the same crossing test with a period of 3 ticks. The x range ends at
 				// explosionMaxX, which the escape states pull back.
-				if (tickInt != newInt && newInt % 3 == 0)
+				if (oldTick != newTick && newTick % 3 == 0)
 				{
 					Level.MakeExplosion(
 						new Vector3(
@@ -1765,7 +1765,7 @@ namespace DallaLio.Game.Enemies
 				tick += dt;
 				const int delay = 45;
 
-				Level.CameraJitterScale = Interpolation.SmoothBoth(0.0f, CameraJitterEnd, (float)tick / delay);
+				Level.CameraJitterScale = Interpolation.SmoothBoth(0.0f, CameraJitterEnd, tick / delay);
 
 				// Wrap up
 				if (tick >= delay)
@@ -1818,7 +1818,7 @@ namespace DallaLio.Game.Enemies
 				tick += dt;
 				// Players ease over 60 ticks from where they stood to fixed spots above and below
 				// the centre line.
-				float lerp = Interpolation.SmoothBoth((float)tick / 60);
+				float lerp = Interpolation.SmoothBoth(tick / 60);
 
 				// Move players
 				Level.Players[0].Position = Vector3.Lerp(p1Orig,
@@ -1854,7 +1854,7 @@ namespace DallaLio.Game.Enemies
 			info.OnTick += (dt) =>
 			{
 				tick += dt;
-				float lerp = Interpolation.SmoothBoth((float)tick / 120);
+				float lerp = Interpolation.SmoothBoth(tick / 120);
 
 				renderer.FlareColor = Vector3.Lerp(
 					Vector3.Zero,
@@ -1884,7 +1884,7 @@ namespace DallaLio.Game.Enemies
 			info.OnTick += (dt) =>
 			{
 				tick += dt;
-				float lerp = Interpolation.SmoothBoth((float)tick / 120);
+				float lerp = Interpolation.SmoothBoth(tick / 120);
 
 				renderer.FlareSize = Vector2.Lerp(
 					new Vector2(ShooterEnterSpeed, 0.9f),
@@ -1942,23 +1942,23 @@ namespace DallaLio.Game.Enemies
 					shooter.Active = false;
 
 				// Turn off collision
-				int i_ = 0;
+				int index = 0;
 				CollisionController collision = null;
 				// The loop walks the collision indices until the lookup returns null, so it covers
 				// every registered collision component, not just the weak spots.
-				while ((collision = GetComponent<CollisionController>(i_)) != null)
+				while ((collision = GetComponent<CollisionController>(index)) != null)
 				{
 					collision.Collision.Active = false;
-					i_++;
+					index++;
 				}
 
 				// Hide doors
-				i_ = 0;
+				index = 0;
 				TransformedRenderableController transformed = null;
-				while ((transformed = GetComponent<TransformedRenderableController>(i_)) != null)
+				while ((transformed = GetComponent<TransformedRenderableController>(index)) != null)
 				{
 					transformed.Renderable.Visible = false;
-					i_++;
+					index++;
 				}
 
 				// Hide HUD
@@ -2001,7 +2001,7 @@ namespace DallaLio.Game.Enemies
 			{
 				tick += dt;
 				int delay = 90;
-				float lerp = Interpolation.SmoothEnd((float)tick / (float)delay);
+				float lerp = Interpolation.SmoothEnd(tick / (float)delay);
 
 				renderer.FlareSize = Vector2.Lerp(
 					new Vector2(0.3f, 2.1f),
@@ -2010,7 +2010,7 @@ namespace DallaLio.Game.Enemies
 				renderer.OuterColor = Vector3.Lerp(
 					new Vector3(8.0f, 7.0f, 6.0f),
 					Vector3.Zero,
-					Interpolation.SmoothBoth((float)tick * 2 / (float)delay));
+					Interpolation.SmoothBoth(tick * 2 / (float)delay));
 				renderer.FlareColor = Vector3.Lerp(
 					new Vector3(8.0f, 7.0f, 6.0f),
 					new Vector3(3.0f, 2.0f, 1.0f),
@@ -2037,7 +2037,7 @@ namespace DallaLio.Game.Enemies
 				tick += dt;
 				// 60 * 7 = 420 ticks.
 				int delay = 60 * 7;
-				float lerp = Interpolation.SmoothBoth((float)tick / (float)delay);
+				float lerp = Interpolation.SmoothBoth(tick / (float)delay);
 
 				renderer.FlareCenter = new Vector2(-1.1f, 0);
 				renderer.FlareSize = Vector2.Lerp(
@@ -2076,7 +2076,7 @@ namespace DallaLio.Game.Enemies
 			{
 				tick += dt;
 				int delay = 60;
-				float lerp = Interpolation.SmoothBoth((float)tick / (float)delay);
+				float lerp = Interpolation.SmoothBoth(tick / (float)delay);
 
 				renderer.FlareColor = Vector3.Lerp(
 					new Vector3(3.0f, 2.0f, 1.0f),

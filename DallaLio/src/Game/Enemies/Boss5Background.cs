@@ -104,7 +104,7 @@ namespace DallaLio.Game.Enemies
             // starting ScrollSpeed.
             if (tick < ConstVelocityTicks)
             {
-                var interp = (float)tick / ConstVelocityTicks;
+                var interp = tick / ConstVelocityTicks;
                 Distance = DallaLio.Math.Interpolation.Linear(-ScrollDistance, -SlowdownDistance, interp);
             }
             else if (tick < TotalTicks)
@@ -113,7 +113,7 @@ namespace DallaLio.Game.Enemies
                 // pi*s)/(2*pi) - 75. Its slope is 0.5*(1+cos(pi*s/N))/2: 0.5 at s = 0, falling to
                 // 0 at s = N. At s = N it reaches 0.5*pi*300/(2*pi) - 75 = 0, so the position and
                 // speed join both neighbouring phases smoothly.
-                var slowdownInterp = (float)(tick - ConstVelocityTicks);
+                var slowdownInterp = (tick - ConstVelocityTicks);
                 var interpInv = (float)SlowdownTicks;
                 Distance = 0.5f * (interpInv * (float)System.Math.Sin(3.14159f * slowdownInterp / interpInv) + 3.14159f * slowdownInterp) / 6.28319f - SlowdownDistance;
             }
@@ -180,7 +180,7 @@ namespace DallaLio.Game.Enemies
                 }
 
                 // Smoothed ramp of moveScale starting at tick 400 and lasting 45 ticks.
-                var t = ((float)tick - 1 * 400.0f) / (3 * 15);
+                var t = (tick - 1 * 400.0f) / (3 * 15);
                 t = Interpolation.SmoothBoth(t);
 
                 lightWave += LightWaveSpeed * dt;
@@ -206,7 +206,7 @@ namespace DallaLio.Game.Enemies
 
                 const int fadeTicks = 5 * 46;
 
-                var time = Interpolation.SmoothStart((float)tick / fadeTicks);
+                var time = Interpolation.SmoothStart(tick / fadeTicks);
                 var speed = Interpolation.Linear(LightWaveSpeed, 0.0f, time);
                 lightWave += speed * dt;
 
@@ -241,9 +241,7 @@ namespace DallaLio.Game.Enemies
             {
                 tick += dt;
 
-                const int speedUpTicks = 120;
-
-                var time = Interpolation.SmoothStart((float)tick / speedUpTicks);
+                var time = Interpolation.SmoothStart(tick / SpeedUpTicks);
                 var speed = Interpolation.Linear(0.0f, 0.5f / 60.0f, time);
                 lightWave += speed * dt;
 
@@ -251,7 +249,7 @@ namespace DallaLio.Game.Enemies
                 orangeToRed = 1.0f;
                 moveScale = time;
 
-                if (tick >= speedUpTicks)
+                if (tick >= SpeedUpTicks)
                     machine.State = "Fast";
             };
         }
@@ -285,7 +283,7 @@ namespace DallaLio.Game.Enemies
 
                 const int fadeTicks = 5 * 46;
 
-                var time = Interpolation.SmoothStart((float)tick / fadeTicks);
+                var time = Interpolation.SmoothStart(tick / fadeTicks);
                 var speed = Interpolation.Linear(LightWaveSpeed, 0.0f, time);
                 lightWave += speed * dt;
 

@@ -117,11 +117,11 @@ namespace DallaLio.Game.Enemies
 
         private void AddSub(float t, string s)
         {
-            Subtitle sub = new Subtitle();
-            sub.time = t;
-            sub.text = s;
+            Subtitle subtitle = new Subtitle();
+            subtitle.time = t;
+            subtitle.text = s;
 
-            subs.Enqueue(sub);
+            subs.Enqueue(subtitle);
         }
 
         /// <summary>
@@ -150,14 +150,14 @@ namespace DallaLio.Game.Enemies
         {
             if (subs.Count > 0 && watch.IsRunning)
             {
-                Subtitle sub = subs.Peek();
+                Subtitle subtitle = subs.Peek();
 
                 // Converts milliseconds to seconds to match the float timestamps given to AddSub.
-                if (watch.ElapsedMilliseconds / 1000f >= sub.time)
+                if (watch.ElapsedMilliseconds / 1000f >= subtitle.time)
                 {
-                    if (sub.text != null)
+                    if (subtitle.text != null)
                     {
-                        this.sub.SetSubtitle(sub.text);
+                        this.sub.SetSubtitle(subtitle.text);
                     }
                     else
                     {
@@ -200,8 +200,7 @@ namespace DallaLio.Game.Enemies
             camera.Up = new Vector3(0, -1, 0);
             camera.ZNear = 0.005f;
             camera.ZFar = 6000;
-            float fov = MathHelper.PiOver3;
-            camera.HorizontalFov = fov;
+            camera.HorizontalFov = MathHelper.PiOver3;
 
             // Both ships are loaded even in single player. The second stays hidden unless
             // multiplayer is set.
@@ -350,8 +349,7 @@ namespace DallaLio.Game.Enemies
             camera.Up = new Vector3(0, -1, 0);
             camera.ZNear = 0.005f;
             camera.ZFar = 6000;
-            float fov = MathHelper.PiOver3;
-            camera.HorizontalFov = fov;
+            camera.HorizontalFov = MathHelper.PiOver3;
             renderer.Camera = camera;
 
             // Subtitles are tested before the state machine ticks, so a Blackscreen change from
@@ -612,22 +610,22 @@ namespace DallaLio.Game.Enemies
                                   // The whole-number part of t before and after this tick is
                                   // compared so the single-player cue fires exactly once, on the
                                   // tick that crosses 50.
-                                  int c1 = (int) t;
+                                  int oldTick = (int) t;
                                   t += dt;
-                                  int c2 = (int) t;
+                                  int newTick = (int) t;
 
-                                  if (!multiplayer && c1 < 50 && c2 >= 50)
+                                  if (!multiplayer && oldTick < 50 && newTick >= 50)
                                   {
                                       StartSubs();
                                   }
 
-                                  // t2 runs at double rate, so its argument reaches 1 at t = 90,
+                                  // fadeProgress runs at double rate, so its argument reaches 1 at t = 90,
                                   // halfway through this 180-tick state.
-                                  var t2 = Interpolation.SmoothBoth(2*(float) t/180);
-                                  var v = Interpolation.SmoothBoth((float) t/180);
+                                  var fadeProgress = Interpolation.SmoothBoth(2*t/180);
+                                  var v = Interpolation.SmoothBoth(t/180);
 
-                                  earthQuad.Vector0 = new Vector4(1 - t2, 0, 0, 0);
-                                  evilSystem.Brightness = t2;
+                                  earthQuad.Vector0 = new Vector4(1 - fadeProgress, 0, 0, 0);
+                                  evilSystem.Brightness = fadeProgress;
 
                                   cameraLookAt = evilSystem.TargetPlanetPosition;
                                   // The target orbit keeps rotating, and the camera blends from
@@ -666,9 +664,9 @@ namespace DallaLio.Game.Enemies
                                    initialZoom = (cameraPos - cameraLookAt).Length();
                                    targetZoom = initialZoom*0.5f;
                                    cameraOffset.Normalize();
-                                   foreach (var i in earthShips)
+                                   foreach (var ship in earthShips)
                                    {
-                                       i.Visible = true;
+                                       ship.Visible = true;
                                    }
                                };
             info.OnTick = dt =>
@@ -677,13 +675,13 @@ namespace DallaLio.Game.Enemies
 
                                   tick += dt;
 
-                                  var c = (int) tick;
+                                  var wholeTick = (int) tick;
                                   // For the first 32 ticks the orbit brightness blinks: off for
                                   // ticks 0 to 3, on for 4 to 7, and so on, four times in all.
                                   // After that it fades out over the remaining time.
                                   if (tick < 32)
                                   {
-                                      if (c%8 < 4)
+                                      if (wholeTick%8 < 4)
                                       {
                                           evilSystem.TargetOrbitBrightness = 0;
                                       }
@@ -716,9 +714,9 @@ namespace DallaLio.Game.Enemies
 
                                   if (tick >= ZoomOutTicks*5)
                                   {
-                                      foreach (var i in earthShips)
+                                      foreach (var ship in earthShips)
                                       {
-                                          i.Visible = false;
+                                          ship.Visible = false;
                                       }
                                       machine.State = "EvilSystem";
                                   }
@@ -845,9 +843,9 @@ namespace DallaLio.Game.Enemies
                                    initialZoom = (cameraPos - cameraLookAt).Length();
                                    targetZoom = initialZoom*0.5f;
                                    cameraOffset.Normalize();
-                                   foreach (var i in earthShips)
+                                   foreach (var ship in earthShips)
                                    {
-                                       i.Visible = true;
+                                       ship.Visible = true;
                                    }
                                };
             info.OnTick = dt =>
@@ -875,9 +873,9 @@ namespace DallaLio.Game.Enemies
 
                                   if (tick >= ZoomOutTicks*5)
                                   {
-                                      foreach (var i in earthShips)
+                                      foreach (var ship in earthShips)
                                       {
-                                          i.Visible = false;
+                                          ship.Visible = false;
                                       }
                                       machine.State = "OurSystem";
                                   }
@@ -933,8 +931,8 @@ namespace DallaLio.Game.Enemies
                                   // The quad blend stays at 0 until 75 percent of the 250 ticks
                                   // and ramps to 1 in the last quarter, while the system
                                   // brightness fades opposite to it.
-                                  var v2 = Interpolation.MapSmoothBothOut(0.75f, 1, 0, 1, (float) t/250);
-                                  var v = Interpolation.SmoothBoth((float) t/250);
+                                  var v2 = Interpolation.MapSmoothBothOut(0.75f, 1, 0, 1, t/250);
+                                  var v = Interpolation.SmoothBoth(t/250);
 
                                   earthQuad.Vector0 = new Vector4(v2, 0, 0, 0);
                                   ourSystem.Brightness = 1 - v2;
@@ -1036,7 +1034,7 @@ namespace DallaLio.Game.Enemies
                                   // stays in place. This state has no exit of its own; the
                                   // end-of-dialog sentinel leaves it through Blackscreen.
                                   cameraLookAt = Vector3.Lerp(initialLookAt, targetLookAt,
-                                                              Interpolation.SmoothBoth((float) t/(ZoomOutTicks*8)));
+                                                              Interpolation.SmoothBoth(t/(ZoomOutTicks*8)));
                                   camera.Dir = Vector3.Normalize(cameraLookAt - camera.Position);
 
                                   arrivalPosition += arrivalDirection*arrivalSpeed*dt;

@@ -64,12 +64,12 @@ namespace DallaLio.Game.Enemies
 			set
 			{
 				this.shouldFire = value;
-				StraightBeamShot firstComponent = base.GetFirstComponent<StraightBeamShot>();
+				StraightBeamShot beamShot = base.GetFirstComponent<StraightBeamShot>();
 				// Turning firing off also cuts any beam already running, rather than leaving it to
 				// end on its own.
-				if (!this.shouldFire && firstComponent.Active)
+				if (!this.shouldFire && beamShot.Active)
 				{
-					firstComponent.StopShot();
+					beamShot.StopShot();
 				}
 			}
 		}
@@ -91,58 +91,58 @@ namespace DallaLio.Game.Enemies
 			this.ChargeTime = 30;
 			this.FireDirection = new Vector2(0f, -1f);
 			base.RegisterComponent<Positionable>(new Positionable(this));
-			this.OnFinishCreation = (ComponentEnemy.FinishCreationDelegate)System.Delegate.Combine(this.OnFinishCreation, new ComponentEnemy.FinishCreationDelegate(delegate
+			this.OnFinishCreation += new ComponentEnemy.FinishCreationDelegate(delegate
 			{
 				base.GetFirstComponent<Positionable>().Position = this.InitialPos;
 				// Y keeps only its sign, so the sweep height is mirrored for drones placed below
 				// the axis; an initial Y of 0 gives a scale of 0 and pins the drone to height 0.
-				this.YScale = (float)System.Math.Sign(this.InitialPos.Y);
-			}));
-			this.OnTick = (ComponentEnemy.TickDelegate)System.Delegate.Combine(this.OnTick, new ComponentEnemy.TickDelegate(delegate(float dt)
+				this.YScale = System.Math.Sign(this.InitialPos.Y);
+			});
+			this.OnTick += new ComponentEnemy.TickDelegate(delegate(float dt)
 			{
-				Positionable firstComponent = base.GetFirstComponent<Positionable>();
-				float num = firstComponent.Position3.X + this.MoveSpeed * dt;
+				Positionable positionable = base.GetFirstComponent<Positionable>();
+				float newX = positionable.Position3.X + this.MoveSpeed * dt;
 				if (this.ShouldCorrect)
 				{
-					if (num < -22f)
+					if (newX < MinX)
 					{
 						// Wrapping by 40 (MaxX minus MinX) keeps X inside the sweep band, so a
 						// drone leaving past -22 comes back in at 18 and the reverse; for example
 						// -23 becomes 17.
-						num += 40f;
+						newX += 40f;
 					}
-					if (num > 18f)
+					if (newX > MaxX)
 					{
-						num -= 40f;
+						newX -= 40f;
 					}
 				}
-				float x = this.YScale * Interpolation.MapSmoothBothOut(11f, 3f, 7.41f, 13.65f, num);
-				float z = Interpolation.MapSmoothBothOut(11f, 8.5f, 0.91f, 0f, num);
-				firstComponent.Position3 = new Vector3(num, x, z);
-				StraightBeamShot firstComponent2 = base.GetFirstComponent<StraightBeamShot>();
+				float y = this.YScale * Interpolation.MapSmoothBothOut(11f, 3f, 7.41f, 13.65f, newX);
+				float z = Interpolation.MapSmoothBothOut(11f, 8.5f, 0.91f, 0f, newX);
+				positionable.Position3 = new Vector3(newX, y, z);
+				StraightBeamShot beamShot = base.GetFirstComponent<StraightBeamShot>();
 				if (this.ShouldFire)
 				{
 					// The beam only fires while X is inside the fire band, which ends at 14 rather
 					// than 18, so near the right edge the shot is stopped even though the drone is
 					// still moving there.
-					if (firstComponent.Position3.X >= -22f && firstComponent.Position3.X <= 14f)
+					if (positionable.Position3.X >= MinFireX && positionable.Position3.X <= MaxFireX)
 					{
 						// Starting only when inactive keeps the charge from restarting every tick
 						// while the drone stays in range.
-						if (!firstComponent2.Active)
+						if (!beamShot.Active)
 						{
-							firstComponent2.BeginShot((this.FireDirection.Y < 0f) ? BeamColor.Red : BeamColor.White, new Vector2(-0.7f, 0f), new Vector2(-40f, 0f), this.ChargeTime, 10000000, 1.5f, false, false);
+							beamShot.BeginShot((this.FireDirection.Y < 0f) ? BeamColor.Red : BeamColor.White, new Vector2(-0.7f, 0f), new Vector2(-40f, 0f), this.ChargeTime, 10000000, 1.5f, false, false);
 						}
 					}
 					else
 					{
-						firstComponent2.StopShot();
+						beamShot.StopShot();
 					}
 				}
 				// Facing follows FireDirection each tick; a downward direction (negative Y) also
 				// selects the red beam.
-				firstComponent.Forward = this.FireDirection;
-			}));
+				positionable.Forward = this.FireDirection;
+			});
 			base.RegisterComponent<ConstantRoll>(new ConstantRoll(this, 0.05f));
 			base.RegisterComponent<StandardTransform>(new StandardTransform(this));
 			base.RegisterComponent<StraightBeamShot>(new StraightBeamShot(this));

@@ -84,15 +84,13 @@ namespace DallaLio.Game.Enemies
 
         public void FireHoming()
         {
-            var homing = GetFirstComponent<HomingBulletShot>();
             // Fires a single bullet from the fixed muzzle offset set up in the constructor.
-            homing.Fire(1, 1000);
+            GetFirstComponent<HomingBulletShot>().Fire(1, 1000);
         }
 
         public void FireWave()
         {
-            var wave = GetFirstComponent<WaveBulletShot>();
-            wave.Activate();
+            GetFirstComponent<WaveBulletShot>().Activate();
         }
 
         public void Open()
@@ -141,7 +139,7 @@ namespace DallaLio.Game.Enemies
                     tick += dt;
                     // Rolls from 0 to a quarter turn (1.5708 rad). Halfway, at tick 10 of 20, the
                     // smoothed input is 0.5.
-                    positionable.Roll = Interpolation.SmoothBoth(0f, 1.5708f, (float)tick / TransitionTicks);
+                    positionable.Roll = Interpolation.SmoothBoth(0f, 1.5708f, tick / TransitionTicks);
                     if(tick >= TransitionTicks) {
                         machine.State = "Nothing";
                     }
@@ -166,7 +164,7 @@ namespace DallaLio.Game.Enemies
                     tick += dt;
                     // Starts from minus a quarter turn rather than plus, which is the same pose
                     // when the model is symmetric under a half turn.
-                    positionable.Roll = Interpolation.SmoothBoth(-1.5708f, 0f, (float)tick / TransitionTicks);
+                    positionable.Roll = Interpolation.SmoothBoth(-1.5708f, 0f, tick / TransitionTicks);
                     if(tick >= TransitionTicks) {
                         machine.State = "Nothing";
                     }

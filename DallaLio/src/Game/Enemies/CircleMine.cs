@@ -12,7 +12,7 @@ namespace DallaLio.Game.Enemies
     [Entity(EntityType.Enemy, 300)]
     class CircleMine : ComponentEnemy
     {
-        private float circleRadius = 26f;
+        private float circleRadius = InitialCircleRadius;
         private const float InitialCircleRadius = 26f;
         private const float InnerMin = 1f;
 

@@ -69,9 +69,9 @@ namespace DallaLio.Game.Enemies
             this.OnTick += delegate(float dt)
             {
                 StraightBeamShot shot = this.GetFirstComponent<StraightBeamShot>();
-                float mod = FastTurnSpeed;
+                float turnSpeed = FastTurnSpeed;
                 if (shot.Active)
-                    mod = this.SlowTurnSpeed;
+                    turnSpeed = this.SlowTurnSpeed;
 
                 Positionable pos = this.GetFirstComponent<Positionable>();
                 float cur = (float)System.Math.Atan2(pos.Forward.Y, pos.Forward.X);
@@ -82,7 +82,7 @@ namespace DallaLio.Game.Enemies
                 // Wrapping keeps the turn on the short way round, so the angle never swings across
                 // the ±pi seam.
                 float diff = MathHelper.WrapAngle(targ - cur);
-                float delta = mod * System.Math.Sign(diff);
+                float delta = turnSpeed * System.Math.Sign(diff);
                 // The step is capped at the remaining angle so that the heading does not overshoot
                 // and jitter around the target.
                 if (System.Math.Abs(delta) > System.Math.Abs(diff))

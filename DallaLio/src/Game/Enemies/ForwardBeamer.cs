@@ -60,8 +60,7 @@ namespace DallaLio.Game.Enemies
                 // live beam.
                 this.GetFirstComponent<Timer>().Start(120);
             };
-            Timer t = this.GetFirstComponent<Timer>();
-            t.OnTimeReached += delegate()
+            this.GetFirstComponent<Timer>().OnTimeReached += delegate()
             {
                 this.GetFirstComponent<StraightBeamShot>().StopShot();
                 this.GetFirstComponent<MultiPointMovement>().Continue();

@@ -83,22 +83,21 @@ namespace DallaLio.Game.Enemies
 
             path.OnPathEnd += () => Active = false;
 
-            var path2 = GetFirstComponent<PathFollowComponent>();
             var timer = GetFirstComponent<Timer>();
 
             // The first trigger halves speed and starts beams immediately. The second trigger
             // restores speed, stops the timer and cancels all three beams. ResetInternal restores
             // this pairing.
-            path2.OnTriggered += () =>
+            path.OnTriggered += () =>
             {
                 if (firstTrigger)
                 {
-                    path2.Speed /= 2;
+                    path.Speed /= 2;
                     timer.Start(0);
                 }
                 else
                 {
-                    path2.Speed *= 2;
+                    path.Speed *= 2;
                     timer.Stop();
                     for (int i = 0; i < 3; i++)
                     {

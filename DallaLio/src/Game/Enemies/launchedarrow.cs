@@ -50,7 +50,7 @@ namespace DallaLio.Game.Enemies
         {
             machine = new StateMachine(this, "Nothing");
 
-            int damagePower = 50;
+            int hitPoints = 50;
             // On the third difficulty value the homing speed equals the straight launch speed of
             // 0.35.
             float turnSpeed = DifficultyManager.GetSpeed(.2f, .25f, speed);
@@ -64,7 +64,7 @@ namespace DallaLio.Game.Enemies
             RegisterComponent(new CollisionController(this, new EnemyCollisionMesh(content, "Collision/Arrow", 1f, .7f, this)));
             RegisterComponent(new RenderableController(this, content.Load<IRenderable>("Models/Arrow")));
             RegisterComponent(new SmokeTrail(this, new Vector3(.33f, 0, 0), 0, .6f, .7f, 20, true, false));
-            RegisterComponent(new StandardDamageModel(this, 10, .045f, damagePower));
+            RegisterComponent(new StandardDamageModel(this, 10, .045f, hitPoints));
             RegisterComponent(new SimpleExplosionDeath(this, 2f, 2.2f));
             RegisterComponent(new DebrisLaunch(this, Vector2.Zero, 0f, turnSpeed, 3.3f, 20, 10, 0));
             RegisterComponent(new RenderableFlasher(this));

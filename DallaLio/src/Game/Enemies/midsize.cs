@@ -26,7 +26,7 @@ namespace DallaLio.Game.Enemies
         {
             PinkBullets = RegisterProperty("PinkBullets", false);
 
-            int damagePower = 1600;
+            int hitPoints = 1600;
             int bulletCount = 5;
             // Defaults are 5 bullets every 30 ticks. Medium and Hard override both values.
             int bulletDelay = 30;
@@ -49,7 +49,7 @@ namespace DallaLio.Game.Enemies
             RegisterComponent(new StandardTransform(this));
             RegisterComponent(new CollisionController(this, new EnemyCollisionLines(content, "Collision/Midsize", 1f, this)));
             RegisterComponent(new RenderableController(this, content.Load<IRenderable>("Models/Midsize")));
-            RegisterComponent(new StandardDamageModel(this, 60, .2f, damagePower));
+            RegisterComponent(new StandardDamageModel(this, 60, .2f, hitPoints));
             RegisterComponent(new LargeExplosionDeath(this, Vector2.Zero, 1.5f, 4.0f, 5, 7.0f, 5.5f, 15, .2f));
             RegisterComponent(new RenderableFlasher(this));
             RegisterComponent(new Timer(this, 1000));
@@ -66,11 +66,11 @@ namespace DallaLio.Game.Enemies
 
             GetFirstComponent<MultiPointMovement>().OnPointReached += delegate
             {
-                foreach (var i in shooters)
+                foreach (var shooter in shooters)
                 {
                     // The argument passed to Fire depends on the PinkBullets property: 15 when it
                     // is set, otherwise 5.
-                    i.Fire(PinkBullets.Value ? 15 : 5);
+                    shooter.Fire(PinkBullets.Value ? 15 : 5);
                 }
 
                 // The pause lasts one bulletDelay longer than a whole burst. Easy is 6*30=180

@@ -55,7 +55,7 @@ namespace DallaLio.Game.Enemies
             float speed = .08f;
             // 12800. The health triggers below fire at 25600/3=8533 and 12800/3=4266, using
             // integer division.
-            int damagePower = (100 * 2) * 64;
+            int hitPoints = (100 * 2) * 64;
             float turretEnemyChance = .25f;
 
             switch (DifficultyManager.Difficulty)
@@ -88,7 +88,7 @@ namespace DallaLio.Game.Enemies
             RegisterComponent(new StraightBeamShot(this));
             RegisterComponent(new CollisionController(this, new EnemyCollisionLines(content, "Collision/Miniboss", 1f, this)));
             RegisterComponent(new RenderableController(this, content.Load<IRenderable>("Models/Miniboss")));
-            RegisterComponent(new StandardDamageModel(this, 100 * 5, 1.5f, damagePower));
+            RegisterComponent(new StandardDamageModel(this, 100 * 5, 1.5f, hitPoints));
             RegisterComponent(new LargeExplosionDeath(this, Vector2.Zero, 6.5f, 5.2f, 10, 23.4f, 20.8f, 26));
             RegisterComponent(new DebrisLaunch(this, Vector2.Zero, 0f, 7f * .05f, 8.19F, 60, 30, 3));
             RegisterComponent(new DebrisLaunch(this, Vector2.Zero, 12f, 7f * .05f, 4.29F, 60, 30, 4));
@@ -99,8 +99,8 @@ namespace DallaLio.Game.Enemies
 
             RegisterComponent(new SmokeGenerator(this, new Vector3(-.7236f, -4.871f, 0) * Scale, GetFirstComponent<Positionable>(), 1.04f, 120));
             RegisterComponent(new SmokeGenerator(this, new Vector3(1.2418f, 2.383f, 0) * Scale, GetFirstComponent<Positionable>(), 1.04f, 120));
-            RegisterComponent(new HealthTrigger(this, 2 * damagePower / 3));
-            RegisterComponent(new HealthTrigger(this, 1 * damagePower / 3));
+            RegisterComponent(new HealthTrigger(this, 2 * hitPoints / 3));
+            RegisterComponent(new HealthTrigger(this, 1 * hitPoints / 3));
             // Each third of health lost detonates one smoke generator and kicks the roll. The two
             // rolls go in opposite directions, -15 and 15 degrees.
             GetComponent<HealthTrigger>(0).OnTrigger += delegate
@@ -156,9 +156,6 @@ namespace DallaLio.Game.Enemies
 
 
             machine = new StateMachine(this, "Nothing");
-
-            var beam = GetFirstComponent<StraightBeamShot>();
-            var positionable = GetFirstComponent<Positionable>();
 
             // Every pause along the path starts a charge/fire cycle and lets the turrets fire.
             GetFirstComponent<PathPause>().OnPathPaused = delegate
@@ -235,33 +232,33 @@ namespace DallaLio.Game.Enemies
                         positive = true;
                 }
 
-                float singleIdx = 1;
+                float sweepDirection = 1;
 
                 // Players on both sides, or all level with the boss, give a random sweep
                 // direction. Otherwise the boss sweeps toward the players.
                 if (positive == negative)
-                    singleIdx = rand.NextBool() ? -1 : 1;
+                    sweepDirection = rand.NextBool() ? -1 : 1;
                 else if (positive)
-                    singleIdx = 1;
+                    sweepDirection = 1;
                 else
-                    singleIdx = -1;
+                    sweepDirection = -1;
 
                 // Within reach of the ±15 limit, the direction is flipped away from the edge.
-                if (singleIdx < 0 && positionable.Position.Y <= (-15))
-                    singleIdx = -singleIdx;
+                if (sweepDirection < 0 && positionable.Position.Y <= (-15))
+                    sweepDirection = -sweepDirection;
 
-                if (singleIdx > 0 && positionable.Position.Y >= (15))
-                    singleIdx = -singleIdx;
+                if (sweepDirection > 0 && positionable.Position.Y >= (15))
+                    sweepDirection = -sweepDirection;
 
-                float rfloat = rand.NextFloat();
+                float sweepFraction = rand.NextFloat();
 
                 // One random value drives both duration and distance, so longer sweeps also travel
-                // farther. With the defaults, rfloat 0.5 gives 150 ticks and 7 units.
-                targetTicks = (int)MathHelper.Lerp(MinBeamFireTicks, MaxBeamFireTicks, rfloat);
+                // farther. With the defaults, sweepFraction 0.5 gives 150 ticks and 7 units.
+                targetTicks = (int)MathHelper.Lerp(MinBeamFireTicks, MaxBeamFireTicks, sweepFraction);
                 initialY = positionable.Position.Y;
                 // The target is clamped to [-15, 15]. A sweep near an edge can therefore be
                 // shorter than the chosen distance.
-                targetY = System.Math.Min(15, System.Math.Max(-15, positionable.Position.Y + singleIdx * MathHelper.Lerp(MinBeamFireDistance, MaxBeamFireDistance, rfloat)));
+                targetY = System.Math.Min(15, System.Math.Max(-15, positionable.Position.Y + sweepDirection * MathHelper.Lerp(MinBeamFireDistance, MaxBeamFireDistance, sweepFraction)));
             };
 
             info.OnTick = delegate(float dt)
@@ -270,7 +267,7 @@ namespace DallaLio.Game.Enemies
 
                 // lambda runs from 0 to about 1 over targetTicks. SmoothBoth eases the Y movement
                 // at both ends.
-                float lambda = ((float)tick) / targetTicks;
+                float lambda = tick / targetTicks;
                 float y = Math.Interpolation.SmoothBoth(initialY, targetY, lambda);
 
                 Positionable positionable = GetFirstComponent<Positionable>();
@@ -283,8 +280,7 @@ namespace DallaLio.Game.Enemies
                 {
                     if (deactivateBeam)
                     {
-                        StraightBeamShot beam = GetFirstComponent<StraightBeamShot>();
-                        beam.StopShot();
+                        GetFirstComponent<StraightBeamShot>().StopShot();
                     }
 
                     machine.DelayedChange("Charging", FireDelay);

@@ -124,7 +124,7 @@ namespace DallaLio.Game.Entities
                 renderables[1].Visible = true;
             }
 
-            this.x -= 0.5f * dt;
+            this.x -= scrollSpeed * dt;
 
             // When the pair has scrolled a full piece width, shift x back by 400 and advance the
             // ring, hiding the piece that left and showing the next one.

@@ -290,10 +290,10 @@ namespace DallaLio.Game.Entities
         energy = 0;
 
       Statistics.EnergyAccumulated += energy;
-      float superEnergyMultiplier = 0.2f;
+      float superChargeScale = 0.2f;
 
       // The effective super gain is energy * 0.2 * 0.6 = 0.12 of the scaled energy.
-      float chargeAmount = energy * superEnergyMultiplier;
+      float chargeAmount = energy * superChargeScale;
       // Captured before adding, so the ready sound plays only on the crossing into full charge.
       bool playSound = SuperCharge < 1.0f;
       SuperCharge += chargeAmount * SuperEnergyMultiplier;
@@ -347,19 +347,19 @@ namespace DallaLio.Game.Entities
       if (accumulator < 0.25f)
         return;
 
-      // Keeps only the remainder. This stops a long frame from piling up debt, because num already
+      // Keeps only the remainder. This stops a long frame from piling up debt, because sparkCount already
       // covers it.
       accumulator = accumulator % 0.25f;
 
       // Emits one spark pair per 0.25 of dt, with a minimum of one. Larger steps give more,
       // smaller sparks spread further back in z.
-      int num = System.Math.Max(1, (int) System.Math.Ceiling(dt / 0.25f));
+      int sparkCount = System.Math.Max(1, (int) System.Math.Ceiling(dt / 0.25f));
 
-      float size = 0.25f / (float) num * 1.4f;
+      float size = 0.25f / sparkCount * 1.4f;
 
-      for (int i = 0; i < num; ++i)
+      for (int i = 0; i < sparkCount; ++i)
       {
-        float zPos = -0.25f * (float)num * (((float) (i + 1)) / (float) num);
+        float zPos = -0.25f * sparkCount * (((float) (i + 1)) / sparkCount);
 
         if (playerIndex == 1)
         {
@@ -523,7 +523,7 @@ namespace DallaLio.Game.Entities
       {
         ticks += dt;
         // Glides vertically over 40 ticks. This assumes SmoothBoth clamps t past 1.
-        float t = (float) ticks / 40.0f;
+        float t = ticks / 40.0f;
 
         position.Y = Interpolation.SmoothBoth(initialY, targetY, t);
 
