@@ -133,8 +133,7 @@ namespace DallaLio.Game.Components
             {
                 throw new Exception("Missing property!");
             }
-            var prop = rawProperty as ComponentProperty<T>;
-            return prop;
+            return rawProperty as ComponentProperty<T>;
         }
 
         /// <summary>
@@ -164,8 +163,7 @@ namespace DallaLio.Game.Components
             {
                 components.Add(typeof(ComponentType), new List<Component>());
             }
-            var list = components[typeof(ComponentType)];
-            list.Add(component);
+            components[typeof(ComponentType)].Add(component);
         }
 
         /// <summary>
@@ -210,9 +208,9 @@ namespace DallaLio.Game.Components
             // used.
             var collisions = new List<IEnemyCollision>();
             
-            foreach (var list in components)
+            foreach (var group in components)
             {
-                foreach (var comp in list.Value)
+                foreach (var comp in group.Value)
                 {
                     if (comp is CollisionController)
                     {

@@ -21,7 +21,7 @@ namespace DallaLio.Game
 
         private const int MaxDebris = 50;
 
-        SmallRandom r = new SmallRandom();
+        SmallRandom rand = new SmallRandom();
         Debris[] debris = new Debris[MaxDebris];
         int debrisCount = 0;
         IGpuParticleSystem gpuParticles;
@@ -41,10 +41,10 @@ namespace DallaLio.Game
             int smokeDuration,
             int delay)
         {
-            float speed = r.NextFloat(minSpeed, maxSpeed);
+            float speed = rand.NextFloat(minSpeed, maxSpeed);
             SpawnDebris(
                 position,
-                new Vector3(r.NextDirection() * speed, 0),
+                new Vector3(rand.NextDirection() * speed, 0),
                 size,
                 maxDuration,
                 smokeDuration,
@@ -69,12 +69,12 @@ namespace DallaLio.Game
             for (int i = 0; i < 2; i++)
             {
                 // Picks one of two sprite variants at random, offset by 10 below.
-                int col = (r.NextInt(2) == 0) ? 0 : 28;
-                float s = r.NextFloat(size - 0.2f, size + 0.2f);
+                int col = (rand.NextInt(2) == 0) ? 0 : 28;
+                float s = rand.NextFloat(size - 0.2f, size + 0.2f);
 
                 Vector3 debrisPos = position;
-                debrisPos.X += r.NextFloat(-0.1f, 0.1f);
-                debrisPos.Y += r.NextFloat(-0.1f, 0.1f);
+                debrisPos.X += rand.NextFloat(-0.1f, 0.1f);
+                debrisPos.Y += rand.NextFloat(-0.1f, 0.1f);
 
                 gpuParticles.SpawnParticle(
                     debrisPos,
@@ -82,8 +82,8 @@ namespace DallaLio.Game
                     new Vector3(0, velocity.Y * 0.1f, 0),
                     new Vector2(s, s),
                     new Vector2(0, 0), // arbitrary
-                    r.NextFloat(0, 6.28319f),
-                    (r.NextFloat(1.0f, 2.0f) * 3.14159f),
+                    rand.NextFloat(0, 6.28319f),
+                    (rand.NextFloat(1.0f, 2.0f) * 3.14159f),
                     1,  // full bright
                     0,  // don't cast shadow
                     col + 10,
@@ -119,10 +119,10 @@ namespace DallaLio.Game
             for (int i = 0; i < 2; i++)
             {
                 Vector3 vspeed = new Vector3();
-                float sz = r.NextFloat(smokeScale - 0.1f, smokeScale + 0.1f);
-                vspeed.X = r.NextFloat(minVelocity.X, maxVelocity.X);
-                vspeed.Y = r.NextFloat(minVelocity.Y, maxVelocity.Y);
-                float yinc = r.NextFloat(1.0f, 1.1f);
+                float sz = rand.NextFloat(smokeScale - 0.1f, smokeScale + 0.1f);
+                vspeed.X = rand.NextFloat(minVelocity.X, maxVelocity.X);
+                vspeed.Y = rand.NextFloat(minVelocity.Y, maxVelocity.Y);
+                float yinc = rand.NextFloat(1.0f, 1.1f);
 
                 gpuParticles.SpawnParticle(
                     position,
@@ -130,11 +130,11 @@ namespace DallaLio.Game
                     new Vector3(0, vspeed.Y * 0.03f, 0),
                     new Vector2(sz, sz),
                     new Vector2(sz * yinc, sz * yinc),
-                    r.NextFloat(0, 6.28319f), // 6.28 = 2 x pi
-                    r.NextFloat(-0.6f, 0.6f), // random rotation speed
+                    rand.NextFloat(0, 6.28319f), // 6.28 = 2 x pi
+                    rand.NextFloat(-0.6f, 0.6f), // random rotation speed
                     0.5f * alpha,    // 50% bright
                     0,  // don't cast shadow
-                    r.NextInt(56, 59),  // smoke particle
+                    rand.NextInt(56, 59),  // smoke particle
                     smokeLifetime,
                     0, // not blinking
                     smokeLifetime);

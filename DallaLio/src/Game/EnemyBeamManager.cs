@@ -178,12 +178,12 @@ namespace DallaLio.Game
                 }
                 else
                 { // the other is the "big one"
-                    Vector2 othercenter = new Vector2();
-                    Vector2 xyDistVec = new Vector2(), othercenterDistVec = new Vector2();
+                    Vector2 otherXY = new Vector2();
+                    Vector2 xyDistVec = new Vector2(), otherDistVec = new Vector2();
                     Vector2 line = new Vector2(), normal = new Vector2();
 
-                    othercenter.X = otherCenter.X;
-                    othercenter.Y = otherCenter.Y;
+                    otherXY.X = otherCenter.X;
+                    otherXY.Y = otherCenter.Y;
 
                     // figure out line parameters
                     Vector2.Subtract(ref points[1], ref points[0], out line);
@@ -195,11 +195,11 @@ namespace DallaLio.Game
 
                     // twiddle
                     Vector2.Subtract(ref xyCenter, ref points[0], out xyCenter);
-                    Vector2.Subtract(ref othercenter, ref points[0], out othercenter);
+                    Vector2.Subtract(ref otherXY, ref points[0], out otherXY);
                     Vector2.Dot(ref xyCenter, ref line, out xyDistVec.X);
                     Vector2.Dot(ref xyCenter, ref normal, out xyDistVec.Y);
-                    Vector2.Dot(ref othercenter, ref line, out othercenterDistVec.X);
-                    Vector2.Dot(ref othercenter, ref normal, out othercenterDistVec.Y);
+                    Vector2.Dot(ref otherXY, ref line, out otherDistVec.X);
+                    Vector2.Dot(ref otherXY, ref normal, out otherDistVec.Y);
 
                     // hit receding tip?
                     if (xyDistVec.X + radius < 0)
@@ -214,8 +214,8 @@ namespace DallaLio.Game
                         return false;
 
                     // evaluate against unswept player segment
-                    float unsweptMaxPY = Math.Min(othercenterDistVec.Y + otherRad, collisionThickness);
-                    float unsweptMinPY = Math.Max(othercenterDistVec.Y - otherRad, -collisionThickness);
+                    float unsweptMaxPY = Math.Min(otherDistVec.Y + otherRad, collisionThickness);
+                    float unsweptMinPY = Math.Max(otherDistVec.Y - otherRad, -collisionThickness);
 
                     // swept segment reaches past the unswept one
                     if (sweptMinPY < unsweptMinPY || sweptMaxPY > unsweptMaxPY)
@@ -223,11 +223,11 @@ namespace DallaLio.Game
 
                     // are we inside the radius of the player while sweeping?
                     float radDifference = otherRad - radius;
-                    Vector2 nearestPoint = new Vector2();
-                    Vector2.Subtract(ref xyDistVec, ref othercenterDistVec, out nearestPoint);
+                    Vector2 centerOffset = new Vector2();
+                    Vector2.Subtract(ref xyDistVec, ref otherDistVec, out centerOffset);
                     // The last test reports a hit when the circle lies behind the other one along
                     // the beam and reaches outside its radius.
-                    if (xyDistVec.X < othercenterDistVec.X && nearestPoint.LengthSquared() > radDifference * radDifference)
+                    if (xyDistVec.X < otherDistVec.X && centerOffset.LengthSquared() > radDifference * radDifference)
                         return true;
 
                     // no hit

@@ -22,7 +22,7 @@ namespace DallaLio.Game
             IGpuParticleSystem system;
             Vector3 moveRate;
             Vector3 moveDir;
-            SmallRandom r = new SmallRandom();
+            SmallRandom rand = new SmallRandom();
 
             /// <summary>
             /// Sprite the bullet should start as
@@ -99,11 +99,11 @@ namespace DallaLio.Game
                     {
                         system.SpawnParticle(
                             Position,
-                            new Vector3(r.NextDirection(), 0) * Radius * r.NextFloat(3.5f, 5.2f),
+                            new Vector3(rand.NextDirection(), 0) * Radius * rand.NextFloat(3.5f, 5.2f),
                             new Vector3(),
                             new Vector2(1, 1) * Radius * 2,
                             new Vector2(1, 1) * Radius * 3,
-                            r.NextFloat(0, 6.28319f),
+                            rand.NextFloat(0, 6.28319f),
                             0,
                             0.8f,
                             0,
@@ -173,7 +173,7 @@ namespace DallaLio.Game
                 {
                     Particle.Position = Position;
                     Particle.Rotation += (spinRate * dt);
-                    Particle.Scale = r.NextFloat(0.8f, 1.2f);
+                    Particle.Scale = rand.NextFloat(0.8f, 1.2f);
                 }
 
                 // Unspawn if we've gone offscreen.
@@ -196,7 +196,7 @@ namespace DallaLio.Game
                         new Vector3(),
                         new Vector2(.4f, .4f),
                         new Vector2(.9f, .9f),
-                        r.NextFloat(0, 6.28319f),
+                        rand.NextFloat(0, 6.28319f),
                         0,
                         0.5f,
                         0,
@@ -231,9 +231,9 @@ namespace DallaLio.Game
                 // Only homing bullets spin; straight bullets keep the rotation set at spawn.
                 if (particle != null && homingTicks != 0)
                 {
-                    particle.Rotation = r.NextFloat() * 6.28319f;
+                    particle.Rotation = rand.NextFloat() * 6.28319f;
                     particle.SpriteIndex = imageIndex;
-                    spinRate = r.NextFloat(0.09f, 0.12f) * (r.NextBool() ? -1 : 1);
+                    spinRate = rand.NextFloat(0.09f, 0.12f) * (rand.NextBool() ? -1 : 1);
                 }
                 else
                 {
@@ -282,22 +282,22 @@ namespace DallaLio.Game
             int imageIndex,
             bool useEveryOther)
         {
-            int b, t;
+            int trailIndex, blinkIndex;
             // Image indices 5 and 15 get their own blink and trail sprites; all others share the
             // default pair.
-            if (imageIndex == 5)
+            if (imageIndex == ParticleIndex.GreenEnemyShotIndex)
             {
-                b = 76; t = 16;
+                trailIndex = 76; blinkIndex = ParticleIndex.SmallBlackShotIndex;
             }
-            else if (imageIndex == 15)
+            else if (imageIndex == ParticleIndex.PinkEnemyShotIndex)
             {
-                b = 79; t = 17;
+                trailIndex = 79; blinkIndex = ParticleIndex.LargeBlackShotIndex;
             }
             else
             {
-                b = 77; t = 16;
+                trailIndex = 77; blinkIndex = ParticleIndex.SmallBlackShotIndex;
             }
-            return Spawn(originator, spawnPosition, speed, angle, radius, imageIndex, t, b, 0, useEveryOther);
+            return Spawn(originator, spawnPosition, speed, angle, radius, imageIndex, blinkIndex, trailIndex, 0, useEveryOther);
         }
         public IEnemyBullet SpawnHoming(
             IEnemy originator,
@@ -306,7 +306,7 @@ namespace DallaLio.Game
             float angle,
             int homingTicks)
         {
-            return Spawn(originator, spawnPosition, speed, angle, 0.5f, 6, 6, 75, homingTicks, false);
+            return Spawn(originator, spawnPosition, speed, angle, 0.5f, ParticleIndex.PurpleEnemyShotIndex, ParticleIndex.PurpleEnemyShotIndex, 75, homingTicks, false);
         }
         private IEnemyBullet Spawn(
             IEnemy originator,
@@ -320,23 +320,23 @@ namespace DallaLio.Game
             int homingTicks,
             bool useEveryOther)
         {
-            IParticle p = null;
+            IParticle particle = null;
 
             if (system != null)
             {
-                p = system.GetParticle();
-                p.Position = spawnPosition;
-                p.SpriteIndex = imageIndex;
-                p.Rotation = angle;
-                p.Scale = 1;
+                particle = system.GetParticle();
+                particle.Position = spawnPosition;
+                particle.SpriteIndex = imageIndex;
+                particle.Rotation = angle;
+                particle.Scale = 1;
             }
 
             // Assumes a free bullet remains; the pool holds maxBullets and never grows.
-            Bullet b = availableBullets.PullOne();
-            b.Spawn(p, originator, spawnPosition, speed, angle, radius, imageIndex, blinkIndex, trailIndex, homingTicks, useEveryOther);
-            activeBullets.Add(b);
+            Bullet bullet = availableBullets.PullOne();
+            bullet.Spawn(particle, originator, spawnPosition, speed, angle, radius, imageIndex, blinkIndex, trailIndex, homingTicks, useEveryOther);
+            activeBullets.Add(bullet);
 
-            return b;
+            return bullet;
         }
 
         /// <summary>
@@ -353,13 +353,13 @@ namespace DallaLio.Game
 
         public void Unspawn(int index)
         {
-            Bullet t = activeBullets[index];
+            Bullet bullet = activeBullets[index];
             activeBullets.Remove(index);
-            availableBullets.Add(t);
+            availableBullets.Add(bullet);
             // A particle exists only when a particle system was given, so null is skipped.
-            if (t.Particle != null)
+            if (bullet.Particle != null)
             {
-                system.ReturnParticle(t.Particle);
+                system.ReturnParticle(bullet.Particle);
             }
         }
 

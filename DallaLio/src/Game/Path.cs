@@ -52,8 +52,7 @@ namespace DallaLio.Game
 
         public float DistanceToTriggerDistance(float currentT, float dist)
         {
-            float d = DistanceAlongCurve(currentT);
-            return dist - d;
+            return dist - DistanceAlongCurve(currentT);
         }
 
         public float DistanceToNextTrigger(float currentT)
@@ -100,7 +99,7 @@ namespace DallaLio.Game
             for (int i = 0; i < numVerts; ++i)
             {
                 // param is between 0 and 1 going across the whole curve
-                float param = (float)i / (float)(numVerts - 1);
+                float param = (float)i / (numVerts - 1);
                 deCastelJauPts.Clear();
                 foreach (Vector2 v in vertices)
                     deCastelJauPts.Add(v);
@@ -290,7 +289,7 @@ namespace DallaLio.Game
             float d = DistanceAlongCurve(t);
             // At most one trigger advances per call, so a large step past several markers reports
             // them over later calls.
-            if (currentTrigger < TriggerDists.Length && d >= (float)TriggerDists[currentTrigger])
+            if (currentTrigger < TriggerDists.Length && d >= TriggerDists[currentTrigger])
             {
                 triggered = true;
                 ++currentTrigger;

@@ -97,7 +97,7 @@ namespace DallaLio.Game
             {
                 particle = system.GetParticle();
                 particle.Position = spawnPosition;
-                particle.SpriteIndex = (playerIndex == 0) ? 0 : 18;
+                particle.SpriteIndex = (playerIndex == 0) ? ParticleIndex.PlayerBulletIndex : ParticleIndex.PlayerBulletRedIndex;
                 particle.Rotation = angle;
                 particle.Scale = 1;
             }
@@ -109,11 +109,11 @@ namespace DallaLio.Game
 
             // Takes a pooled bullet; more live bullets than maxBullets means the pool has nothing
             // left to hand out.
-            Bullet bt = availableBullets.PullOne();
-            bt.Spawn(particle, id, damageAmount, radius, spawnPosition, moveRate);
+            Bullet bullet = availableBullets.PullOne();
+            bullet.Spawn(particle, id, damageAmount, radius, spawnPosition, moveRate);
 
-            activeBullets.Add(bt);
-            return bt;
+            activeBullets.Add(bullet);
+            return bullet;
         }
 
         // Destruction
@@ -121,13 +121,13 @@ namespace DallaLio.Game
         public void Unspawn(int index)
         {
             // If we've been selected for removal, just remove us
-            Bullet obj = activeBullets[index];
+            Bullet bullet = activeBullets[index];
             activeBullets.Remove(index);
 
-            availableBullets.Add(obj);
+            availableBullets.Add(bullet);
             // The particle goes back only when one was taken, which happens only if a particle
             // system was supplied.
-            if (obj.Particle != null) { this.system.ReturnParticle(obj.Particle); }
+            if (bullet.Particle != null) { this.system.ReturnParticle(bullet.Particle); }
         }
 
         // Constructor

@@ -40,7 +40,6 @@ namespace DallaLio.Game
             this.font = content.Load<IFont>("MainFont");
             this.font.SubScale = 0.85f;
             LayerManager.Push(new SplashScreen(renderer, content, this.font));
-            SmallRandom rand = new SmallRandom();
         }
 
 		public void RunTick(double dt)

@@ -45,13 +45,13 @@ namespace DallaLio.Game.Components
             {
                 float angle = 0f;
                 Positionable pos = Entity.GetFirstComponent<Positionable>();
-                Vector3 tempPos = pos.GetFullPosition();
-                Vector2 aimedPos = new Vector2(tempPos.X, tempPos.Y);
+                Vector3 fullPosition = pos.GetFullPosition();
+                Vector2 shotOrigin = new Vector2(fullPosition.X, fullPosition.Y);
                 if (Aimed)
                 {
                     Player target = Entity.Level.Players[whichPlayer];
                     Vector2 targetPos = new Vector2(target.Position.X, target.Position.Y);
-                    Vector2 aimVector = Vector2.Normalize(targetPos - aimedPos);
+                    Vector2 aimVector = Vector2.Normalize(targetPos - shotOrigin);
                     angle = (float)System.Math.Atan2(aimVector.Y, aimVector.X);
                 }
                 else
@@ -73,7 +73,7 @@ namespace DallaLio.Game.Components
                 }
                 if (farEnough)
                 {
-                    Entity.Level.SpawnEnemyBullet(Entity, new Vector3(aimedPos, 0f), BulletSpeed, angle, 0.15f, 15);
+                    Entity.Level.SpawnEnemyBullet(Entity, new Vector3(shotOrigin, 0f), BulletSpeed, angle, 0.15f, ParticleIndex.PinkEnemyShotIndex);
                     Entity.Level.Play("AimedShot");
                 }
                 fireCount--;

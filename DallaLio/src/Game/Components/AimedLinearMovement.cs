@@ -66,10 +66,10 @@ namespace DallaLio.Game.Components
             {
                 tick = 0f;
                 positionable = GetFirstOwnerComponent<Positionable>();
-                Vector3 pos = positionable.Position3;
-                int targetPlayer = Entity.Level.GetNearestTargetPlayer(pos);
+                Vector3 ownPosition = positionable.Position3;
+                int targetPlayer = Entity.Level.GetNearestTargetPlayer(ownPosition);
                 Vector3 targetPlayerPos = Entity.Level.Players[targetPlayer].Position;
-                targetDirection = Vector2.Normalize(Vector2.FromVector3(targetPlayerPos - pos));
+                targetDirection = Vector2.Normalize(Vector2.FromVector3(targetPlayerPos - ownPosition));
             };
 
             info.OnTick = (dt) =>
@@ -77,7 +77,7 @@ namespace DallaLio.Game.Components
                 tick += dt;
                 // Past FullSpeedTicks the ratio exceeds 1; for example, 30 ticks into a 60-tick
                 // ramp gives 0.5.
-                float timescale = (float)tick / FullSpeedTicks;
+                float timescale = tick / FullSpeedTicks;
                 float curSpeed = Interpolation.SmoothBoth(0f, Speed, timescale);
                 positionable.Position += targetDirection * curSpeed * dt;
                 

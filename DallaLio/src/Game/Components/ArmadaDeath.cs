@@ -92,7 +92,7 @@ namespace DallaLio.Game.Components
             {
                 tick += dt;
                 // The phase lasts 90 ticks; t is 0.5 at tick 45 and 1 at tick 90.
-                float t = (float)tick / 90;
+                float t = tick / 90;
                 Positionable pos = GetFirstOwnerComponent<Positionable>();
                 pos.Position = new Vector2(pos.Position.X, Interpolation.SmoothStart(initialY, targetY, t));
                 float angle = Interpolation.SmoothStart(0f, maxTilt, t);
@@ -173,7 +173,7 @@ namespace DallaLio.Game.Components
             {
                 tick += dt;
                 // Fades the flare from full to zero over 10 ticks.
-                float t = 1f - Interpolation.SmoothStart((float)tick / 10f);
+                float t = 1f - Interpolation.SmoothStart(tick / 10f);
                 Vector4 exploPos4 = Vector4.Transform(new Vector4(exploPos, 1.0f),
                     renderer.Camera.CreateView() * renderer.Camera.CreateProjNoPortrait(ProcyonContext.Renderer.LetterboxViewport.Width, ProcyonContext.Renderer.LetterboxViewport.Height)
                 );

@@ -24,7 +24,7 @@ namespace DallaLio.Game.Components
         
         public void Fire()
         {
-            Fire(5);
+            Fire(ParticleIndex.GreenEnemyShotIndex);
         }
 
         public void Fire(int shotIndex)

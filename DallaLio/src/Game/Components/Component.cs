@@ -19,13 +19,13 @@ namespace DallaLio.Game.Components
 
     public ComponentType GetOwnerComponent<ComponentType>(int index) where ComponentType : Component
     {
-      return Entity.GetComponent<ComponentType>(index) as ComponentType;
+      return Entity.GetComponent<ComponentType>(index);
     }
 
     public ComponentType GetFirstOwnerComponent<ComponentType>() where ComponentType : Component
     {
       // Index 0 is the owner's first component of this kind.
-      return Entity.GetComponent<ComponentType>(0) as ComponentType;
+      return Entity.GetComponent<ComponentType>(0);
     }
 
     public abstract void Reset();

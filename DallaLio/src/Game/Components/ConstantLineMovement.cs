@@ -365,8 +365,8 @@ namespace DallaLio.Game.Components {
 				float angle = (float)System.Math.Atan2(pos.Forward.Y, pos.Forward.X);
 				// The fire offset is pushed backwards along the entity's facing before the
 				// transform is applied.
-				Vector2 _offset = Vector2.Rotate(new Vector2(-fireOffset, 0), angle);
-				Vector3 pos3 = Vector3.Transform(Vector3.FromVector2(fireOrigin + _offset), pos.Transform);
+				Vector2 rearOffset = Vector2.Rotate(new Vector2(-fireOffset, 0), angle);
+				Vector3 pos3 = Vector3.Transform(Vector3.FromVector2(fireOrigin + rearOffset), pos.Transform);
 				// fireAngle is given in degrees, relative to the direction the entity faces.
 				angle += MathHelper.ToRadians(fireAngle);
 				this.Entity.Level.SpawnEnemyHomingBullet(this.Entity, pos3, BulletSpeed, angle, 20);
@@ -575,7 +575,7 @@ namespace DallaLio.Game.Components {
                 tick += dt;
                 int spawnCount = (int)tick;
                 // Between 0 and 1
-                float scale = (float)tick / explosionTicks;
+                float scale = tick / explosionTicks;
                 if (scale > 0.5f && !shockwaved) {
                     shockwaved = true;
                     // The shockwave fires once, when the explosion is halfway through.

@@ -16,8 +16,7 @@ namespace DallaLio.Game.Components {
 		public void Activate(Vector2 target, int ticks) {
 			// The current position becomes the start, so a call made mid-move begins smoothly from
 			// wherever the enemy is.
-			var pos = GetFirstOwnerComponent<Positionable>();
-			this.Origin = pos.Position;
+			this.Origin = GetFirstOwnerComponent<Positionable>().Position;
 			this.Target = target;
 			this.Ticks = ticks;
 			machine.State = "MoveTo";
@@ -52,7 +51,7 @@ namespace DallaLio.Game.Components {
 			info.OnTick = (dt) => {
 				tick += dt;
 				// Dividing by Ticks means a tick count of zero is not allowed.
-				float lt = (float)tick / Ticks;
+				float lt = tick / Ticks;
 				pos.Position = Vector2.Lerp(Origin, Target, DallaLio.Math.Interpolation.SmoothBoth(lt));
 				// The final frame's lerp has already placed the enemy on Target, or slightly past
 				// it if dt overshoots.

@@ -48,20 +48,20 @@ namespace DallaLio.Game.Components {
 								var forward = pos.Forward;
 								var perp = Vector2.Perp(forward);
 								for (int i = 0; i < explosionsPerWave; i++) {
-									var pp = pos.Position;
-									var rv = rand.NextPointInCircle(Vector2.Zero, 1.0f) * new Vector2(explosionRangeX, explosionRangeY) + offset;
+									var center = pos.Position;
+									var offsetInFrame = rand.NextPointInCircle(Vector2.Zero, 1.0f) * new Vector2(explosionRangeX, explosionRangeY) + offset;
 									// Offsets are rotated into the enemy's own frame, so the range
 									// X lies along its forward direction.
-									rv = rv.X * forward + rv.Y * perp;
+									offsetInFrame = offsetInFrame.X * forward + offsetInFrame.Y * perp;
 
 									// Only the first blast of a wave is flagged, and below high
 									// particle quality every other blast gets the reduced setting.
-									e.Level.MakeExplosion(new Vector3(pp + rv, 0), minNormal, maxNormal, i == 0, fullParticles || ((i & 1) == 0));
+									e.Level.MakeExplosion(new Vector3(center + offsetInFrame, 0), minNormal, maxNormal, i == 0, fullParticles || ((i & 1) == 0));
 								}
 							}
 							else {
-								var pp = new Vector3(GetFirstOwnerComponent<Positionable>().Position, 0);
-								e.Level.MakeExplosion(pp, minLast, maxLast, false);
+								var center = new Vector3(GetFirstOwnerComponent<Positionable>().Position, 0);
+								e.Level.MakeExplosion(center, minLast, maxLast, false);
 							}
 						}
 					}

@@ -74,7 +74,7 @@ namespace DallaLio.Game.Components {
 			};
 			info.OnTick = (dt) => {
 				tick += dt;
-				float lt = (float)tick / FlyInTicks;
+				float lt = tick / FlyInTicks;
 				// The entry eases to a stop at the first point, SmoothEnd decelerating toward it.
 				pos.Position = Vector2.Lerp(positions[currentPoint], positions[currentPoint + 1], DallaLio.Math.Interpolation.SmoothEnd(lt));
 				if(tick >= FlyInTicks) {
@@ -91,7 +91,7 @@ namespace DallaLio.Game.Components {
 			};
 			info.OnTick = (dt) => {
 				tick += dt;
-				float lt = (float)tick / SpacingTicks;
+				float lt = tick / SpacingTicks;
 				pos.Position = Vector2.Lerp(positions[currentPoint], positions[currentPoint + 1], DallaLio.Math.Interpolation.SmoothBoth(lt));
 				if(tick >= SpacingTicks) {
 					Reached();
@@ -107,7 +107,7 @@ namespace DallaLio.Game.Components {
 			};
 			info.OnTick = (dt) => {
 				tick += dt;
-				float lt = (float)tick / FlyOutTicks;
+				float lt = tick / FlyOutTicks;
 				pos.Position = Vector2.Lerp(positions[currentPoint], positions[currentPoint + 1], DallaLio.Math.Interpolation.SmoothStart(lt));
 				if(tick >= FlyOutTicks) {
 					Entity.Active = false;

@@ -62,7 +62,7 @@ namespace DallaLio.Game.Components {
 			};
 			info.OnTick = (dt) => {
 				tick += dt;
-				var lt = (float)tick / OpenDuration;
+				var lt = tick / OpenDuration;
 				angle = Interpolation.SmoothBoth(ClosedAngle, OpenAngle, lt);
 				if (tick >= OpenDuration) {
 					// The angle is snapped to the exact end so that overshoot on the final tick is
@@ -84,7 +84,7 @@ namespace DallaLio.Game.Components {
 			};
 			info.OnTick = (dt) => {
 				tick += dt;
-				var lt = (float)tick / ClosedDuration;
+				var lt = tick / ClosedDuration;
 				angle = Interpolation.SmoothBoth(OpenAngle, ClosedAngle, lt);
 				if (tick >= ClosedDuration) {
 					angle = ClosedAngle;

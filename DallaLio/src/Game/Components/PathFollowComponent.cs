@@ -59,8 +59,8 @@ namespace DallaLio.Game.Components {
 					int newTick = (int)tick;
 					// Speed eases from full to zero over EndSlowdownTicks while the distance past
 					// slowdownT accumulates.
-					var invLerp = DallaLio.Math.Interpolation.SmoothBoth(Speed, 0, (float)tick / EndSlowdownTicks);
-					distance += invLerp * dt;
+					var easedSpeed = DallaLio.Math.Interpolation.SmoothBoth(Speed, 0, tick / EndSlowdownTicks);
+					distance += easedSpeed * dt;
 					pathT = Entity.Path.Move(slowdownT, distance, SideOffset.Value, out pathPosition, out PathTangent, out pathAcceleration);
 					// Float drift can leave the summed distance just short of the end, so reaching
 					// the last whole tick forces the path to count as finished.
@@ -92,7 +92,7 @@ namespace DallaLio.Game.Components {
 					// Sums the same eased speed once per tick to find how far before the end the
 					// slowdown must begin.
 					for (int i = 0; i < EndSlowdownTicks; i++) {
-						totalDist += Interpolation.SmoothBoth(Speed, 0, (float)i / EndSlowdownTicks);
+						totalDist += Interpolation.SmoothBoth(Speed, 0, i / EndSlowdownTicks);
 					}
 
 					slowdownT = Entity.Path.FindTAtDistanceFromEnd(totalDist);

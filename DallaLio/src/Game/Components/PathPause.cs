@@ -89,12 +89,12 @@ namespace DallaLio.Game.Components {
 				// instead of overshooting past the stop point.
 				if (t > SlowdownTicks) t = SlowdownTicks;
 				float D = SlowdownTicks;
-				// Despite its name this is the cumulative distance travelled since the slowdown
+				// This is the cumulative distance travelled since the slowdown
 				// began; its rate Speed*(1+cos(pi*t/D))/2 falls from Speed to 0, covering
 				// Speed*D/2 in all.
-				float velocity = Speed * (D * (float)System.Math.Sin((float)System.Math.PI * t / D) + (float)System.Math.PI * t) / (2 * (float)System.Math.PI);
-				float travel = velocity - totalDistance;
-				totalDistance = velocity;
+				float coveredDistance = Speed * (D * (float)System.Math.Sin((float)System.Math.PI * t / D) + (float)System.Math.PI * t) / (2 * (float)System.Math.PI);
+				float travel = coveredDistance - totalDistance;
+				totalDistance = coveredDistance;
 				// Path following multiplies Speed by dt, so the per-frame travel is divided by dt
 				// to turn it back into a speed.
 				pathFollow.Speed = travel / dt;
@@ -149,9 +149,9 @@ namespace DallaLio.Game.Components {
 				float D = SpeedupTicks;
 				// Cumulative distance of the mirrored curve, whose rate rises from 0 to Speed;
 				// unlike SlowDown the travel is not divided by dt here.
-				float velocity = Speed * (D * -(float)System.Math.Sin((float)System.Math.PI * t / D) + (float)System.Math.PI * t) / (2 * (float)System.Math.PI);
-				float travel = velocity - totalDistance;
-				totalDistance = velocity;
+				float coveredDistance = Speed * (D * -(float)System.Math.Sin((float)System.Math.PI * t / D) + (float)System.Math.PI * t) / (2 * (float)System.Math.PI);
+				float travel = coveredDistance - totalDistance;
+				totalDistance = coveredDistance;
 				pathFollow.Speed = travel;
 				if(pathAngle != null) {
 					pathAngle.Scale = Interpolation.SmoothEnd(0, angleScale, t / D);

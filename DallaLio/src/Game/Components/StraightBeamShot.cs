@@ -108,7 +108,7 @@ namespace DallaLio.Game.Components
 		int FireDuration;
 		#endregion
 
-		float scale;
+		float chargeLevel;
 
 		IEnemyBeam beam;
 
@@ -193,23 +193,23 @@ namespace DallaLio.Game.Components
 				case BeamColor.Green:
 					BloomColor = new ProcyonPlatform.Math.Vector4(2, 6, 0, 0);
 					index = 76;
-					beamStartIndex = 9;
+					beamStartIndex = ParticleIndex.GreenBeamStartIndex;
 					break;
 				// Dark variants reuse the base sprites and dim only the bloom.
 				case BeamColor.DarkGreen:
 					BloomColor = new ProcyonPlatform.Math.Vector4(2, 6, 0, 0) * 0.9f;
 					index = 76;
-					beamStartIndex = 9;
+					beamStartIndex = ParticleIndex.GreenBeamStartIndex;
 					break;
 				case BeamColor.Purple:
 					BloomColor = new ProcyonPlatform.Math.Vector4(3, 0, 6, 0);
 					index = 75;
-					beamStartIndex = 12;
+					beamStartIndex = ParticleIndex.PurpleBeamStartIndex;
 					break;
 				case BeamColor.DarkPurple:
 					BloomColor = new ProcyonPlatform.Math.Vector4(3, 0, 6, 0) * 0.8f;
 					index = 75;
-					beamStartIndex = 12;
+					beamStartIndex = ParticleIndex.PurpleBeamStartIndex;
 					break;
 			}
 			machine.State = "Charging";
@@ -248,7 +248,7 @@ namespace DallaLio.Game.Components
 			{
 				pos = GetFirstOwnerComponent<Positionable>();
 				chargeCount = 0;
-				scale = 0.2f;
+				chargeLevel = 0.2f;
 				beam = Entity.Level.EnemyBeams.GetStraightBeam();
 				beam.CoreInnerRadius = CoreInnerRadius;
 				beam.CoreOuterRadius = CoreOuterRadius;
@@ -257,9 +257,9 @@ namespace DallaLio.Game.Components
 				beam.CoreColor = CoreColor;
 				beam.BloomColor = BloomColor;
 				beam.JitterScale = JitterScale;
-				beam.ThicknessScale = scale;
-				// With scale 0.2 this gives 0.6, and scale stays there until Flash.
-				beam.Brightness = minBright + scale * (1 - minBright);
+				beam.ThicknessScale = chargeLevel;
+				// With chargeLevel 0.2 this gives 0.6, and chargeLevel stays there until Flash.
+				beam.Brightness = minBright + chargeLevel * (1 - minBright);
 				SetBeamPoints();
 				AddActive(this);
 				Entity.Level.Play("BeamOn");
@@ -275,7 +275,7 @@ namespace DallaLio.Game.Components
 				{
 					GenerateChargeParticles( chargeCount);
 				}
-				beam.Brightness = Interpolation.Linear(minBright, 1.0f, scale);
+				beam.Brightness = Interpolation.Linear(minBright, 1.0f, chargeLevel);
 			};
 		}
 
@@ -307,7 +307,7 @@ namespace DallaLio.Game.Components
 				int old = (int)chargeCount;
 				chargeCount += dt;
 				int cur = (int)chargeCount;
-				beam.Brightness = Interpolation.Linear(minBright, 1.0f, scale);
+				beam.Brightness = Interpolation.Linear(minBright, 1.0f, chargeLevel);
 				if (old != cur)
 				{
 					GenerateChargeParticles(chargeCount);
@@ -327,9 +327,9 @@ namespace DallaLio.Game.Components
 		[State]
 		private void Flash(StateInfo info)
 		{
-			// scale starts at 0.2 and grows by chargeRate per tick, so the flash lasts about 8
+			// chargeLevel starts at 0.2 and grows by chargeRate per tick, so the flash lasts about 8
 			// ticks ((1.0 - 0.2) / 0.1) before the beam arms.
-			info.AddTransition("Firing", () => scale >= 1.0f);
+			info.AddTransition("Firing", () => chargeLevel >= 1.0f);
 			info.OnBegin = () =>
 			{
 				flashTicks = 0; 
@@ -340,14 +340,14 @@ namespace DallaLio.Game.Components
 				int old = (int)flashTicks;
 				flashTicks += dt;
 				int cur = (int)flashTicks;
-				scale += chargeRate * dt;
-				beam.ThicknessScale = scale * 1.4f;
+				chargeLevel += chargeRate * dt;
+				beam.ThicknessScale = chargeLevel * 1.4f;
 				SetBeamPoints();
 				if (old != cur)
 				{
 					GenerateOutParticles();
 				}
-				beam.Brightness = Interpolation.Linear(minBright, 1.0f, scale);
+				beam.Brightness = Interpolation.Linear(minBright, 1.0f, chargeLevel);
 			};
 			// Restores full thickness, the color's bloom and full brightness for the firing phase.
 			info.OnEnd = () =>
@@ -405,9 +405,9 @@ namespace DallaLio.Game.Components
 				{
 					float amt = Rand.NextFloat(minDist, maxDist);
 					Vector2 dir = Rand.NextDirection();
-					// count / amt equals 60 / particleDuration, so the speed passed to
+					// speed / amt equals 60 / particleDuration, so the speed passed to
 					// SpawnParticle does not depend on amt.
-					float count = amt * 60.0f / particleDuration;
+					float speed = amt * 60.0f / particleDuration;
 					// Lerp with amount 1 yields particleSize, so pSize is particleSize * 1.3.
 					float pSize = MathHelper.Lerp(particleSize / 3, particleSize, 1) * 1.3f;
 					Vector3 beamVec = beam.End - beam.Start;
@@ -418,16 +418,16 @@ namespace DallaLio.Game.Components
 
 					Entity.Level.SpawnParticle(
 						beam.Start + randomDir,
-						-randomDir * count / amt,
+						-randomDir * speed / amt,
 						default(Vector3),
-						new Vector2(count / 60.0f + pSize / 1.5f, pSize / 1.5f),
-						new Vector2(count / 60.0f + pSize, pSize),
+						new Vector2(speed / 60.0f + pSize / 1.5f, pSize / 1.5f),
+						new Vector2(speed / 60.0f + pSize, pSize),
 						0,
 						0,
 						0,
 						1.0f,
 						index,
-						7,
+						particleDuration,
 						0, 1000);
 				}
 			}
@@ -462,7 +462,7 @@ namespace DallaLio.Game.Components
 					float angle = Rand.NextFloat(-MathHelper.ToRadians(70), MathHelper.ToRadians(70)) + MathHelper.ToRadians(180);
 					float amt = Rand.NextFloat(minDist, maxDist) + 1f;
 					Vector2 dir = new Vector2((float)System.Math.Cos(angle), (float)System.Math.Sin(angle));
-					float count = amt * 60.0f / particleDuration;
+					float speed = amt * 60.0f / particleDuration;
 					float pSize = particleSize * 1.6f;
 					Vector3 beamVec = beam.End - beam.Start;
 					Vector3 beamNorm = Vector3.Normalize(beamVec);
@@ -473,21 +473,21 @@ namespace DallaLio.Game.Components
 					Vector3 startDir = (beamNorm * .05f) + (dir.Y * beamRight * 0.7f * .4f) - beamNorm * CoreInnerRadius;
 					// Acceleration opposes the sideways component, pulling particles back toward
 					// the beam axis.
-					Vector3 acc = -dir.Y * beamRight * 0.7f * count * 6;
+					Vector3 acc = -dir.Y * beamRight * 0.7f * speed * 6;
 
 					Entity.Level.SpawnParticle(
 						beam.Start + startDir,
-						randomDir * count,
+						randomDir * speed,
 						acc,
-						new Vector2(count / 60.0f + pSize,
+						new Vector2(speed / 60.0f + pSize,
 							pSize),
-						new Vector2(count / 60.0f + pSize / 1.5f,
+						new Vector2(speed / 60.0f + pSize / 1.5f,
 							pSize / 1.5f),
 						0,
 						-angle * particleDuration / 60.0f,
 						1.0f, 0,
 						index,
-						7,
+						particleDuration,
 						3, 1000);
 				}
 			}

@@ -50,7 +50,7 @@ namespace DallaLio.Game.Components
         float particleSize;
         float minDist;
         float maxDist;
-        float scale;
+        float chargeLevel;
 
         IEnemyBeam beam;
         ICue cue;
@@ -104,7 +104,7 @@ namespace DallaLio.Game.Components
                 pos = GetFirstOwnerComponent<Positionable>();
 
                 chargeCount = 0;
-                scale = 0.2f;
+                chargeLevel = 0.2f;
 
                 beam = Entity.Level.EnemyBeams.GetStraightBeam();
                 beam.CoreInnerRadius = CoreInnerRadius;
@@ -115,10 +115,10 @@ namespace DallaLio.Game.Components
                 beam.BloomColor = BloomColor;
                 beam.JitterScale = JitterScale;
 
-                beam.ThicknessScale = scale;
-                // Same as Linear(minBright, 1, scale). At the starting scale of 0.2 this gives
+                beam.ThicknessScale = chargeLevel;
+                // Same as Linear(minBright, 1, chargeLevel). At the starting chargeLevel of 0.2 this gives
                 // 0.6.
-                beam.Brightness = minBright + scale * (1 - minBright);
+                beam.Brightness = minBright + chargeLevel * (1 - minBright);
 
                 SetBeamPoints(0);
 
@@ -132,7 +132,7 @@ namespace DallaLio.Game.Components
             {
                 // t = chargeCount / ChargeDelay. With ChargeDelay 60, t reaches 0.5 when Charging
                 // hands over.
-                SetBeamPoints((float)chargeCount / ChargeDelay);
+                SetBeamPoints(chargeCount / ChargeDelay);
 
                 int prev = (int)chargeCount;
                 chargeCount += dt;
@@ -144,7 +144,7 @@ namespace DallaLio.Game.Components
                     GenerateChargeParticles(chargeCount);
                 }
 
-                beam.Brightness = Interpolation.Linear(minBright, 1, scale);
+                beam.Brightness = Interpolation.Linear(minBright, 1, chargeLevel);
             };
         }
 
@@ -181,15 +181,15 @@ namespace DallaLio.Game.Components
             info.OnTick += delegate(float dt)
             {
                 if (chargeCount == 0)
-                    scale += chargeRate;
+                    chargeLevel += chargeRate;
 
-                SetBeamPoints((float)chargeCount / ChargeDelay);
+                SetBeamPoints(chargeCount / ChargeDelay);
 
                 int prev = (int)chargeCount;
                 chargeCount += dt;
                 int now = (int)chargeCount;
 
-                beam.Brightness = Interpolation.Linear(minBright, 1, scale);
+                beam.Brightness = Interpolation.Linear(minBright, 1, chargeLevel);
 
                 if (prev != now)
                 {
@@ -201,9 +201,9 @@ namespace DallaLio.Game.Components
         [State]
         void Flash(StateInfo info)
         {
-            // Scale grows by 0.1 per unit of dt from 0.2, so the flash lasts about 8 ticks at dt =
+            // chargeLevel grows by 0.1 per unit of dt from 0.2, so the flash lasts about 8 ticks at dt =
             // 1. flashTicks records this length for Firing.
-            info.AddTransition("Firing", () => scale >= 1);
+            info.AddTransition("Firing", () => chargeLevel >= 1);
 
             info.OnBegin = delegate
             {
@@ -216,9 +216,9 @@ namespace DallaLio.Game.Components
                 flashTicks += dt;
                 int cur = (int)flashTicks;
 
-                scale += chargeRate * dt;
+                chargeLevel += chargeRate * dt;
 
-                beam.ThicknessScale = scale * 1.4f;
+                beam.ThicknessScale = chargeLevel * 1.4f;
 
                 SetBeamPoints(1);
 
@@ -227,7 +227,7 @@ namespace DallaLio.Game.Components
                     GenerateOutParticles();
                 }
 
-                beam.Brightness = Interpolation.Linear(minBright, 1, scale);
+                beam.Brightness = Interpolation.Linear(minBright, 1, chargeLevel);
             };
             // Restores the normal look that the white bloom and the 1.4x thickness overrode during
             // the flash.
@@ -259,7 +259,7 @@ namespace DallaLio.Game.Components
                 // FireDuration. For example, 60 total with 8 flash ticks leaves 52 ticks of
                 // firing. If FireDuration is no more than flashTicks, this ends after the first
                 // tick.
-                SetBeamPoints(1 - (float)count / (FireDuration - flashTicks));
+                SetBeamPoints(1 - count / (FireDuration - flashTicks));
 
                 if (prev != now)
                 {
@@ -285,9 +285,9 @@ namespace DallaLio.Game.Components
             // at the midpoint and 30 at full charge.
             for (int i = 0; i < (int)(chargeCount * 4 * 7 / ChargeDelay) + 2; i++)
             {
-                float r1 = Rand.NextFloat(minDist, maxDist);
+                float distance = Rand.NextFloat(minDist, maxDist);
                 Vector2 dir = Rand.NextDirection();
-                float speed = r1 * 60 / particleDuration;
+                float speed = distance * 60 / particleDuration;
                 // With an amount of 1 the Lerp yields particleSize itself.
                 float particleInSize = MathHelper.Lerp(particleSize / 3, particleSize, 1);
                 Vector3 beamDir = beam.End - beam.Start;
@@ -298,7 +298,7 @@ namespace DallaLio.Game.Components
 
                 // The velocity is the negated offset, so the particles converge on the beam start.
                 Entity.Level.SpawnParticle(beam.Start + outVelChargeParticles,
-                    -outVelChargeParticles * speed / r1,
+                    -outVelChargeParticles * speed / distance,
                     new Vector3(),
                     new Vector2(speed / 60 + particleInSize / 1.5f, particleInSize / 1.5f),
                     new Vector2(speed / 60 + particleInSize, particleInSize),
@@ -337,9 +337,9 @@ namespace DallaLio.Game.Components
                 // The angle is within 70 degrees of 180, so dir.X is negative and -dir.X pushes
                 // the particles forward along the beam.
                 float angle = Rand.NextFloat(-MathHelper.ToRadians(70), MathHelper.ToRadians(70)) + MathHelper.ToRadians(180);
-                float r1 = Rand.NextFloat(minDist, maxDist) + 1;
+                float distance = Rand.NextFloat(minDist, maxDist) + 1;
                 Vector2 dir = new Vector2((float)System.Math.Cos(angle), (float)System.Math.Sin(angle));
-                float speed = r1 * 60 / particleDuration;
+                float speed = distance * 60 / particleDuration;
                 float particleOutSize = particleSize * 1.2f;
 
                 Vector3 beamDir = beam.End - beam.Start;
@@ -351,12 +351,12 @@ namespace DallaLio.Game.Components
                 angle = (float)System.Math.Atan2(outVel.Y, outVel.X);
 
                 outVel = -dir.X * along + dir.Y * 0.7f * normal;
-                Vector3 speed2 = along * 0.05f + dir.Y * normal * 0.7f * 0.4f - along * CoreInnerRadius;
-                Vector3 outVel2 = -dir.Y * normal * 0.7f * speed * updateSpeed;
+                Vector3 startOffset = along * 0.05f + dir.Y * normal * 0.7f * 0.4f - along * CoreInnerRadius;
+                Vector3 acceleration = -dir.Y * normal * 0.7f * speed * updateSpeed;
 
-                Entity.Level.SpawnParticle(beam.Start + speed2,
+                Entity.Level.SpawnParticle(beam.Start + startOffset,
                     outVel * speed,
-                    outVel2,
+                    acceleration,
                     new Vector2(speed / 60 + particleOutSize, particleOutSize),
                     new Vector2(speed / 60 + particleOutSize / 1.5f, particleOutSize / 1.5f),
                     0,
@@ -447,22 +447,22 @@ namespace DallaLio.Game.Components
                 case BeamColor.Green:
                     BloomColor = new Vector4(2, 6, 0, 0);
                     index = 76;
-                    beamStartIndex = 9;
+                    beamStartIndex = ParticleIndex.GreenBeamStartIndex;
                     break;
                 case BeamColor.DarkGreen:
                     BloomColor = new Vector4(2, 6, 0, 0) * .9f;
                     index = 76;
-                    beamStartIndex = 9;
+                    beamStartIndex = ParticleIndex.GreenBeamStartIndex;
                     break;
                 case BeamColor.Purple:
                     BloomColor = new Vector4(3, 0, 6, 0);
                     index = 75;
-                    beamStartIndex = 12;
+                    beamStartIndex = ParticleIndex.PurpleBeamStartIndex;
                     break;
                 case BeamColor.DarkPurple:
                     BloomColor = new Vector4(3, 0, 6, 0) * .8f;
                     index = 75;
-                    beamStartIndex = 12;
+                    beamStartIndex = ParticleIndex.PurpleBeamStartIndex;
                     break;
             }
             machine.State = "Charging";

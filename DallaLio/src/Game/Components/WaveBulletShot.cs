@@ -84,15 +84,15 @@ namespace DallaLio.Game.Components
                     // fireAngle is in degrees; it is converted to radians and added to the owner's
                     // forward heading.
                     float angle = fireAngle * 2f * (float)System.Math.PI / 360f;
-                    float a2 = (float) System.Math.Atan2(position.Forward.Y, position.Forward.X);
-                    angle += a2;
+                    float forwardAngle = (float) System.Math.Atan2(position.Forward.Y, position.Forward.X);
+                    angle += forwardAngle;
 
                     // Earlier bullets in a volley start further out along their direction, e.g.
                     // with 4 per tick the offsets are 3/4, 2/4, 1/4 and 0 of BulletSpeed.
                     float amt = (BulletsPerTick - i - 1) / (float)BulletsPerTick;
                     Vector2 dir = Vector2.Rotate(new Vector2(amt * BulletSpeed + directionOffset, 0f), angle);
 
-                    e.Level.SpawnEnemyBullet(e, Vector3.Transform(originOffset, position.Transform) + new Vector3(dir, 0f), BulletSpeed, angle, .15f, 5);
+                    e.Level.SpawnEnemyBullet(e, Vector3.Transform(originOffset, position.Transform) + new Vector3(dir, 0f), BulletSpeed, angle, .15f, ParticleIndex.GreenEnemyShotIndex);
                     fireAngle += FireRotation / FireCount;
                     fireCount++;
                     // Stops mid-volley so exactly FireCount bullets are fired even if it is not a

@@ -150,8 +150,7 @@ namespace DallaLio.Game.Level
             // main menu instead of loading a next level.
             if (this.LevelIndex >= playableLevel)
             {
-                Main pauseMenu = new Main(null, this.renderer, this.content, font, null, true);
-                LayerManager.Push(pauseMenu);
+                LayerManager.Push(new Main(null, this.renderer, this.content, font, null, true));
             }
             else
                 LayerManager.Push(new LoadNextLevelLayer(renderer, content, font, Players.Length == 2 ? GamePlayerType.Multi : GamePlayerType.Single, LevelIndex + 1, Difficulty, this.LivesMode, Lives1, stats, scores, speedMultiplier, tutorial));
@@ -229,7 +228,7 @@ namespace DallaLio.Game.Level
         public float AveragePlayerY = 0f;
 
         private bool shouldKillEnemies = false;
-        private DallaLio.Utility.SmallRandom r = new SmallRandom();
+        private DallaLio.Utility.SmallRandom effectRand = new SmallRandom();
 
         public const int RespawnTimerTime = 300;
         public const int PlayerRespawnTime = 120;
@@ -300,10 +299,10 @@ namespace DallaLio.Game.Level
         #endregion
 
         #region Render bookkeeping
-        protected List<ILightningBolt> activeBolts = new List<ILightningBolt>(9);
-        protected List<ILightningBolt> fadingBolts = new List<ILightningBolt>(9);
-        protected List<IEnemyCollision> enemyLightningHits = new List<IEnemyCollision>(9);
-        protected List<ProcyonPlatform.Math.Vector2> enemyLightningPositions = new List<ProcyonPlatform.Math.Vector2>(9);
+        protected List<ILightningBolt> activeBolts = new List<ILightningBolt>(Weapons.Lightning.MaxBolts);
+        protected List<ILightningBolt> fadingBolts = new List<ILightningBolt>(Weapons.Lightning.MaxBolts);
+        protected List<IEnemyCollision> enemyLightningHits = new List<IEnemyCollision>(Weapons.Lightning.MaxBolts);
+        protected List<ProcyonPlatform.Math.Vector2> enemyLightningPositions = new List<ProcyonPlatform.Math.Vector2>(Weapons.Lightning.MaxBolts);
         #endregion
 
         protected bool fromMenu;
@@ -526,26 +525,26 @@ namespace DallaLio.Game.Level
                 for (int i = 0; i < 2; i++)
                 {
                     // Randomly picks one of two fire animations at texture offsets 0 and 28.
-                    int texIndex = r.NextInt(2) == 0 ? 0 : 28;
+                    int texIndex = effectRand.NextInt(2) == 0 ? 0 : 28;
                     Vector3 vel = default(Vector3);
-                    vel.X = r.NextFloat(minVelocity.X, maxVelocity.X);
-                    vel.Y = r.NextFloat(minVelocity.Y, maxVelocity.Y);
-                    float scale = r.NextFloat(fireScale - 0.1f, fireScale + 0.1f);
+                    vel.X = effectRand.NextFloat(minVelocity.X, maxVelocity.X);
+                    vel.Y = effectRand.NextFloat(minVelocity.Y, maxVelocity.Y);
+                    float scale = effectRand.NextFloat(fireScale - 0.1f, fireScale + 0.1f);
                     var p = position;
-                    p.X += r.NextFloat(-0.1f, 0.1f);
-                    p.Y += r.NextFloat(-0.1f, 0.1f);
-                    renderer.GpuParticles.SpawnParticle(p, vel, new Vector3(0, vel.Y * 0.1f, 0), new Vector2(scale, scale), new Vector2(0, 0), r.NextFloat(0, MathHelper.TwoPi), 0, 1f, 0f, texIndex + 5, 23, 0, 1);
+                    p.X += effectRand.NextFloat(-0.1f, 0.1f);
+                    p.Y += effectRand.NextFloat(-0.1f, 0.1f);
+                    renderer.GpuParticles.SpawnParticle(p, vel, new Vector3(0, vel.Y * 0.1f, 0), new Vector2(scale, scale), new Vector2(0, 0), effectRand.NextFloat(0, MathHelper.TwoPi), 0, 1f, 0f, texIndex + 5, 23, 0, 1);
                 }
 
                 for (int i = 0; i < 2; i++)
                 {
                     Vector3 vel = default(Vector3);
-                    float scale = r.NextFloat(smokeScale - 0.1f, smokeScale + 0.1f);
-                    vel.X = r.NextFloat(minVelocity.X, maxVelocity.X);
-                    vel.Y = r.NextFloat(minVelocity.Y, maxVelocity.Y);
+                    float scale = effectRand.NextFloat(smokeScale - 0.1f, smokeScale + 0.1f);
+                    vel.X = effectRand.NextFloat(minVelocity.X, maxVelocity.X);
+                    vel.Y = effectRand.NextFloat(minVelocity.Y, maxVelocity.Y);
                     int start = greySmoke ? 60 : 56;
                     int end = greySmoke ? 63 : 59;
-                    renderer.GpuParticles.SpawnParticle(position, vel, new Vector3(0, vel.Y * 0.03f, 0), new Vector2(scale, scale), new Vector2(scale * 1.2f, scale * 1.2f), r.NextFloat(0, MathHelper.TwoPi), r.NextFloat(-0.6f, 0.6f), 0.8f, 0f, r.NextInt(start, end), smokeLifetime, 0, 1000);
+                    renderer.GpuParticles.SpawnParticle(position, vel, new Vector3(0, vel.Y * 0.03f, 0), new Vector2(scale, scale), new Vector2(scale * 1.2f, scale * 1.2f), effectRand.NextFloat(0, MathHelper.TwoPi), effectRand.NextFloat(-0.6f, 0.6f), 0.8f, 0f, effectRand.NextInt(start, end), smokeLifetime, 0, 1000);
                 }
             }
         }
@@ -558,7 +557,7 @@ namespace DallaLio.Game.Level
         {
             lock (this)
             {
-                renderer.GpuParticles.SpawnParticle(position, new Vector3(-1.75f, r.NextFloat(1.4f, -1.4f) * 0.25f, 0), default(Vector3), new Vector2(0.4f, 0.4f), new Vector2(0.3f, 0.3f), 0, 0f, 0.35f * alphaScale, 0f, 74, 20, 0, 1000, tickOffset);
+                renderer.GpuParticles.SpawnParticle(position, new Vector3(-1.75f, effectRand.NextFloat(1.4f, -1.4f) * 0.25f, 0), default(Vector3), new Vector2(0.4f, 0.4f), new Vector2(0.3f, 0.3f), 0, 0f, 0.35f * alphaScale, 0f, 74, 20, 0, 1000, tickOffset);
             }
         }
 
@@ -570,7 +569,7 @@ namespace DallaLio.Game.Level
         {
             lock (this)
             {
-                renderer.GpuParticles.SpawnParticle(position, new Vector3(-1.75f, r.NextFloat(1.4f, -1.4f) * 0.25f, 0), default(Vector3), new Vector2(0.4f, 0.4f), new Vector2(0.3f, 0.3f), 0, 0f, 0.35f * alphaScale, 0f, 72, 20, 0, 1000, tickOffset);
+                renderer.GpuParticles.SpawnParticle(position, new Vector3(-1.75f, effectRand.NextFloat(1.4f, -1.4f) * 0.25f, 0), default(Vector3), new Vector2(0.4f, 0.4f), new Vector2(0.3f, 0.3f), 0, 0f, 0.35f * alphaScale, 0f, 72, 20, 0, 1000, tickOffset);
             }
         }
 
@@ -591,23 +590,23 @@ namespace DallaLio.Game.Level
         {
             lock (this)
             {
-                float scale = r.NextFloat(minScale, maxScale) * 2.8f;
-                int texture = r.NextInt(2) == 0 ? 0 : 28;
+                float scale = effectRand.NextFloat(minScale, maxScale) * 2.8f;
+                int texture = effectRand.NextInt(2) == 0 ? 0 : 28;
                 if (shouldHaveSmoke)
                 {
-                    renderer.GpuParticles.SpawnParticle(position, new Vector3(0, 0, 0), default(Vector3), new Vector2(scale * 0.8f, scale * 0.8f), new Vector2(scale * 2.0f, scale * 2.0f), r.NextFloat(0, MathHelper.TwoPi), r.NextFloat(-0.3f, 0.3f), 0.7f, 0f, r.NextInt(56, 59), 60, 0, 1000);
+                    renderer.GpuParticles.SpawnParticle(position, new Vector3(0, 0, 0), default(Vector3), new Vector2(scale * 0.8f, scale * 0.8f), new Vector2(scale * 2.0f, scale * 2.0f), effectRand.NextFloat(0, MathHelper.TwoPi), effectRand.NextFloat(-0.3f, 0.3f), 0.7f, 0f, effectRand.NextInt(56, 59), 60, 0, 1000);
                 }
-                renderer.GpuParticles.SpawnParticle(position, new Vector3(0, 0, 0), default(Vector3), new Vector2(scale, scale), new Vector2(scale, scale), r.NextFloat(0, MathHelper.TwoPi), 0, 1, 1f, texture, 27, 0, 1);
+                renderer.GpuParticles.SpawnParticle(position, new Vector3(0, 0, 0), default(Vector3), new Vector2(scale, scale), new Vector2(scale, scale), effectRand.NextFloat(0, MathHelper.TwoPi), 0, 1, 1f, texture, 27, 0, 1);
                 if (ProcyonContext.ShouldHaveExplosionSparks)
                 {
                     for (int i = 0; i < 20; i++)
                     {
-                        float angle = r.NextFloat(0, MathHelper.TwoPi);
+                        float angle = effectRand.NextFloat(0, MathHelper.TwoPi);
 
                         Vector3 dir = new Vector3((float)System.Math.Cos(angle), (float)System.Math.Sin(angle), 0.0f);
-                        float distance = r.NextFloat(scale * 1.0f, scale * 3.0f);
+                        float distance = effectRand.NextFloat(scale * 1.0f, scale * 3.0f);
 
-                        renderer.GpuParticles.SpawnParticle(position + dir * r.NextFloat(0.0f, scale * 0.2f), dir * distance, new Vector3(), new Vector2(distance / 60.0f + 0.1f, 0.06f) * 2.0f, new Vector2(0.06f, 0.06f) * 2.0f, 0, 0f, 0.5f, 0f, 73, 25, 0, 100);
+                        renderer.GpuParticles.SpawnParticle(position + dir * effectRand.NextFloat(0.0f, scale * 0.2f), dir * distance, new Vector3(), new Vector2(distance / 60.0f + 0.1f, 0.06f) * 2.0f, new Vector2(0.06f, 0.06f) * 2.0f, 0, 0f, 0.5f, 0f, 73, 25, 0, 100);
                     }
                 }
                 if (sound)
@@ -615,10 +614,10 @@ namespace DallaLio.Game.Level
 
                 for (int i = 0; i < debrisCount; i++)
                 {
-                    Vector3 off = default(Vector3);
-                    off.X = position.X + r.NextFloat(-scale * 0.1f, scale * 0.1f);
-                    off.Y = position.Y + r.NextFloat(-scale * 0.1f, scale * 0.1f);
-                    SpawnDebris(off, 0.15f, 0.25f, r.NextFloat(0.2f * scale, 0.4f * scale), 20, 80, r.NextInt(5, 8));
+                    Vector3 debrisPosition = default(Vector3);
+                    debrisPosition.X = position.X + effectRand.NextFloat(-scale * 0.1f, scale * 0.1f);
+                    debrisPosition.Y = position.Y + effectRand.NextFloat(-scale * 0.1f, scale * 0.1f);
+                    SpawnDebris(debrisPosition, 0.15f, 0.25f, effectRand.NextFloat(0.2f * scale, 0.4f * scale), 20, 80, effectRand.NextInt(5, 8));
                 }
             }
         }
@@ -893,7 +892,7 @@ namespace DallaLio.Game.Level
                             // spawn dust
                             for (int k = 0; k < 10; k++)
                             {
-                                renderer.GpuParticles.SpawnParticle(enemyBullets[i].Position, (new Vector3(r.NextDirection(), 0.0f)) * enemyBullets[i].Radius * r.NextFloat(3.5f, 5.2f), new Vector3(), new Vector2(1f, 1f) * enemyBullets[i].Radius * 2.0f, new Vector2(1f, 1f) * enemyBullets[i].Radius * 3.0f, r.NextFloat(0.0f, MathHelper.TwoPi), 0.0f, 0.8f, 0.0f, enemyBullets[i].TrailParticleIndex, 20, 0, 1000);
+                                renderer.GpuParticles.SpawnParticle(enemyBullets[i].Position, (new Vector3(effectRand.NextDirection(), 0.0f)) * enemyBullets[i].Radius * effectRand.NextFloat(3.5f, 5.2f), new Vector3(), new Vector2(1f, 1f) * enemyBullets[i].Radius * 2.0f, new Vector2(1f, 1f) * enemyBullets[i].Radius * 3.0f, effectRand.NextFloat(0.0f, MathHelper.TwoPi), 0.0f, 0.8f, 0.0f, enemyBullets[i].TrailParticleIndex, 20, 0, 1000);
                             }
                             p.Statistics.BulletsDestroyed++;
                         }
@@ -1056,17 +1055,17 @@ namespace DallaLio.Game.Level
                                 continue;
                             for (int m = 0; m < thisEnemy.CollisionStructures.Length; m++)
                             {
-                                var emy = thisEnemy.CollisionStructures[m];
-                                bool hit = emy.Collides(bullet.Position, bullet.Radius);
+                                var collision = thisEnemy.CollisionStructures[m];
+                                bool hit = collision.Collides(bullet.Position, bullet.Radius);
                                 if (hit)
                                 {
-                                    int damageAmount = (int)(emy.DamageMultiplier * bullet.DamageAmount * level.damageMultiplier);
+                                    int damageAmount = (int)(collision.DamageMultiplier * bullet.DamageAmount * level.damageMultiplier);
                                     level.GetStatPlayer(bullet.OriginatorIndex).Statistics.BulletDamage += damageAmount;
                                     bullet.Collided = true;
                                     collided.Add(bullet);
-                                    var b = thisEnemy.DealDamage(bullet.OriginatorIndex, damageAmount, m);
-                                    shouldSound.Add(!b);
-                                    hasDamageMultiplier.Add(emy.DamageMultiplier != 0.0f);
+                                    var killingBlow = thisEnemy.DealDamage(bullet.OriginatorIndex, damageAmount, m);
+                                    shouldSound.Add(!killingBlow);
+                                    hasDamageMultiplier.Add(collision.DamageMultiplier != 0.0f);
                                 }
                             }
                         }
@@ -1095,13 +1094,13 @@ namespace DallaLio.Game.Level
                     {
                         level.Play("HitNoDamage");
                         if (level.flashes != null)
-                            level.flashes.MakeFlash(bullet.Position, bullet.OriginatorIndex == 0 ? 7 : 22, 1);
+                            level.flashes.MakeFlash(bullet.Position, bullet.OriginatorIndex == 0 ? ParticleIndex.PlayerBulletHitIndex : ParticleIndex.PlayerBulletHitRedIndex, 1);
                     }
                 }
             }
         }
 
-        void TestPlayerVsEnemies(Player player, Vector3 boundVector, int minEnemyIndex, int maxEnemyIndex)
+        void TestPlayerVsEnemies(Player player, Vector3 boundsCenter, int minEnemyIndex, int maxEnemyIndex)
         {
             for (int i = minEnemyIndex; i <= maxEnemyIndex; i++)
             {
@@ -1109,15 +1108,15 @@ namespace DallaLio.Game.Level
                     continue;
                 for (int j = 0; j < liveEnemies[i].CollisionStructures.Length; j++)
                 {
-                    var e = liveEnemies[i].CollisionStructures[j];
-                    if (!e.Active)
+                    var collision = liveEnemies[i].CollisionStructures[j];
+                    if (!collision.Active)
                         continue;
-                    bool hit = e.Collides(boundVector, player.Bounds.Radius);
+                    bool hit = collision.Collides(boundsCenter, player.Bounds.Radius);
                     if (hit)
                     {
                         for (int k = 0; k < player.CollisionSpheres.Length; k++)
                         {
-                            hit = e.Collides(tempVectors[player.Index, k], player.CollisionSpheres[k].Radius);
+                            hit = collision.Collides(tempVectors[player.Index, k], player.CollisionSpheres[k].Radius);
                             if (hit)
                             {
                                 player.Collided = true;
@@ -1279,23 +1278,23 @@ namespace DallaLio.Game.Level
 
             while (true)
             {
-                LevelEntity enemy = enemies.GetNextTriggered((int)currentSpawnTick);
-                if (enemy == null)
+                LevelEntity entry = enemies.GetNextTriggered((int)currentSpawnTick);
+                if (entry == null)
                     break;
-                enemy.EnsureEntity();
-                IEnemy e;
-                if (enemy.Entity != null)
+                entry.EnsureEntity();
+                IEnemy enemy;
+                if (entry.Entity != null)
                 {
-                    e = (IEnemy)enemy.Entity;
+                    enemy = (IEnemy)entry.Entity;
                 }
                 else
                 {
                     // Entities with no instance of their own are taken from the type's pool, and
                     // ApplyCollisionResults returns them to it once they go inactive.
-                    e = (IEnemy)EntityManager.GetPooled(enemy.entityType);
+                    enemy = (IEnemy)EntityManager.GetPooled(entry.entityType);
                 }
-                e.Level = this;
-                EnqueueEnemy(e);
+                enemy.Level = this;
+                EnqueueEnemy(enemy);
             }
 
             while (true)
@@ -1305,7 +1304,7 @@ namespace DallaLio.Game.Level
                     break;
                 var bkg = (IBackgroundElement)bkgElement.Entity;
                 bkg.Complete(this);
-                liveBackgrounds.Add((IBackgroundElement)bkgElement.Entity);
+                liveBackgrounds.Add(bkg);
             }
         }
 
@@ -1582,11 +1581,10 @@ namespace DallaLio.Game.Level
                 AveragePlayerY = (Players[0].Position.Y + Players[1].Position.Y) / 2.0f;
                 playerYDiff = System.Math.Abs(Players[0].Position.Y - Players[1].Position.Y);
             }
-            float maxAverageY = (AveragePlayerY);
             // Vertical camera tracking is normalized to -1..1 and scaled to ±4. Example: one
             // player at Y = 6 gives 6 / 12 = 0.5, so the camera sits at Y = 2. Players further
             // apart shrink the divisor, so the camera reaches its limit sooner.
-            CameraMovementNorm = MathHelper.Clamp(maxAverageY / (12f - playerYDiff / 2.0f), -1, 1);
+            CameraMovementNorm = MathHelper.Clamp(AveragePlayerY / (12f - playerYDiff / 2.0f), -1, 1);
             float range = 4;
             float cameraY = CameraMovementNorm * range;
             if (!CameraOverridden)
@@ -1654,23 +1652,23 @@ namespace DallaLio.Game.Level
         {
             FindLightningRenderables();
             // The linking bolt runs from the other player to the lightning owner.
-            var closest = lightningTester.Owner == 0 ? Player1Position : Player2Position;
-            var homer = lightningTester.Owner != 0 ? Player1Position : Player2Position;
+            var ownerPosition = lightningTester.Owner == 0 ? Player1Position : Player2Position;
+            var partnerPosition = lightningTester.Owner != 0 ? Player1Position : Player2Position;
             if (linkingBolt != null)
             {
-                linkingBolt.Start = homer;
-                linkingBolt.End = closest;
+                linkingBolt.Start = partnerPosition;
+                linkingBolt.End = ownerPosition;
             }
             
             if (fadingLinkingBolt != null)
             {
-                fadingLinkingBolt.Start = homer;
-                fadingLinkingBolt.End = closest;
+                fadingLinkingBolt.Start = partnerPosition;
+                fadingLinkingBolt.End = ownerPosition;
             }
 
             if (fadingBolts.Count > 0)
             {
-                fadingBolts[0].Start = closest;
+                fadingBolts[0].Start = ownerPosition;
             }
             for (int i = 0; i < enemyLightningHits.Count; i++)
             {
@@ -1686,7 +1684,7 @@ namespace DallaLio.Game.Level
             }
             if (activeBolts.Count > 0)
             {
-                activeBolts[0].Start = closest;
+                activeBolts[0].Start = ownerPosition;
                 activeBolts[0].End = enemyLightningPositions[0];
                 // Once the head bolt has faded below 0.01 brightness, the whole chain and any
                 // fading bolts are returned to the lightning system.

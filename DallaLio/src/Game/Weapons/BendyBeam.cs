@@ -336,10 +336,10 @@ namespace DallaLio.Game.Weapons
         {
             // The radius is interpolated by size plus a jitter of ±0.03. At SizeValue 0.5 it is
             // about 0.2 + 0.4 * 0.5 = 0.4.
-            radius = (data[0].Radius + (data[1].Radius - data[0].Radius) * (float)SizeValue) + 0.03f * (rand.NextFloat() * 2 - 1);
+            radius = (data[0].Radius + (data[1].Radius - data[0].Radius) * SizeValue) + 0.03f * (rand.NextFloat() * 2 - 1);
             // The ship position moves to the beam's muzzle, from 1.4 along X when thin to 2.0 when
             // thick. This must run once per tick, since it adds to the stored position.
-            shipPosition += Vector3.Lerp(data[0].StartOffset, data[1].StartOffset, (float)SizeValue);
+            shipPosition += Vector3.Lerp(data[0].StartOffset, data[1].StartOffset, SizeValue);
             foundLockedEnemyThisTick = false;
             
             for (int i = 0; i < 3; i++)
@@ -439,25 +439,25 @@ namespace DallaLio.Game.Weapons
 			
             // The particle sprite offset and glow tint depend on the player. Player index 1, or a
             // single-player level, uses one set, and other players use another.
-            int spritePlayerOffset = playerIndex == 1 || level.Players.Length == 1 ? 1 : 19;
+            int spritePlayerOffset = playerIndex == 1 || level.Players.Length == 1 ? ParticleIndex.PlayerBeamHitIndex : ParticleIndex.PlayerBeamHitBlueIndex;
             if (beams[0].beamHit != null)
 			{
 				beams[0].beamHit.SpriteIndex = beamSpriteIndices[beamSprite] + spritePlayerOffset;
                 beams[0].beamHit.Position = BezierCurve.EvaluateQuintic(beams[0].polynomial, beams[0].nearestT);
-				beams[0].beamHit.Scale = 0.19f + 0.81f*(float)SizeValue;
+				beams[0].beamHit.Scale = 0.19f + 0.81f*SizeValue;
 			}
 
             if (beams[1].beamHit != null)
 			{
                 beams[1].beamHit.SpriteIndex = beamSpriteIndices[beamSprite] + spritePlayerOffset;
                 beams[1].beamHit.Position = BezierCurve.EvaluateQuintic(beams[1].polynomial, beams[1].nearestT);
-                beams[1].beamHit.Scale = 0.4f * (float)SizeValue;
+                beams[1].beamHit.Scale = 0.4f * SizeValue;
 			}
             if (beams[2].beamHit != null)
             {
                 beams[2].beamHit.SpriteIndex = beamSpriteIndices[beamSprite] + spritePlayerOffset;
                 beams[2].beamHit.Position = BezierCurve.EvaluateQuintic(beams[2].polynomial, beams[2].nearestT);
-                beams[2].beamHit.Scale = 0.4f * (float)SizeValue; ;
+                beams[2].beamHit.Scale = 0.4f * SizeValue; ;
             }
 
             beamSprite = (beamSprite + 1) % 4;
@@ -519,7 +519,7 @@ namespace DallaLio.Game.Weapons
             // The texture blends from the thin to the thick texture over the first 20% of growth.
             // At size 0.1 the blend is 0.5.
             float texLerp = SizeValue > 0.2f ? 1 : (SizeValue / 0.2f);
-            float warmupValue = (data[1].Radius * 0.4f) * (float)SizeValue + (SizeValue > 0 ? 0.03f * (rand.NextFloat() * 2 - 1) : 0);
+            float warmupValue = (data[1].Radius * 0.4f) * SizeValue + (SizeValue > 0 ? 0.03f * (rand.NextFloat() * 2 - 1) : 0);
 
             beams[0].SetRenderableData(radius, data[0].Tex, data[1].Tex, texLerp, glowEffect);
             beams[1].SetRenderableData(warmupValue, data[1].Tex, data[1].Tex, texLerp, glowEffect);
@@ -813,7 +813,7 @@ namespace DallaLio.Game.Weapons
             float size = Interpolation.Linear(0.2f, 0.4f, SizeValue);
             float spawnMinSpeed = 1f * size * 0.7f;
             float spawnMaxSpeed = 1.5f * size * 0.7f;
-            float randomFactor = 0.3f * size;
+            float baseParticleSize = 0.3f * size;
             for (int i = 0; i < 5; ++i)
             {
                 // Particles spread ±70° around the backward direction (180°).
@@ -821,7 +821,7 @@ namespace DallaLio.Game.Weapons
                 var speedFactor = rand.NextFloat(spawnMinSpeed, spawnMaxSpeed) + 1;
                 var spawnVector = new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle));
                 float maxSpeed = speedFactor * 60f / 3;
-                float accelTime = randomFactor * 6.2f;
+                float particleSize = baseParticleSize * 6.2f;
 
                 // generate the direction and velocity
                 Vector3 right = new Vector3(1, 0, 0);
@@ -835,15 +835,15 @@ namespace DallaLio.Game.Weapons
                 var startPos = right * 0.05f + (spawnVector.Y * dirRight * 0.7f) * 0.4f - right * radius * 1.5f;
 
                 // compute velocity accel
-                Vector3 outVelocity = -(spawnVector.Y * dirRight * 0.7f) * maxSpeed * 6;
+                Vector3 acceleration = -(spawnVector.Y * dirRight * 0.7f) * maxSpeed * 6;
 
-                bool p1 = level.Players.Length == 1 || playerIndex == 1;
+                bool useRedSpark = level.Players.Length == 1 || playerIndex == 1;
                 level.SpawnParticle(beams[0].polynomial[0] + startPos,
-                    dir * maxSpeed, outVelocity,
-                    new Vector2(maxSpeed/45 + accelTime, accelTime),
-                    new Vector2(maxSpeed/60 + accelTime/1.5f, accelTime/1.5f),
+                    dir * maxSpeed, acceleration,
+                    new Vector2(maxSpeed/45 + particleSize, particleSize),
+                    new Vector2(maxSpeed/60 + particleSize/1.5f, particleSize/1.5f),
                     0, -angle*3/60f, 1,
-                    0, p1 ? 72 : 74, 3, -1, 3);
+                    0, useRedSpark ? 72 : 74, 3, -1, 3);
             }
         }
     }
