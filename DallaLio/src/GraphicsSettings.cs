@@ -85,22 +85,22 @@ namespace DallaLio
 
 			if (file != null)
 			{
-				using (BinaryWriter Writer = new BinaryWriter(file))
+				using (BinaryWriter writer = new BinaryWriter(file))
 				{
 					// The write order must match the read order in the constructor; change Version
 					// if the layout changes.
-					Writer.Write(Version);
-					Writer.Write(Fullscreen);
-					Writer.Write(WindowWidth);
-					Writer.Write(WindowHeight);
-					Writer.Write(FullscreenWidth);
-					Writer.Write(FullscreenHeight);
-					Writer.Write(Antialiasing);
-					Writer.Write(VSync);
-					Writer.Write((int)ParticleQuality);
-					Writer.Write((int)PostprocessQuality);
-					Writer.Write((int)Orientation);
-					Writer.Write(Adapter);
+					writer.Write(Version);
+					writer.Write(Fullscreen);
+					writer.Write(WindowWidth);
+					writer.Write(WindowHeight);
+					writer.Write(FullscreenWidth);
+					writer.Write(FullscreenHeight);
+					writer.Write(Antialiasing);
+					writer.Write(VSync);
+					writer.Write((int)ParticleQuality);
+					writer.Write((int)PostprocessQuality);
+					writer.Write((int)Orientation);
+					writer.Write(Adapter);
 				}
 			}
 		}
@@ -125,37 +125,37 @@ namespace DallaLio
 			}
 			if (file != null)
 			{
-				using (BinaryReader Reader = new BinaryReader(file))
+				using (BinaryReader reader = new BinaryReader(file))
 				{
 					try
 					{
-					int loadVersion = Reader.ReadInt32();
+					int loadVersion = reader.ReadInt32();
 					// Unknown versions are ignored and the defaults kept.
 					switch (loadVersion)
 					{
 						case 4:
-							Fullscreen = Reader.ReadBoolean();
-							WindowWidth = Reader.ReadInt32();
-							WindowHeight = Reader.ReadInt32();
+							Fullscreen = reader.ReadBoolean();
+							WindowWidth = reader.ReadInt32();
+							WindowHeight = reader.ReadInt32();
 							if (WindowWidth == 0 || WindowHeight == 0)
 							{
 								WindowWidth = DefaultWidth;
 								WindowHeight = DefaultHeight;
 							}
-							FullscreenWidth = Reader.ReadInt32();
-							FullscreenHeight = Reader.ReadInt32();
+							FullscreenWidth = reader.ReadInt32();
+							FullscreenHeight = reader.ReadInt32();
 							// A zero fullscreen size cannot be used, so windowed mode is forced
 							// instead.
 							if (FullscreenWidth == 0 || FullscreenHeight == 0)
 							{
 								Fullscreen = false;
 							}
-							Antialiasing = Reader.ReadInt32();
-							VSync = Reader.ReadBoolean();
-							ParticleQuality = (ParticleQuality)Reader.ReadInt32();
-							PostprocessQuality = (PostprocessQuality)Reader.ReadInt32();
-							Orientation = (Orientation)Reader.ReadInt32();
-							Adapter = Reader.ReadInt32();
+							Antialiasing = reader.ReadInt32();
+							VSync = reader.ReadBoolean();
+							ParticleQuality = (ParticleQuality)reader.ReadInt32();
+							PostprocessQuality = (PostprocessQuality)reader.ReadInt32();
+							Orientation = (Orientation)reader.ReadInt32();
+							Adapter = reader.ReadInt32();
 							break;
 					}
 					}

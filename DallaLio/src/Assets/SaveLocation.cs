@@ -5,7 +5,7 @@ namespace DallaLio.Assets
 {
 	public static class SaveLocation
 	{
-		private const string Directory = @"Saved Games\Procyon";
+		private const string SaveFolder = @"Saved Games\Procyon";
 
 		/// <summary>
 		/// Creates the folder under the user's documents on first use, so callers can open files
@@ -14,14 +14,14 @@ namespace DallaLio.Assets
 		private static string BuildPath(string filename)
 		{
 			string documentsLocation = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-			string procyonsave = Path.Combine(documentsLocation, Directory);
+			string saveDirectory = Path.Combine(documentsLocation, SaveFolder);
 
-			if (!System.IO.Directory.Exists(procyonsave))
+			if (!System.IO.Directory.Exists(saveDirectory))
 			{
-				System.IO.Directory.CreateDirectory(procyonsave);
+				System.IO.Directory.CreateDirectory(saveDirectory);
 			}
 
-			return Path.Combine(documentsLocation, Directory, filename);
+			return Path.Combine(documentsLocation, SaveFolder, filename);
 		}
 
 		public static bool FileExists(string filename)

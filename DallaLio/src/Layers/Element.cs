@@ -81,9 +81,8 @@ namespace DallaLio.Layers
 				w /= Layer.AdjustedWidth;
 				h /= Layer.AdjustedHeight;
 			}
-			Vector2 pos = ProcyonContext.ControlManager.CursorPosition;
-			Vector2 p = (pos - new Vector2(renderer.LetterboxViewport.X, renderer.LetterboxViewport.Y));
-			Vector2 mousePosition = new Vector2((float)p.X / renderer.LetterboxViewport.Width, (float)p.Y / renderer.LetterboxViewport.Height);
+			Vector2 p = (ProcyonContext.ControlManager.CursorPosition - new Vector2(renderer.LetterboxViewport.X, renderer.LetterboxViewport.Y));
+			Vector2 mousePosition = new Vector2(p.X / renderer.LetterboxViewport.Width, p.Y / renderer.LetterboxViewport.Height);
 
 			// Cursor is mapped to -1..1 with Y up: the letterbox centre becomes (0,0).
 			mousePosition = new Vector2(mousePosition.X * 2 - 1, mousePosition.Y * -2 + 1);

@@ -201,22 +201,22 @@ namespace DallaLio.Layers
 			}
 			if ((this.options & Layer.LayerOptions.TitleSafe) != Layer.LayerOptions.None)
 			{
-				float num = 0.05f;
-				float num2 = 1f;
-				float num3 = 1f;
+				float margin = 0.05f;
+				float marginScaleX = 1f;
+				float marginScaleY = 1f;
 				if (this.Width > this.Height)
 				{
 					// The 5% margin is scaled by the aspect ratio so the inset is the same
 					// physical size on both axes. In landscape, for example, the horizontal inset
 					// is 0.05 * 90/160, about 0.028, and the vertical inset is 0.05.
-					num2 = this.Height / this.Width;
+					marginScaleX = this.Height / this.Width;
 				}
 				else
 				{
-					num3 = this.Width / this.Height;
+					marginScaleY = this.Width / this.Height;
 				}
-				this.position = new Vector2(num * num2, num * num3);
-				this.size = new Vector2(1f - 2f * (num * num2), 1f - 2f * (num * num3));
+				this.position = new Vector2(margin * marginScaleX, margin * marginScaleY);
+				this.size = new Vector2(1f - 2f * (margin * marginScaleX), 1f - 2f * (margin * marginScaleY));
 			}
 			else
 			{
@@ -252,9 +252,9 @@ namespace DallaLio.Layers
 				// be kept or reused after this loop.
 				threadSyncItem.Owner.Return(threadSyncItem);
 			}
-			foreach (Element current in this.elements)
+			foreach (Element element in this.elements)
 			{
-				current.Update();
+				element.Update();
 			}
 		}
 
@@ -283,9 +283,9 @@ namespace DallaLio.Layers
 
 		protected virtual void DrawInternal()
 		{
-			foreach (Element current in this.drawElements)
+			foreach (Element element in this.drawElements)
 			{
-				current.Draw();
+				element.Draw();
 			}
 		}
 

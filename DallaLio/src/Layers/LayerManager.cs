@@ -85,7 +85,7 @@ namespace DallaLio.Layers
 		/// </summary>
 		public static void Pop()
 		{
-			Layer bottom = end;
+			Layer popped = end;
 
 			if (end.Prev == null)
 			{
@@ -97,8 +97,8 @@ namespace DallaLio.Layers
 				end.Prev.Next = null;
 				end = end.Prev;
 			}
-			bottom.Prev = null;
-			bottom.End();
+			popped.Prev = null;
+			popped.End();
 		}
 		/// <summary>
 		/// Ticks from the top down; a layer with BlockUpdate stops the ones below it, and
@@ -113,7 +113,7 @@ namespace DallaLio.Layers
 			}
 			while (l != null)
 			{
-				Layer b = l.Prev;
+				Layer below = l.Prev;
 				l.Tick(dt);
 				if (l.BlockInput)
 				{
@@ -125,7 +125,7 @@ namespace DallaLio.Layers
 				}
 				else
 				{
-					l = b;
+					l = below;
 				}
 			}
 		}
@@ -133,7 +133,7 @@ namespace DallaLio.Layers
 		/// Drawing starts at the highest layer with BlockDisplay, or the bottom if none, and goes
 		/// up so later layers draw on top.
 		/// </summary>
-		public static void Draw(IRenderer IRenderer, bool isRenderTarget)
+		public static void Draw(IRenderer renderer, bool isRenderTarget)
 		{
 			Layer l = end;
 			while (l != null)
@@ -156,7 +156,7 @@ namespace DallaLio.Layers
 					{
 						// Layers that need the backbuffer get the render target reset before they
 						// draw.
-						if (isRenderTarget) IRenderer.ResetRenderTarget();
+						if (isRenderTarget) renderer.ResetRenderTarget();
 					}
 					l.Draw();
 				}

@@ -55,8 +55,7 @@ namespace DallaLio.Math
     
             // The tangent is not normalized; its length is the curve's speed. At t = 0 it equals
             // 5(p1 - p0), and it is zero when all points coincide.
-            Vector2 tangent = 5 * A * tttt + 4 * B * ttt + 3 * C * tt + 2 * D * t + E;
-            return tangent;
+            return 5 * A * tttt + 4 * B * ttt + 3 * C * tt + 2 * D * t + E;
         }
         public static Vector2 EvaluateQuintic(Vector2 p0, Vector2 p1, Vector2 p2, Vector2 p3, Vector2 p4, Vector2 p5, float t)
         {

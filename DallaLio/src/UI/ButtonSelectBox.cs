@@ -24,9 +24,9 @@ namespace DallaLio.UI
             Translation += new Vector3(-4f, -1f, 0f);
             MenuBackdrop.Add(renderer, content, font, MenuBackdropType.Darken);
 
-            float heightScale = ProcyonContext.Portrait ? 0.7f : 1f;
-            float heightBump = ProcyonContext.Portrait ? -0.5f : 0f;
-            AddMenuItem(new MenuMessage(this, renderer, content, controller, font, MakeText(buttonName), OriginX.Left, 1.5f, heightBump, heightScale));
+            float textScale = ProcyonContext.Portrait ? 0.7f : 1f;
+            float xOffset = ProcyonContext.Portrait ? -0.5f : 0f;
+            AddMenuItem(new MenuMessage(this, renderer, content, controller, font, MakeText(buttonName), OriginX.Left, 1.5f, xOffset, textScale));
             // Every face button can be bound, so no hint is shown; Back is the way out.
             SetButtonText("", null, "", null, "", null);
         }

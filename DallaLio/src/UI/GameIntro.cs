@@ -166,8 +166,7 @@ namespace DallaLio.UI
             camera.Dir = Vector3.Normalize(cameraLookAt - cameraPos);
             camera.ZNear = 0.005f;
             camera.ZFar = 6000f;
-            float FOV = (float)(System.Math.PI / 3);
-            camera.HorizontalFov = FOV;
+            camera.HorizontalFov = (float)(System.Math.PI / 3);
             renderer.Camera = camera;
 
             // The done flag stops "Done" from being set again on later ticks while a button stays
@@ -222,7 +221,7 @@ namespace DallaLio.UI
                 }
 
                 t += dt;
-                quad.Color = new Vector4(0, 0, 0, 1 - Interpolation.SmoothBoth((float)t / Ticks));
+                quad.Color = new Vector4(0, 0, 0, 1 - Interpolation.SmoothBoth(t / Ticks));
 
                 if (t >= Ticks)
                 {
@@ -253,7 +252,7 @@ namespace DallaLio.UI
                 t += dt;
                 int sec = (int)t;
 
-                cameraLookAt = Vector3.Lerp(initialLookAt, targetLookAt, Interpolation.SmoothBoth((float)t / Ticks));
+                cameraLookAt = Vector3.Lerp(initialLookAt, targetLookAt, Interpolation.SmoothBoth(t / Ticks));
 
                 // Fires once, on the tick where the whole part of t first becomes 290. All the
                 // subtitle and cue timings below use this same crossing test.
@@ -283,8 +282,7 @@ namespace DallaLio.UI
         /// </summary>
         Matrix AttackerTransform(float scale, Vector3 position, Vector3 forward, Vector3 up)
         {
-            Matrix flip = Matrix.Multiply(Matrix.Multiply(Matrix.CreateScale(scale), Matrix.CreateRotationX(MathHelper.Pi)), Matrix.CreateWorld(position, forward, up));
-            return flip;
+            return Matrix.Multiply(Matrix.Multiply(Matrix.CreateScale(scale), Matrix.CreateRotationX(MathHelper.Pi)), Matrix.CreateWorld(position, forward, up));
         }
 
         [State]
@@ -435,8 +433,8 @@ namespace DallaLio.UI
 
                 // The argument reaches 1 at tick 125, half the state's length, so the planet quad
                 // fades and the system brightens twice as fast as the camera zoom.
-                float attackerT = Interpolation.SmoothBoth((2f * (float)t) / Ticks);
-                float zoomT = Interpolation.SmoothBoth((float)t / Ticks);
+                float attackerT = Interpolation.SmoothBoth((2f * t) / Ticks);
+                float zoomT = Interpolation.SmoothBoth(t / Ticks);
 
                 // The X component of Vector0 goes from 1 to 0 here, matching the 1 set in the
                 // constructor.
@@ -530,11 +528,11 @@ namespace DallaLio.UI
                     text.DisplayText = "But we're humans! We're remarkably good at fighting and we fought back,";
                 }
 
-                float i = (float)t / 180;
-                float ii = Interpolation.SmoothBoth(i);
-                float speed = MathHelper.Lerp(0.0f, 0.001f, ii);
+                float progress = t / 180;
+                float eased = Interpolation.SmoothBoth(progress);
+                float speed = MathHelper.Lerp(0.0f, 0.001f, eased);
                 angle += speed * dt;
-                cameraPos = RotateY(camPos, cameraLookAt, angle, MathHelper.Lerp(1, 0.7f, ii));
+                cameraPos = RotateY(camPos, cameraLookAt, angle, MathHelper.Lerp(1, 0.7f, eased));
 
 
                 for (int j = 0; j < 5; j++)
@@ -607,12 +605,12 @@ namespace DallaLio.UI
                     text.DisplayText = "pressing their forces back through the gate which we've held ever since.";
                 }
 
-                float i = (float)t / 170.0f;
-                float ii = Interpolation.SmoothBoth(i);
+                float progress = t / 170.0f;
+                float eased = Interpolation.SmoothBoth(progress);
                 // The eased distance is turned into a per-tick step, so the sum of all steps
                 // equals exactly 0.7 of the gate–planet distance when t reaches 170, whatever dt
                 // is.
-                distance = MathHelper.Lerp(0, earthDistance, ii);
+                distance = MathHelper.Lerp(0, earthDistance, eased);
                 float dis = distance - prevDistance;
                 prevDistance = distance;
 
@@ -623,9 +621,9 @@ namespace DallaLio.UI
                 // formation.
                 Vector3 shipPosition = new Vector3(earthShips[3].Vector0.X, earthShips[3].Vector0.Y, earthShips[3].Vector0.Z);
 
-                cameraLookAt = Vector3.Lerp(origLookAt, shipPosition, ii);
+                cameraLookAt = Vector3.Lerp(origLookAt, shipPosition, eased);
                 dir = RotateY(dir, Vector3.Zero, 0.001f * dt, 1);
-                cameraPos = cameraLookAt + dir * MathHelper.Lerp(1, 0.5f, ii);
+                cameraPos = cameraLookAt + dir * MathHelper.Lerp(1, 0.5f, eased);
 
                 if (t >= Ticks)
                     machine.State = "Attrition";
@@ -831,7 +829,7 @@ namespace DallaLio.UI
 
                 enemyShips[2].Vector0 += new Vector4(facing * ProcyonRotationSpeed * dt, 0);
 
-                float i = Interpolation.SmoothBoth((float)t / Ticks);
+                float i = Interpolation.SmoothBoth(t / Ticks);
 
                 // The target itself orbits while the camera lerps toward it, so the camera arrives
                 // still circling.
@@ -871,7 +869,7 @@ namespace DallaLio.UI
 
                 // SmoothStart keeps the fade slow at first. Brightness and the red tint both reach
                 // 0 at tick 60.
-                float i = Interpolation.SmoothStart((float)t / Ticks);
+                float i = Interpolation.SmoothStart(t / Ticks);
 
                 enemyShips[2].Vector0 += new Vector4(facing * ProcyonRotationSpeed * dt, 0);
                 enemyShips[2].Vector2 = new Vector4(1f, 0.6f, 0.6f, 0) * (1f - i);
@@ -898,8 +896,7 @@ namespace DallaLio.UI
             Matrix scale = Matrix.CreateScale(ProcyonScale);
             Matrix rotate = Matrix.Multiply(Matrix.CreateRotationZ(MathHelper.Pi), Matrix.CreateRotationY(MathHelper.Pi));
             Matrix translate = Matrix.CreateTranslation(cameraPos + (offset.X) * camRight + (offset.Y) * camUp + (offset.Z) * camDir);
-            Matrix transform = Matrix.Multiply(Matrix.Multiply(scale, rotate), translate);
-            procyonRenderable.Transform = transform;
+            procyonRenderable.Transform = Matrix.Multiply(Matrix.Multiply(scale, rotate), translate);
         }
 
         [State]
@@ -956,7 +953,7 @@ namespace DallaLio.UI
                     text.DisplayText = "as long as you don't get hit by anything bigger than a fist.";
                 }
 
-                float i = (float)t / Ticks;
+                float i = t / Ticks;
                 // new Vector3(s) fills all three components, so the slide moves the ship along the
                 // camera's right, up and forward axes together, easing from -1 to 0 by tick 45.
                 SetProcyon(procyonOffset + new Vector3(Interpolation.SmoothEnd(-1, 0, i)), dt);
@@ -1006,9 +1003,9 @@ namespace DallaLio.UI
 
                 // The slide-out takes 45 ticks, while the camera and brightness below use the full
                 // 60.
-                float i = Interpolation.SmoothEnd((float)t / 45.0f);
+                float i = Interpolation.SmoothEnd(t / 45.0f);
                 SetProcyon(procyonOffset + new Vector3(MathHelper.Lerp(0, -1, i)), dt);
-                i = Interpolation.SmoothBoth((float)t / 60.0f);
+                i = Interpolation.SmoothBoth(t / 60.0f);
 
                 origDiff = RotateY(origDiff, Vector3.Zero, 0.001f, 1);
                 // The scale factor goes from 1 to 4 / length, so the camera ends exactly 4 units
@@ -1016,7 +1013,7 @@ namespace DallaLio.UI
                 // distance of 20 gives a factor of 0.2 at the end.
                 cameraPos = cameraLookAt + origDiff * MathHelper.Lerp(1, 4 / origDiff.Length(), i);
                 cameraLookAt = Vector3.Lerp(origLookAt, targLookAt, i);
-                i = Interpolation.SmoothEnd((float)t / 60.0f);
+                i = Interpolation.SmoothEnd(t / 60.0f);
                 solarSystem.Brightness = i;
 
                 if (t >= Ticks)
@@ -1111,7 +1108,7 @@ namespace DallaLio.UI
                 }
 
                 // The ship reaches the gate exactly at tick 170, when it is hidden.
-                float i = Interpolation.SmoothBoth((float)t / Ticks);
+                float i = Interpolation.SmoothBoth(t / Ticks);
                 shipPosition = Vector3.Lerp(solarSystem.TargetPlanetPosition, solarSystem.GatePosition, i);
 
                 // The offset is grown up to 4× while the ship travels from the planet to the gate,
@@ -1164,7 +1161,7 @@ namespace DallaLio.UI
                     text.DisplayText = "ending this conflict once and for all.";
                 }
 
-                float i = Interpolation.SmoothBoth((float)t / Ticks);
+                float i = Interpolation.SmoothBoth(t / Ticks);
 
                 targPos = RotateY(targPos, targLook, 0.001f * dt, 1);
                 cameraPos = Vector3.Lerp(origPos, targPos, i);
@@ -1276,7 +1273,7 @@ namespace DallaLio.UI
 
                 // The alpha argument stays negative until t = 85. The fade to black runs from tick
                 // 85 to tick 205, which is where the state ends.
-                quad.Color = new Vector4(0, 0, 0, Interpolation.SmoothBoth((float)(t - 85) / 120));
+                quad.Color = new Vector4(0, 0, 0, Interpolation.SmoothBoth((t - 85) / 120));
 
                 cameraPos = RotateY(cameraPos, cameraLookAt, 0.001f * dt, 1);
 

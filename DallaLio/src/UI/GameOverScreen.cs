@@ -46,10 +46,10 @@ namespace DallaLio.UI
             if (livesMode == LivesMode.Survival || livesMode == LivesMode.Attrition)
             {
                 fullRestart = true;
-                int level = HighScores.RegisterHighScore(p1.PlayerName, p1.Score, p1.LivesLost, difficulty, livesMode, levelIndex);
+                int rank = HighScores.RegisterHighScore(p1.PlayerName, p1.Score, p1.LivesLost, difficulty, livesMode, levelIndex);
                 // RegisterHighScore returns -1 when the score did not place, so -1 means nothing
                 // needs saving.
-                updatedScores = level != -1;
+                updatedScores = rank != -1;
 
                 // Three blank titles push the stat rows down, below the title that slides to the
                 // centre.
@@ -58,7 +58,7 @@ namespace DallaLio.UI
                 AddTitle(" ");
                 AddStat(font, "Final Score:", string.Format("{0:0000000000}", p1.Score), -1);
                 // Highlight index 0 is used only for a first-place rank.
-                AddStat(font, "Rank:", HighScores.NumberToRank(level), level == 1 ? 0 : -1);
+                AddStat(font, "Rank:", HighScores.NumberToRank(rank), rank == 1 ? 0 : -1);
             }
 
             MenuBackdrop.Add(renderer, content, font, MenuBackdropType.Pause);
@@ -79,9 +79,9 @@ namespace DallaLio.UI
                 SetButtonText("", null, fullRestart ? "Restart Game" : "Retry Level", new Action(RestartCallback), "Return to Menu", new Action(ReturnCallback));
         }
 
-        private void AddStat(IFont font, string stext, string sstat2, int hilight)
+        private void AddStat(IFont font, string label, string value, int hilight)
         {
-            PlayerStatistic p = new PlayerStatistic(renderer, content, font, stext, "", sstat2, "", hilight, backing, true);
+            PlayerStatistic p = new PlayerStatistic(renderer, content, font, label, "", value, "", hilight, backing, true);
             // Rows alternate their backing so neighbouring lines are told apart.
             backing = !backing;
             AddMenuItem(p);

@@ -34,7 +34,7 @@ namespace DallaLio.UI {
             nameText = new Text(renderer, font, 64);
             nameText.OriginX = OriginX.Left;
             nameText.OriginY = OriginY.Top;
-            nameText.Scale = 0.1923077f * scale;
+            nameText.Scale = MenuBase.MenuTextScale * scale;
             nameText.ShadowOffset = new ProcyonPlatform.Math.Vector2(-0.01f, 0.01f);
             nameText.Color = Colors.Normal;
             nameText.UseLayerLayout = false;
@@ -134,9 +134,9 @@ namespace DallaLio.UI {
                     dateTime.Month, dateTime.Day);
             
 
-            string num = Game.HighScores.NumberToRank(place);
-            placeText.BufferSize = num.Length;
-            placeText.DisplayText = num;
+            string rank = Game.HighScores.NumberToRank(place);
+            placeText.BufferSize = rank.Length;
+            placeText.DisplayText = rank;
 
             // Setting X and Y to themselves reruns the layout with the new text widths and
             // negOffset.

@@ -30,9 +30,9 @@ namespace DallaLio.UI
             this.allowMouse = allowMouse;
             MenuBackdrop.Add(renderer, content, font, MenuBackdropType.Darken);
 
-            float heightScale = ProcyonContext.Portrait ? 0.7f : 1f;
-            float heightBump = ProcyonContext.Portrait ? -0.5f : 0f;
-            AddMenuItem(new MenuMessage(this, renderer, content, controller, font, MakeText(keyName), OriginX.Left, 1.5f, heightBump, heightScale));
+            float textScale = ProcyonContext.Portrait ? 0.7f : 1f;
+            float xOffset = ProcyonContext.Portrait ? -0.5f : 0f;
+            AddMenuItem(new MenuMessage(this, renderer, content, controller, font, MakeText(keyName), OriginX.Left, 1.5f, xOffset, textScale));
             SetButtonText("", null, "", null, "Back", new Action(ExitMenu));
         }
 

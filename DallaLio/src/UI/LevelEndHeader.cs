@@ -44,26 +44,26 @@ namespace DallaLio.UI {
 			: base(false) {
 				// The widest expected score is taken as 14 digits plus 3 group separators in the
 				// current culture. Each column's spacing is derived from it.
-				char c = NumberFormatInfo.CurrentInfo.NumberGroupSeparator[0];
+				char groupSeparator = NumberFormatInfo.CurrentInfo.NumberGroupSeparator[0];
 				this.renderer = renderer;
 				// The 0.1923077 factor matches the text scale used by HighScoreItem and
 				// MenuButton. The 0.8 narrows the result.
-				spacing = (14 * font.GetWidth('3') + 3 * font.GetWidth(c)) * 0.1923077f * 0.8f;
-				Vector4 backc = new Vector4(0.1f, 0.1f, 0.2f, 0.4f);
-				Vector4 backc1 = new Vector4(0.05f, 0.05f, 0.1f, 0.4f);
+				spacing = (14 * font.GetWidth('3') + 3 * font.GetWidth(groupSeparator)) * MenuBase.MenuTextScale * 0.8f;
+				Vector4 backColor = new Vector4(0.1f, 0.1f, 0.2f, 0.4f);
+				Vector4 p2BackColor = new Vector4(0.05f, 0.05f, 0.1f, 0.4f);
 
 				if (hasTotal) {
 					totalText = GetText(font, "Total");
 					// The back is five sixths of the spacing wide, which leaves a gap of one sixth
 					// between columns.
 					totalBack = new SoftQuad(renderer, content, spacing *10.0f / 12.0f, 2.1153846f, 0.95f);
-					totalBack.Color = backc;
+					totalBack.Color = backColor;
 					totalBack.UseLayerLayout = false;
 				}
 
 				if (p1Tex != null) {
 					p1Back = new SoftQuad(renderer, content, spacing * 10.0f / 12.0f, 2.1153846f, 0.95f);
-					p1Back.Color = backc;
+					p1Back.Color = backColor;
 					p1Back.UseLayerLayout = false;
 					p1 = new TexturedQuad(renderer, content, 0.3846154f, 0.3846154f, 0.02f);
 					p1.Texture = p1Tex;
@@ -73,7 +73,7 @@ namespace DallaLio.UI {
 				// The p2 column is always built. Only p1 and the total column are optional, so
 				// p2Tex and p2 must not be null.
 				p2Back = new SoftQuad(renderer, content, spacing * 10.0f / 12.0f, 1.9230769f, 0.95f);
-				p2Back.Color = backc1;
+				p2Back.Color = p2BackColor;
 				p2Back.UseLayerLayout = false;
 				p2 = new TexturedQuad(renderer, content, 0.3846154f, 0.3846154f, 0.02f);
 				p2.Texture = p2Tex;
@@ -107,12 +107,12 @@ namespace DallaLio.UI {
 
 		public override void PrepareDraw(ProcyonPlatform.Math.Matrix transform) {
 			// The three columns are staggered by 40 ms each so they drop in one after another.
-			float time = Timer(-200);
-			float time2 = Timer(-240);
-			float time3 = Timer(-280);
+			float p1Time = Timer(-200);
+			float p2Time = Timer(-240);
+			float totalTime = Timer(-280);
 
-			// With time at 0 the column sits at 7. As time reaches 1 it slides to Y.
-			float tY = Interpolation.SmoothEnd(7, Y, time);
+			// With p1Time at 0 the column sits at 7. As p1Time reaches 1 it slides to Y.
+			float tY = Interpolation.SmoothEnd(7, Y, p1Time);
 
 			// The first column starts half the back gap (spacing/12) right of XModifier. Each
 			// further column moves right by a full spacing.
@@ -125,7 +125,7 @@ namespace DallaLio.UI {
 				p1.Transform = transform;
 			}
 
-			tY = Interpolation.SmoothEnd(7, Y, time2);
+			tY = Interpolation.SmoothEnd(7, Y, p2Time);
 			tX += spacing;
 
 			p2Back.Position = new Vector2(tX + X, tY);
@@ -133,7 +133,7 @@ namespace DallaLio.UI {
 			p2.Position = new Vector2(tX + X + (p2Back.Width - p2.Width) / 2, tY + p2.Height * 0.25f);
 			p2.Transform = transform;
 
-			tY = Interpolation.SmoothEnd(7, Y, time3);
+			tY = Interpolation.SmoothEnd(7, Y, totalTime);
 			tX += spacing;
 
 			if (totalText != null) {

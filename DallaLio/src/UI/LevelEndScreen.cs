@@ -137,11 +137,11 @@ namespace DallaLio.UI
             if (!updatedScores)
                 shouldWriteScores = false;
 
-            PlayerInfo p1test = PlayerManager.Player1;
-            PlayerInfo p2test = PlayerManager.Player2;
+            PlayerInfo player1 = PlayerManager.Player1;
+            PlayerInfo player2 = PlayerManager.Player2;
 
-            bool shouldWrite1 = p1test != null && PlayerSettingsManager.ShouldWritePlayerSettings(p1test);
-            bool shouldWrite2 = p2test != null && PlayerSettingsManager.ShouldWritePlayerSettings(p2test);
+            bool shouldWrite1 = player1 != null && PlayerSettingsManager.ShouldWritePlayerSettings(player1);
+            bool shouldWrite2 = player2 != null && PlayerSettingsManager.ShouldWritePlayerSettings(player2);
 
             if (shouldWriteScores || shouldWrite1 || shouldWrite2)
             {
@@ -172,9 +172,9 @@ namespace DallaLio.UI
             }
         }
 
-        private void AddStat(IFont font, string stext, string sstat1, string sstat2, string sstat3, int hilight)
+        private void AddStat(IFont font, string label, string leftValue, string middleValue, string rightValue, int hilight)
         {
-            PlayerStatistic p = new PlayerStatistic(renderer, content, font, stext, sstat1, sstat2, sstat3, hilight, backing, justOne);
+            PlayerStatistic p = new PlayerStatistic(renderer, content, font, label, leftValue, middleValue, rightValue, hilight, backing, justOne);
             backing = !backing;
             AddMenuItem(p);
             stats.Add(p);

@@ -36,7 +36,7 @@ namespace DallaLio.UI
         {
             tick += dt;
             // Alpha rises from 0 to 1 with a slow start; tick 15 gives SmoothStart(0.5).
-            float tickPercent = Interpolation.SmoothStart(((float)tick) / Ticks);
+            float tickPercent = Interpolation.SmoothStart(tick / Ticks);
             quad.Color = new Vector4(0, 0, 0, tickPercent);
             base.TickInternal(dt);
             // Checked after drawing this tick, so the full-black frame is drawn before the layers
@@ -46,9 +46,7 @@ namespace DallaLio.UI
 
                 // Player 1 is passed without a null check, so this screen expects player 1 to
                 // exist.
-                bool shouldWrite1 = PlayerSettingsManager.ShouldWritePlayerSettings(PlayerManager.Player1);
-
-                if (shouldWrite1)
+                if (PlayerSettingsManager.ShouldWritePlayerSettings(PlayerManager.Player1))
                     PlayerSettingsManager.WritePlayerSettings(PlayerManager.Player1);
 
                 while (LayerManager.Top() != null)

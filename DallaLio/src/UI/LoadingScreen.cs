@@ -143,7 +143,7 @@ namespace DallaLio.UI
                 t += dt;
 
                 // For example, at t = 12.5 the ratio is 0.5, so the alpha is about half.
-                quad.Color = new Vector4( 0, 0, 0, 1 - Interpolation.SmoothBoth( (float)t / fadeTime ) );
+                quad.Color = new Vector4( 0, 0, 0, 1 - Interpolation.SmoothBoth( t / fadeTime ) );
 
                 if( t >= fadeTime )
                 {
@@ -247,7 +247,7 @@ namespace DallaLio.UI
             {
                 t += dt;
 
-                quad.Color = new Vector4( 0, 0, 0, Interpolation.SmoothBoth( (float)t / fadeOutTime ) );
+                quad.Color = new Vector4( 0, 0, 0, Interpolation.SmoothBoth( t / fadeOutTime ) );
 
                 if( t >= fadeOutTime )
                 {

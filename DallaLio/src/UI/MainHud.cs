@@ -281,7 +281,7 @@ namespace DallaLio.UI
             // A zero count means no respawn is pending. It also avoids dividing by zero.
             if (level.RespawnTimerCount != 0)
             {
-                respawnMeterEnd = (float)level.RespawnTimerTick / (float)level.RespawnTimerCount;
+                respawnMeterEnd = level.RespawnTimerTick / level.RespawnTimerCount;
                 respawnMode = true;
             }
 

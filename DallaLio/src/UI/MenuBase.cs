@@ -194,8 +194,7 @@ namespace DallaLio.UI
       camera.Dir = new Vector3(0, 0, 1);
       camera.ZNear = 1f;
       camera.ZFar = 600;
-      var fov = (float)System.Math.PI / 3f;
-      camera.HorizontalFov = fov;
+      camera.HorizontalFov = (float)System.Math.PI / 3f;
 
       this.renderer = renderer;
       Visible = false;
@@ -500,8 +499,7 @@ namespace DallaLio.UI
       var info = DallaLio.Game.PlayerManager.GetPlayer(controller);
       if (info == null || force)
       {
-        PlayerNameSelect player = null;
-        player = new PlayerNameSelect(renderer, content, this, font, controller, (Action)(() =>
+        LayerManager.Push(new PlayerNameSelect(renderer, content, this, font, controller, () =>
         {
           if (extraTransition)
           {
@@ -509,7 +507,6 @@ namespace DallaLio.UI
           }
           sIn();
         }));
-        LayerManager.Push(player);
       }
       else
       {

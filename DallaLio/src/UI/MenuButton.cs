@@ -75,13 +75,13 @@ namespace DallaLio.UI
             this.back = new MenuItemBack(renderer);
             this.back.OriginX = origin;
             this.back.OriginY = OriginY.Top;
-            back.Scale = 0.1923077f * scale * extraBackScale;
+            back.Scale = MenuBase.MenuTextScale * scale * extraBackScale;
 
             // One extra character of buffer beyond the initial string.
             text = new Text(renderer, font, s.Length + 1);
             text.OriginX = origin;
             text.OriginY = OriginY.Top;
-            text.Scale = 0.1923077f * scale;
+            text.Scale = MenuBase.MenuTextScale * scale;
 			text.ShadowOffset = new Vector2(-0.01f, 0.01f);
             // Builds the icon quads and text first. ReflowWidth needs the final text width.
             ChangeText(s);
@@ -151,10 +151,10 @@ namespace DallaLio.UI
 
             Vector4 bcolor =
                 new Vector4(Brightness, Brightness, Brightness, 1);
-            Vector4 temp = color * Alpha;
-            temp.X *= Brightness;
-            temp.Y *= Brightness;
-            temp.Z *= Brightness;
+            Vector4 textColor = color * Alpha;
+            textColor.X *= Brightness;
+            textColor.Y *= Brightness;
+            textColor.Z *= Brightness;
 
             back.Color0 = Colors.ItemBack * Alpha;
             back.Color1 = (Enabled ?
@@ -162,7 +162,7 @@ namespace DallaLio.UI
                                  : Colors.BackNormal)
                         : Colors.BackDisabled) *
                                  bcolor * Alpha;
-            text.Color = temp;
+            text.Color = textColor;
             text.ShadowColor = Colors.Shadow * Alpha;
 
             PrepareQuads();

@@ -20,10 +20,10 @@ namespace DallaLio.UI
         {
             public string imageReplacement, textReplacement;
 
-            public Replacement(string i, string t)
+            public Replacement(string image, string text)
             {
-                imageReplacement = i;
-                textReplacement = t;
+                imageReplacement = image;
+                textReplacement = text;
             }
         }
 
@@ -189,9 +189,7 @@ namespace DallaLio.UI
 
                     foreach (KeyValuePair<int, Replacement> replacement in replacementQueue)
                     {
-                        int newKey = replacement.Key;
-
-                        fixedQueue.Add(newKey, replacement.Value);
+                        fixedQueue.Add(replacement.Key, replacement.Value);
                     }
 
                     replacementQueue = fixedQueue;
@@ -290,7 +288,7 @@ namespace DallaLio.UI
             text.OriginX = origin;
             text.OriginY = OriginY.Top;
             text.UseLayerLayout = false;
-            text.Scale = 0.1923077f * textScale;
+            text.Scale = MenuBase.MenuTextScale * textScale;
 
             text.ShadowOffset = new Vector2(-0.01f, 0.01f);
             text.Color = Colors.Header;

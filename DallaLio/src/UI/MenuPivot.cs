@@ -97,21 +97,21 @@ namespace DallaLio.UI
             selection = initialSelection;
             contents = options;
 
-            int maxOffset = 0;
+            int bufferSize = 0;
 
             for (int i = 0; i < options.Length; ++i)
             {
-                if (options[i].Length > maxOffset)
+                if (options[i].Length > bufferSize)
                 {
-                    maxOffset = options[i].Length;
+                    bufferSize = options[i].Length;
                 }
             }
 
             // Buffer is sized for the longest option plus title length plus 6, for example options
             // of 3 and 8 characters and a 5-character title give 19.
-            maxOffset += title.Length + 6;
+            bufferSize += title.Length + 6;
 
-            settingsText.BufferSize = maxOffset;
+            settingsText.BufferSize = bufferSize;
             RefreshSelection();
         }
 
@@ -137,7 +137,7 @@ namespace DallaLio.UI
             this.allowCycle = allowCycle;
 
             fullBack = new MenuItemBack(renderer);
-            fullBack.Scale = 0.1923077f * scale * extraBackScale;
+            fullBack.Scale = MenuBase.MenuTextScale * scale * extraBackScale;
 
             fullBack.UseLayerLayout = false;
 
@@ -168,7 +168,7 @@ namespace DallaLio.UI
             settingsText = new Text(renderer, font, 128, 1f);
 
             titleText.ShadowOffset = new Vector2(-0.01f, 0.01f);
-            titleText.Scale = 0.1923077f * scale;
+            titleText.Scale = MenuBase.MenuTextScale * scale;
             titleText.UseLayerLayout = false;
 
             settingsText.ShadowOffset = new Vector2(-0.01f, 0.01f);

@@ -47,7 +47,7 @@ namespace DallaLio.UI
         public float Alpha = 1;
 
         private Stopwatch timer = new Stopwatch();
-        private bool carat = true;
+        private bool caretVisible = true;
 
         public MenuTextbox(IRenderer renderer, IFont font, OriginX origin, float scale, int maxLength)
             : base(true)
@@ -90,12 +90,12 @@ namespace DallaLio.UI
             back = new MenuItemBack(renderer);
             back.OriginX = origin;
             back.OriginY = OriginY.Top;
-            back.Scale = 0.1923077f * scale * extraBackScale;
+            back.Scale = MenuBase.MenuTextScale * scale * extraBackScale;
             
             text = new Text(renderer, font, 64, 1);
             text.OriginX = origin;
             text.OriginY = OriginY.Top;
-            text.Scale = 0.1923077f * scale;
+            text.Scale = MenuBase.MenuTextScale * scale;
 
             text.ShadowOffset = new Vector2(-0.01f, 0.01f);
 
@@ -135,10 +135,10 @@ namespace DallaLio.UI
                 timer.Reset();
                 timer.Start();
 
-                carat = !carat;
+                caretVisible = !caretVisible;
             }
 
-            text.DisplayText = Name + (carat ? "|" : "");
+            text.DisplayText = Name + (caretVisible ? "|" : "");
 
             PrepareDraw(transform, false);
         }

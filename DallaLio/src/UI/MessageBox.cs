@@ -38,14 +38,14 @@ namespace DallaLio.UI
             else
                 MenuBackdrop.Add(renderer, content, font, MenuBackdropType.Darken);
 
-            float width = 1.0f, x = 0f;
+            float textScale = 1.0f, xOffset = 0f;
             if (ProcyonContext.Portrait)
             {
-                width = 0.7f;
-                x = -0.5f;
+                textScale = 0.7f;
+                xOffset = -0.5f;
             }
             
-            AddMenuItem(new MenuMessage(this, renderer, content, controller, font, text, OriginX.Left, 1.5f, x, width));
+            AddMenuItem(new MenuMessage(this, renderer, content, controller, font, text, OriginX.Left, 1.5f, xOffset, textScale));
 
 
             switch (type)

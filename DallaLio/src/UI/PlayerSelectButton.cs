@@ -93,15 +93,15 @@ namespace DallaLio.UI
             pictureBorder.OriginX = OriginX.Left;
             pictureBorder.OriginY = OriginY.Top;
             pictureBorder.UseLayerLayout = false;
-            float BackSlotWidth = 5;
+            float backSlotWidth = 5;
 
             back.Scale = picture.Height * 1.6f;
             back.UseLayerLayout = false;
             // Three strip pieces: left cap from -padding to 0, middle from 0 to 5 - padding (about
             // 4.289), right cap up to 5.
             back.AddQuad(-padding, 0, 0.5f, 5.0f / 8.0f);
-            back.AddQuad(0, BackSlotWidth - padding, 5.0f / 8.0f, 5.0f / 8.0f);
-            back.AddQuad(BackSlotWidth - padding, BackSlotWidth, 5.0f / 8.0f, 6.0f / 8.0f);
+            back.AddQuad(0, backSlotWidth - padding, 5.0f / 8.0f, 5.0f / 8.0f);
+            back.AddQuad(backSlotWidth - padding, backSlotWidth, 5.0f / 8.0f, 6.0f / 8.0f);
         }
 
         private void SetText(string str)
@@ -249,15 +249,15 @@ namespace DallaLio.UI
             pictureBorder.Transform = transform;
             back.Transform = transform;
 
-            float BackOffset = (back.Height - picture.Height) * 0.5f;
+            float backOffset = (back.Height - picture.Height) * 0.5f;
             // All parts are shifted left by 1.0 so X is relative to the slot's left edge.
             back.Position = new Vector2(X - 1.0f, Y);
             // Text sits right of the picture with a 10% gap and is centred vertically on it.
-            text.Position = new Vector2(X + picture.Width * 1.1f - 1.0f, Y + BackOffset + (picture.Height - text.Height) * 0.5f);
-            picture.Position = new Vector2(X - 1.0f, Y + BackOffset);
-            pictureBorder.Position = new Vector2(X - 1.0f, Y + BackOffset);
+            text.Position = new Vector2(X + picture.Width * 1.1f - 1.0f, Y + backOffset + (picture.Height - text.Height) * 0.5f);
+            picture.Position = new Vector2(X - 1.0f, Y + backOffset);
+            pictureBorder.Position = new Vector2(X - 1.0f, Y + backOffset);
             // Player number sits to the left of the picture, outside the slot.
-            playerNumber.Position = new Vector2(X - playerNumber.Width * 1.1f - 1.0f, Y + BackOffset);
+            playerNumber.Position = new Vector2(X - playerNumber.Width * 1.1f - 1.0f, Y + backOffset);
 
             var brightness = new Vector4(Brightness, Brightness, Brightness, 1.0f);
             text.Color *= brightness;

@@ -42,19 +42,19 @@ namespace DallaLio.UI
         private Stopwatch watch = new Stopwatch();
         private bool justOne = false;
         private float maxTextWidth;
-        public PlayerStatistic(IRenderer renderer, ILoader content, IFont font, string stext, string sstat1, string sstat2, string sstat3, int hilight, bool backing, bool justOne)
+        public PlayerStatistic(IRenderer renderer, ILoader content, IFont font, string label, string leftValue, string middleValue, string rightValue, int hilight, bool backing, bool justOne)
             : base(false)
         {
             this.renderer = renderer;
             this.justOne = justOne;
             // Column spacing wide enough for 14 digits and 3 commas.
-            offset = (font.GetWidth('0') * 14 + font.GetWidth(',') * 3) * (float)MenuBase.MenuTextScale * TextScale;
-            maxTextWidth = font.MaxWidth(15) * (float)MenuBase.MenuTextScale * TextScale;
-            text = GetText(font, stext);
+            offset = (font.GetWidth('0') * 14 + font.GetWidth(',') * 3) * MenuBase.MenuTextScale * TextScale;
+            maxTextWidth = font.MaxWidth(15) * MenuBase.MenuTextScale * TextScale;
+            text = GetText(font, label);
             text.Color = Colors.Header;
-            stats[0] = GetText(font, sstat1);
-            stats[1] = GetText(font, sstat2);
-            stats[2] = GetText(font, sstat3);
+            stats[0] = GetText(font, leftValue);
+            stats[1] = GetText(font, middleValue);
+            stats[2] = GetText(font, rightValue);
             normColor = stats[0].Color;
             // An out-of-range hilight, such as -1, leaves all values in the normal colour.
             if (hilight >= 0 && hilight < stats.Length)

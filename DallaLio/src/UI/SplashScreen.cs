@@ -96,8 +96,7 @@ namespace DallaLio.UI
 
             camera.ZNear = 1;
             camera.ZFar = 600;
-            float fov = (float)System.Math.PI / 3;
-            camera.HorizontalFov = fov;
+            camera.HorizontalFov = (float)System.Math.PI / 3;
 
             renderer.Camera = camera;
 

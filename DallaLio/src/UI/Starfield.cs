@@ -95,11 +95,11 @@ namespace DallaLio.UI
                 // whole field streams in one direction.
                 Vector3 vel = Vector3.Transform(new Vector3(0, 0, startZ), fontTransform);
                 
-                const float M = 80f;
+                const float largeStarHeight = 80f;
 
-                float size = rand.NextFloat(M / 8.0f, M / 3.0f);
+                float size = rand.NextFloat(largeStarHeight / 8.0f, largeStarHeight / 3.0f);
                 renderer.BackgroundParticleSystem.SpawnParticle(pos, vel, new Vector3(),
-                                                                new Vector2(size, M), new Vector2(size, M),
+                                                                new Vector2(size, largeStarHeight), new Vector2(size, largeStarHeight),
                                                                 rand.NextFloat(0.0f, 6.28319f),
                                                                 0.0f, 1.0f, 0.0f,
                                                                 rand.NextInt(68, 71), 300 - offset, 0, 10000);
@@ -113,7 +113,7 @@ namespace DallaLio.UI
 
                 Vector3 vel = Vector3.Transform(new Vector3(0, 0, startZ), fontTransform);
 
-                const float B = 5f;
+                const float streakLength = 5f;
 
                 
                 float bright = rand.NextFloat(.5f, .7f);
@@ -130,7 +130,7 @@ namespace DallaLio.UI
                     size = rand.NextFloat(.1f, .2f);
                 }
                 renderer.BackgroundParticleSystem.SpawnParticle(pos, vel, new Vector3(),
-                                                                new Vector2(B, size), new Vector2(B, size),
+                                                                new Vector2(streakLength, size), new Vector2(streakLength, size),
                                                                 0.0f,
                                                                 0.0f, bright, bright,
                                                                 73, 300 - offset, 300 - offset, 1000, true);
@@ -163,8 +163,7 @@ namespace DallaLio.UI
             camera.Dir = new Vector3(0,0,1);
             camera.ZNear = 1f;
             camera.ZFar = 6000f;
-            float horizontalFov = (float)(60 * (Math.PI / 180.0));
-            camera.HorizontalFov = horizontalFov;
+            camera.HorizontalFov = (float)(60 * (Math.PI / 180.0));
 
             renderer.Camera = camera;
 

@@ -210,10 +210,9 @@ namespace DallaLio.UI
             camera.Dir = new Vector3(0, 0, 1);
             camera.ZNear = 1;
             camera.ZFar = 600;
-            float horizontalFov = (float)(60 * (System.Math.PI / 180.0));
-            camera.HorizontalFov = horizontalFov;
+            camera.HorizontalFov = (float)(60 * (System.Math.PI / 180.0));
 
-            Matrix view = camera.CreateView() * camera.CreateProj(ProcyonContext.Renderer.LetterboxViewport.Width, ProcyonContext.Renderer.LetterboxViewport.Height);
+            Matrix viewProj = camera.CreateView() * camera.CreateProj(ProcyonContext.Renderer.LetterboxViewport.Width, ProcyonContext.Renderer.LetterboxViewport.Height);
 
             // Start point is recomputed each tick, so an orientation change during a move also
             // shifts the path.
@@ -226,7 +225,7 @@ namespace DallaLio.UI
                 Vector3 targetPos = GetPosition(targetPosition);
                 // Fraction clamped to 1 so the last step lands exactly on the target and the move
                 // ends.
-                float t = ((float)timer) / transitionTime;
+                float t = timer / transitionTime;
                 if (t > 1)  
                 {
                     t = 1;
@@ -245,7 +244,7 @@ namespace DallaLio.UI
 
             // Translate to the position, apply the shared tilt, then the camera view and
             // projection; the four elements move as one.
-            Matrix transform = Matrix.Multiply(Matrix.Multiply(Matrix.CreateTranslation(position), fontTransform), view);
+            Matrix transform = Matrix.Multiply(Matrix.Multiply(Matrix.CreateTranslation(position), fontTransform), viewProj);
             this.title.Transform = transform;
             this.titleBackground.Transform = transform;
             this.titleBackgroundUp.Transform = transform;

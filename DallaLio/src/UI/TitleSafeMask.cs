@@ -22,23 +22,23 @@ namespace DallaLio.UI
             float borderWidthX = Width / 10.0f;
             float borderWidthY = Height / 10.0f;
 
-            top = new ColorQuad(renderer, content, (float)Width, borderWidthY, 1);
+            top = new ColorQuad(renderer, content, Width, borderWidthY, 1);
             top.Color = new Vector4(0, 0, 0, alpha);
             AddElement(top);
 
-            bottom = new ColorQuad(renderer, content, (float)Width, borderWidthY, 1);
+            bottom = new ColorQuad(renderer, content, Width, borderWidthY, 1);
             bottom.Color = new Vector4(0, 0, 0, alpha);
             bottom.OriginY = OriginY.Bottom;
             AddElement(bottom);
 
             // Side strips are shortened by both bands and start below the top one so the corners
             // are not darkened twice.
-            left = new ColorQuad(renderer, content, borderWidthX, (float)Height - borderWidthY * 2, 1);
+            left = new ColorQuad(renderer, content, borderWidthX, Height - borderWidthY * 2, 1);
             left.Position = new Vector2(0, borderWidthY);
             left.Color = new Vector4(0, 0, 0, alpha);
             AddElement(left);
 
-            right = new ColorQuad(renderer, content, borderWidthX, (float)Height - borderWidthY * 2, 1);
+            right = new ColorQuad(renderer, content, borderWidthX, Height - borderWidthY * 2, 1);
             right.Position = new Vector2(0, borderWidthY);
             right.Color = new Vector4(0, 0, 0, alpha);
             right.OriginX = OriginX.Right;

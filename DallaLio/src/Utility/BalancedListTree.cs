@@ -19,7 +19,7 @@ namespace DallaLio.Utility
         /// One shared sentinel stands for every empty child and the root's parent, so rotations and
         /// recoloring can read its links and color without null checks.
         /// </summary>
-        private BalancedListTreeNode<T> nulTreeNode;
+        private BalancedListTreeNode<T> sentinel;
         private BalancedListTreeNode<T> treeRoot;
         private int size;
 
@@ -30,16 +30,16 @@ namespace DallaLio.Utility
         {
             this.listHead = new BalancedListTreeNode<T>(default(T));
             this.listEnd = new BalancedListTreeNode<T>(default(T));
-            this.nulTreeNode = new BalancedListTreeNode<T>(default(T));
+            this.sentinel = new BalancedListTreeNode<T>(default(T));
             this.size = 0;
-            this.treeRoot = this.nulTreeNode;
+            this.treeRoot = this.sentinel;
 
-            this.nulTreeNode.Left = this.nulTreeNode;
-            this.nulTreeNode.Right = this.nulTreeNode;
-            this.nulTreeNode.Parent = this.nulTreeNode;
+            this.sentinel.Left = this.sentinel;
+            this.sentinel.Right = this.sentinel;
+            this.sentinel.Parent = this.sentinel;
             // The sentinel must stay black, because the balancing code treats empty leaves as
             // black when it reads uncle and sibling colors.
-            this.nulTreeNode.Color = BalancedListTreeNode<T>.TreeColor.Black;
+            this.sentinel.Color = BalancedListTreeNode<T>.TreeColor.Black;
 
             // Both list sentinels point at themselves at their outer ends, so an empty list has
             // ListStart equal to ListEnd.
@@ -78,7 +78,7 @@ namespace DallaLio.Utility
         {
             get 
             {
-                return this.nulTreeNode;
+                return this.sentinel;
             }
         }
 
@@ -127,7 +127,7 @@ namespace DallaLio.Utility
             node.Parent = newRoot;
 
             //If the node moved to the root, change the root.
-            if (newRoot.Parent == this.nulTreeNode)
+            if (newRoot.Parent == this.sentinel)
             {
                 this.treeRoot = newRoot;
             }
@@ -152,7 +152,7 @@ namespace DallaLio.Utility
             node.Parent = newRoot;
 
             //If the node moved to the root, change the root.
-            if (newRoot.Parent == this.nulTreeNode)
+            if (newRoot.Parent == this.sentinel)
             {
                 this.treeRoot = newRoot;
             }
@@ -180,7 +180,7 @@ namespace DallaLio.Utility
             BalancedListTreeNode<T> nodePointer = this.treeRoot;
 
             //Traverse the tree until a node with the given identifier is found, or we reach a sentinel null node.
-            while (nodePointer != this.nulTreeNode)
+            while (nodePointer != this.sentinel)
             {
                 if (nodePointer.Object.Identifier == identifier)
                 {
@@ -211,7 +211,7 @@ namespace DallaLio.Utility
             BalancedListTreeNode<T> nodePointer = this.treeRoot;
 
             //Traverse the tree until a node with the given identifier is found, or we reach a sentinel null node.
-            while (nodePointer != this.nulTreeNode)
+            while (nodePointer != this.sentinel)
             {
                 if ((nodePointer.Object.Identifier & mask) == identifier)
                 {
@@ -253,15 +253,15 @@ namespace DallaLio.Utility
             // included.
             this.size++;
 
-            node.Left = this.nulTreeNode;
-            node.Right = this.nulTreeNode;
-            node.Parent = this.nulTreeNode;
+            node.Left = this.sentinel;
+            node.Right = this.sentinel;
+            node.Parent = this.sentinel;
             // New nodes start red so black heights stay unchanged, and only a red parent needs
             // fixing afterwards.
             node.Color = BalancedListTreeNode<T>.TreeColor.Red;
 
             //If tree is empty, the node is the root of the tree.
-            if (this.treeRoot == this.nulTreeNode)
+            if (this.treeRoot == this.sentinel)
             {
                 this.treeRoot = node;
                 node.Prev = this.listHead;
@@ -284,7 +284,7 @@ namespace DallaLio.Utility
                     // ones in the list.
                     if (comparisonResult < 0)
                     {
-                        if (rover.Left == this.nulTreeNode)
+                        if (rover.Left == this.sentinel)
                         {
                             rover.Left = node;
                             node.Parent = rover;
@@ -307,7 +307,7 @@ namespace DallaLio.Utility
                     //Take right branch of tree.  If this branch does not exist, append it.  Otherwise, continue traversing the tree.
                     else
                     {
-                        if (rover.Right == this.nulTreeNode)
+                        if (rover.Right == this.sentinel)
                         {
                             rover.Right = node;
                             node.Parent = rover;
@@ -356,33 +356,33 @@ namespace DallaLio.Utility
             this.size--;
 
             //If the node has two children, replace it with its successor.
-            if (node.Left != this.nulTreeNode && node.Right != this.nulTreeNode)
+            if (node.Left != this.sentinel && node.Right != this.sentinel)
             {
                 // With two children, the list successor is the tree's in-order successor and has
                 // no left child. It is unlinked recursively and then takes over this node's
                 // position, links and color, so no items are copied.
-                BalancedListTreeNode<T> replace = node.Next;
+                BalancedListTreeNode<T> successor = node.Next;
 
                 //Remove successor from tree.
-                this.Remove(replace);
+                this.Remove(successor);
                 // This undoes the extra decrement made by the recursive call, so the count falls
                 // by one overall.
                 this.size++;
 
                 //Copy links to successor.
-                replace.Next = node.Next;
-                replace.Prev = node.Prev;
-                replace.Parent = node.Parent;
-                replace.Left = node.Left;
-                replace.Right = node.Right;
-                replace.Color = node.Color;
+                successor.Next = node.Next;
+                successor.Prev = node.Prev;
+                successor.Parent = node.Parent;
+                successor.Left = node.Left;
+                successor.Right = node.Right;
+                successor.Color = node.Color;
                 
                 //Update links to successor.
-                replace.Next.Prev = replace;
-                replace.Prev.Next = replace;
-                replace.Right.Parent = replace;
-                replace.Left.Parent = replace;
-                replace.Parent.Replace(node, replace);
+                successor.Next.Prev = successor;
+                successor.Prev.Next = successor;
+                successor.Right.Parent = successor;
+                successor.Left.Parent = successor;
+                successor.Parent.Replace(node, successor);
 
                 //Nullify node being removed.
                 node.Next = null;
@@ -392,20 +392,20 @@ namespace DallaLio.Utility
                 node.Parent = null;
 
                 //If the node moved to the root, change the root.
-                if (replace.Parent == this.nulTreeNode)
+                if (successor.Parent == this.sentinel)
                 {
-                    this.treeRoot = replace;
+                    this.treeRoot = successor;
                 }
 
                 return;
             }
 
             //Determine which child node (if any components) to replace node with.
-            BalancedListTreeNode<T> SplicedChild = node.Left != this.nulTreeNode ? node.Left : node.Right;
+            BalancedListTreeNode<T> splicedChild = node.Left != this.sentinel ? node.Left : node.Right;
 
             //If there are no subsequent subtrees, but node is black, it violates the following tree property:
             //"All leaf types must be colored black."
-            if (SplicedChild == this.nulTreeNode && node.Color == BalancedListTreeNode<T>.TreeColor.Black)
+            if (splicedChild == this.sentinel && node.Color == BalancedListTreeNode<T>.TreeColor.Black)
             {
                 node.Color = BalancedListTreeNode<T>.TreeColor.Red;
                 this.DeleteBalance(node);
@@ -418,30 +418,30 @@ namespace DallaLio.Utility
             node.Next = null;
             node.Prev = null;
 
-            SplicedChild.Parent = node.Parent;
-            SplicedChild.Parent.Replace(node, SplicedChild);
+            splicedChild.Parent = node.Parent;
+            splicedChild.Parent.Replace(node, splicedChild);
 
             //Nullify removed node links.
             node.Left = null;
             node.Right = null;
             node.Parent = null;
 
-            if (SplicedChild.Parent == this.nulTreeNode)
+            if (splicedChild.Parent == this.sentinel)
             {
-                this.treeRoot = SplicedChild;
+                this.treeRoot = splicedChild;
             }
 
             // A leaf handled above was recolored red, so it skips this step. Otherwise a red child
             // takes over the lost black.
             if (node.Color == BalancedListTreeNode<T>.TreeColor.Black)
             {
-                if (SplicedChild.Color == BalancedListTreeNode<T>.TreeColor.Red)
+                if (splicedChild.Color == BalancedListTreeNode<T>.TreeColor.Red)
                 {
-                    SplicedChild.Color = BalancedListTreeNode<T>.TreeColor.Black;
+                    splicedChild.Color = BalancedListTreeNode<T>.TreeColor.Black;
                 }
-                else if (SplicedChild != this.nulTreeNode)
+                else if (splicedChild != this.sentinel)
                 {
-                    this.DeleteBalance(SplicedChild);
+                    this.DeleteBalance(splicedChild);
                 }
             }
         }
@@ -458,7 +458,7 @@ namespace DallaLio.Utility
         private void InsertBalance(BalancedListTreeNode<T> insert)
         {
             //Property 1: The root is black.
-            if (insert.Parent == this.nulTreeNode)
+            if (insert.Parent == this.sentinel)
             {
                 insert.Color = BalancedListTreeNode<T>.TreeColor.Black;
                 return;
@@ -517,7 +517,7 @@ namespace DallaLio.Utility
         private void DeleteBalance(BalancedListTreeNode<T> node)
         {
             //Case 1: node is the root.
-            if (node.Parent == this.nulTreeNode)
+            if (node.Parent == this.sentinel)
             {
                 //Keep the backtracking procedure from recursing any further.
                 return;

@@ -59,7 +59,7 @@ namespace DallaLio.Utility
             }
 
             this.prev = null;
-            head = this as ListItem<T>;
+            head = this;
 
             this.isInList = true;
             return head as T;

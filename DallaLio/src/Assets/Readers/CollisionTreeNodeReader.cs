@@ -12,7 +12,7 @@ namespace DallaLio.Assets.Readers
         /// radius, box centre and extent, an index count and that many indices, then a flag for a
         /// left child and a flag for a right child.
         /// </summary>
-        public CollisionTreeNode ReadSphere(BinaryReader reader, Vector3[] vertices, Vector3[] normals)
+        public CollisionTreeNode ReadNode(BinaryReader reader, Vector3[] vertices, Vector3[] normals)
         {
             // Every node shares the same vertex and normal arrays, so indices refer into one pool
             // for the whole tree.
@@ -35,13 +35,13 @@ namespace DallaLio.Assets.Readers
             // flag.
             if (reader.ReadBoolean())
             {
-                node.Left = ReadSphere(reader, vertices, normals);
+                node.Left = ReadNode(reader, vertices, normals);
                 node.Left.Parent = node;
             }
 
             if (reader.ReadBoolean())
             {
-                node.Right = ReadSphere(reader, vertices, normals);
+                node.Right = ReadNode(reader, vertices, normals);
                 node.Right.Parent = node;
             }
 
@@ -73,9 +73,7 @@ namespace DallaLio.Assets.Readers
                 normals[i] = input.ReadVector3();
             }
 
-            CollisionTreeNode root = ReadSphere(input, vertices, normals);
-
-            return root;
+            return ReadNode(input, vertices, normals);
         }
     }
 }

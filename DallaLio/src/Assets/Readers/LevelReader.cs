@@ -76,7 +76,7 @@ namespace DallaLio.Assets.Readers
         private class ParamData
         {
             public byte count;
-            public object o;
+            public object value;
         }
 
         /// <summary>
@@ -123,26 +123,26 @@ namespace DallaLio.Assets.Readers
                 // 4 component vector. Any other count stops the load.
                 if (pd.count == 0)
                 {
-                    pd.o = input.ReadString();
+                    pd.value = input.ReadString();
                 }
                 else
                 {
                     floats = new float[pd.count];
-                    for (int y = 0; y < pd.count; y++)
+                    for (int i = 0; i < pd.count; i++)
                     {
-                        floats[y] = input.ReadSingle();
+                        floats[i] = input.ReadSingle();
                     }
 
                     switch (pd.count)
                     {
                         case 1:
-                            pd.o = floats[0]; break;
+                            pd.value = floats[0]; break;
                         case 2:
-                            pd.o = new Vector2(floats[0], floats[1]); break;
+                            pd.value = new Vector2(floats[0], floats[1]); break;
                         case 3:
-                            pd.o = new Vector3(floats[0], floats[1], floats[2]); break;
+                            pd.value = new Vector3(floats[0], floats[1], floats[2]); break;
                         case 4:
-                            pd.o = new Vector4(floats[0], floats[1], floats[2], floats[3]); break;
+                            pd.value = new Vector4(floats[0], floats[1], floats[2], floats[3]); break;
                         default:
                             throw new System.Exception("FAILBOAT - INVALID FLOAT COUNT");
                     }
@@ -151,7 +151,7 @@ namespace DallaLio.Assets.Readers
                 // A repeated parameter name that is used throws here, because Dictionary.Add does
                 // not overwrite.
                 if (used)
-                    levelEntity.parameters.Add(param, pd.o);
+                    levelEntity.parameters.Add(param, pd.value);
             }
 
             //Triggers
@@ -206,14 +206,14 @@ namespace DallaLio.Assets.Readers
             List<object> lastSet = new List<object>();
             List<int> lastTriggers = new List<int>();
 
-            int listcount = input.ReadInt32();
+            int entityCount = input.ReadInt32();
             List<LevelEntity> loadOn = new List<LevelEntity>();
             LevelEntity entity;
 
             int triggerOffset = 0;
             int lastTrigger = 0;
             bool gated;
-            for (int ll = 0; ll < listcount; ll++)
+            for (int i = 0; i < entityCount; i++)
             {
                 int trigger;
                 ReadEntity(input, difficulty, players, random, out entity, out gated, out trigger);

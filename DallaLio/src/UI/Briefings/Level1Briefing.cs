@@ -41,8 +41,7 @@ namespace DallaLio.UI.Briefings
             this.camera.Up = new Vector3(0, -1, 0);
             this.camera.ZNear = 0.005f;
             this.camera.ZFar = 6000f;
-            float fov = (float)System.Math.PI / 3f;
-            this.camera.HorizontalFov = fov;
+            this.camera.HorizontalFov = (float)System.Math.PI / 3f;
 
             // One ship per player. playerCount must be at least 1, because slot 0 is always built
             // and the others are copied from it.
@@ -257,11 +256,11 @@ namespace DallaLio.UI.Briefings
                 // These ramps take values outside 0..1 before and after their windows. The system
                 // dims over ticks 20–40, and the frame moves to centre and grows over ticks 40–55,
                 // which ends together with the state.
-                float linearLerp = Interpolation.SmoothStart((tick - 20) / 20f);
+                float dimLerp = Interpolation.SmoothStart((tick - 20) / 20f);
                 float frameLerp = Interpolation.SmoothStart((tick - 40) / 15f);
 
-                this.solarSystem.Brightness = 1f - linearLerp;
-                this.solarSystem.SkyBrightness = 1f - linearLerp;
+                this.solarSystem.Brightness = 1f - dimLerp;
+                this.solarSystem.SkyBrightness = 1f - dimLerp;
                 this.zoomFrame.CenterLerp = frameLerp;
                 // The frame grows from 2.5% of the screen to full screen, following frameLerp.
                 this.zoomFrame.ScreenSize = MathHelper.Lerp(0.025f, 1f, frameLerp);
@@ -390,14 +389,14 @@ namespace DallaLio.UI.Briefings
                     this.zoomFrame.Color = new Vector4(1, 1, 1, 1);
                 }
 
-                float linearLerp = Interpolation.SmoothStart((tick - 20f) / 5f);
+                float dimLerp = Interpolation.SmoothStart((tick - 20f) / 5f);
                 // The planet quad starts fading 5 ticks before the sky does: the quad fades over
                 // ticks 15–30, the sky over ticks 20–25.
-                float linearLerpEarth = Interpolation.SmoothStart((tick - 20f + 5f) / 15f);
+                float earthLerp = Interpolation.SmoothStart((tick - 20f + 5f) / 15f);
                 float frameLerp = Interpolation.SmoothStart((tick - 40f) / 15f);
 
-                this.solarSystem.SkyBrightness = 1f - linearLerp;
-                this.earthQuad.Vector0 = new Vector4(1 - linearLerpEarth, 0, 0, 0);
+                this.solarSystem.SkyBrightness = 1f - dimLerp;
+                this.earthQuad.Vector0 = new Vector4(1 - earthLerp, 0, 0, 0);
                 this.zoomFrame.CenterLerp = frameLerp;
                 this.zoomFrame.ScreenSize = MathHelper.Lerp(0.025f, 1f, frameLerp);
 

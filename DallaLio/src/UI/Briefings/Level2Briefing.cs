@@ -38,8 +38,7 @@ namespace DallaLio.UI.Briefings
             camera.Up = new ProcyonPlatform.Math.Vector3(0, -1, 0);
             camera.ZNear = 0.005f;
             camera.ZFar = 6000f;
-            float fov = MathHelper.ToRadians(60);
-            camera.HorizontalFov = fov;
+            camera.HorizontalFov = MathHelper.ToRadians(60);
 
             // playerCount must be at least 1, because slot 0 is always written; with zero the
             // array is empty and the next assignment throws.
@@ -186,16 +185,16 @@ namespace DallaLio.UI.Briefings
                 else
                     zoomFrame.Color = new ProcyonPlatform.Math.Vector4(1, 1, 1, 1);
 
-                // fac holds at 0 until tick 20, then ramps over 20 units to dim the system; fac2
+                // colorLerp holds at 0 until tick 20, then ramps over 20 units to dim the system; frameLerp
                 // starts at tick 40 and ramps over 15 units to grow the frame. Both assume
                 // SmoothStart clamps input above 1, since tick can pass 40 and 55.
-                float fac = Math.Interpolation.SmoothStart((tick < 20 ? 0 : -20 + tick) / 20f);
-                float fac2 = Math.Interpolation.SmoothStart((tick < 40 ? 0 : -40 + tick) / 15f);
+                float colorLerp = Math.Interpolation.SmoothStart((tick < 20 ? 0 : -20 + tick) / 20f);
+                float frameLerp = Math.Interpolation.SmoothStart((tick < 40 ? 0 : -40 + tick) / 15f);
 
-                solarSystem.Brightness = 1 - fac;
-                solarSystem.SkyBrightness = 1 - fac;
-                zoomFrame.CenterLerp = fac2;
-                zoomFrame.ScreenSize = MathHelper.Lerp(0.025f, 1f, fac2);
+                solarSystem.Brightness = 1 - colorLerp;
+                solarSystem.SkyBrightness = 1 - colorLerp;
+                zoomFrame.CenterLerp = frameLerp;
+                zoomFrame.ScreenSize = MathHelper.Lerp(0.025f, 1f, frameLerp);
 
                 cameraPos = RotateY(cameraPos, cameraLookAt, 0.002f * dt, 1);
                 camera.Position = cameraPos;
@@ -221,13 +220,13 @@ namespace DallaLio.UI.Briefings
             info.OnBegin = delegate()
             {
                 var back = new ProcyonPlatform.Math.Vector3(-0.42f, 0, 0);
-                var t = solarSystem.TargetPlanetPosition + back;
+                var lookTarget = solarSystem.TargetPlanetPosition + back;
 
                 // The camera is put at 95 percent of the planet's position vector, just in front
                 // of it, and aims at a point offset by back; Earth later swings this aim from
                 // -0.42 to -0.1 on x.
                 camera.Position = solarSystem.TargetPlanetPosition * 0.95f + new ProcyonPlatform.Math.Vector3(0, 0, 0);
-                camera.Dir = ProcyonPlatform.Math.Vector3.Normalize(t - camera.Position);
+                camera.Dir = ProcyonPlatform.Math.Vector3.Normalize(lookTarget - camera.Position);
 
                 tick = 0;
                 // Hiding the system here leaves the earth quad and sky as the only planet view;
@@ -267,8 +266,8 @@ namespace DallaLio.UI.Briefings
                 // without a jump.
                 var fac = Math.Interpolation.SmoothBoth(tick / 120f);
 
-                var t = solarSystem.TargetPlanetPosition + ProcyonPlatform.Math.Vector3.Lerp(start, end, fac);
-                camera.Dir = ProcyonPlatform.Math.Vector3.Normalize(t - camera.Position);
+                var lookTarget = solarSystem.TargetPlanetPosition + ProcyonPlatform.Math.Vector3.Lerp(start, end, fac);
+                camera.Dir = ProcyonPlatform.Math.Vector3.Normalize(lookTarget - camera.Position);
 
                 if (tick >= 120)
                     Machine.State = "ZoomToCity";
@@ -300,16 +299,16 @@ namespace DallaLio.UI.Briefings
                     zoomFrame.Color = new ProcyonPlatform.Math.Vector4(1, 1, 1, 1);
 
                 // These factors are negative before tick 20 or 40; this relies on SmoothStart
-                // clamping them to 0. fac1 starts 5 units before fac, at tick 15, so the earth
+                // clamping them to 0. earthLerp starts 5 units before colorLerp, at tick 15, so the earth
                 // quad starts fading before the sky goes dark.
-                float fac = Math.Interpolation.SmoothStart((tick - 20) / 5f);
-                float fac1 = Math.Interpolation.SmoothStart((tick - 20 + 5) / 15f);
-                float fac2 = Math.Interpolation.SmoothStart((tick - 40) / 15f);
+                float colorLerp = Math.Interpolation.SmoothStart((tick - 20) / 5f);
+                float earthLerp = Math.Interpolation.SmoothStart((tick - 20 + 5) / 15f);
+                float frameLerp = Math.Interpolation.SmoothStart((tick - 40) / 15f);
 
-                solarSystem.SkyBrightness = 1 - fac;
-                earthQuad.Vector0 = new ProcyonPlatform.Math.Vector4(1 - fac1, 0, 0, 0);
-                zoomFrame.CenterLerp = fac2;
-                zoomFrame.ScreenSize = MathHelper.Lerp(0.025f, 1f, fac2);
+                solarSystem.SkyBrightness = 1 - colorLerp;
+                earthQuad.Vector0 = new ProcyonPlatform.Math.Vector4(1 - earthLerp, 0, 0, 0);
+                zoomFrame.CenterLerp = frameLerp;
+                zoomFrame.ScreenSize = MathHelper.Lerp(0.025f, 1f, frameLerp);
 
                 if (tick >= 55)
                     Machine.State = "FadeInCity";
@@ -347,31 +346,31 @@ namespace DallaLio.UI.Briefings
             {
                 tick += dt;
 
-                float fac = Math.Interpolation.SmoothStart((float)tick / 20.0f);
+                float fac = Math.Interpolation.SmoothStart(tick / 20.0f);
                 city.SetVector0(new ProcyonPlatform.Math.Vector4(fac));
                 solarSystem.SkyBrightness = fac;
 
                 // position the camera
-                var back = ProcyonPlatform.Math.Vector3.Normalize(new ProcyonPlatform.Math.Vector3(0.75f, -0.15f, -1));
-                float amt = 32.5f;
+                var cameraDir = ProcyonPlatform.Math.Vector3.Normalize(new ProcyonPlatform.Math.Vector3(0.75f, -0.15f, -1));
+                float cameraDistance = 32.5f;
                 // These camera and ship values must match the start of City, since City begins
                 // from the same look point at fac 0.
                 var lookAt = new Vector3(-49, -7.7f, 15);
-                var pos = lookAt - back * amt;
+                var pos = lookAt - cameraDir * cameraDistance;
 
                 camera.Position = pos;
-                camera.Dir = back;
+                camera.Dir = cameraDir;
 
                 // position the ships
                 var right = new Vector3(1, 0, 0);
-                var firstpos = lookAt + new Vector3(0, -4, 0);
+                var shipPos = lookAt + new Vector3(0, -4, 0);
                 for (int i = 0; i < earthShips.Length; ++i)
                 {
-                    earthShips[i].Vector0 = new ProcyonPlatform.Math.Vector4(firstpos, 0);
+                    earthShips[i].Vector0 = new ProcyonPlatform.Math.Vector4(shipPos, 0);
                     earthShips[i].Vector1 = new ProcyonPlatform.Math.Vector4(right, 0.25f);
                     // Each further ship is set back and to the side by this fixed step, building
                     // the formation diagonally behind the first.
-                    firstpos += new Vector3(-0.75f, 0.75f, 0.625f);
+                    shipPos += new Vector3(-0.75f, 0.75f, 0.625f);
 
                     // fade in the ships
                     earthShips[i].Vector2 = new ProcyonPlatform.Math.Vector4(0, 1, 0.6f, 0) * fac;
@@ -404,25 +403,25 @@ namespace DallaLio.UI.Briefings
                 tick += dt;
 
                 // position the camera
-                var back = ProcyonPlatform.Math.Vector3.Normalize(new ProcyonPlatform.Math.Vector3(0.75f, -0.15f, -1));
-                float amt = 32.5f;
-                var fac = Math.Interpolation.SmoothBoth((float)tick / 300.0f);
+                var cameraDir = ProcyonPlatform.Math.Vector3.Normalize(new ProcyonPlatform.Math.Vector3(0.75f, -0.15f, -1));
+                float cameraDistance = 32.5f;
+                var fac = Math.Interpolation.SmoothBoth(tick / 300.0f);
                 // Over 300 units the look point eases from x -49 to x 40 while the camera keeps
                 // the same direction, giving a level fly-over of the city.
                 var lookAt = Vector3.Lerp(new Vector3(-49, -7.7f, 15), new Vector3(40, -7.7f, 15), fac);
-                var pos = lookAt - back * amt;
+                var pos = lookAt - cameraDir * cameraDistance;
 
                 camera.Position = pos;
-                camera.Dir = back;
+                camera.Dir = cameraDir;
 
                 // position the ships
                 var right = new Vector3(1, 0, 0);
-                var firstpos = lookAt + new Vector3(0, -4, 0);
+                var shipPos = lookAt + new Vector3(0, -4, 0);
                 for (int i = 0; i < earthShips.Length; ++i)
                 {
-                    earthShips[i].Vector0 = new ProcyonPlatform.Math.Vector4(firstpos, 0);
+                    earthShips[i].Vector0 = new ProcyonPlatform.Math.Vector4(shipPos, 0);
                     earthShips[i].Vector1 = new ProcyonPlatform.Math.Vector4(right, 0.25f);
-                    firstpos += new Vector3(-0.75f, 0.75f, 0.625f);
+                    shipPos += new Vector3(-0.75f, 0.75f, 0.625f);
                 }
 
                 if (tick >= 300)
@@ -442,7 +441,7 @@ namespace DallaLio.UI.Briefings
             {
                 tick += dt;
 
-                float v = 1 - Math.Interpolation.SmoothStart((float)tick / 20.0f);
+                float v = 1 - Math.Interpolation.SmoothStart(tick / 20.0f);
                 city.SetVector0(new ProcyonPlatform.Math.Vector4(v));
                 solarSystem.SkyBrightness = v;
 
@@ -475,7 +474,7 @@ namespace DallaLio.UI.Briefings
             {
                 tick += dt;
 
-                float fac = Math.Interpolation.SmoothEnd((float)tick / 20.0f);
+                float fac = Math.Interpolation.SmoothEnd(tick / 20.0f);
                 solarSystem.SkyBrightness = fac;
                 // System brightness is brought back up here because ZoomToEarth drove it to zero.
                 solarSystem.Brightness = fac;

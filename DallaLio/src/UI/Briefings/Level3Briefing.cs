@@ -123,8 +123,7 @@ namespace DallaLio.UI.Briefings
             camera.ZFar = 6000;
 
             // 60 degrees in radians, about 1.047.
-            float fov = 60.0f * (float)System.Math.PI / 180.0f;
-            camera.HorizontalFov = fov;
+            camera.HorizontalFov = 60.0f * (float)System.Math.PI / 180.0f;
 
             renderer.Camera = camera;
 
@@ -151,8 +150,8 @@ namespace DallaLio.UI.Briefings
             foreach (IRenderable enemyShip in enemyShips)
                 enemyShip.Visible = false;
 
-            foreach (IRenderable enemyShip in earthShips)
-                enemyShip.Visible = false;
+            foreach (IRenderable earthShip in earthShips)
+                earthShip.Visible = false;
         }
 
         #region States
@@ -178,7 +177,7 @@ namespace DallaLio.UI.Briefings
             {
                 tick += dt;
 
-                float t = Interpolation.SmoothBoth((float)tick / 180f);
+                float t = Interpolation.SmoothBoth(tick / 180f);
                 Vector3 lookAt = solarSystem.TargetPlanetPosition
                     + Vector3.Lerp(new Vector3(0.12f, -0.01f, -0.01f),
                     new Vector3(0.12f, -0.03f, -0.01f), t);
@@ -217,7 +216,7 @@ namespace DallaLio.UI.Briefings
                 tick += dt;
 
                 // The Earth quad and the sky fade in over 20 ticks and then hand over to Earth.
-                float v = Interpolation.SmoothEnd((float)tick / 20f);
+                float v = Interpolation.SmoothEnd(tick / 20f);
 
                 earthQuad.Vector0 = new Vector4(v, 0, 0, 0);
                 solarSystem.SkyBrightness = v;
@@ -244,7 +243,7 @@ namespace DallaLio.UI.Briefings
                 tick += dt;
                 // This is a slower 120-tick version of the EarthLong pan, over the same look-at
                 // range.
-                float t = Interpolation.SmoothBoth((float)tick / 120f);
+                float t = Interpolation.SmoothBoth(tick / 120f);
                 Vector3 lookAt = solarSystem.TargetPlanetPosition
                     + Vector3.Lerp(new Vector3(0.12f, -0.01f, -0.01f),
                     new Vector3(0.12f, -0.03f, -0.01f), t);
@@ -289,21 +288,21 @@ namespace DallaLio.UI.Briefings
                 // The argument is doubled, so it reaches 1 at t = 90, halfway through the 180-tick
                 // zoom. The Earth quad fade and the solar-system brightness are meant to finish in
                 // the first half, while the camera keeps moving.
-                float v = Interpolation.SmoothBoth((float)(2 * t / ZOOM_TO_SOLAR_SYSTEM));
+                float v = Interpolation.SmoothBoth(2 * t / ZOOM_TO_SOLAR_SYSTEM);
 
                 // The camera path uses the undoubled ratio, so it spans all 180 ticks, unlike v.
-                float CamY = Interpolation.SmoothBoth((float)t / ZOOM_TO_SOLAR_SYSTEM);
+                float cameraLerp = Interpolation.SmoothBoth(t / ZOOM_TO_SOLAR_SYSTEM);
 
                 earthQuad.Vector0 = new Vector4(1 - v, 0, 0, 0);
 
                 solarSystem.Brightness = v;
 
-                // cameraPos keeps orbiting during the zoom as well. When CamY reaches 1 the lerp
+                // cameraPos keeps orbiting during the zoom as well. When cameraLerp reaches 1 the lerp
                 // lands exactly on it, and SolarSystem carries on orbiting from that same point,
                 // so there is no jump at the state change.
                 cameraPos = RotateY(cameraPos, cameraLookAt, CamRotationSpeed * dt, 1f);
-                Vector3 pos = Vector3.Lerp(originalCamPos, cameraPos, CamY);
-                Vector3 look = Vector3.Lerp(originalLookAt, cameraLookAt, CamY);
+                Vector3 pos = Vector3.Lerp(originalCamPos, cameraPos, cameraLerp);
+                Vector3 look = Vector3.Lerp(originalLookAt, cameraLookAt, cameraLerp);
                 camera.Position = pos;
                 camera.Dir = Vector3.Normalize(look - pos);
 
@@ -363,7 +362,7 @@ namespace DallaLio.UI.Briefings
                 camera.Dir = Vector3.Normalize(cameraLookAt - cameraPos);
 
 
-                float t = Interpolation.SmoothStart((float)tick / 180f);
+                float t = Interpolation.SmoothStart(tick / 180f);
                 Vector3 enemyPos = Vector3.Lerp(startEnemyPos, solarSystem.GatePosition, t);
 
                 for (int i = 0; i < enemyShips.Length; i++)
@@ -416,7 +415,7 @@ namespace DallaLio.UI.Briefings
             {
                 tick += dt;
 
-                float tt = (float)tick / 180f;
+                float tt = tick / 180f;
                 float t = Interpolation.SmoothBoth(tt);
                 float z = Interpolation.SmoothStart(tt);
 
@@ -435,18 +434,18 @@ namespace DallaLio.UI.Briefings
 
                 // The players' ships take the same planet-to-gate path the enemy took, with the
                 // same ease-in, so they appear to chase them.
-                Vector3 enemyPos = Vector3.Lerp(solarSystem.TargetPlanetPosition, solarSystem.GatePosition, z);
+                Vector3 shipPos = Vector3.Lerp(solarSystem.TargetPlanetPosition, solarSystem.GatePosition, z);
 
                 for (int i = 0; i < earthShips.Length; i++)
                 {
 
-                    earthShips[i].Vector0 = new Vector4(enemyPos, 0f);
+                    earthShips[i].Vector0 = new Vector4(shipPos, 0f);
                     earthShips[i].Vector1 = new Vector4(facing, EnemyScale);
 
                     // Each following ship steps 0.24 back along facing and 0.2 along right, giving
                     // a diagonal echelon. With four players the last ship sits 0.72 back and 0.6
                     // to the side of the lead.
-                    enemyPos += -0.24f * facing + 0.19999999f * right;
+                    shipPos += -0.24f * facing + 0.19999999f * right;
 
                     earthShips[i].Vector2 = new Vector4(0f, 1f, 0.6f, 0f);
                 }
@@ -518,7 +517,7 @@ namespace DallaLio.UI.Briefings
 
                 // This is a linear fade that reaches 1 at tick 20, so both brightnesses fall from
                 // 1 to 0 over 20 ticks.
-                float v = (float)tick / (float)20;
+                float v = tick / 20f;
 
                 off = RotateY(off, new Vector3(), CamRotationSpeed * dt, 1f);
                 camera.Position = pos + off;

@@ -45,8 +45,7 @@ namespace DallaLio.UI.Briefings
 			camera.Up = new Vector3(0, -1, 0);
 			camera.ZNear = 0.005f;
 			camera.ZFar = 6000;
-			float x = MathHelper.Pi / 3;
-			camera.HorizontalFov = x;
+			camera.HorizontalFov = MathHelper.Pi / 3;
 
 			// Create the Earth ships.
 			earthShips = new IRenderable[playerCount];
@@ -356,14 +355,13 @@ namespace DallaLio.UI.Briefings
 				terrain.SetVector0(new Vector4(fade));
 
 				// Move camera.
-				var delta = Vector3.Normalize(new Vector3(1, 1.5f, -1));
+				var cameraDir = Vector3.Normalize(new Vector3(1, 1.5f, -1));
 				float distance = 22.5f;
 				Vector3 position = new Vector3(-49, 3.5f, 15);
-				// The camera sits 22.5 units back along delta from the focus point and looks along
-				// delta.
-				Vector3 camPosition = position - delta * distance;
-				camera.Position = camPosition;
-				camera.Dir = delta;
+				// The camera sits 22.5 units back along cameraDir from the focus point and looks along
+				// cameraDir.
+				camera.Position = position - cameraDir * distance;
+				camera.Dir = cameraDir;
 
 				// Move queued ships into formation.
 				Vector3 shipDir = new Vector3(1, 0, 0);
@@ -408,7 +406,7 @@ namespace DallaLio.UI.Briefings
 				tick += dt;
 
 				// Move camera.
-				var delta = Vector3.Normalize(new Vector3(1, 1.5f, -1));
+				var cameraDir = Vector3.Normalize(new Vector3(1, 1.5f, -1));
 				float distance = 22.5f;
 				// The sweep from x = -49 to x = 40 eases in and out over 300 ticks.
 				float fade = Interpolation.SmoothBoth(tick / 300.0f);
@@ -416,9 +414,8 @@ namespace DallaLio.UI.Briefings
 					new Vector3(-49, 3.5f, 15),
 					new Vector3(40, 3.5f, 15f),
 					fade);
-				Vector3 camPosition = position - delta * distance;
-				camera.Position = camPosition;
-				camera.Dir = delta;
+				camera.Position = position - cameraDir * distance;
+				camera.Dir = cameraDir;
 
 				// Move queued ships into formation.
 				Vector3 shipDir = new Vector3(1, 0, 0);

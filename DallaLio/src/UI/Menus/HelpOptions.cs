@@ -57,8 +57,7 @@ namespace DallaLio.UI.Menus
         /// </summary>
         void ExitThenPlayQuickTutorial()
         {
-            HelpOptions ho = FullAddMenu(this.controller);
-            ho.PlayQuickTutorial();
+            FullAddMenu(this.controller).PlayQuickTutorial();
         }
 
         void PlayQuickTutorial()

@@ -57,9 +57,7 @@ namespace DallaLio.UI.Menus
             Matrix view = camera.CreateView();
             Matrix vp = view * proj;
 
-            Matrix depthMatrixFull = Matrix.Multiply(Matrix.Multiply(Matrix.CreateTranslation(new Vector3(0, 0, depth * 10)), fontTransform), vp);
-
-            helpImage.Transform = depthMatrixFull;
+            helpImage.Transform = Matrix.Multiply(Matrix.Multiply(Matrix.CreateTranslation(new Vector3(0, 0, depth * 10)), fontTransform), vp);
             // The position follows the first menu item, so the constructor must add at least one
             // item before the first tick.
             helpImage.Position = new Vector2(-helpImage.Width * 1.2f, menuItems[0].Height * 1.2f);
@@ -73,7 +71,7 @@ namespace DallaLio.UI.Menus
                     alpha = 1 - transitionT;
                     // The forward fade starts only in the last quarter: at transitionT 0.1, alpha
                     // = 0.9*4-3 = 0.6.
-                    alpha = System.Math.Min(1, System.Math.Max(0, (float)alpha * 4 - 3));
+                    alpha = System.Math.Min(1, System.Math.Max(0, alpha * 4 - 3));
                     alpha = Math.Interpolation.SmoothStart(alpha);
                 }
                 else
@@ -81,7 +79,7 @@ namespace DallaLio.UI.Menus
                     alpha = transitionT;
                     // The backward fade starts halfway through: at transitionT 0.75, alpha =
                     // 0.75*2-1 = 0.5.
-                    alpha = System.Math.Min(1, System.Math.Max(0, (float)alpha * 2 - 1));
+                    alpha = System.Math.Min(1, System.Math.Max(0, alpha * 2 - 1));
                     alpha = Math.Interpolation.SmoothEnd(alpha);
                 }
 

@@ -221,10 +221,10 @@ namespace DallaLio.UI.Menus
             {
                 tick += dt;
                 // Fades over 20 ticks of dt; e.g. at tick 10 the input is 0.5 before easing.
-                float initialPercent = Math.Interpolation.SmoothEnd(tick / 20f);
+                float fadeIn = Math.Interpolation.SmoothEnd(tick / 20f);
                 // Set each tick so the picture shown is the page current when loading finished.
                 background.Index = currentPage;
-                background.Color = Vector4.One * initialPercent;
+                background.Color = Vector4.One * fadeIn;
                 if (tick >= 20)
                 {
                     machine.State = "Waiting";
@@ -261,10 +261,10 @@ namespace DallaLio.UI.Menus
                 // The new picture reaches full opacity over ticks 0-10; the old one holds until
                 // tick 10 and fades out over ticks 10-20. At tick 15 the new one is full and the
                 // old one is halfway gone (before easing).
-                float initialPercent = Math.Interpolation.SmoothStart(tick / 10f);
-                float crossPercent = 1 - Math.Interpolation.SmoothEnd((tick - 10) / 10f);
-                background.Color = new Vector4(crossPercent);
-                background2.Color = new Vector4(initialPercent);
+                float newPageAlpha = Math.Interpolation.SmoothStart(tick / 10f);
+                float oldPageAlpha = 1 - Math.Interpolation.SmoothEnd((tick - 10) / 10f);
+                background.Color = new Vector4(oldPageAlpha);
+                background2.Color = new Vector4(newPageAlpha);
                 if (tick >= 20)
                 {
                     machine.State = "Waiting";

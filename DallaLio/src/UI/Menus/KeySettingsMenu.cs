@@ -60,21 +60,21 @@ namespace DallaLio.UI.Menus
 
             // Rows use a smaller scale when all nine are shown; in mouse mode only the four action
             // keys appear at full size.
-            float cur = 0.8f;
+            float rowScale = 0.8f;
             if (settings.MouseType != MouseType.None)
             {
-                cur = 1.0f;
+                rowScale = 1.0f;
             }
 
-            this.up = new MenuButton(renderer, controller, font, BuildKeyButtonString("Up", upk), UpChanged, OriginX.Left, true, cur);
-            this.down = new MenuButton(renderer, controller, font, BuildKeyButtonString("Down", downk), DownChanged, OriginX.Left, true, cur);
-            this.left = new MenuButton(renderer, controller, font, BuildKeyButtonString("Left", leftk), LeftChanged, OriginX.Left, true, cur);
-            this.right = new MenuButton(renderer, controller, font, BuildKeyButtonString("Right", rightk), RightChanged, OriginX.Left, true, cur);
-            this.slow = new MenuButton(renderer, controller, font, BuildKeyButtonString("Slow Move", slowk), SlowChanged, OriginX.Left, true, cur);
-            this.bullet = new MenuButton(renderer, controller, font, BuildKeyButtonString("Bullet", bulletk), BulletChanged, OriginX.Left, true, cur);
-            this.beam = new MenuButton(renderer, controller, font, BuildKeyButtonString("Beam", beamk), BeamChanged, OriginX.Left, true, cur);
-            this.shield = new MenuButton(renderer, controller, font, BuildKeyButtonString("Powerup", shieldk), ShieldChanged, OriginX.Left, true, cur);
-            this.lightning = new MenuButton(renderer, controller, font, BuildKeyButtonString("Lightning", lightningk), LightningChanged, OriginX.Left, true, cur);
+            this.up = new MenuButton(renderer, controller, font, BuildKeyButtonString("Up", upk), UpChanged, OriginX.Left, true, rowScale);
+            this.down = new MenuButton(renderer, controller, font, BuildKeyButtonString("Down", downk), DownChanged, OriginX.Left, true, rowScale);
+            this.left = new MenuButton(renderer, controller, font, BuildKeyButtonString("Left", leftk), LeftChanged, OriginX.Left, true, rowScale);
+            this.right = new MenuButton(renderer, controller, font, BuildKeyButtonString("Right", rightk), RightChanged, OriginX.Left, true, rowScale);
+            this.slow = new MenuButton(renderer, controller, font, BuildKeyButtonString("Slow Move", slowk), SlowChanged, OriginX.Left, true, rowScale);
+            this.bullet = new MenuButton(renderer, controller, font, BuildKeyButtonString("Bullet", bulletk), BulletChanged, OriginX.Left, true, rowScale);
+            this.beam = new MenuButton(renderer, controller, font, BuildKeyButtonString("Beam", beamk), BeamChanged, OriginX.Left, true, rowScale);
+            this.shield = new MenuButton(renderer, controller, font, BuildKeyButtonString("Powerup", shieldk), ShieldChanged, OriginX.Left, true, rowScale);
+            this.lightning = new MenuButton(renderer, controller, font, BuildKeyButtonString("Lightning", lightningk), LightningChanged, OriginX.Left, true, rowScale);
 
             // Movement keys are listed only when there is no mouse, since the cursor steers
             // otherwise.
@@ -86,7 +86,7 @@ namespace DallaLio.UI.Menus
                 AddMenuItem(right);
                 AddMenuItem(slow);
                 // A blank spacer row between the movement keys and the action keys.
-                AddTitle(" ", 0.4f * cur);
+                AddTitle(" ", 0.4f * rowScale);
             }
             AddMenuItem(bullet);
             AddMenuItem(beam);

@@ -91,7 +91,7 @@ namespace DallaLio.UI.Menus
             AddPivot("Stage", names.ToArray(),
                 defaultLevel - 1, 1.9f, LevelChanged);
             AddPivot("Difficulty", new string[] { "Casual", "Normal", "Hard" },
-                (int)difficulty, 1.9f, DifficultyChanged);
+                difficulty, 1.9f, DifficultyChanged);
             if (livesMode == LivesMode.Practice)
             {
                 AddPivot("Game Speed", new string[] { "50%", "60%", "70%", "80%", "90%", "100%"},

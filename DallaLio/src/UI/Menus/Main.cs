@@ -133,8 +133,7 @@ namespace DallaLio.UI.Menus
         /// </summary>
         void YesSinglePlayerSelected()
         {
-            Main menu = FullAddMenu(controller);
-            menu.StartGameSelected();
+            FullAddMenu(controller).StartGameSelected();
         }
 
         void StartGameSelected()
@@ -226,8 +225,6 @@ namespace DallaLio.UI.Menus
         /// </summary>
         protected override bool CanExit(bool forceExit)
         {
-            MenuCompletelyUnloaded del = null;
-
             if (removeBackdrop)
             {
                 // When the player backs out of the root menu, the backdrop goes without a fade.
@@ -237,7 +234,7 @@ namespace DallaLio.UI.Menus
                 {
                     MainMenuBackdrop.NoFade();
 
-                    MenuBackdrop.OnUnload += del = delegate()
+                    MenuBackdrop.OnUnload += delegate()
                     {
                         LayerManager.GetEntry<TitleLayer>(0).Transition(TitlePosition.Center, delegate()
                         {

@@ -15,7 +15,7 @@ namespace DallaLio.UI.Menus
         /// <summary>
         /// Last instance built, so the static NoFade can reach it.
         /// </summary>
-        private static MainMenuBackdrop bd;
+        private static MainMenuBackdrop instance;
 
         public MainMenuBackdrop(IRenderer renderer, ILoader content, IFont font, bool fadeIn)
             : base(renderer, content, font)
@@ -30,13 +30,13 @@ namespace DallaLio.UI.Menus
             fadeoutQuad.Color = new Vector4(0, 0, 0, 1);
             AddElement(fadeoutQuad);
 
-            bd = this;
+            instance = this;
         }
 
         public static void NoFade()
         {
-            if (bd != null)
-                bd.noFade = true;
+            if (instance != null)
+                instance.noFade = true;
         }
 
         protected override void PositionBackground(float transitionAmount, float brightness)
