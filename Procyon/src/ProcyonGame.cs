@@ -262,7 +262,7 @@ namespace Procyon
                 // measured time is used.
                 if (consecutiveSlowFrames < MaxConsecutiveSlowFrames)
                 {
-                    dt = 1.0f / (float)Renderer.device.RefreshRate;
+                    dt = 1.0f / Renderer.device.RefreshRate;
                 }
             }
             else
@@ -304,13 +304,13 @@ namespace Procyon
 
         public void Dispose()
         {
-            ((DallaLio.Utility.Unfinalizeable)ThreadPool).Dispose();
+            ThreadPool.Dispose();
             Renderer.Dispose();
             Loader.Dispose();
             Music.Dispose();
             SoundEffects.Dispose();
             ControlManager.Dispose();
-            ((DallaLio.Utility.Unfinalizeable)runner).Dispose();
+            runner.Dispose();
             this.keyMouse.Dispose();
         }
 

@@ -76,7 +76,7 @@ namespace Procyon
 
                 if (DallaLio.ProcyonContext.ThreadPool != null)
                 {
-                    ((DallaLio.Utility.Unfinalizeable)DallaLio.ProcyonContext.ThreadPool).Dispose();
+                    DallaLio.ProcyonContext.ThreadPool.Dispose();
                 }
             }
         }
@@ -116,20 +116,20 @@ namespace Procyon
 
                     // The log goes under local application data. Each missing folder level is
                     // created before the file is opened.
-                    var roamingAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorreNia");
-                    if (!Directory.Exists(roamingAppData))
+                    var logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorreNia");
+                    if (!Directory.Exists(logPath))
                     {
-                        Directory.CreateDirectory(roamingAppData);
+                        Directory.CreateDirectory(logPath);
                     }
 
-                    roamingAppData = Path.Combine(roamingAppData, "Procyon");
+                    logPath = Path.Combine(logPath, "Procyon");
 
-                    if (!Directory.Exists(roamingAppData))
+                    if (!Directory.Exists(logPath))
                     {
-                        Directory.CreateDirectory(roamingAppData);
+                        Directory.CreateDirectory(logPath);
                     }
 
-                    roamingAppData = Path.Combine(roamingAppData, "ExceptionLog.txt");
+                    logPath = Path.Combine(logPath, "ExceptionLog.txt");
 
                     string caption = "Unexpected error";
                     string data = exception.ToString();
@@ -137,7 +137,7 @@ namespace Procyon
                     data = data.Replace("D:\\programming\\source\\Procyon\\", "");
 
                     // FileMode.Create overwrites the file, so only the most recent crash is kept.
-                    using (var stream = new StreamWriter(File.Open(roamingAppData, FileMode.Create, FileAccess.Write, FileShare.Read)))
+                    using (var stream = new StreamWriter(File.Open(logPath, FileMode.Create, FileAccess.Write, FileShare.Read)))
                     {
                         stream.WriteLine(data);
                         stream.WriteLine("----------------------------");

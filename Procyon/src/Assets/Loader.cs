@@ -117,7 +117,7 @@ namespace Procyon.Assets
 		{
 			this.renderer = renderer;
 			AppDomain currentDomain = AppDomain.CurrentDomain;
-			Action<Assembly> action = (Action<Assembly>)(assembly =>
+			Action<Assembly> registerReaders = assembly =>
 				{
 					foreach (Type type in assembly.GetTypes())
 					{
@@ -127,27 +127,27 @@ namespace Procyon.Assets
 							// The reader is registered for its IContentReader<T> argument plus
 							// every type listed on the attribute; registering the same key twice
 							// makes Dictionary.Add throw.
-							HashSet<Type> additionalTypes = new HashSet<Type>((IEnumerable<Type>)readerAttrib.AdditionalTypes);
-							foreach (Type i in type.GetInterfaces())
+							HashSet<Type> additionalTypes = new HashSet<Type>(readerAttrib.AdditionalTypes);
+							foreach (Type interfaceType in type.GetInterfaces())
 							{
-								if (i.Name.StartsWith("IContentReader"))
+								if (interfaceType.Name.StartsWith("IContentReader"))
 								{
-									Type[] genericArguments = i.GetGenericArguments();
+									Type[] genericArguments = interfaceType.GetGenericArguments();
 									additionalTypes.Add(genericArguments[0]);
-									Loader.ReaderWrapper value = new Loader.ReaderWrapper(type, readerAttrib.ReaderFlags);
+									Loader.ReaderWrapper wrapper = new Loader.ReaderWrapper(type, readerAttrib.ReaderFlags);
 									foreach (Type key in additionalTypes)
-										this.readers.Add(key, value);
+										this.readers.Add(key, wrapper);
 									// Only the first IContentReader interface on a type is used.
 									break;
 								}
 							}
 						}
 					}
-				});
+				};
 			foreach (Assembly assembly in currentDomain.GetAssemblies())
 			{
 				if (!assembly.FullName.StartsWith("Microsoft.") && !assembly.FullName.StartsWith("System."))
-					action(assembly);
+					registerReaders(assembly);
 			}
 		}
 
@@ -178,13 +178,13 @@ namespace Procyon.Assets
 		{
 			lock (this)
 			{
-				foreach (KeyValuePair<string, object> keyValuePair in this.objects[1])
+				foreach (KeyValuePair<string, object> keyValuePair in this.objects[(int)ContentZone.Level])
 				{
 					if (keyValuePair.Value is IDisposable disposable)
 						disposable.Dispose();
 				}
-				this.objects[1].Clear();
-				this.effects[1].Clear();
+				this.objects[(int)ContentZone.Level].Clear();
+				this.effects[(int)ContentZone.Level].Clear();
 			}
 		}
 
@@ -198,7 +198,7 @@ namespace Procyon.Assets
 				if (dictionary.TryGetValue(filename, out value))
 					return true;
 			}
-			value = (object)null;
+			value = null;
 			return false;
 		}
 
@@ -209,7 +209,7 @@ namespace Procyon.Assets
 				if (dictionary.TryGetValue(filename, out value))
 					return true;
 			}
-			value = (Effect)null;
+			value = null;
 			return false;
 		}
 
@@ -235,23 +235,22 @@ namespace Procyon.Assets
 		{
 			lock (this)
 			{
-				Type key = typeof(T);
-				ContentZone index = forceCommon ? ContentZone.Common : this.CurrentZone;
+				ContentZone zone = forceCommon ? ContentZone.Common : this.CurrentZone;
 				// Throws KeyNotFoundException when no reader was registered for T.
-				Loader.ReaderWrapper reader = this.readers[key];
+				Loader.ReaderWrapper reader = this.readers[typeof(T)];
 				// Cache keys are lower-cased, so names differing only in case share one entry; the
 				// file path still uses the name as given.
-				string lowerInvariant = filename.ToLowerInvariant();
+				string cacheKey = filename.ToLowerInvariant();
 				// AlwaysReload readers run on every call and their results are never cached or
 				// disposed by the loader.
-				if (reader.AlwaysReload || !this.TryGetValue(lowerInvariant, out object obj))
+				if (reader.AlwaysReload || !this.TryGetValue(cacheKey, out object asset))
 				{
-					obj = reader.Read(filename, index);
+					asset = reader.Read(filename, zone);
 					if (!reader.AlwaysReload)
-						this.objects[(int)index].Add(lowerInvariant, obj);
+						this.objects[(int)zone].Add(cacheKey, asset);
 				}
 
-				return (T)obj;
+				return (T)asset;
 			}
 		}
 
@@ -288,14 +287,14 @@ namespace Procyon.Assets
 			public readonly bool AlwaysReload;
 			public readonly bool NoFile;
 
-			public ReaderWrapper(Type type, DallaLio.Assets.ContentReaderFlags crf)
+			public ReaderWrapper(Type type, DallaLio.Assets.ContentReaderFlags flags)
 			{
 				this.readerType = type;
 				// GraphicsRead readers build on assets already loaded and open no file; GraphicsReady
 				// results are made anew on every call, so each caller gets its own instance.
-				if ((crf & (DallaLio.Assets.ContentReaderFlags.AlwaysReload | DallaLio.Assets.ContentReaderFlags.GraphicsReady)) != DallaLio.Assets.ContentReaderFlags.None)
+				if ((flags & (DallaLio.Assets.ContentReaderFlags.AlwaysReload | DallaLio.Assets.ContentReaderFlags.GraphicsReady)) != DallaLio.Assets.ContentReaderFlags.None)
 					this.AlwaysReload = true;
-				if ((crf & (DallaLio.Assets.ContentReaderFlags.NoFile | DallaLio.Assets.ContentReaderFlags.GraphicsRead)) != DallaLio.Assets.ContentReaderFlags.None)
+				if ((flags & (DallaLio.Assets.ContentReaderFlags.NoFile | DallaLio.Assets.ContentReaderFlags.GraphicsRead)) != DallaLio.Assets.ContentReaderFlags.None)
 					this.NoFile = true;
 				this.readerMethod = type.GetMethod("Read");
 			}
@@ -304,29 +303,29 @@ namespace Procyon.Assets
 			{
 				// A new reader instance is built for every read via its first public constructor,
 				// which is called with no arguments.
-				object obj = this.readerType.GetConstructors()[0].Invoke(new object[0]);
+				object readerInstance = this.readerType.GetConstructors()[0].Invoke(new object[0]);
 				// NoFile readers get a null BinaryReader and open no file.
 				if (NoFile)
-					return this.readerMethod.Invoke(obj, new object[3] { filename, null, zone });
+					return this.readerMethod.Invoke(readerInstance, new object[3] { filename, null, zone });
 				using (FileStream fileStream = new FileStream(System.IO.Path.Combine("Content", filename) + ".procyon", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
 				{
-					using (BinaryReader inputReader = new BinaryReader((Stream)fileStream))
+					using (BinaryReader inputReader = new BinaryReader(fileStream))
 					{
 						// The file begins with an 8-character header that is skipped, then a
 						// 32-bit offset to the gzip data; the seek must happen before the buffered
 						// and gzip streams wrap the file stream.
 						inputReader.ReadChars(8);
 						int dataOffset = inputReader.ReadInt32();
-						fileStream.Seek((long)dataOffset, System.IO.SeekOrigin.Begin);
-						using (BufferedStream bufferedStream = new BufferedStream((Stream)fileStream, 65536))
+						fileStream.Seek(dataOffset, System.IO.SeekOrigin.Begin);
+						using (BufferedStream bufferedStream = new BufferedStream(fileStream, 65536))
 						{
-							using (System.IO.Compression.GZipStream gzipStream = new System.IO.Compression.GZipStream((Stream)bufferedStream, System.IO.Compression.CompressionMode.Decompress))
+							using (System.IO.Compression.GZipStream gzipStream = new System.IO.Compression.GZipStream(bufferedStream, System.IO.Compression.CompressionMode.Decompress))
 							{
-								using (BinaryReader reader = new BinaryReader((Stream)gzipStream))
+								using (BinaryReader reader = new BinaryReader(gzipStream))
 								{
 									try
 									{
-										return this.readerMethod.Invoke(obj, new object[3] { filename, reader, zone });
+										return this.readerMethod.Invoke(readerInstance, new object[3] { filename, reader, zone });
 									}
 									catch (TargetInvocationException ex)
 									{

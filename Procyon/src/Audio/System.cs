@@ -286,10 +286,10 @@ namespace Procyon.Audio
 		/// </summary>
 		public void PlayEffect(string filename, float volume, float pitch, float fadeIn, float fadeOut)
 		{
-			var s = soundEffects[filename];
+			var sound = soundEffects[filename];
 			lock (this)
 			{
-				soundsToPlay[s] = new PlayData(s, volume, pitch, fadeIn, fadeOut);
+				soundsToPlay[sound] = new PlayData(sound, volume, pitch, fadeIn, fadeOut);
 			}
 		}
 
@@ -352,15 +352,15 @@ namespace Procyon.Audio
 
 		public bool IsMusicPrepared()
 		{
-			bool loadedAll = true;
+			bool prepared = true;
 			lock (this)
 			{
 				if (songsToPreload.Count > 0 || songsBeingPreloaded.Count > 0)
 				{
-					loadedAll = false;
+					prepared = false;
 				}
 			}
-			return loadedAll;
+			return prepared;
 		}
 
 		public void PlaySong(string songName, int loopStart, int loopEnd, float decibels, bool looped, float fadeOut)

@@ -142,9 +142,9 @@ namespace Procyon.Graphics {
         /// This assumes a free beam remains; beams come back to the pool only through ReturnBeam.
         /// </summary>
         public Link.IBeam GetBeam() {
-            var toRet = unassignedBeams.PullOne();
-            toRet.ThicknessScale = 1;
-            return toRet;
+            var beam = unassignedBeams.PullOne();
+            beam.ThicknessScale = 1;
+            return beam;
         }
 
         public void ReturnBeam(Link.IBeam ibeam) {

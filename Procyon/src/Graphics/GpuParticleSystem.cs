@@ -266,32 +266,32 @@ namespace Procyon.Graphics
             finalAlpha = MathHelper.Clamp(finalAlpha, 0, 1);
 
             for (int i = 0; i < CornerCount; i++) {
-                particleArray[nextSpawnedParticle * 4 + i].PositionAndCorner = new Vector4(position.X, position.Y, position.Z, i * 0.25f);
-                particleArray[nextSpawnedParticle * 4 + i].Velocity = new NormalizedShort4(velocity.X, velocity.Y, velocity.Z, orient3D ? 1f :0f);
+                particleArray[nextSpawnedParticle * CornerCount + i].PositionAndCorner = new Vector4(position.X, position.Y, position.Z, i * 0.25f);
+                particleArray[nextSpawnedParticle * CornerCount + i].Velocity = new NormalizedShort4(velocity.X, velocity.Y, velocity.Z, orient3D ? 1f :0f);
                 // W holds the tile size less 0.01; textureIndex is not range-checked, so values
                 // outside the table throw.
-                particleArray[nextSpawnedParticle * 4 + i].AccelerationAndTexSize = new NormalizedShort4(acceleration.X,
+                particleArray[nextSpawnedParticle * CornerCount + i].AccelerationAndTexSize = new NormalizedShort4(acceleration.X,
                                                                           acceleration.Y,
                                                                           acceleration.Z,
                                                                           textureIndices[textureIndex].Z - 0.01f);
-                particleArray[nextSpawnedParticle * 4 + i].InitialAndFinalSize = new NormalizedShort4(initialSize.X,
+                particleArray[nextSpawnedParticle * CornerCount + i].InitialAndFinalSize = new NormalizedShort4(initialSize.X,
                                                                             initialSize.Y,
                                                                             finalSize.X,
                                                                             finalSize.Y);
-                particleArray[nextSpawnedParticle * 4 + i].RotationAndRotationVelocityAndInitialAndFinalAlpha
+                particleArray[nextSpawnedParticle * CornerCount + i].RotationAndRotationVelocityAndInitialAndFinalAlpha
                     = new Color(initialRotation, rotationVelocity, initialAlpha, finalAlpha);
-                particleArray[nextSpawnedParticle * 4 + i].TexCoordAndIncrement = 
+                particleArray[nextSpawnedParticle * CornerCount + i].TexCoordAndIncrement = 
                     new NormalizedShort4(textureIndices[textureIndex].X,
                                          textureIndices[textureIndex].Y,
                                          textureIndices[textureIndex].Z,
                                          textureIndices[textureIndex].W);
                 // Kept as floats because the shader computes age as currentTick minus spawn tick;
                 // tickOffset can move the spawn time forward or back.
-                particleArray[nextSpawnedParticle * 4 + i].SpawnTickAndLifetime =
+                particleArray[nextSpawnedParticle * CornerCount + i].SpawnTickAndLifetime =
                    new Vector2(currentTick + tickOffset, lifetime);
                 // Short2 stores whole numbers, so both tick values must fit in 16-bit signed
                 // range.
-                particleArray[nextSpawnedParticle * 4 + i].AlphaFadeStartAndTexDurations =
+                particleArray[nextSpawnedParticle * CornerCount + i].AlphaFadeStartAndTexDurations =
                     new Short2(alphaFadeStartTick, textureFrameDuration);
             }
             // The death tick must use the same spawn time as the vertex data so that the CPU frees
@@ -304,8 +304,8 @@ namespace Procyon.Graphics
              // Byte offset is 4 vertices of 64 bytes per particle, so particle 10 starts at byte
              // 2560; NoOverwrite lets the write proceed while earlier draws still read other
              // slots.
-             vb.SetData(CornerCount * GpuParticleVertex.Stride * start, particleArray, start * 4,
-                                            count * 4, SetDataOptions.NoOverwrite);
+             vb.SetData(CornerCount * GpuParticleVertex.Stride * start, particleArray, start * CornerCount,
+                                            count * CornerCount, SetDataOptions.NoOverwrite);
         }
 
         public bool HasParticles {

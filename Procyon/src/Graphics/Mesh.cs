@@ -36,7 +36,7 @@ namespace Procyon.Graphics
 		/// Shared by every subset: 128 instances of six Vector4 each, filled by Renderable.Apply
 		/// and uploaded whole by DrawInstances.
 		/// </summary>
-		static Vector4[]	transforms = new Vector4[128 * 6];
+		static Vector4[]	transforms = new Vector4[Renderer.MaxInstances * 6];
 		/// <summary>
 		/// Count of instances queued in transforms; reset to zero after each draw, so a subset must
 		/// flush with FinishSubset before another starts queuing.
@@ -70,9 +70,9 @@ namespace Procyon.Graphics
 		/// </summary>
 		public void Render(Renderable renderable)
 		{
-			int			maximum = 128;
-			bool		inRandomColorMode = renderable.Apply(transforms, currentQueue * 6);
-			if (!inRandomColorMode)
+			int			maximum = Renderer.MaxInstances;
+			bool		canBatch = renderable.Apply(transforms, currentQueue * 6);
+			if (!canBatch)
 				maximum = 1;
 			currentQueue += 1;
 			// A full queue, or a limit lowered below the count, draws and clears everything queued

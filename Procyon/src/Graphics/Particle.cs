@@ -30,11 +30,11 @@ namespace Procyon.Graphics
 		{
 			// Rotation becomes a whole number from 0 to 511 (512 steps per turn); alpha is packed
 			// into the fraction, so both share the W component.
-			int		p1 = (int)Math.Floor(((rotation / (2.0 * Math.PI)) * 512.0));
+			int		rotationStep = (int)Math.Floor(((rotation / (2.0 * Math.PI)) * 512.0));
 			// Alpha from 0 to 8 becomes 0 to 2047, which stays below the 2048 divisor, so the
 			// fraction never carries into the rotation steps.
-			int		p2 = (int)Math.Floor(alpha * 2047 / 8);
-			array[baseIndex * 2].W = p1 + (p2 / 2048f);
+			int		alphaStep = (int)Math.Floor(alpha * 2047 / 8);
+			array[baseIndex * 2].W = rotationStep + (alphaStep / 2048f);
 		}
 		#endregion
 		
@@ -64,10 +64,10 @@ namespace Procyon.Graphics
 				rotation = value;
 				// Wraps into [0, 2π); the first loop always adds at least one turn and the second
 				// removes the excess, so the result is the same for any finite input.
-				while (rotation < 6.2831855f)
-					rotation += 6.2831855f;
-				while (rotation >= 6.2831855f)
-					rotation -= 6.2831855f;
+				while (rotation < MathHelper.TwoPi)
+					rotation += MathHelper.TwoPi;
+				while (rotation >= MathHelper.TwoPi)
+					rotation -= MathHelper.TwoPi;
 				
 				WriteRotAngle();
 			}

@@ -166,7 +166,7 @@ namespace Procyon.Graphics
 			particles = new Particle[particlesPerBank * batches];
 			
 			for (int i = 0; i < particleData.Length; i++)
-				particleData[i] = new Vector4[2 * 100];
+				particleData[i] = new Vector4[2 * particlesPerBank];
 			
 			unassignedParticles = new OrderlessList<Particle>(particles.Length);
 			
@@ -214,15 +214,15 @@ namespace Procyon.Graphics
 		{
 			// Takes the first free slot; if the pool is empty, this relies on OrderlessList's
 			// indexer for the outcome.
-			Particle	np = unassignedParticles[0];
+			Particle	particle = unassignedParticles[0];
 			unassignedParticles.Remove(0);
 
 			// Clears the settings of the previous user. Scale resets before SpriteIndex is set, so
 			// the sprite's size is not scaled twice.
-			np.Scale = 1f;
-			np.Rotation = 0f;
-			np.Alpha = 1f;
-			return np;
+			particle.Scale = 1f;
+			particle.Rotation = 0f;
+			particle.Alpha = 1f;
+			return particle;
 		}
 		
 		/// <summary>
@@ -231,9 +231,9 @@ namespace Procyon.Graphics
 		/// </summary>
 		public void ReturnParticle(IParticle p)
 		{
-			Particle	np = (Particle)p;
-			np.Dead = true;
-			unassignedParticles.Add(np);
+			Particle	particle = (Particle)p;
+			particle.Dead = true;
+			unassignedParticles.Add(particle);
 		}
 
 		public void Draw()
@@ -261,7 +261,7 @@ namespace Procyon.Graphics
 			{
 				effect.SetValue("particles", particleData[i]);
 				effect.CommitChanges();
-				ProcyonGame.Renderer.device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, 4 * 100, 0, 2 * 100);
+				ProcyonGame.Renderer.device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, 4 * particlesPerBank, 0, 2 * particlesPerBank);
 			}
 			
 			effect.End();

@@ -58,11 +58,11 @@ namespace Procyon.Graphics {
                 foreach (var pass in effect.Passes) {
                     foreach (var kv in pass.samplersByName) {
                         var name = kv.Key;
-                        var sprop = kv.Value;
+                        var sampler = kv.Value;
 
                         // A sampler name used by several passes or effects keeps the scale and HDR
                         // flag of the last one seen, so every effect shares one buffer per name.
-                        effectParams[name] = new Tuple<float, bool>(sprop.Scale, sprop.Hdr);
+                        effectParams[name] = new Tuple<float, bool>(sampler.Scale, sampler.Hdr);
                     }
                 }
             }
@@ -96,11 +96,10 @@ namespace Procyon.Graphics {
                     // width 1279 gives 319.
                     int w = (int)(width * scale);
                     int h = (int)(height * scale);
-                    bool doHdr = hdr;
                     // A sampler at full size without HDR gets no buffer of its own here, so its
                     // renderTarget stays null unless it is one of the three shared buffers.
-                    if (scale != 1f || doHdr) {
-                        parameters[i].renderTarget = new RenderTarget(ProcyonGame.Renderer.device, w, h, 1, doHdr ? format : TextureFormat.Color, false);
+                    if (scale != 1f || hdr) {
+                        parameters[i].renderTarget = new RenderTarget(ProcyonGame.Renderer.device, w, h, 1, hdr ? format : TextureFormat.Color, false);
                         targets[name] = parameters[i].renderTarget;
                     }
                 }

@@ -475,29 +475,29 @@ namespace Procyon.Graphics {
             }
             color.W = color.W * Brightness;
 
-            Vector2 pt2;
-            // pt2 is the unit bolt direction scaled by thickness, and pt3 is its perpendicular.
+            Vector2 along;
+            // along is the unit bolt direction scaled by thickness, and across is its perpendicular.
             // The strip width is taken from the overall start-to-end line, not from each segment.
-            Vector2.Subtract(ref pts[which, numP], ref pts[which, 0], out pt2);
-            pt2.Normalize();
-            pt2.X *= thick;
-            pt2.Y *= thick;
+            Vector2.Subtract(ref pts[which, numP], ref pts[which, 0], out along);
+            along.Normalize();
+            along.X *= thick;
+            along.Y *= thick;
 
-            Vector2 pt3;
-            pt3 = new Vector2();
-            pt3.X = -pt2.Y;
-            pt3.Y = pt2.X;
+            Vector2 across;
+            across = new Vector2();
+            across.X = -along.Y;
+            across.Y = along.X;
 
             for (int p = 0; p <= numP; ++p) {
                 // generate two points per point
                 int i = 2 * p + 3 + vectorStarts[which];
 
-                Vector2.Subtract(ref pts[which, p], ref pt3, out vertices[i].position);
+                Vector2.Subtract(ref pts[which, p], ref across, out vertices[i].position);
                 vertices[i].texCoord.X = 0.5f;
                 vertices[i].texCoord.Y = 0.0f;
                 vertices[i].color = color;
 
-                Vector2.Add(ref pts[which, p], ref pt3, out vertices[i + 1].position);
+                Vector2.Add(ref pts[which, p], ref across, out vertices[i + 1].position);
                 vertices[i + 1].texCoord.X = 0.5f;
                 vertices[i + 1].texCoord.Y = 1.0f;
                 vertices[i + 1].color = color;
@@ -507,17 +507,17 @@ namespace Procyon.Graphics {
             // out at the tips.
             vertices[1 + vectorStarts[which]] = vertices[3 + vectorStarts[which]];
             vertices[1 + vectorStarts[which]].texCoord = new Vector2(0.0f, 0.0f);
-            Vector2.Subtract(ref vertices[1 + vectorStarts[which]].position, ref pt2, out vertices[1 + vectorStarts[which]].position);
+            Vector2.Subtract(ref vertices[1 + vectorStarts[which]].position, ref along, out vertices[1 + vectorStarts[which]].position);
             vertices[2 + vectorStarts[which]] = vertices[4 + vectorStarts[which]];
             vertices[2 + vectorStarts[which]].texCoord = new Vector2(0.0f, 1.0f);
-            Vector2.Subtract(ref vertices[2 + vectorStarts[which]].position, ref pt2, out vertices[2 + vectorStarts[which]].position);
+            Vector2.Subtract(ref vertices[2 + vectorStarts[which]].position, ref along, out vertices[2 + vectorStarts[which]].position);
 
             vertices[2 * numP + 5 + vectorStarts[which]] = vertices[2 * numP + 3 + vectorStarts[which]];
             vertices[2 * numP + 5 + vectorStarts[which]].texCoord = new Vector2(1.0f, 0.0f);
-            Vector2.Add(ref vertices[2 * numP + 5 + vectorStarts[which]].position, ref pt2, out vertices[2 * numP + 5 + vectorStarts[which]].position);
+            Vector2.Add(ref vertices[2 * numP + 5 + vectorStarts[which]].position, ref along, out vertices[2 * numP + 5 + vectorStarts[which]].position);
             vertices[2 * numP + 6 + vectorStarts[which]] = vertices[2 * numP + 4 + vectorStarts[which]];
             vertices[2 * numP + 6 + vectorStarts[which]].texCoord = new Vector2(1.0f, 1.0f);
-            Vector2.Add(ref vertices[2 * numP + 6 + vectorStarts[which]].position, ref pt2, out vertices[2 * numP + 6 + vectorStarts[which]].position);
+            Vector2.Add(ref vertices[2 * numP + 6 + vectorStarts[which]].position, ref along, out vertices[2 * numP + 6 + vectorStarts[which]].position);
 
             // The first and last vertices are repeated to make degenerate triangles. These let all
             // bolts and branches share one triangle strip without visible joins.
@@ -562,10 +562,10 @@ namespace Procyon.Graphics {
     }
 
     internal class LightningSystem : ProcyonPlatform.Unfinalizeable, DallaLio.Link.ILightningSystem {
-        private LightningBolt[] bolts = new LightningBolt[24];
+        private LightningBolt[] bolts = new LightningBolt[BoltCount];
 
-        private OrderlessList<LightningBolt> unassignedBolts = new OrderlessList<LightningBolt>(24);
-        private OrderlessList<LightningBolt> assignedBolts = new OrderlessList<LightningBolt>(24);
+        private OrderlessList<LightningBolt> unassignedBolts = new OrderlessList<LightningBolt>(BoltCount);
+        private OrderlessList<LightningBolt> assignedBolts = new OrderlessList<LightningBolt>(BoltCount);
 
         const int MaxGeneration = 8;
         const int MinGeneration = 4;
@@ -612,7 +612,7 @@ namespace Procyon.Graphics {
             for (int i = 0; i < bolts.Length; ++i) {
                 // Reset makes new bolts, so references to earlier bolts no longer take part in
                 // updates.
-                bolts[i] = new LightningBolt(8);
+                bolts[i] = new LightningBolt(MaxGeneration);
                 this.unassignedBolts.Add(bolts[i]);
             }
         }
@@ -673,18 +673,18 @@ namespace Procyon.Graphics {
         /// endpoints on the next update.
         /// </summary>
         public ILightningBolt GetBolt() {
-            var ret = this.unassignedBolts[0];
+            var bolt = this.unassignedBolts[0];
             this.unassignedBolts.Remove(0);
-            ret.Thickness = 0.4f;
-            ret.OffsetScale = 0.15f;
-            ret.RecalculationFrequency = LightningSystem.RecalcFrequency;
-            ret.Brightness = 1;
-            ret.FadeMultiplier = 1;
-            ret.FadeOrigin = 1;
-            ret.EndJitter = 0;
-            ret.RecalculateNow = true;
-            this.assignedBolts.Add(ret);
-            return ret;
+            bolt.Thickness = 0.4f;
+            bolt.OffsetScale = 0.15f;
+            bolt.RecalculationFrequency = LightningSystem.RecalcFrequency;
+            bolt.Brightness = 1;
+            bolt.FadeMultiplier = 1;
+            bolt.FadeOrigin = 1;
+            bolt.EndJitter = 0;
+            bolt.RecalculateNow = true;
+            this.assignedBolts.Add(bolt);
+            return bolt;
         }
 
         public void ReturnBolt(ILightningBolt ibolt) {
@@ -729,7 +729,7 @@ namespace Procyon.Graphics {
                 Effect.SetValue(p.Name, p.Value);
             }
             foreach (var p in Textures) {
-                Effect.SetValue(TextureParams[p.Index], (p.Texture as Texture).InternalTexture);
+                Effect.SetValue(TextureParams[p.Index], p.Texture.InternalTexture);
             }
         }
 

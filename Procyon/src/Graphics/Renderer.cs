@@ -227,16 +227,16 @@ namespace Procyon.Graphics
                 MaxDepth = 1f
             };
 
-            int bpbw = LetterboxedWidth, bpbh = LetterboxedHeight;
-            BackgroundParticleBufferWidth = bpbw;
-            BackgroundParticleBufferHeight = bpbh;
+            int particleTargetWidth = LetterboxedWidth, particleTargetHeight = LetterboxedHeight;
+            BackgroundParticleBufferWidth = particleTargetWidth;
+            BackgroundParticleBufferHeight = particleTargetHeight;
             switch (ProcyonContext.GraphicsSettings.ParticleQuality)
             {
                 case ParticleQuality.Nebula:
-                    bpbw = LetterboxedWidth;
-                    bpbh = LetterboxedHeight;
-                    BackgroundParticleBufferWidth = bpbw;
-                    BackgroundParticleBufferHeight = bpbh;
+                    particleTargetWidth = LetterboxedWidth;
+                    particleTargetHeight = LetterboxedHeight;
+                    BackgroundParticleBufferWidth = particleTargetWidth;
+                    BackgroundParticleBufferHeight = particleTargetHeight;
                     break;
 
                 // For High, Medium and Low, the particle targets are half the letterbox and the
@@ -245,24 +245,24 @@ namespace Procyon.Graphics
                 case ParticleQuality.High:
                 case ParticleQuality.Medium:
                 case ParticleQuality.Low:
-                    bpbw = LetterboxedWidth / 2;
-                    bpbh = LetterboxedHeight / 2;
-                    BackgroundParticleBufferWidth = bpbw / 2;
-                    BackgroundParticleBufferHeight = bpbh / 2;
+                    particleTargetWidth = LetterboxedWidth / 2;
+                    particleTargetHeight = LetterboxedHeight / 2;
+                    BackgroundParticleBufferWidth = particleTargetWidth / 2;
+                    BackgroundParticleBufferHeight = particleTargetHeight / 2;
                     break;
 
                 case ParticleQuality.Potato:
-                    bpbw = LetterboxedWidth / 4;
-                    bpbh = LetterboxedHeight / 4;
-                    BackgroundParticleBufferWidth = bpbw;
-                    BackgroundParticleBufferHeight = bpbh;
+                    particleTargetWidth = LetterboxedWidth / 4;
+                    particleTargetHeight = LetterboxedHeight / 4;
+                    BackgroundParticleBufferWidth = particleTargetWidth;
+                    BackgroundParticleBufferHeight = particleTargetHeight;
                     break;
             }
 
             // Bloom is capped at 640x360. At 960x540 the bloom target is 640x360. At Potato
             // quality with a 1280x720 letterbox, it is 320x180.
-            int bloomWidth = Math.Min(640, bpbw);
-            int bloomHeight = Math.Min(360, bpbh);
+            int bloomWidth = Math.Min(640, particleTargetWidth);
+            int bloomHeight = Math.Min(360, particleTargetHeight);
             
             
             // All five targets are created together, so checking standardBuffer alone tells
@@ -282,7 +282,7 @@ namespace Procyon.Graphics
             standardBuffer = new RenderTarget(device, LetterboxedWidth, LetterboxedHeight, aa, TextureFormat.A8R8G8B8, true);
             pauseBuffer = new RenderTarget(device, LetterboxedWidth, LetterboxedHeight, aa, TextureFormat.A8R8G8B8, true);
             pauseBlur = new RenderTarget(device, LetterboxedWidth, LetterboxedHeight, 0, TextureFormat.A8R8G8B8, false);
-            particleVisibleTarget = new RenderTarget(device, bpbw, bpbh, 0, TextureFormat.A8R8G8B8, false);
+            particleVisibleTarget = new RenderTarget(device, particleTargetWidth, particleTargetHeight, 0, TextureFormat.A8R8G8B8, false);
             particleBloomTarget = new RenderTarget(device, bloomWidth, bloomHeight
                 , 0, HDR ? TextureFormat.A16B16G16R16 : TextureFormat.A8R8G8B8, true);
 
@@ -594,7 +594,7 @@ namespace Procyon.Graphics
             pauseEffect.SetValue("blurSamp", pauseBlur);
             // HalfTexel is half a pixel of the letterbox size in UV units. At 1920x1080 it is
             // about (0.00026, 0.00046).
-            pauseEffect.SetValue("HalfTexel", new Vector2(.5f / (float)LetterboxedWidth, .5f / (float)LetterboxedHeight));
+            pauseEffect.SetValue("HalfTexel", new Vector2(.5f / LetterboxedWidth, .5f / LetterboxedHeight));
             pauseEffect.SetValue("blurBrightness", new Vector2(blurAmount, brightness));
             pauseEffect.CommitChanges();
             device.DrawPrimitives(PrimitiveType.TriangleList, 0, 2);
@@ -663,7 +663,7 @@ namespace Procyon.Graphics
                     effect.SetValue("CameraPosition", Camera.Position);
                     effect.SetValue("CameraDirection", Camera.Dir);
                     effect.SetValue("CameraUp", Camera.CalculatedUp());
-                    effect.SetValue("HalfTexel", new Vector2(.5f / (float)LetterboxedWidth, .5f / (float)LetterboxedHeight));
+                    effect.SetValue("HalfTexel", new Vector2(.5f / LetterboxedWidth, .5f / LetterboxedHeight));
 
                     for (Material material = effect.MaterialList; material != null; material = material.Next)
                     {
@@ -702,7 +702,7 @@ namespace Procyon.Graphics
 
                     if (backgroundParticleSystem != null && backgroundParticleSystem.HasParticles)
                     {
-                        DrawBackgroundQuad(((RenderTarget)backgroundParticleVisibleTarget), backgroundParticleSystem.BackgroundDepth, 1, new Vector2(0, 0), new Vector2(1, 1), false);
+                        DrawBackgroundQuad(backgroundParticleVisibleTarget, backgroundParticleSystem.BackgroundDepth, 1, new Vector2(0, 0), new Vector2(1, 1), false);
                     }
                 }
             }
@@ -725,7 +725,7 @@ namespace Procyon.Graphics
             backgroundEffect.SetValue("zLayer", zLevel);
             backgroundEffect.SetValue("texRange", new Vector4(minTex.X, minTex.Y, maxTex.X, maxTex.Y));
             backgroundEffect.SetValue("rotate", rotate ? 1f : 0f);
-            backgroundEffect.SetValue("HalfTexel", new Vector2(.5f / (float)LetterboxedWidth, .5f / (float)LetterboxedHeight));
+            backgroundEffect.SetValue("HalfTexel", new Vector2(.5f / LetterboxedWidth, .5f / LetterboxedHeight));
             backgroundEffect.CommitChanges();
             device.DrawPrimitives(PrimitiveType.TriangleList, 0, 2);
             backgroundEffect.End();
@@ -887,13 +887,13 @@ namespace Procyon.Graphics
             outModes.Clear();
 
             MonitorResolution[] resolutions = device.GetResolutions(adapter);
-            bool previousValue = ProcyonContext.GraphicsSettings.Fullscreen;
+            bool alreadyFullscreen = ProcyonContext.GraphicsSettings.Fullscreen;
             bool shouldNotAdvance = false;
             if (wantsFullscreen)
             {
                 curW = resolutions[resolutions.Length - 1].Width;
                 curH = resolutions[resolutions.Length - 1].Height;
-                if (previousValue)
+                if (alreadyFullscreen)
                 {
                     curW = device.BackBufferWidth;
                     curH = device.BackBufferHeight;
@@ -1111,8 +1111,8 @@ namespace Procyon.Graphics
 
             for (int i = 0; i <= numDivisions; i++)
             {
-                verts[i * 2    ].Position = new Vector3((float)i / (float)numDivisions, 0, 0);
-                verts[i * 2 + 1].Position = new Vector3((float)i / (float)numDivisions, 1, 0);
+                verts[i * 2    ].Position = new Vector3((float)i / numDivisions, 0, 0);
+                verts[i * 2 + 1].Position = new Vector3((float)i / numDivisions, 1, 0);
             }
 
             ushort[] tris = new ushort[6*numDivisions];

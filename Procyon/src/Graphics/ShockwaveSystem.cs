@@ -59,7 +59,7 @@ namespace Procyon.Graphics {
             // The loop is inclusive, so the last pair sits at a full turn and closes the ring over
             // the first pair.
             for (int i = 0; i <= QuadCount; i++) {
-                float a = 6.28319f * i / 127f;
+                float a = 6.28319f * i / QuadCount;
 
                 // X holds the angle and Y (0 or 1) marks which of the two ring edges the vertex
                 // belongs to.
@@ -170,11 +170,11 @@ namespace Procyon.Graphics {
                 active.RemoveAt(wave.index);
                 pool.Enqueue(wave);
             } else {
-                Shockwave w2 = active[active.Count - 1];
+                Shockwave last = active[active.Count - 1];
 
                 active.RemoveAt(active.Count - 1);
-                active[wave.index] = w2;
-                w2.index = wave.index;
+                active[wave.index] = last;
+                last.index = wave.index;
                 pool.Enqueue(wave);
             }
         }
@@ -192,14 +192,14 @@ namespace Procyon.Graphics {
                 } else {
                     i += 1;
 
-                    float iPerc = (float)w.currentLifetime / (float)w.totalLifetime;
+                    float iPerc = w.currentLifetime / (float)w.totalLifetime;
 
-                    data[w.index * 3] = new M.Vector4(w.position, 0);
-                    data[w.index * 3 + 1] = new M.Vector4(w.normal, 0);
+                    data[w.index * VecsPerShockwave] = new M.Vector4(w.position, 0);
+                    data[w.index * VecsPerShockwave + 1] = new M.Vector4(w.normal, 0);
                     // The vector holds outer radius, inner radius, remaining fraction, and a
                     // phase. Halfway through, the radii are midway and the remaining fraction is
                     // 0.5.
-                    data[w.index * 3 + 2] = new M.Vector4(M.MathHelper.Lerp(w.startRadOuter, w.endRadOuter, iPerc), M.MathHelper.Lerp(w.startRadInner, w.endRadInner, iPerc), (1f - iPerc), (float)w.currentLifetime / 60f + w.randTime);
+                    data[w.index * VecsPerShockwave + 2] = new M.Vector4(M.MathHelper.Lerp(w.startRadOuter, w.endRadOuter, iPerc), M.MathHelper.Lerp(w.startRadInner, w.endRadInner, iPerc), (1f - iPerc), w.currentLifetime / 60f + w.randTime);
                 }
             }
         }

@@ -56,13 +56,13 @@ namespace Procyon.Graphics {
             // because numChars is 0.
             if (numChars == 0) return;
 
-            int nv, np;
+            int vertexCount, indexCount;
 
-            font.GetData(text, numChars, vertices, indices, out width, out height, out nv, out np);
+            font.GetData(text, numChars, vertices, indices, out width, out height, out vertexCount, out indexCount);
 
-            this.numVertices = nv;
-            // np counts indices, so dividing by 3 gives triangles.
-            this.numPrimitives = np / 3;
+            this.numVertices = vertexCount;
+            // indexCount counts indices, so dividing by 3 gives triangles.
+            this.numPrimitives = indexCount / 3;
         }
         #endregion
 

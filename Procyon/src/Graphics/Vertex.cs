@@ -97,8 +97,7 @@ namespace Procyon.Graphics {
 		public override bool Equals (object obj) {
 			if (!(obj is Vertex)) { return false; }
 			Vertex v = (Vertex)obj;
-			Vector3 pos = v.Position;
-			if (!pos.Equals (Position)) { return false; }
+			if (!v.Position.Equals (Position)) { return false; }
 			if (!v.Normal.Equals (Normal)) { return false; }
 			if (!v.Tangent4.Equals (Tangent4)) { return false; }
 			return true;

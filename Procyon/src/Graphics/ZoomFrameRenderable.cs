@@ -52,7 +52,6 @@ namespace Procyon.Graphics {
 			material.Effect = Loader.LoadEffect ("ZoomFrame", ContentZone.Level);
 			material.Textures = new Material.TextureAssignment[0];
 
-			MeshSubset subset = new MeshSubset ();
 			Mesh mesh = new Mesh ();
 			mesh.Subsets = new MeshSubset[]
 			{

@@ -42,12 +42,12 @@ namespace Procyon.Input {
 			get {
 				// The aggregate counts as disconnected only when every child is. An empty list is
 				// never disconnected.
-				bool ret = controllers.Length > 0;
+				bool allDisconnected = controllers.Length > 0;
 				foreach (var c in controllers) {
-					ret &= c.Disconnected;
+					allDisconnected &= c.Disconnected;
 				}
 
-				return ret;
+				return allDisconnected;
 			}
 		}
 		public override bool ShouldPause {

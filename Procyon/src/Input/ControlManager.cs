@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DallaLio.Link;
+using ProcyonPlatform;
 using ProcyonPlatform.Math;
 using RenmeFen.Input;
 
@@ -60,7 +61,7 @@ namespace Procyon.Input {
 			// The previous state must be saved before the new one is read, or MousePressed could
 			// never detect an edge.
 			prevPressed = curPressed;
-			curPressed = this.keyMouse.PressedKeyButtons[1];
+			curPressed = this.keyMouse.PressedKeyButtons[(int)KeyMouseButton.LeftMouse];
 			foreach (var controller in controllers) {
 				controller.Poll (dt);
 			}

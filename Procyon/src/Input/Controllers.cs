@@ -66,12 +66,12 @@ namespace Procyon.Input
         SinglePressButton menuEnd = new SinglePressButton();
         SinglePressButton pause = new SinglePressButton();
 
-        int pindex;
+        int padIndex;
 
-        internal GamepadController(int pindex)
+        internal GamepadController(int padIndex)
         {
-            Gamepad = new Gamepad(pindex);
-            this.pindex = pindex;
+            Gamepad = new Gamepad(padIndex);
+            this.padIndex = padIndex;
         }
 
         static XboxButton[] allowedTryGetPressedButtons = new XboxButton[]
@@ -100,9 +100,9 @@ namespace Procyon.Input
         /// <summary>
         /// Any XboxButton without a case here maps to A.
         /// </summary>
-        public Buttons Xbut(XboxButton but)
+        public Buttons ToButtons(XboxButton button)
         {
-            switch(but)
+            switch(button)
             {
                 case XboxButton.A: return RenmeFen.Input.Buttons.A;
                 case XboxButton.B: return RenmeFen.Input.Buttons.B;
@@ -172,47 +172,47 @@ namespace Procyon.Input
             {
                 if (!locked)
                 {
-                    Vector2 vec = new Vector2();
+                    Vector2 movement = new Vector2();
                     // Stick magnitude is squared and scaled, which gives a quadratic response
                     // curve. For example, a half tilt gives 0.25 × 1.5 = 0.375, and a full tilt
                     // gives 1.5. The D-pad is used only when the stick is exactly at zero.
-                    float LengthSquared = state.LeftThumbstick.LengthSquared() * 1.5f;
-                    if (LengthSquared > 0)
+                    float speed = state.LeftThumbstick.LengthSquared() * 1.5f;
+                    if (speed > 0)
                     {
-                        vec = (Vector2.Normalize(state.LeftThumbstick) * LengthSquared);
+                        movement = (Vector2.Normalize(state.LeftThumbstick) * speed);
                     }
                     else
                     {
                         if (state.AreAnyPressed(RenmeFen.Input.Buttons.DPadDown))
                         {
-                            vec.Y -= 1;
+                            movement.Y -= 1;
                         }
                         if (state.AreAnyPressed(RenmeFen.Input.Buttons.DPadUp))
                         {
-                            vec.Y += 1;
+                            movement.Y += 1;
                         }
                         if (state.AreAnyPressed(RenmeFen.Input.Buttons.DPadLeft))
                         {
-                            vec.X -= 1;
+                            movement.X -= 1;
                         }
                         if (state.AreAnyPressed(RenmeFen.Input.Buttons.DPadRight))
                         {
-                            vec.X += 1;
+                            movement.X += 1;
                         }
                         // Diagonal D-pad input is normalized so it moves no faster than a single
                         // direction, then scaled to the same 1.5 as a full stick tilt.
-                        if (vec.LengthSquared() > 1)
+                        if (movement.LengthSquared() > 1)
                         {
-                            vec.Normalize();
+                            movement.Normalize();
                         }
-                        vec *= 1.5f;
+                        movement *= 1.5f;
                     }
 
                     if (Slow)
                     {
-                        vec *= SlowScale;
+                        movement *= SlowScale;
                     }
-                    return vec;
+                    return movement;
                 }
                 else
                 {
@@ -230,13 +230,13 @@ namespace Procyon.Input
         {
             if (state.AreAnyPressed(Buttons.Back))
             {
-                return 8;
+                return (int)XboxButton.Back;
             }
-            foreach (XboxButton i in allowedTryGetPressedButtons)
+            foreach (XboxButton button in allowedTryGetPressedButtons)
             {
-                if (state.AreAnyPressed(Xbut(i)))
+                if (state.AreAnyPressed(ToButtons(button)))
                 {
-                    return (int)i;
+                    return (int)button;
                 }
             }
             return null;
@@ -256,26 +256,26 @@ namespace Procyon.Input
         }
         public override bool FiringBullets
         {
-            get { return !locked && state.AreAnyPressed(Xbut(Settings.XboxBulletButton)); }
+            get { return !locked && state.AreAnyPressed(ToButtons(Settings.XboxBulletButton)); }
         }
         public override bool FiringBeam
         {
-            get { return !locked && state.AreAnyPressed(Xbut(Settings.XboxBeamButton)); }
+            get { return !locked && state.AreAnyPressed(ToButtons(Settings.XboxBeamButton)); }
         }
 
         public override bool FiringLightning
         {
-            get { return !locked && state.AreAnyPressed(Xbut(Settings.XboxLightningButton)); }
+            get { return !locked && state.AreAnyPressed(ToButtons(Settings.XboxLightningButton)); }
         }
         public override bool Slow
         {
             // Settings is loaded lazily on first use. A null result here gives false, but the
             // other getters would throw.
-            get { return !locked && Settings != null && state.AreAnyPressed(Xbut(Settings.XboxSlowButton)); }
+            get { return !locked && Settings != null && state.AreAnyPressed(ToButtons(Settings.XboxSlowButton)); }
         }
         public override bool Powerup
         {
-            get { return !locked && state.AreAnyPressed(Xbut(Settings.XboxShieldButton)); }
+            get { return !locked && state.AreAnyPressed(ToButtons(Settings.XboxShieldButton)); }
         }
 
         public override bool MenuLeft
@@ -383,8 +383,8 @@ namespace Procyon.Input
             {
                 return true;
             }
-            Layer par = LayerManager.Top();
-            if((par as MenuBase) != null)
+            Layer top = LayerManager.Top();
+            if((top as MenuBase) != null)
             {
                 return true;
             }
@@ -407,12 +407,12 @@ namespace Procyon.Input
             {
                 return false;
             }
-            Layer par = LayerManager.Top();
-            if (par is LoadingScreen || par is GameIntro)
+            Layer top = LayerManager.Top();
+            if (top is LoadingScreen || top is GameIntro)
             {
                 return false;
             }
-            MenuBase menu = par as MenuBase;
+            MenuBase menu = top as MenuBase;
             if (menu != null && menu.Controller.IsGamepad && !(menu.Controller is AggregateController))
             {
                 return false;
@@ -467,35 +467,34 @@ namespace Procyon.Input
         /// </summary>
         public override int? TryGetPressed()
         {
-            PlayerSettings set = Settings;
-            if(set.MouseType != MouseType.None)
+            if(Settings.MouseType != MouseType.None)
             {
-                if (keyMouse.PressedKeyButtons[(int)1])
+                if (keyMouse.PressedKeyButtons[(int)KeyMouseButton.LeftMouse])
                 {
-                    return (int)1;
+                    return (int)KeyMouseButton.LeftMouse;
                 }
-                if (keyMouse.PressedKeyButtons[(int)2])
+                if (keyMouse.PressedKeyButtons[(int)KeyMouseButton.RightMouse])
                 {
-                    return (int)2;
+                    return (int)KeyMouseButton.RightMouse;
                 }
-                if (keyMouse.PressedKeyButtons[(int)4])
+                if (keyMouse.PressedKeyButtons[(int)KeyMouseButton.MiddleMouse])
                 {
-                    return (int)4;
+                    return (int)KeyMouseButton.MiddleMouse;
                 }
-                if (keyMouse.PressedKeyButtons[(int)5])
+                if (keyMouse.PressedKeyButtons[(int)KeyMouseButton.XButton1])
                 {
-                    return (int)5;
+                    return (int)KeyMouseButton.XButton1;
                 }
-                if (keyMouse.PressedKeyButtons[(int)6])
+                if (keyMouse.PressedKeyButtons[(int)KeyMouseButton.XButton2])
                 {
-                    return (int)6;
+                    return (int)KeyMouseButton.XButton2;
                 }
             }
-            if (keyMouse.PressedKeyButtons[(int)27])
+            if (keyMouse.PressedKeyButtons[(int)KeyMouseButton.Escape])
             {
-                return (int)27;
+                return (int)KeyMouseButton.Escape;
             }
-            for (int i = 8; i <= (int)254; i++)
+            for (int i = 8; i <= 254; i++)
             {
                 if (keyMouse.PressedKeyButtons[i])
                 {
@@ -520,29 +519,29 @@ namespace Procyon.Input
                 // The inverse view-projection maps the cursor, given in clip space with z = 0,
                 // back into the world, which yields a point on the near plane.
                 Matrix invViewProj = Matrix.Invert(viewProj);
-                Vector4 eopmin = Vector4.Transform(
+                Vector4 nearPoint = Vector4.Transform(
                     new Vector4(MousePosition, 0, 1), invViewProj);
                 // This is the depth gap between the ship and the camera, and it is used to push
                 // the unprojected point out to the ship's plane.
-                float dis = position.Z - camera.Position.Z;
-                eopmin /= eopmin.W;
-                Vector3 worldPos = new Vector3(eopmin.X, eopmin.Y, eopmin.Z);
+                float depthToShip = position.Z - camera.Position.Z;
+                nearPoint /= nearPoint.W;
+                Vector3 worldPos = new Vector3(nearPoint.X, nearPoint.Y, nearPoint.Z);
                 worldPos -= camera.Position;
-                // Scaling the camera-relative ray so that its Z is 1 and then by dis puts the
+                // Scaling the camera-relative ray so that its Z is 1 and then by depthToShip puts the
                 // point at the ship's depth, on the line from the camera through the cursor. This
                 // divides by zero if the unprojected point sits at the camera's own depth.
                 worldPos /= worldPos.Z;
-                worldPos *= dis;
+                worldPos *= depthToShip;
                 worldPos += camera.Position;
-                Vector3 difVec = worldPos - position;
-                float length = difVec.Length();
+                Vector3 toCursor = worldPos - position;
+                float length = toCursor.Length();
                 // The step toward the cursor is capped at MaxSpeed so the ship chases the cursor
                 // at no more than keyboard speed.
                 if(length > MaxSpeed)
                 {
-                    difVec *= MaxSpeed / length;
+                    toCursor *= MaxSpeed / length;
                 }
-                mouseCursorDirection = new Vector2(difVec.X, difVec.Y);
+                mouseCursorDirection = new Vector2(toCursor.X, toCursor.Y);
                 // The cursor fades in with distance: it is fully hidden within 0.8 units of the
                 // ship and fully shown at 3.0. For example, a length of 1.9 gives a clamped value
                 // of 0.5 and a SmoothStep result of 0.5.
@@ -567,7 +566,7 @@ namespace Procyon.Input
         /// is about 0.39 of MaxKeySpeed. The ramp counts frames, not dt, so its length depends on
         /// the frame rate.
         /// </summary>
-        float Test(bool button, ref int frames)
+        float RampedSpeed(bool button, ref int frames)
         {
             if (button)
             {
@@ -593,17 +592,17 @@ namespace Procyon.Input
                     {
                         return mouseCursorDirection;
                     }
-                    Vector2 ret = new Vector2();
+                    Vector2 movement = new Vector2();
                     //Boost smooth the movement.
-                    ret.X = Test(keyMouse.PressedKeyButtons[
+                    movement.X = RampedSpeed(keyMouse.PressedKeyButtons[
                         (int)KeyMouseButton.VK_RIGHT], ref rightFrames)
-                        - Test(keyMouse.PressedKeyButtons[(int)KeyMouseButton.VK_LEFT], ref leftFrames);
-                    ret.Y = Test(keyMouse.PressedKeyButtons[(int)KeyMouseButton.VK_UP],
+                        - RampedSpeed(keyMouse.PressedKeyButtons[(int)KeyMouseButton.VK_LEFT], ref leftFrames);
+                    movement.Y = RampedSpeed(keyMouse.PressedKeyButtons[(int)KeyMouseButton.VK_UP],
                         ref upFrames)
-                        - Test(keyMouse.PressedKeyButtons[(int)KeyMouseButton.VK_DOWN], ref downFrames);
+                        - RampedSpeed(keyMouse.PressedKeyButtons[(int)KeyMouseButton.VK_DOWN], ref downFrames);
                     if (Slow)
                     {
-                        ret *= SlowScale;
+                        movement *= SlowScale;
                     }
                     // Relative mouse mode works by re-centering the pointer every Poll, so its
                     // offset from the letterbox centre is this frame's delta. A higher
@@ -621,15 +620,15 @@ namespace Procyon.Input
                             - DallaLio.ProcyonContext.Renderer.LetterboxViewport.Width / 2;
                         int dy = keyMouse.MouseY -
                             DallaLio.ProcyonContext.Renderer.LetterboxViewport.Height / 2;
-                        ret += new Vector2(dx / sensitivity, -dy / sensitivity);
+                        movement += new Vector2(dx / sensitivity, -dy / sensitivity);
                     }
                     //Clamp to a speed of 1.6.
-                    if (ret.LengthSquared() > 2.56f)
+                    if (movement.LengthSquared() > 2.56f)
                     {
-                        ret.Normalize();
-                        ret *= MaxSpeed;
+                        movement.Normalize();
+                        movement *= MaxSpeed;
                     }
-                    return ret;
+                    return movement;
                 }
                 else
                 {
@@ -917,10 +916,9 @@ namespace Procyon.Input
         {
             if (UseCursor)
             {
-                Vector4 world = Vector4.Transform(new Vector4(position, 1), viewProj);
-                world /= world.W;
-                Vector2 screen = new Vector2(world.X, world.Y);
-                MousePosition = screen;
+                Vector4 projected = Vector4.Transform(new Vector4(position, 1), viewProj);
+                projected /= projected.W;
+                MousePosition = new Vector2(projected.X, projected.Y);
                 cursorAlpha = 0;
             }
         }
@@ -935,15 +933,15 @@ namespace Procyon.Input
             get
             {
                 Viewport vp = DallaLio.ProcyonContext.Renderer.LetterboxViewport;
-                Vector2 vec = new Vector2(keyMouse.MouseX, keyMouse.MouseY);
-                vec.X -= vp.X;
-                vec.Y -= vp.Y;
-                vec.X /= vp.Width;
-                vec.Y /= vp.Height;
-                vec.X = vec.X * 2 - 1;
-                vec.Y = vec.Y * 2 - 1;
-                vec.Y = -vec.Y;
-                return vec;
+                Vector2 ndc = new Vector2(keyMouse.MouseX, keyMouse.MouseY);
+                ndc.X -= vp.X;
+                ndc.Y -= vp.Y;
+                ndc.X /= vp.Width;
+                ndc.Y /= vp.Height;
+                ndc.X = ndc.X * 2 - 1;
+                ndc.Y = ndc.Y * 2 - 1;
+                ndc.Y = -ndc.Y;
+                return ndc;
             }
             // The setter is the inverse of the getter. Out-of-range values, beyond ±20000 pixels,
             // are ignored to guard against an overflowing int cast, for instance when W was near
@@ -951,19 +949,19 @@ namespace Procyon.Input
             // movement, so it does not unhide the pointer.
             set
             {
-                Vector2 antiMouseVector = value;
-                antiMouseVector.Y = -antiMouseVector.Y;
-                antiMouseVector = antiMouseVector * 0.5f + new Vector2(0.5f);
+                Vector2 pixel = value;
+                pixel.Y = -pixel.Y;
+                pixel = pixel * 0.5f + new Vector2(0.5f);
                 Viewport vp = DallaLio.ProcyonContext.Renderer.LetterboxViewport;
-                antiMouseVector.X *= vp.Width;
-                antiMouseVector.Y *= vp.Height;
-                antiMouseVector.X += vp.X;
-                antiMouseVector.Y += vp.Y;
-                if (antiMouseVector.X > -20000 && antiMouseVector.X < 20000 &&
-                    antiMouseVector.Y > -20000 && antiMouseVector.Y < 20000)
+                pixel.X *= vp.Width;
+                pixel.Y *= vp.Height;
+                pixel.X += vp.X;
+                pixel.Y += vp.Y;
+                if (pixel.X > -20000 && pixel.X < 20000 &&
+                    pixel.Y > -20000 && pixel.Y < 20000)
                 {
-                    mouseX = (int)antiMouseVector.X;
-                    mouseY = (int)antiMouseVector.Y;
+                    mouseX = (int)pixel.X;
+                    mouseY = (int)pixel.Y;
                     // The pointer is clamped to the letterbox so it cannot be placed onto the
                     // bars.
                     int x = Math.Min(Math.Max(mouseX, vp.X), vp.X + vp.Width);

@@ -66,14 +66,14 @@ namespace Procyon.Input
         /// </summary>
         public void StopAll()
         {
-            RumbleItem i;
+            RumbleItem item;
 
             while (usedPool.Count > 0)
             {
-                i = usedPool[usedPool.Count - 1];
+                item = usedPool[usedPool.Count - 1];
 
                 usedPool.RemoveAt(usedPool.Count - 1);
-                unusedPool.Add(i);
+                unusedPool.Add(item);
             }
 
             PlayerInfo player1 = PlayerManager.Player1;
@@ -98,17 +98,17 @@ namespace Procyon.Input
         {
             if (unusedPool.Count > 0)
             {
-                RumbleItem i = unusedPool[unusedPool.Count - 1];
+                RumbleItem item = unusedPool[unusedPool.Count - 1];
 
                 unusedPool.RemoveAt(unusedPool.Count - 1);
-                usedPool.Add(i);
+                usedPool.Add(item);
 
-                i.tick = 0.0f;
-                i.indefinite = false;
-                i.leftA = i.leftB = i.leftC = i.rightA = i.rightB = i.rightC = 0.0f;
-                i.playerIndex = playerIndex;
+                item.tick = 0.0f;
+                item.indefinite = false;
+                item.leftA = item.leftB = item.leftC = item.rightA = item.rightB = item.rightC = 0.0f;
+                item.playerIndex = playerIndex;
 
-                return i;
+                return item;
             }
 
             return null;
@@ -284,7 +284,7 @@ namespace Procyon.Input
                     tick = duration;
                 }
 
-                float t = (float)tick / (float)duration;
+                float t = tick / duration;
                 float tSquared = t * t;
 
                 left = leftA * tSquared + leftB * t + leftC;

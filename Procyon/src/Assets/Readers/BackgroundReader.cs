@@ -26,8 +26,8 @@ namespace Procyon.Assets.Readers
 			List<Material> materialList = new List<Material>();
 			// Materials come first in the file; mesh subsets later refer to them by index into
 			// this list.
-			int length = input.ReadInt32();
-			for (int materialIndex = 0; materialIndex < length; ++materialIndex)
+			int materialCount = input.ReadInt32();
+			for (int materialIndex = 0; materialIndex < materialCount; ++materialIndex)
 			{
 				Material material = new Material();
 				material.Effect = ProcyonGame.Loader.LoadEffect(input.ReadString(), zone);
@@ -116,23 +116,23 @@ namespace Procyon.Assets.Readers
 			// GPU buffers are created later on the render thread; until that action runs, the
 			// meshes have no vertex or index buffers.
 			ProcyonGame.Renderer.AddAction(new BackgroundReader.BackgroundReaderAction(background, typeList, vertexData, indexData));
-			return (IBackground)background;
+			return background;
 		}
 
 		public class BackgroundReaderAction : IRenderAction
 		{
-			private Background b;
+			private Background background;
 			private List<Type> vertexTypes;
 			private List<byte[]> vertexDatas;
 			private List<byte[]> indexDatas;
 
 			public BackgroundReaderAction(
-			  Background b,
+			  Background background,
 			  List<Type> vertexTypes,
 			  List<byte[]> vertexDatas,
 			  List<byte[]> indexDatas)
 			{
-				this.b = b;
+				this.background = background;
 				this.vertexTypes = vertexTypes;
 				this.vertexDatas = vertexDatas;
 				this.indexDatas = indexDatas;
@@ -144,15 +144,15 @@ namespace Procyon.Assets.Readers
 			/// </summary>
 			public void DoRenderAction()
 			{
-				for (int index = 0; index < this.b.renderables.Count; ++index)
+				for (int index = 0; index < this.background.renderables.Count; ++index)
 				{
-					Mesh mesh = b.renderables[index].Model.Mesh;
+					Mesh mesh = background.renderables[index].Model.Mesh;
 					mesh.Vertices = new VertexBuffer(ProcyonGame.Renderer.device, this.vertexTypes[index], false, this.vertexDatas[index].Length);
-					((WarnFinalizer)mesh.Vertices).SuppressWarning();
+					mesh.Vertices.SuppressWarning();
 					mesh.Vertices.SetData<byte>(this.vertexDatas[index]);
 					// Index count is byte length over two, matching the 16-bit indices read above.
 					mesh.Indices = new IndexBuffer(ProcyonGame.Renderer.device, false, this.indexDatas[index].Length / 2, false);
-					((WarnFinalizer)mesh.Indices).SuppressWarning();
+					mesh.Indices.SuppressWarning();
 					mesh.Indices.SetData<byte>(this.indexDatas[index]);
 				}
 			}

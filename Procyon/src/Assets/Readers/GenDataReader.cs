@@ -66,12 +66,12 @@ namespace Procyon.Assets.Readers
 				{
 					Mesh mesh = models[index].Mesh;
 					mesh.Vertices = new VertexBuffer(ProcyonGame.Renderer.device, typeof(GenDataReader.GenDataVertex), false, this.vertices[index].Length);
-					((WarnFinalizer)mesh.Vertices).SuppressWarning();
+					mesh.Vertices.SuppressWarning();
 					mesh.Vertices.SetData<byte>(this.vertices[index]);
 					// Uses the mesh's index count, which matches the two-bytes-per-index data read
 					// in Read.
 					mesh.Indices = new IndexBuffer(ProcyonGame.Renderer.device, false, mesh.NumIndices, false);
-					((WarnFinalizer)mesh.Indices).SuppressWarning();
+					mesh.Indices.SuppressWarning();
 					mesh.Indices.SetData<byte>(this.indices[index]);
 				}
 			}
@@ -83,8 +83,8 @@ namespace Procyon.Assets.Readers
 			List<IRenderable> renderables = new List<IRenderable>();
 			List<byte[]> vertexData = new List<byte[]>();
 			List<byte[]> indexData = new List<byte[]>();
-			int length = input.ReadInt32();
-			for (int modelIndex = 0; modelIndex < length; ++modelIndex)
+			int modelCount = input.ReadInt32();
+			for (int modelIndex = 0; modelIndex < modelCount; ++modelIndex)
 			{
 				Mesh mesh = new Mesh();
 				Model model = new Model();
@@ -121,7 +121,7 @@ namespace Procyon.Assets.Readers
 			{
 				Renderable renderable = new Renderable();
 				renderable.Model = model;
-				renderables.Add((IRenderable)renderable);
+				renderables.Add(renderable);
 			}
 			ProcyonGame.Renderer.AddAction(new GenDataReader.GenDataAction(models, vertexData, indexData));
 			return renderables;

@@ -15,13 +15,13 @@ namespace Procyon.Assets.Readers
 		// Creates the mesh's GPU buffers on the render thread from bytes captured by Read.
 		private class MeshReaderAction : IRenderAction
 		{
-			private Mesh m;
+			private Mesh mesh;
 			private byte[] verts;
 			private byte[] inds;
 
-			public MeshReaderAction(Mesh m, byte[] verts, byte[] inds)
+			public MeshReaderAction(Mesh mesh, byte[] verts, byte[] inds)
 			{
-				this.m = m;
+				this.mesh = mesh;
 				this.verts = verts;
 				this.inds = inds;
 			}
@@ -29,40 +29,39 @@ namespace Procyon.Assets.Readers
 			public void DoRenderAction()
 			{
 				Renderer renderer = ProcyonGame.Renderer;
-				this.m.Vertices = new VertexBuffer(renderer.device, typeof(MeshVertex), false, this.verts.Length);
-				this.m.Vertices.SetData<byte>(this.verts);
-				this.m.Indices = new IndexBuffer(renderer.device, false, this.inds.Length / 2, false);
-				this.m.Indices.SetData<byte>(this.inds);
+				this.mesh.Vertices = new VertexBuffer(renderer.device, typeof(MeshVertex), false, this.verts.Length);
+				this.mesh.Vertices.SetData<byte>(this.verts);
+				this.mesh.Indices = new IndexBuffer(renderer.device, false, this.inds.Length / 2, false);
+				this.mesh.Indices.SetData<byte>(this.inds);
 			}
 		}
 
 		public Mesh Read(string filename, BinaryReader reader, ContentZone zone)
 		{
-			Mesh m = new Mesh();
-			m.NumVertices = reader.ReadInt32();
+			Mesh mesh = new Mesh();
+			mesh.NumVertices = reader.ReadInt32();
 			// Vertices are 20 bytes each here, read as raw bytes and laid out as MeshVertex when
 			// the buffer is filled.
-			byte[] verts = reader.ReadBytes(m.NumVertices * 20);
-			m.NumIndices = reader.ReadInt32();
+			byte[] verts = reader.ReadBytes(mesh.NumVertices * MeshVertex.Stride);
+			mesh.NumIndices = reader.ReadInt32();
 			// 16-bit indices, two bytes each.
-			byte[] indexBytes = reader.ReadBytes(m.NumIndices * 2);
-			m.Subsets = new MeshSubset[reader.ReadInt32()];
-			for (int index = 0; index < m.Subsets.Length; ++index)
+			byte[] indexBytes = reader.ReadBytes(mesh.NumIndices * 2);
+			mesh.Subsets = new MeshSubset[reader.ReadInt32()];
+			for (int index = 0; index < mesh.Subsets.Length; ++index)
 			{
-				m.Subsets[index] = new MeshSubset();
-				m.Subsets[index].Mesh = m;
-				m.Subsets[index].MaterialName = reader.ReadString();
-				m.Subsets[index].BaseIndex = reader.ReadInt32();
-				m.Subsets[index].MinVertexIndex = reader.ReadInt32();
-				m.Subsets[index].NumVertices = reader.ReadInt32();
-				m.Subsets[index].StartIndex = reader.ReadInt32();
-				m.Subsets[index].PrimitiveCount = reader.ReadInt32();
+				mesh.Subsets[index] = new MeshSubset();
+				mesh.Subsets[index].Mesh = mesh;
+				mesh.Subsets[index].MaterialName = reader.ReadString();
+				mesh.Subsets[index].BaseIndex = reader.ReadInt32();
+				mesh.Subsets[index].MinVertexIndex = reader.ReadInt32();
+				mesh.Subsets[index].NumVertices = reader.ReadInt32();
+				mesh.Subsets[index].StartIndex = reader.ReadInt32();
+				mesh.Subsets[index].PrimitiveCount = reader.ReadInt32();
 			}
-			Renderer renderer = ProcyonGame.Renderer;
 			// The mesh is returned before its buffers exist; they are set only once the render
 			// thread runs this action.
-			renderer.AddAction(new MeshReader.MeshReaderAction(m, verts, indexBytes));
-			return m;
+			ProcyonGame.Renderer.AddAction(new MeshReader.MeshReaderAction(mesh, verts, indexBytes));
+			return mesh;
 		}
 	}
 }

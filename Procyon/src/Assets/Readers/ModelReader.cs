@@ -59,8 +59,8 @@ namespace Procyon.Assets.Readers
 
 			//remap materials
 			List<RemapSubset> remaps = new List<RemapSubset>();
-			int mcount = reader.ReadInt32();
-			for (int i = 0; i < mcount; i++)
+			int remapCount = reader.ReadInt32();
+			for (int i = 0; i < remapCount; i++)
 			{
 				RemapSubset remap = new RemapSubset();
 				remap.Index = reader.ReadInt32();

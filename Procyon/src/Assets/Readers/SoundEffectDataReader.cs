@@ -53,8 +53,8 @@ namespace Procyon.Assets.Readers
 				ncues = reader.ReadInt32();
 				for (int l = 0; l < ncues; l++)
 				{
-					SoundEffectData.CueData cue2 = this.ReadCue(reader, dirName);
-					stateCue.states.Add(cue2.name, cue2);
+					SoundEffectData.CueData state = this.ReadCue(reader, dirName);
+					stateCue.states.Add(state.name, state);
 				}
 				fx.stateCues.Add(stateCue.name, stateCue);
 			}

@@ -114,10 +114,10 @@ namespace Procyon.Assets.Readers
 				{
 					int blockPitch = reader.ReadInt32();
 					int blockHeight = reader.ReadInt32();
-					int levelfile = reader.ReadInt32();
+					int levelByteCount = reader.ReadInt32();
 
 					// ReadBytes returns fewer bytes at end of stream rather than throwing.
-					byte[] data = reader.ReadBytes(levelfile);
+					byte[] data = reader.ReadBytes(levelByteCount);
 
 					MipLevel textureLevel = new MipLevel(blockPitch, blockHeight, data);
 					texSurf.MipLevels.Add(textureLevel);
