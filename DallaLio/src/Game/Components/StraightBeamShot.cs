@@ -293,10 +293,6 @@ namespace DallaLio.Game.Components
 			float chargeCount = 0;
 			info.AddTransition("Flash",
 				() => FireDuration != 0 && chargeCount > ChargeDelay);
-
-			// Just end the loop
-			info.AddTransition("Nothing",
-				() => FireDuration == 0 && chargeCount > ChargeDelay);
 			info.OnBegin = () =>
 			{
 				chargeCount = ChargeDelay / 2;
