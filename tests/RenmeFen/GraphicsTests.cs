@@ -40,6 +40,11 @@ namespace Procyon.Tests.RenmeFen
                 var thread = new Thread(dropped.Dispose);
                 thread.Start();
                 thread.Join();
+                // Disposed shaders leave the reset list, so the reset does not create them again.
+                var pixelShader = new PixelShader(device, new byte[4]);
+                var vertexShader = new VertexShader(device, new byte[4]);
+                pixelShader.Dispose();
+                vertexShader.Dispose();
 
                 window.SetSize(400, 300);
                 window.PumpMessages();
@@ -48,6 +53,7 @@ namespace Procyon.Tests.RenmeFen
                 Assert.Equal(window.ClientWidth, device.BackBufferWidth);
                 Assert.True(dynamicVb.vb != null && dynamicVb.IsContentLost);
                 Assert.True(target.IsContentLost);
+                Assert.True(pixelShader.shader == null && vertexShader.shader == null);
 
                 dynamicVb.Dispose();
                 target.Dispose();

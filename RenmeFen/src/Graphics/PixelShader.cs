@@ -35,8 +35,7 @@ namespace RenmeFen.Graphics
         }
         
         /// <summary>
-        /// The shader's resetter is never removed here, so it stays in the device's reset list
-        /// after dispose.
+        /// The resetter leaves the device's reset list too, so no later reset recreates the shader.
         /// </summary>
         protected override unsafe void InternalDispose()
         {
@@ -45,6 +44,7 @@ namespace RenmeFen.Graphics
                 d3d.AddReleaser(new Releaser((IUnknown *) shader));
                 shader = null;
             }
+            d3d.RemoveResettable(reset);
         }
         
         protected override unsafe void InternalFinalize()

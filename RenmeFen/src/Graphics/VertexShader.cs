@@ -34,7 +34,7 @@ namespace RenmeFen.Graphics
         }
         
         /// <summary>
-        /// Only the native shader is handed off; the resetter is left registered.
+        /// The native shader is handed off and the resetter leaves the device's reset list.
         /// </summary>
         protected override unsafe void InternalDispose()
         {
@@ -43,6 +43,7 @@ namespace RenmeFen.Graphics
                 d3d.AddReleaser(new Releaser((IUnknown *) shader));
                 shader = null;
             }
+            d3d.RemoveResettable(reset);
         }
         
         protected override unsafe void InternalFinalize()
